@@ -5,8 +5,6 @@ using System.Linq;
 using System.Management;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using Ftdi;
-using FLS;
 
 namespace MiriRio
 {

@@ -6,8 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using RNetInterface;
-using RNetInterface.LorvatixCTool;
 
 namespace MiriRio
 {
@@ -125,7 +123,8 @@ namespace MiriRio
         {
             get
             {
-                return RootDirectory[0];
+                // A Linux root is the local disk.
+                return RootDirectory[0] == '/' ? 'c' : RootDirectory[0];
             }
         }
         public static string ApprovedTxtFileName

@@ -1,4 +1,3 @@
-using Ics4.Configurations;
 using FENLANEX.RNetInterface;
 using System;
 using System.Collections.Generic;
@@ -6,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Permissions;
 using System.Windows.Forms;
-using FENLANEX.Logg;
 
 namespace MiriRio
 {

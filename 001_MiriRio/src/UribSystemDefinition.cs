@@ -1,5 +1,3 @@
-using RnetInterface;
-using RnetInterface.Delegates;
 
 namespace MiriRio
 {

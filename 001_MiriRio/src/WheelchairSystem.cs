@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ClassLibrary;
 
 /// <summary>
 /// Contains methods for easier viewing and debugging of the class WheelchairSystem.

@@ -21,7 +21,13 @@ namespace FENLANEX.RNetInterface
         Upload = 4,
         Download = 5,
         WrongFirmware = 6,
-        Initialising = 7
+        Initialising = 7,
+        // Names the managed handlers use: the native side reports an R-net link as Rnet.
+        Connected = Rnet,
+        Disconnected = NoConnection,
+        NotConnected = NoConnection,
+        Unknown = 8,
+        Running = 9
     }
 
 
@@ -73,7 +79,10 @@ namespace FENLANEX.RNetInterface
         ProductId = 35,
         SystemConfiguration = 36,
         NoConnection = 37,
-        InvalidSize = 38
+        InvalidSize = 38,
+        // Names the managed handlers use: a transfer broken off by the node is an Abort.
+        NoError = None,
+        BreakError = Abort
     }
 
     public enum OdiClass
@@ -245,7 +254,7 @@ namespace FENLANEX.RNetInterface
         /// <param name="functionCallback">A function is called to indicate upload progress.</param>
         /// <returns>Interface error code.</returns>
         [DllImport(".\\DongleInterface.dll", EntryPoint = "?Upload@CRnetInterfacePublic@@QAE?AW4RB_ERROR@@HKPAEAAK_NK1P6AXABK@Z@Z")]
-        public static extern RebusError Upload(int nodeId, uint odi, byte[] buffer,out uint numberBytes, bool crc, uint block, out uint abortCode, [MarshalAs(UnmanagedType.FunctionPtr)] ProgressHandler functionCallback);
+        public static extern RebusError Upload(int nodeId, uint odi, byte[] buffer,out uint numberBytes, bool crc, uint block, out uint abortCode, [MarshalAs(UnmanagedType.FunctionPtr)] ProgressHandler functionCallback = null);
 
         /// <summary>
         /// Downloads a fixed-size buffer to a specified node.
@@ -271,7 +280,7 @@ namespace FENLANEX.RNetInterface
         /// <param name="abortCode">If an abort is received this code will be returned.</param>
         /// <param name="functionCallback">A function is called to indicate upload progress.</param>
         /// <returns>Interface error code.</returns>
-        public static RebusError Download(int nodeId, uint odi, byte[] buffer, bool crc, out uint abortCode, [MarshalAs(UnmanagedType.FunctionPtr)] ProgressHandler functionCallback)
+        public static RebusError Download(int nodeId, uint odi, byte[] buffer, bool crc, out uint abortCode, [MarshalAs(UnmanagedType.FunctionPtr)] ProgressHandler functionCallback = null)
         {
             // The managed overload supplies buffer.Length as the byte count, so the whole array is
             // always sent. A null buffer throws here before the native library is reached, and an
