@@ -11,10 +11,10 @@ namespace WheelchairBuilder
 	/// the passed WheelchairFunctionAndNode on OK.
 	/// </summary>
 	[ClassName("FunctionNodeForm")]
-	public class FunctionNodeForm : PermobilSubForm
+	public class FunctionNodeForm : LorvatixSubForm
 	{
-		private PermobilCheckBoxGroup _nodeCheckBoxGroup;
-		private PermobilButton _updateButton;
+		private LorvatixCheckBoxGroup _nodeCheckBoxGroup;
+		private LorvatixButton _updateButton;
 
 		private readonly WheelchairNode _originalNode;
 
@@ -43,13 +43,13 @@ namespace WheelchairBuilder
 			_originalNode = node;
 			_compatibleNodes = _originalNode.CompatibleNodes;
 
-			PermobilLabel changeLbl = new PermobilLabel(ToolTip, Space, Space, 0, Fonts.Bold, changeFunctionAndNode ? TranslationKeys.ChangeCompatibleFunctionAndNode : TranslationKeys.ChangeCompatibleNode,	null);
+			LorvatixLabel changeLbl = new LorvatixLabel(ToolTip, Space, Space, 0, Fonts.Bold, changeFunctionAndNode ? TranslationKeys.ChangeCompatibleFunctionAndNode : TranslationKeys.ChangeCompatibleNode,	null);
 			AddControl(changeLbl);
 
-			PermobilLabel systemLbl = new PermobilLabel(ToolTip, Space, changeLbl.Bottom + Space, 0, Fonts.Regular, string.Format("{0}: {1}", TranslationKeys.System.Translate(), _originalNode.SystemId),	null);
+			LorvatixLabel systemLbl = new LorvatixLabel(ToolTip, Space, changeLbl.Bottom + Space, 0, Fonts.Regular, string.Format("{0}: {1}", TranslationKeys.System.Translate(), _originalNode.SystemId),	null);
 			AddControl(systemLbl);
 
-			PermobilLabel serialLbl = new PermobilLabel(ToolTip, Space, systemLbl.Bottom + 2, 0, Fonts.Regular, string.Format("{0}: {1}", TranslationKeys.SerialNumber.Translate(), _originalNode.SerialNumber), null);
+			LorvatixLabel serialLbl = new LorvatixLabel(ToolTip, Space, systemLbl.Bottom + 2, 0, Fonts.Regular, string.Format("{0}: {1}", TranslationKeys.Labels_SerialNumber.Translate(), _originalNode.SerialNumber), null);
 			AddControl(serialLbl);
 
 			// Either both function and node can be changed, or only the node within the given
@@ -77,7 +77,7 @@ namespace WheelchairBuilder
 			int longestNode = 0;
 			// The empty entry keeps First() from failing when there are no compatible nodes.
 			List<string> nameList = new List<string> { string.Empty };
-			List<PermobilCheckBox> functionCheckBoxes = new List<PermobilCheckBox>();
+			List<LorvatixCheckBox> functionCheckBoxes = new List<LorvatixCheckBox>();
 
 			int compatibleNodesIndex = 0;
 
@@ -91,7 +91,7 @@ namespace WheelchairBuilder
 				// number.
 				nameList.AddRange(compatibleNode.Value.Select(functionNode => string.Format("{0}: {1} ({2}) {3}", functionNode.Index, functionNode.Label, functionNode.ItemNumber, nodeType.Items.First(item => item.ItemNr.Equals(functionNode.ItemNumber)).Name)));
 
-				PermobilCheckBox functionCheckBox = new PermobilCheckBox(ToolTip, 0, 0, Fonts.Regular, compatibleNode.Key.Label, false, true, true);
+				LorvatixCheckBox functionCheckBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, compatibleNode.Key.Label, false, true, true);
 				functionCheckBoxes.Add(functionCheckBox);
 
 				// Choosing a function rebuilds the node list and resets the node selection to
@@ -103,12 +103,12 @@ namespace WheelchairBuilder
 					_selectedFunctionNode = null;
 					_selectedFunctionNodeIndex = 0;
 
-					List<PermobilCheckBox> checkBoxes = new List<PermobilCheckBox>();
+					List<LorvatixCheckBox> checkBoxes = new List<LorvatixCheckBox>();
 
 					for (int cbIndex = 0; cbIndex < _selectedCompatibleNode.Value.Count; cbIndex++)
 					{
 						WheelchairFunctionNode functionNode = _selectedCompatibleNode.Value[cbIndex];
-						PermobilCheckBox checkBox = new PermobilCheckBox(ToolTip, 0, 0, Fonts.Regular, string.Format("{0}: {1} ({2}) {3}", functionNode.Index, functionNode.Label, functionNode.ItemNumber,
+						LorvatixCheckBox checkBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, string.Format("{0}: {1} ({2}) {3}", functionNode.Index, functionNode.Label, functionNode.ItemNumber,
 							nodeType.Items.First(item => item.ItemNr.Equals(functionNode.ItemNumber)).Name), false, true, true);
 						checkBoxes.Add(checkBox);
 
@@ -160,25 +160,25 @@ namespace WheelchairBuilder
 				}
 			}
 
-			PermobilCheckBoxGroup functionCheckBoxGroup = new PermobilCheckBoxGroup(ToolTip, Space, yOffset + 2 * Space, TranslationKeys.Functions, Fonts.Bold, functionCheckBoxes, false, false, false, 20);
+			LorvatixCheckBoxGroup functionCheckBoxGroup = new LorvatixCheckBoxGroup(ToolTip, Space, yOffset + 2 * Space, TranslationKeys.Functions, Fonts.Bold, functionCheckBoxes, false, false, false, 20);
 			AddControl(functionCheckBoxGroup);
 
 			// Placeholder boxes all carry the widest label, measured in pixels, so the group is
 			// sized for any function's node list before the real boxes replace them.
 			string longestName = nameList.OrderByDescending(name => TextRenderer.MeasureText(name, Fonts.Regular.Font).Width).ThenBy(name => name).First();
 
-			List<PermobilCheckBox> nodeCheckBoxes = new List<PermobilCheckBox>();
+			List<LorvatixCheckBox> nodeCheckBoxes = new List<LorvatixCheckBox>();
 
 			// One placeholder per node of the function with the most nodes, so the group fits the
 			// largest list.
 			for (int i = 0; i < longestNode; i++)
 			{
-				nodeCheckBoxes.Add(new PermobilCheckBox(ToolTip, 0, 0, Fonts.Regular, longestName, false, true, true));
+				nodeCheckBoxes.Add(new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, longestName, false, true, true));
 			}
 
-			AddControl(_nodeCheckBoxGroup = new PermobilCheckBoxGroup(ToolTip, Space, functionCheckBoxGroup.Bottom + 2 * Space, TranslationKeys.Nodes, Fonts.Bold, nodeCheckBoxes, false, false, false, 20));
+			AddControl(_nodeCheckBoxGroup = new LorvatixCheckBoxGroup(ToolTip, Space, functionCheckBoxGroup.Bottom + 2 * Space, TranslationKeys.Nodes, Fonts.Bold, nodeCheckBoxes, false, false, false, 20));
 
-			AddControl(_updateButton = new PermobilButton(ToolTip, Space, _nodeCheckBoxGroup.Bottom + 2 * Space, Math.Max(MinimumWidth - 2 * Space, Math.Max(functionCheckBoxGroup.Width, _nodeCheckBoxGroup.Width)), Fonts.ButtonRegular,	TranslationKeys.Ok, args => ButtonOkClick(), false, false));
+			AddControl(_updateButton = new LorvatixButton(ToolTip, Space, _nodeCheckBoxGroup.Bottom + 2 * Space, Math.Max(MinimumWidth - 2 * Space, Math.Max(functionCheckBoxGroup.Width, _nodeCheckBoxGroup.Width)), Fonts.ButtonRegular,	TranslationKeys.Ok, args => ButtonOkClick(), false, false));
 
 			SetMenuPanelSize(_updateButton.Right + Space, _updateButton.Bottom + Space);
 
@@ -211,10 +211,10 @@ namespace WheelchairBuilder
 				return;
 			}
 
-			List<PermobilCheckBox> nodeCheckBoxes = new List<PermobilCheckBox>();
+			List<LorvatixCheckBox> nodeCheckBoxes = new List<LorvatixCheckBox>();
 
 			// "None" stores -1 and "controller none" stores 0, so the two are told apart by index.
-			PermobilCheckBox noneCheckBox = new PermobilCheckBox(ToolTip, 0, 0, Fonts.Regular, string.Format("-: {0}", TranslationKeys.None.Translate()), false, true, true);
+			LorvatixCheckBox noneCheckBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, string.Format("-: {0}", TranslationKeys.None.Translate()), false, true, true);
 			nodeCheckBoxes.Add(noneCheckBox);
 
 			noneCheckBox.CheckedAction = () =>
@@ -228,7 +228,7 @@ namespace WheelchairBuilder
 				}
 			};
 
-			PermobilCheckBox controllerNoneCheckBox = new PermobilCheckBox(ToolTip, 0, 0, Fonts.Regular, string.Format("0: {0}", TranslationKeys.ControllerNone.Translate()), false, true,	true);
+			LorvatixCheckBox controllerNoneCheckBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, string.Format("0: {0}", TranslationKeys.ControllerNone.Translate()), false, true,	true);
 			nodeCheckBoxes.Add(controllerNoneCheckBox);
 
 			controllerNoneCheckBox.CheckedAction = () =>
@@ -245,7 +245,7 @@ namespace WheelchairBuilder
 			for (int i = 0; i < _selectedFunction.Nodes.Count; i++)
 			{
 				WheelchairFunctionNode functionNode = _selectedFunction.Nodes[i];
-				PermobilCheckBox checkBox = new PermobilCheckBox(ToolTip, 0, 0, Fonts.Regular, string.Format("{0}: {1} ({2})", functionNode.Index, functionNode.Label, functionNode.ItemNumber), false, true, true);
+				LorvatixCheckBox checkBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, string.Format("{0}: {1} ({2})", functionNode.Index, functionNode.Label, functionNode.ItemNumber), false, true, true);
 				nodeCheckBoxes.Add(checkBox);
 
 				checkBox.CheckedAction = () =>
@@ -271,9 +271,9 @@ namespace WheelchairBuilder
 				}
 			}
 
-			AddControl(_nodeCheckBoxGroup = new PermobilCheckBoxGroup(ToolTip, Space, yOffset + 2 * Space, TranslationKeys.Nodes, Fonts.Bold, nodeCheckBoxes, false, false, false, 20));
+			AddControl(_nodeCheckBoxGroup = new LorvatixCheckBoxGroup(ToolTip, Space, yOffset + 2 * Space, TranslationKeys.Nodes, Fonts.Bold, nodeCheckBoxes, false, false, false, 20));
 
-			AddControl(_updateButton = new PermobilButton(ToolTip, Space, _nodeCheckBoxGroup.Bottom + 2 * Space, Math.Max(MinimumWidth - 2 * Space, _nodeCheckBoxGroup.Width), Fonts.ButtonRegular,	TranslationKeys.Ok, args => ButtonOkClick(), false, false));
+			AddControl(_updateButton = new LorvatixButton(ToolTip, Space, _nodeCheckBoxGroup.Bottom + 2 * Space, Math.Max(MinimumWidth - 2 * Space, _nodeCheckBoxGroup.Width), Fonts.ButtonRegular,	TranslationKeys.Ok, args => ButtonOkClick(), false, false));
 
 			SetMenuPanelSize(_updateButton.Right + Space, _updateButton.Bottom + Space);
 

@@ -11,7 +11,7 @@ namespace WheelchairBuilder
 	/// when running on C, the backup folder.
 	/// </summary>
 	[ClassName("InitializationForm")]
-	public class InitializationForm : PermobilInitializationProgressForm
+	public class InitializationForm : LorvatixInitializationProgressForm
 	{
 		private int _amountOfFilesRead;
 		private int _amountOfFiles;

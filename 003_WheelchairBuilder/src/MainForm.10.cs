@@ -124,12 +124,12 @@ namespace WheelchairBuilder
             // is sent. The same guard is repeated for each parameter below.
             if (!systemStatus.IsValid)
             {
-                InvokeSetTextAndBackColor(_statusInfoControlSystemStatus.LabelValue, LorvatixColors.Red, TranslationKeys.Failed);
+                InvokeSetTextAndBackColor(_statusInfoControlSystemStatus.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_Failed);
                 VerifyWheelchair_Failed(form, actionFailed);
                 return;
             }
 
-            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.MasterChair, (byte)systemStatus.Id, status => { Verify_Ics3_Master_HandleSystemStatus(form, clearWriteSettings, onlyVerifyMaster, actionSucceeded, actionFailed, status, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
+            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.Master, (byte)systemStatus.Id, status => { Verify_Ics3_Master_HandleSystemStatus(form, clearWriteSettings, onlyVerifyMaster, actionSucceeded, actionFailed, status, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
         }
 
         private void Verify_Ics3_Master_HandleSystemStatus(LorvatixDialogResultForm form, bool clearWriteSettings, bool onlyVerifyMaster, Action actionSucceeded, Action actionFailed, ushort status, bool log, bool writeSettingsIfRequired)
@@ -148,8 +148,8 @@ namespace WheelchairBuilder
                 // afresh after the user restarts the URIB.
                 _systemRestartNeededCounter = 0;
 
-                InvokeSetTextAndBackColor(_statusInfoControlUribFirmware.LabelValue, LorvatixColors.Red, TranslationKeys.Updated);
-                InvokeSetTextAndBackColor(_statusInfoControlSystemStatus.LabelValue, LorvatixColors.Red, TranslationKeys.RestartRequired);
+                InvokeSetTextAndBackColor(_statusInfoControlUribFirmware.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_Updated);
+                InvokeSetTextAndBackColor(_statusInfoControlSystemStatus.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_RestartRequired);
 
                 LogHandler.Log("URIB restart required");
                 Console.WriteLine(@"URIB restart required");
@@ -162,7 +162,7 @@ namespace WheelchairBuilder
             }
             if (WheelchairSystem.Master.SystemNeedRestart)
             {
-                InvokeSetTextAndBackColor(_statusInfoControlSystemStatus.LabelValue, LorvatixColors.Red, TranslationKeys.Updated);
+                InvokeSetTextAndBackColor(_statusInfoControlSystemStatus.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_Updated);
 
                 // The restart-and-reverify loop runs at most twice per verification.
                 // _systemRestartNeededCounter stays set across the Reset callback and is only
@@ -194,12 +194,12 @@ namespace WheelchairBuilder
             }
             else if (WheelchairSystem.Master.SystemUribOk)
             {
-                InvokeSetTextAndBackColor(_statusInfoControlUribFirmware.LabelValue, LorvatixColors.Green, TranslationKeys.OK);
+                InvokeSetTextAndBackColor(_statusInfoControlUribFirmware.LabelValue, LorvatixColors.Green, TranslationKeys.Ok);
             }
             else
             {
                 LogHandler.Log("System status: {0}", status);
-                InvokeSetTextAndBackColor(_statusInfoControlUribFirmware.LabelValue, LorvatixColors.Red, TranslationKeys.Failed);
+                InvokeSetTextAndBackColor(_statusInfoControlUribFirmware.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_Failed);
             }
 
             if (!_systemRestartNeededFailed)
@@ -208,7 +208,7 @@ namespace WheelchairBuilder
                 // Any mismatch shows RestartNeeded, which the settings-downloaded step later
                 // relies on.
                 var systemRestartReady = WheelchairSystem.Master.FirmwareRevisionOk && WheelchairSystem.Master.ModelRevisionOk && WheelchairSystem.Master.UiRevisionOk;
-                InvokeSetTextAndBackColor(_statusInfoControlSystemStatus.LabelValue, systemRestartReady ? LorvatixColors.Green : LorvatixColors.Red, systemRestartReady ? TranslationKeys.OK : TranslationKeys.RestartNeeded);
+                InvokeSetTextAndBackColor(_statusInfoControlSystemStatus.LabelValue, systemRestartReady ? LorvatixColors.Green : LorvatixColors.Red, systemRestartReady ? TranslationKeys.Ok : TranslationKeys.RestartNeeded);
             }
 
             // Pilot+ systems skip the URIB version read entirely and go straight to the current.
@@ -223,7 +223,7 @@ namespace WheelchairBuilder
 
             if (!uribVersion.IsValid)
             {
-                InvokeSetTextAndBackColor(_statusInfoControlUribFirmware.LabelValue, LorvatixColors.Red, TranslationKeys.Failed);
+                InvokeSetTextAndBackColor(_statusInfoControlUribFirmware.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_Failed);
                 VerifyWheelchair_Failed(form, actionFailed);
                 return;
             }
@@ -256,12 +256,12 @@ namespace WheelchairBuilder
 
             if (!current.IsValid)
             {
-                InvokeSetTextAndBackColor(_statusInfoControlCurrent.LabelValue, LorvatixColors.Red, TranslationKeys.Failed);
+                InvokeSetTextAndBackColor(_statusInfoControlCurrent.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_Failed);
                 VerifyWheelchair_Failed(form, actionFailed);
                 return;
             }
 
-            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.MasterChair, (byte)current.Id, current2 => { Verify_Ics3_Master_HandleCurrent(form, onlyVerifyMaster, actionSucceeded, actionFailed, current2, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
+            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.Master, (byte)current.Id, current2 => { Verify_Ics3_Master_HandleCurrent(form, onlyVerifyMaster, actionSucceeded, actionFailed, current2, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
         }
 
         private void Verify_Ics3_Master_HandleCurrent(LorvatixDialogResultForm form, bool onlyVerifyMaster, Action actionSucceeded, Action actionFailed, ushort current, bool log, bool writeSettingsIfRequired)
@@ -273,12 +273,12 @@ namespace WheelchairBuilder
 
             if (!voltage.IsValid)
             {
-                InvokeSetTextAndBackColor(_statusInfoControlVoltage.LabelValue, LorvatixColors.Red, TranslationKeys.Failed);
+                InvokeSetTextAndBackColor(_statusInfoControlVoltage.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_Failed);
                 VerifyWheelchair_Failed(form, actionFailed);
                 return;
             }
 
-            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.MasterChair, (byte)voltage.Id, voltage2 => { Verify_Ics3_Master_HandleVoltage(form, onlyVerifyMaster, actionSucceeded, actionFailed, voltage2, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
+            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.Master, (byte)voltage.Id, voltage2 => { Verify_Ics3_Master_HandleVoltage(form, onlyVerifyMaster, actionSucceeded, actionFailed, voltage2, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
         }
 
         private void Verify_Ics3_Master_HandleVoltage(LorvatixDialogResultForm form, bool onlyVerifyMaster, Action actionSucceeded, Action actionFailed, ushort voltage, bool log, bool writeSettingsIfRequired)
@@ -292,12 +292,12 @@ namespace WheelchairBuilder
 
             if (!charging.IsValid)
             {
-                InvokeSetTextAndBackColor(_statusInfoControlCharging.LabelValue, LorvatixColors.Red, TranslationKeys.Failed);
+                InvokeSetTextAndBackColor(_statusInfoControlCharging.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_Failed);
                 VerifyWheelchair_Failed(form, actionFailed);
                 return;
             }
 
-            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.MasterChair, (byte)charging.Id, charging2 => { Verify_Ics3_Master_HandleCharging(form, onlyVerifyMaster, actionSucceeded, actionFailed, charging2, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
+            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.Master, (byte)charging.Id, charging2 => { Verify_Ics3_Master_HandleCharging(form, onlyVerifyMaster, actionSucceeded, actionFailed, charging2, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
         }
 
         private void Verify_Ics3_Master_HandleCharging(LorvatixDialogResultForm form, bool onlyVerifyMaster, Action actionSucceeded, Action actionFailed, ushort charging, bool log, bool writeSettingsIfRequired)
@@ -305,39 +305,39 @@ namespace WheelchairBuilder
             WheelchairSystem.Master.Charging = charging;
             // Pilot+ systems reuse the charging row for a forward signal, so both the name and the
             // value texts switch wording.
-            InvokeSetText(_statusInfoControlCharging.LabelName, WheelchairSystem.Master.SystemPilotPlus ? TranslationKeys.ChargingForward : TranslationKeys.Charging);
+            InvokeSetText(_statusInfoControlCharging.LabelName, WheelchairSystem.Master.SystemPilotPlus ? TranslationKeys.ChargingForward : TranslationKeys.Labels_Charging);
             InvokeSetText(_statusInfoControlCharging.LabelValue, WheelchairSystem.Master.ChargingOk ? (WheelchairSystem.Master.SystemPilotPlus ? TranslationKeys.Active : TranslationKeys.ChargingOn) : (WheelchairSystem.Master.SystemPilotPlus ? TranslationKeys.Inactive : TranslationKeys.ChargingOff));
 
             var brakeRelease = EnvironmentHandler.GlobalSettings.GetParameterBrakeRelease();
 
             if (!brakeRelease.IsValid)
             {
-                InvokeSetTextAndBackColor(_statusInfoControlBrakeRelease.LabelValue, LorvatixColors.Red, TranslationKeys.Failed);
+                InvokeSetTextAndBackColor(_statusInfoControlBrakeRelease.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_Failed);
                 VerifyWheelchair_Failed(form, actionFailed);
                 return;
             }
 
-            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.MasterChair, (byte)brakeRelease.Id, brakeRelease2 => { Verify_Ics3_Master_HandleBrakeRelease(form, onlyVerifyMaster, actionSucceeded, actionFailed, brakeRelease2, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
+            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.Master, (byte)brakeRelease.Id, brakeRelease2 => { Verify_Ics3_Master_HandleBrakeRelease(form, onlyVerifyMaster, actionSucceeded, actionFailed, brakeRelease2, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
         }
 
         private void Verify_Ics3_Master_HandleBrakeRelease(LorvatixDialogResultForm form, bool onlyVerifyMaster, Action actionSucceeded, Action actionFailed, ushort brakeRelease, bool log, bool writeSettingsIfRequired)
         {
             WheelchairSystem.Master.BrakeRelease = brakeRelease;
             // The brake release row is relabelled for Pilot+ the same way as the charging row.
-            InvokeSetText(_statusInfoControlBrakeRelease.LabelName, WheelchairSystem.Master.SystemPilotPlus ? TranslationKeys.BrakeReleaseForward : TranslationKeys.BrakeRelease);
+            InvokeSetText(_statusInfoControlBrakeRelease.LabelName, WheelchairSystem.Master.SystemPilotPlus ? TranslationKeys.BrakeReleaseForward : TranslationKeys.Labels_BrakeRelease);
             InvokeSetText(_statusInfoControlBrakeRelease.LabelValue, WheelchairSystem.Master.BrakeReleaseOk ? (WheelchairSystem.Master.SystemPilotPlus ? TranslationKeys.Released : TranslationKeys.BrakeReleaseOn) : (WheelchairSystem.Master.SystemPilotPlus ? TranslationKeys.Locked : TranslationKeys.BrakeReleaseOff));
 
             var inhibitOut = EnvironmentHandler.GlobalSettings.GetParameterInhibitOut();
 
             if (!inhibitOut.IsValid)
             {
-                InvokeSetTextAndBackColor(_statusInfoControlInhibitOut.LabelValue, LorvatixColors.Red, TranslationKeys.Failed);
+                InvokeSetTextAndBackColor(_statusInfoControlInhibitOut.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_Failed);
                 VerifyWheelchair_Failed(form, actionFailed);
                 return;
             }
             // Inhibit out is read as a single byte, while the neighbouring parameters are read as
             // two-byte values.
-            ConnectionHandler.RnetCommunicationHandler.ReadParameterByte(SystemId.MasterChair, (byte)inhibitOut.Id, inhibitOut2 => { Verify_Ics3_Master_HandleInhibitOut(form, onlyVerifyMaster, actionSucceeded, actionFailed, inhibitOut2, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
+            ConnectionHandler.RnetCommunicationHandler.ReadParameterByte(SystemId.Master, (byte)inhibitOut.Id, inhibitOut2 => { Verify_Ics3_Master_HandleInhibitOut(form, onlyVerifyMaster, actionSucceeded, actionFailed, inhibitOut2, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
         }
 
         private void Verify_Ics3_Master_HandleInhibitOut(LorvatixDialogResultForm form, bool onlyVerifyMaster, Action actionSucceeded, Action actionFailed, byte inhibitOut, bool log, bool writeSettingsIfRequired)
@@ -351,14 +351,14 @@ namespace WheelchairBuilder
             // fail together.
             if (!lightStatus.IsValid)
             {
-                InvokeSetTextAndBackColor(_statusInfoControlLight.LabelValue, LorvatixColors.Red, TranslationKeys.Failed);
-                InvokeSetTextAndBackColor(_statusInfoControlRightIndicator.LabelValue, LorvatixColors.Red, TranslationKeys.Failed);
-                InvokeSetTextAndBackColor(_statusInfoControlLeftIndicator.LabelValue, LorvatixColors.Red, TranslationKeys.Failed);
+                InvokeSetTextAndBackColor(_statusInfoControlLight.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_Failed);
+                InvokeSetTextAndBackColor(_statusInfoControlRightIndicator.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_Failed);
+                InvokeSetTextAndBackColor(_statusInfoControlLeftIndicator.LabelValue, LorvatixColors.Red, TranslationKeys.Labels_Failed);
                 VerifyWheelchair_Failed(form, actionFailed);
                 return;
             }
 
-            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.MasterChair, (byte)lightStatus.Id, lightStatus2 => { Verify_Ics3_Master_HandleLightStatus(form, onlyVerifyMaster, actionSucceeded, actionFailed, lightStatus2, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
+            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.Master, (byte)lightStatus.Id, lightStatus2 => { Verify_Ics3_Master_HandleLightStatus(form, onlyVerifyMaster, actionSucceeded, actionFailed, lightStatus2, log, writeSettingsIfRequired); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
         }
 
         private void Verify_Ics3_Master_HandleLightStatus(LorvatixDialogResultForm form, bool onlyVerifyMaster, Action actionSucceeded, Action actionFailed, ushort lightStatus, bool log, bool writeSettingsIfRequired)

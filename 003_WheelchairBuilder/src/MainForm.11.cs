@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using MiriRio;
-using MiriRio.LogIcx;
-using MiriRio.WheelchairFileSystem;
 
 namespace WheelchairBuilder
 {
-    public partial class MainForm : PermobilMainForm
+    public partial class MainForm : LorvatixMainForm
     {
         /// <summary>
         /// Walks the control network one node at a time as a callback chain: each read's success
@@ -16,7 +14,7 @@ namespace WheelchairBuilder
         /// the next node is created. Every path ends by calling this method again, by
         /// VerifyWheelchair_Failed, or by leaving configuration mode.
         /// </summary>
-        private void Verify_Ics3_Node_HandleNextNode(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed, Dictionary<short, KeyValuePair<short, short>> positions, bool log)
+        private void Verify_Ics3_Node_HandleNextNode(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, Dictionary<short, KeyValuePair<short, short>> positions, bool log)
         {
             // Stops after 14 nodes. The count grows by one per call, so the loop ends even when
             // every read fails.
@@ -27,7 +25,7 @@ namespace WheelchairBuilder
                 var node = new WheelchairNode(WheelchairSystem.Nodes.Count + 1, Program.FileHandler.ConfigurationFileIcs3.WheelchairDefinition)
                 {
                     Status = TranslationKeys.SoftwareNotDetected,
-                    StatusColor = PermobilColors.Green,
+                    StatusColor = LorvatixColors.Green,
                 };
                 WheelchairSystem.Nodes.Add(node);
                 // A node with no entry in positions keeps the Position the constructor gave it.
@@ -39,7 +37,7 @@ namespace WheelchairBuilder
                 InvokeSetText(_statusTableNodes[0, node.SystemId], node.SystemId.ToString());
                 InvokeSetIsEnabled(_statusTableNodes[2, node.SystemId], true);
                 InvokeSetToolTip(_statusTableNodes[2, node.SystemId], TranslationKeys.FunctionToolTip, node.SystemId);
-                InvokeSetTextAndBackColor(_statusTableNodes[7, node.SystemId], PermobilColors.Yellow, TranslationKeys.NotVerified);
+                InvokeSetTextAndBackColor(_statusTableNodes[7, node.SystemId], LorvatixColors.Yellow, TranslationKeys.NotVerified);
 
                 ConnectionHandler.RnetCommunicationHandler.ReadNodeInfo(node.SystemId, nodeInfo =>
                     Verify_Ics3_Node_HandleNodeInfo(form, actionSucceeded, actionFailed, node, positions, true, nodeInfo, log), () =>
@@ -56,7 +54,7 @@ namespace WheelchairBuilder
             }
         }
 
-        private void Verify_Ics3_Node_HandleNodeInfo(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool success, ushort nodeInfo, bool log)
+        private void Verify_Ics3_Node_HandleNodeInfo(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool success, ushort nodeInfo, bool log)
         {
             // Success only ever moves from true to false with &=. One failed read marks the node
             // failed even if later reads succeed.
@@ -69,7 +67,7 @@ namespace WheelchairBuilder
                 Verify_Ics3_Node_HandleNodeType(form, actionSucceeded, actionFailed, node, positions, false, 0, log));
         }
 
-        private void Verify_Ics3_Node_HandleNodeType(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool success, byte nodeTypeId, bool log)
+        private void Verify_Ics3_Node_HandleNodeType(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool success, byte nodeTypeId, bool log)
         {
             node.Success &= success;
             node.NodeTypeId = nodeTypeId;
@@ -101,12 +99,12 @@ namespace WheelchairBuilder
                             if ((required & 0x0001) == 1)
                             {
                                 node.Status = TranslationKeys.SoftwareNotDetectedRequired;
-                                node.StatusColor = PermobilColors.Red;
+                                node.StatusColor = LorvatixColors.Red;
                             }
                             else
                             {
                                 node.Status = TranslationKeys.SoftwareNotDetectedNotRequired;
-                                node.StatusColor = PermobilColors.Green;
+                                node.StatusColor = LorvatixColors.Green;
                             }
 
                             Verify_Ics3_Node_Continue(form, actionSucceeded, actionFailed, node, positions, log);
@@ -116,7 +114,7 @@ namespace WheelchairBuilder
                             // VerifyWheelchair_Failed. This is unlike a failed info or type read,
                             // which only marks the node.
                             node.Status = TranslationKeys.RnetReadError;
-                            node.StatusColor = PermobilColors.Red;
+                            node.StatusColor = LorvatixColors.Red;
                             InvokeSetTextAndBackColor(_statusTableNodes[7, node.SystemId], node.StatusColor, node.Status);
                             VerifyWheelchair_Failed(form, actionFailed);
                         });
@@ -128,14 +126,14 @@ namespace WheelchairBuilder
                     // Reached when the node has a function but no usable function node, or the
                     // function node is RNET_FT or RNET_SFM.
                     node.Status = TranslationKeys.InvalidValue;
-                    node.StatusColor = PermobilColors.DefaultBackColor;
+                    node.StatusColor = LorvatixColors.DefaultBackColor;
                 }
 
                 Verify_Ics3_Node_Continue(form, actionSucceeded, actionFailed, node, positions, log);
             }
         }
 
-        private void Verify_Ics3_Node_HandleFunctionId(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool success, byte functionId, bool log)
+        private void Verify_Ics3_Node_HandleFunctionId(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool success, byte functionId, bool log)
         {
             node.Success &= success;
             node.FunctionId = functionId;
@@ -145,7 +143,7 @@ namespace WheelchairBuilder
                 Verify_Ics3_Node_HandleActuatorType(form, actionSucceeded, actionFailed, node, positions, false, 0, log));
         }
 
-        private void Verify_Ics3_Node_HandleActuatorType(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool success, ushort actuatorType, bool log)
+        private void Verify_Ics3_Node_HandleActuatorType(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool success, ushort actuatorType, bool log)
         {
             node.Success &= success;
             node.ActuatorType = actuatorType;
@@ -155,7 +153,7 @@ namespace WheelchairBuilder
                 Verify_Ics3_Node_HandleNodeSerialNumber(form, actionSucceeded, actionFailed, node, positions, false, 0, log));
         }
 
-        private void Verify_Ics3_Node_HandleNodeSerialNumber(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool success, uint serial, bool log)
+        private void Verify_Ics3_Node_HandleNodeSerialNumber(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool success, uint serial, bool log)
         {
             node.Success &= success;
             node.SerialNumber = serial;
@@ -167,7 +165,7 @@ namespace WheelchairBuilder
                     Verify_Ics3_Node_HandleRevision(form, actionSucceeded, actionFailed, node, positions, 0, log));
         }
 
-        private void Verify_Ics3_Node_HandleRevision(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, ushort revision, bool log)
+        private void Verify_Ics3_Node_HandleRevision(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, ushort revision, bool log)
         {
             node.FirmwareRevision = revision;
 
@@ -184,9 +182,9 @@ namespace WheelchairBuilder
                     if (node.ActuatorType > 0 && !node.NodeType.IsValidActuatorType(node.ActuatorType, itemNumber))
                     {
                         LogHandler.Log("Node {0} has invalid actuator type {1} or item number {2}", node.SystemId, node.ActuatorType, itemNumber);
-                        InvokeSetTextAndBackColor(_statusTableNodes[5, node.SystemId], PermobilColors.Red, TranslationKeys.RnetReadError);
+                        InvokeSetTextAndBackColor(_statusTableNodes[5, node.SystemId], LorvatixColors.Red, TranslationKeys.RnetReadError);
                         node.Status = TranslationKeys.RnetReadError;
-                        node.StatusColor = PermobilColors.Red;
+                        node.StatusColor = LorvatixColors.Red;
                         InvokeSetTextAndBackColor(_statusTableNodes[7, node.SystemId], node.StatusColor, node.Status);
 
                         // Goes straight to the next node and skips Continue. This node gets no
@@ -220,10 +218,10 @@ namespace WheelchairBuilder
                         if (!node.FirmwareRevisionOk)
                         {
                             node.Status = TranslationKeys.IncompatibleComponent;
-                            node.StatusColor = PermobilColors.Red;
+                            node.StatusColor = LorvatixColors.Red;
                         }
 
-                        InvokeSetTextBackColorAndIsEnabled(_statusTableNodes[4, node.SystemId], node.FirmwareRevisionOk ? node.FirmwareUpdateAvailable ? PermobilColors.LightGreen : PermobilColors.Green : PermobilColors.Red, true, node.FirmwareRevision.ToString());
+                        InvokeSetTextBackColorAndIsEnabled(_statusTableNodes[4, node.SystemId], node.FirmwareRevisionOk ? node.FirmwareUpdateAvailable ? LorvatixColors.LightGreen : LorvatixColors.Green : LorvatixColors.Red, true, node.FirmwareRevision.ToString());
                         InvokeSetToolTip(_statusTableNodes[4, node.SystemId], TranslationKeys.FirmwareRevisionReadStart, node.SystemId);
 
                         // Compared ignoring case with the name configured for the read function
@@ -232,17 +230,17 @@ namespace WheelchairBuilder
                         if (!node.FunctionName.Equals(EnvironmentHandler.GlobalSettings.GetFunctionName(node.FunctionId), StringComparison.InvariantCultureIgnoreCase))
                         {
                             LogHandler.Log("Node {0} has invalid function {1}", node.SystemId, node.FunctionName);
-                            InvokeSetBackColor(_statusTableNodes[2, node.SystemId], PermobilColors.Red);
+                            InvokeSetBackColor(_statusTableNodes[2, node.SystemId], LorvatixColors.Red);
                             node.Status = TranslationKeys.WrongFunction;
-                            node.StatusColor = PermobilColors.Red;
+                            node.StatusColor = LorvatixColors.Red;
                         }
                     }
                     else
                     {
                         LogHandler.Log("Node {0} has invalid node type {1}", node.SystemId, node.NodeTypeId);
-                        InvokeSetBackColor(_statusTableNodes[1, node.SystemId], PermobilColors.Red);
+                        InvokeSetBackColor(_statusTableNodes[1, node.SystemId], LorvatixColors.Red);
                         node.Status = TranslationKeys.RnetReadError;
-                        node.StatusColor = PermobilColors.Red;
+                        node.StatusColor = LorvatixColors.Red;
                         InvokeSetTextAndBackColor(_statusTableNodes[7, node.SystemId], node.StatusColor, node.Status);
                     }
 
@@ -270,7 +268,7 @@ namespace WheelchairBuilder
             Verify_Ics3_Node_Continue(form, actionSucceeded, actionFailed, node, positions, log);
         }
 
-        private void Verify_Ics3_Node_Continue(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool log)
+        private void Verify_Ics3_Node_Continue(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool log)
         {
             if (node.SystemId < Program.FileHandler.ConfigurationFileIcs3.WheelchairDefinition.Functions.Count)
             {
@@ -283,7 +281,7 @@ namespace WheelchairBuilder
                     // read as 0. Red marks a missing serial.
                     if (node.SerialNumber == 0 || node.FunctionNodeIndex > 0)
                     {
-                        InvokeSetTextBackColorAndIsEnabled(_statusTableNodes[3, node.SystemId], node.SerialNumber == 0 ? PermobilColors.Red : PermobilColors.DefaultBackColor, Program.PublicSettings.AllowSerialNumberChange, node.SerialNumber.ToString());
+                        InvokeSetTextBackColorAndIsEnabled(_statusTableNodes[3, node.SystemId], node.SerialNumber == 0 ? LorvatixColors.Red : LorvatixColors.DefaultBackColor, Program.PublicSettings.AllowSerialNumberChange, node.SerialNumber.ToString());
                         InvokeSetToolTip(_statusTableNodes[3, node.SystemId], Program.PublicSettings.AllowSerialNumberChange ? TranslationKeys.SerialNumberWriteStart : TranslationKeys.InvalidValue, node.SystemId);
                     }
                 }
@@ -298,13 +296,13 @@ namespace WheelchairBuilder
                 // cell is disabled. Status column 7 is written just below.
                 if (node.Status == TranslationKeys.SoftwareNotDetectedNotRequired)
                 {
-                    InvokeSetBackColor(_statusTableNodes[0, node.SystemId], PermobilColors.Yellow);
-                    InvokeSetBackColor(_statusTableNodes[1, node.SystemId], PermobilColors.Yellow);
-                    InvokeSetBackColor(_statusTableNodes[2, node.SystemId], PermobilColors.Yellow);
-                    InvokeSetBackColor(_statusTableNodes[3, node.SystemId], PermobilColors.Yellow);
-                    InvokeSetBackColor(_statusTableNodes[4, node.SystemId], PermobilColors.Yellow);
-                    InvokeSetBackColor(_statusTableNodes[5, node.SystemId], PermobilColors.Yellow);
-                    InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Yellow);
+                    InvokeSetBackColor(_statusTableNodes[0, node.SystemId], LorvatixColors.Yellow);
+                    InvokeSetBackColor(_statusTableNodes[1, node.SystemId], LorvatixColors.Yellow);
+                    InvokeSetBackColor(_statusTableNodes[2, node.SystemId], LorvatixColors.Yellow);
+                    InvokeSetBackColor(_statusTableNodes[3, node.SystemId], LorvatixColors.Yellow);
+                    InvokeSetBackColor(_statusTableNodes[4, node.SystemId], LorvatixColors.Yellow);
+                    InvokeSetBackColor(_statusTableNodes[5, node.SystemId], LorvatixColors.Yellow);
+                    InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Yellow);
 
                     InvokeSetIsEnabled(_statusTableNodes[4, node.SystemId], false);
                     InvokeSetToolTip(_statusTableNodes[4, node.SystemId], TranslationKeys.InvalidValue);
@@ -320,7 +318,7 @@ namespace WheelchairBuilder
                     // Cancelling the dialog continues without writing anything, and the cell stays
                     // red.
                     var value = new DialogResults.Generic<long>(0);
-                    if (InvokeShowDialog(new PermobilNumericInputForm(this, new List<string>
+                    if (InvokeShowDialog(new LorvatixNumericInputForm(this, new List<string>
                     {
                         InvokeGetText(_statusTableNodes[2, node.SystemId]),
                         TranslationKeys.SerialNumberMissing.Translate()
@@ -331,7 +329,7 @@ namespace WheelchairBuilder
                         var newSerialNumber = (uint)value.Value;
                         ConnectionHandler.RnetCommunicationHandler.WriteSerialNumber(node.SystemId, newSerialNumber, () =>
                         {
-                            InvokeSetTextBackColorAndIsEnabled(_statusTableNodes[3, node.SystemId], newSerialNumber == 0 ? PermobilColors.Red : PermobilColors.DefaultBackColor, Program.PublicSettings.AllowSerialNumberChange, newSerialNumber.ToString());
+                            InvokeSetTextBackColorAndIsEnabled(_statusTableNodes[3, node.SystemId], newSerialNumber == 0 ? LorvatixColors.Red : LorvatixColors.DefaultBackColor, Program.PublicSettings.AllowSerialNumberChange, newSerialNumber.ToString());
                             Verify_Ics3_Node_Continue2(form, actionSucceeded, actionFailed, node, positions, log);
                         }, () => VerifyWheelchair_Failed(form, actionFailed));
                     }
@@ -355,12 +353,12 @@ namespace WheelchairBuilder
 
                     // Unknown type ids show in red as Unknown instead of failing.
                     var nodeType = EnvironmentHandler.GlobalSettings.GetNodeType(node.NodeTypeId);
-                    InvokeSetTextAndBackColor(_statusTableNodes[1, node.SystemId], nodeType != null ? PermobilColors.DefaultBackColor : PermobilColors.Red, nodeType != null ? nodeType.Name : TranslationKeys.Unknown.Translate());
-                    InvokeSetTextBackColorAndIsEnabled(_statusTableNodes[3, node.SystemId], node.SerialNumber == 0 ? PermobilColors.Red : PermobilColors.DefaultBackColor, Program.PublicSettings.AllowSerialNumberChange, node.SerialNumber.ToString());
+                    InvokeSetTextAndBackColor(_statusTableNodes[1, node.SystemId], nodeType != null ? LorvatixColors.DefaultBackColor : LorvatixColors.Red, nodeType != null ? nodeType.Name : TranslationKeys.Labels_Unknown.Translate());
+                    InvokeSetTextBackColorAndIsEnabled(_statusTableNodes[3, node.SystemId], node.SerialNumber == 0 ? LorvatixColors.Red : LorvatixColors.DefaultBackColor, Program.PublicSettings.AllowSerialNumberChange, node.SerialNumber.ToString());
                     InvokeSetToolTip(_statusTableNodes[3, node.SystemId], Program.PublicSettings.AllowSerialNumberChange ? TranslationKeys.SerialNumberWriteStart : TranslationKeys.InvalidValue, node.SystemId);
 
                     node.Status = TranslationKeys.NodeNotConfigured;
-                    node.StatusColor = PermobilColors.Red;
+                    node.StatusColor = LorvatixColors.Red;
                     InvokeSetTextAndBackColor(_statusTableNodes[7, node.SystemId], node.StatusColor, node.Status);
                 }
                 else
@@ -374,7 +372,7 @@ namespace WheelchairBuilder
                 if (serialNumber == "0")
                 {
                     var value = new DialogResults.Generic<long>(0);
-                    if (InvokeShowDialog(new PermobilNumericInputForm(this, new List<string>
+                    if (InvokeShowDialog(new LorvatixNumericInputForm(this, new List<string>
                     {
                         InvokeGetText(_statusTableNodes[2, node.SystemId]),
                         TranslationKeys.SerialNumberMissing.Translate()
@@ -383,7 +381,7 @@ namespace WheelchairBuilder
                         var newSerialNumber = (uint)value.Value;
                         ConnectionHandler.RnetCommunicationHandler.WriteSerialNumber(node.SystemId, newSerialNumber, () =>
                         {
-                            InvokeSetTextBackColorAndIsEnabled(_statusTableNodes[3, node.SystemId], newSerialNumber == 0 ? PermobilColors.Red : PermobilColors.DefaultBackColor, Program.PublicSettings.AllowSerialNumberChange, newSerialNumber.ToString());
+                            InvokeSetTextBackColorAndIsEnabled(_statusTableNodes[3, node.SystemId], newSerialNumber == 0 ? LorvatixColors.Red : LorvatixColors.DefaultBackColor, Program.PublicSettings.AllowSerialNumberChange, newSerialNumber.ToString());
                             Verify_Ics3_Node_HandleNextNode(form, actionSucceeded, actionFailed, positions, log);
                         }, () => VerifyWheelchair_Failed(form, actionFailed));
                     }
@@ -399,7 +397,7 @@ namespace WheelchairBuilder
             }
         }
 
-        private void Verify_Ics3_Node_Continue2(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool log)
+        private void Verify_Ics3_Node_Continue2(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool log)
         {
             // The error mask is read only for nodes whose type was verified against the expected
             // function node. A failed mask read aborts the whole verification.

@@ -9,7 +9,7 @@ using MiriRio;
 
 namespace WheelchairBuilder
 {
-	public partial class MainForm : PermobilMainForm
+	public partial class MainForm : LorvatixMainForm
 	{
 		#region Open / save configuration files
 		/// <summary>
@@ -31,7 +31,7 @@ namespace WheelchairBuilder
 
 			var _file = string.Empty;
 
-			var _form = new PermobilDialogResultForm(this, false, TranslationKeys.info.Translate(), TranslationKeys.done, TranslationKeys.done, false, TranslationKeys.this_form_will_close_automatically_when_done);
+			var _form = new LorvatixDialogResultForm(this, false, TranslationKeys.info.Translate(), TranslationKeys.done, TranslationKeys.done, false, TranslationKeys.this_form_will_close_automatically_when_done);
 			ExecuteActionWhenFormIsShown(_form, () =>
 			{
 				var _dirExists = false;
@@ -57,11 +57,11 @@ namespace WheelchairBuilder
 				InvokeCloseAndDispose(_form);
 
 				var _serial = new DialogResults.Generic<long>(0);
-				var _dialogResult = InvokeShowDialog(new PermobilNumericInputForm(this, new List<TranslationKeys>() { TranslationKeys.please_enter_serial_number, TranslationKeys.this_form_will_close_automatically_after_2_seconds }, _serial, false, false, false, true));
+				var _dialogResult = InvokeShowDialog(new LorvatixNumericInputForm(this, new List<TranslationKeys>() { TranslationKeys.please_enter_serial_number, TranslationKeys.this_form_will_close_automatically_after_2_seconds }, _serial, false, false, false, true));
 
 				if (_dialogResult == DialogResult.OK)
 				{
-					_form = new PermobilDialogResultForm(this, false, TranslationKeys.info.Translate(), TranslationKeys.done, TranslationKeys.done, false, TranslationKeys.this_form_will_close_automatically_when_done);
+					_form = new LorvatixDialogResultForm(this, false, TranslationKeys.info.Translate(), TranslationKeys.done, TranslationKeys.done, false, TranslationKeys.this_form_will_close_automatically_when_done);
 					ExecuteActionWhenFormIsShown(_form, () =>
 					{
 						foreach (var _folder in Program.PublicSettings.BackupFinderFolders)
@@ -177,7 +177,7 @@ namespace WheelchairBuilder
 					}
 				}
 
-				var _form = new PermobilDialogResultForm(this, false, "Info".Translate(), TranslationKeys.done, TranslationKeys.this_form_will_close_automatically_when_done, false);
+				var _form = new LorvatixDialogResultForm(this, false, "Info".Translate(), TranslationKeys.done, TranslationKeys.this_form_will_close_automatically_when_done, false);
 				ExecuteActionWhenFormIsShown(_form, () =>
 				{
 					try

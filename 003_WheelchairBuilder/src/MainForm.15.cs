@@ -5,11 +5,11 @@ using System.Linq;
 using System.Windows.Forms;
 
 using MiriRio;
-using MiriRio.Delegates;
+using static MiriRio.Delegates;
 
 namespace WheelchairBuilder
 {
-	public partial class MainForm : PermobilMainForm
+	public partial class MainForm : LorvatixMainForm
 	{
 		#region Status panel
 
@@ -25,7 +25,7 @@ namespace WheelchairBuilder
 
 			// Only three buttons are drawn here; the fourth slot holds the write-settings
 			// checkbox, centred within one button width.
-			InvokeRedraw(buttonWidth, Fonts.ButtonRegular, new PermobilButton[] { _statusButtonVerifySystem, _statusButtonUpdateSystem, _statusButtonReadLiveValues });
+			InvokeRedraw(buttonWidth, Fonts.ButtonRegular, new LorvatixButton[] { _statusButtonVerifySystem, _statusButtonUpdateSystem, _statusButtonReadLiveValues });
 			InvokeRedraw(_statusCheckBoxWriteSettings, Fonts.Regular, buttonWidth);
 
 			_statusButtonVerifySystem.Location = new Point(xOffset, xOffset);
@@ -37,18 +37,18 @@ namespace WheelchairBuilder
 
 			int nameWidth = 225 + _extraNameValueWidth;
 			int valueWidth = 250 + _extraNameValueWidth;
-			InvokeRedraw(nameWidth, valueWidth, new PermobilInfoControlGroup[] { _statusInfoControlGroupMaster, _statusInfoControlGroupIcs4SystemStatus });
+			InvokeRedraw(nameWidth, valueWidth, new LorvatixInfoControlGroup[] { _statusInfoControlGroupMaster, _statusInfoControlGroupIcs4SystemStatus });
 
-			PermobilFont headeFont = Fonts.Bold;
-			PermobilFont rowHeaderFont = Fonts.Bold;
-			PermobilFont rowFont = Fonts.Regular;
+			LorvatixFont headeFont = Fonts.Bold;
+			LorvatixFont rowHeaderFont = Fonts.Bold;
+			LorvatixFont rowFont = Fonts.Regular;
 			List<int> columnWidths = new List<int>() {
 				30 + _extraColumnWidth, 150 + _extraColumnWidth, 175 + _extraColumnWidth,
 				100 + _extraColumnWidth, 110 + _extraColumnWidth, 100 + _extraColumnWidth, 100 + _extraColumnWidth,
 				200 + _extraColumnWidth
 			};
 
-			InvokeRedraw(headeFont, rowHeaderFont, rowFont, columnWidths, new PermobilTable[] { _statusTableNodes });
+			InvokeRedraw(headeFont, rowHeaderFont, rowFont, columnWidths, new LorvatixTable[] { _statusTableNodes });
 
 			// The free height is split into three equal gaps, above the master group, between the
 			// group and the node table, and below the table.
@@ -63,7 +63,7 @@ namespace WheelchairBuilder
 			// The ICS4 tab panel fills the area under the buttons, leaving 10 pixels at the top,
 			// bottom and sides.
 			_statusTabControlPanelIcs4.Size = new Size(_panelOfTabButtonStatus.Width - 2 * xOffset, _panelOfTabButtonStatus.Height - _statusButtonVerifySystem.Height - 3 * xOffset);
-			InvokeRedraw(MiriRio.PermobilFonts.ButtonLowRegularSmall, _statusTabControlIcs4);
+			InvokeRedraw(MiriRio.LorvatixFonts.ButtonLowRegularSmall, _statusTabControlIcs4);
 
 			// The same three-way vertical split is used inside the ICS4 system configuration
 			// panel.
@@ -102,12 +102,12 @@ namespace WheelchairBuilder
 
 			#region IC3 status panels
 
-			InvokeReset(new PermobilInfoControlGroup[] { _statusInfoControlGroupMaster, _statusInfoControlGroupIcs4SystemStatus });
+			InvokeReset(new LorvatixInfoControlGroup[] { _statusInfoControlGroupMaster, _statusInfoControlGroupIcs4SystemStatus });
 			// Charging defaults to not active and brake release to active until fresh values are
 			// read.
 			InvokeReset(_statusInfoControlCharging, TranslationKeys.NotActive);
 			InvokeReset(_statusInfoControlBrakeRelease, TranslationKeys.Active);
-			InvokeReset(new PermobilTable[] { _statusTableNodes, _statusTableErrorCodes, _statusTableSeatStatus, _statusTableActuators, _statusTableSwitchboxes, _statusTableNodeConfiguration });
+			InvokeReset(new LorvatixTable[] { _statusTableNodes, _statusTableErrorCodes, _statusTableSeatStatus, _statusTableActuators, _statusTableSwitchboxes, _statusTableNodeConfiguration });
 
 			#endregion IC3 status panels
 		}
@@ -156,29 +156,29 @@ namespace WheelchairBuilder
 			int buttonCount = 4;
 			int buttonWidth = (_panelOfTabButtonSettings.Width - (buttonCount + 1) * xOffset) / buttonCount;
 
-			_panelOfTabButtonSettings.Controls.Add(_settingsButtonReadFromIcs = new PermobilButton(ToolTip, xOffset, xOffset, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.ReadFromIcs, TranslationKeys.ReadFromIcsToolTip),
+			_panelOfTabButtonSettings.Controls.Add(_settingsButtonReadFromIcs = new LorvatixButton(ToolTip, xOffset, xOffset, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.Actions_ReadFromIcs, TranslationKeys.ReadFromIcsToolTip),
 				(args) => { ReadSettings_ButtonClick(null, null, true); }, true, false
 			));
 			// After a write that changed something, the status is cleared and, only when not on
 			// ICS4, the unit is reset with the backup offer passed on to run afterwards; when
 			// nothing was written the backup is offered at once.
-			_panelOfTabButtonSettings.Controls.Add(_settingsButtonWriteToIcs = new PermobilButton(ToolTip, _settingsButtonReadFromIcs.Right + xOffset, xOffset, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.WriteToIcs, TranslationKeys.WriteToIcsToolTip),
+			_panelOfTabButtonSettings.Controls.Add(_settingsButtonWriteToIcs = new LorvatixButton(ToolTip, _settingsButtonReadFromIcs.Right + xOffset, xOffset, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.Actions_WriteToIcs, TranslationKeys.WriteToIcsToolTip),
 				(args) => { WriteSettings_ButtonClick(true, (anythingWritten) => { if (anythingWritten) { Status_ClearInfo(); if (!ConnectionHandler.ConnectedToIcs4) { Reset(false, true, Settings_BackupAfterWriteSettingsToIcs); } } else { Settings_BackupAfterWriteSettingsToIcs(); } }, null); }, true, false
 			));
-			_panelOfTabButtonSettings.Controls.Add(_settingsButtonReadLiveValues = new PermobilButton(ToolTip, _settingsButtonWriteToIcs.Right + xOffset, xOffset, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.ReadLiveValues, TranslationKeys.ReadLiveValuesToolTip),
+			_panelOfTabButtonSettings.Controls.Add(_settingsButtonReadLiveValues = new LorvatixButton(ToolTip, _settingsButtonWriteToIcs.Right + xOffset, xOffset, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.ReadLiveValues, TranslationKeys.ReadLiveValuesToolTip),
 				(args) => { ReadLiveSettings_ButtonClick(); }, true, false
 			));
-			_panelOfTabButtonSettings.Controls.Add(_settingsButtonSaveAsConfigFile = new PermobilButton(ToolTip, _settingsButtonReadLiveValues.Right + xOffset, xOffset, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.SaveAsConfigurationFile, TranslationKeys.SaveAsConfigurationFileToolTip),
+			_panelOfTabButtonSettings.Controls.Add(_settingsButtonSaveAsConfigFile = new LorvatixButton(ToolTip, _settingsButtonReadLiveValues.Right + xOffset, xOffset, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.SaveAsConfigurationFile, TranslationKeys.SaveAsConfigurationFileToolTip),
 				(args) => { SaveAsConfigFile_ButtonClick(string.Empty, (file) => OpenOtherConfigFile_ButtonClick(file, null), () => ShowMessage(TranslationKeys.NoFileSelected.Translate())); }, true, false
 			));
 
-			_panelOfTabButtonSettings.Controls.Add(_settingsTabControlPanel = new PermobilPanel()
+			_panelOfTabButtonSettings.Controls.Add(_settingsTabControlPanel = new LorvatixPanel()
 			{
 				Location = new Point(xOffset, _settingsButtonReadFromIcs.Bottom + xOffset),
 				Size = new Size(_panelOfTabButtonSettings.Width - 2 * xOffset, _panelOfTabButtonSettings.Height - _settingsButtonReadFromIcs.Height - 3 * xOffset),
 				BorderStyle = BorderStyle.FixedSingle
 			});
-			_settingsTabControl = new PermobilTabControl(_settingsTabControlPanel);
+			_settingsTabControl = new LorvatixTabControl(_settingsTabControlPanel);
 		}
 
 		void Settings_RedrawPanel()
@@ -187,7 +187,7 @@ namespace WheelchairBuilder
 			int buttonCount = 4;
 			int buttonWidth = (_panelOfTabButtonSettings.Width - (buttonCount + 1) * xOffset) / buttonCount;
 
-			InvokeRedraw(buttonWidth, Fonts.ButtonRegular, new PermobilButton[] { _settingsButtonReadFromIcs, _settingsButtonWriteToIcs, _settingsButtonReadLiveValues, _settingsButtonSaveAsConfigFile });
+			InvokeRedraw(buttonWidth, Fonts.ButtonRegular, new LorvatixButton[] { _settingsButtonReadFromIcs, _settingsButtonWriteToIcs, _settingsButtonReadLiveValues, _settingsButtonSaveAsConfigFile });
 			_settingsButtonReadFromIcs.Location = new Point(xOffset, xOffset);
 			_settingsButtonWriteToIcs.Location = new Point(_settingsButtonReadFromIcs.Right + xOffset, xOffset);
 			_settingsButtonReadLiveValues.Location = new Point(_settingsButtonWriteToIcs.Right + xOffset, xOffset);
@@ -199,8 +199,8 @@ namespace WheelchairBuilder
 			// Sub-tab layout and relocate actions run only while the settings tab is enabled.
 			if (_tabButtonSettings.IsEnabled)
 			{
-				InvokeRedraw(PermobilFonts.ButtonLowRegularSmall, _settingsTabControl);
-				InvokeRedraw(PermobilFonts.ButtonLowRegularSmall, _settingsSubTabControls.ToArray());
+				InvokeRedraw(LorvatixFonts.ButtonLowRegularSmall, _settingsTabControl);
+				InvokeRedraw(LorvatixFonts.ButtonLowRegularSmall, _settingsSubTabControls.ToArray());
 
 				foreach (var relocate in _settingsRelocateActions)
 				{
@@ -338,19 +338,19 @@ namespace WheelchairBuilder
 
 			// Reading the settings back and then the status refreshes what the backup holds; the
 			// chosen file name is not passed on here.
-			ReadSettings_ButtonClick(() => Status_ReadStatus_ButtonClick(), null, false);
+			ReadSettings_ButtonClick(() => ReadLiveStatus_ButtonClick(), null, false);
 		}
 
 		#region Show content
 
-		void Settings_Ics3_ShowContent(PermobilTabControl tabControl, List<ConfigurationFileEntry> entries)
+		void Settings_Ics3_ShowContent(LorvatixTabControl tabControl, List<ConfigurationFileEntry> entries)
 		{
 			// Only entries whose view level is at or above the current user level are shown; the
 			// same filter applies at every level below.
 			foreach (var entry in entries.Where(e => Program.UserLevel <= e.ViewLevel))
 			{
-				PermobilScrollPanel panel = new PermobilScrollPanel();
-				PermobilTabButton tabButton = new PermobilTabButton(ToolTip, panel, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(entry.LabelToDisplay, entry.LabelToDisplay) { ForceToolTip = true }, true, false) { TrimText = true };
+				LorvatixScrollPanel panel = new LorvatixScrollPanel();
+				LorvatixTabButton tabButton = new LorvatixTabButton(ToolTip, panel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(entry.LabelToDisplay, entry.LabelToDisplay) { ForceToolTip = true }, true, false) { TrimText = true };
 				InvokeAddTabButton(tabControl, tabButton);
 
 				// An entry whose sub-entries all lack both value and type is a pure group and
@@ -361,7 +361,7 @@ namespace WheelchairBuilder
 					// A group with no sub-entries keeps its tab button but gets an empty panel.
 					if (entry.SubEntries.Count > 0)
 					{
-						PermobilTabControl tcAnt = new PermobilTabControl(panel);
+						LorvatixTabControl tcAnt = new LorvatixTabControl(panel);
 						_settingsSubTabControls.Add(tcAnt);
 
 						// The WheelchairDefinition group is laid out as functions, two tab levels
@@ -387,21 +387,21 @@ namespace WheelchairBuilder
 			}
 		}
 
-		void Settings_Ics3_ShowFunctions(PermobilTabControl tabControl, List<ConfigurationFileEntry> functions)
+		void Settings_Ics3_ShowFunctions(LorvatixTabControl tabControl, List<ConfigurationFileEntry> functions)
 		{
 			foreach (var func in functions.Where(e => Program.UserLevel <= e.ViewLevel))
 			{
-				PermobilScrollPanel panel = new PermobilScrollPanel();
-				InvokeAddTabButton(tabControl, new PermobilTabButton(ToolTip, panel, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(func.LabelToDisplay, func.LabelToDisplay) { ForceToolTip = true }, true, false) { TrimText = true }
+				LorvatixScrollPanel panel = new LorvatixScrollPanel();
+				InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, panel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(func.LabelToDisplay, func.LabelToDisplay) { ForceToolTip = true }, true, false) { TrimText = true }
 				);
-				PermobilTabControl tcSub = new PermobilTabControl(panel);
+				LorvatixTabControl tcSub = new LorvatixTabControl(panel);
 				_settingsSubTabControls.Add(tcSub);
 
 				_yOffset = 5; // startOffset
 				foreach (var entry in func.SubEntries.Where(e => Program.UserLevel <= e.ViewLevel))
 				{
-					PermobilScrollPanel almostLastNode = new PermobilScrollPanel();
-					InvokeAddTabButton(tcSub, new PermobilTabButton(ToolTip, almostLastNode, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(entry.LabelToDisplay, entry.LabelToDisplay) { ForceToolTip = true }, true, false) { TrimText = true }
+					LorvatixScrollPanel almostLastNode = new LorvatixScrollPanel();
+					InvokeAddTabButton(tcSub, new LorvatixTabButton(ToolTip, almostLastNode, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(entry.LabelToDisplay, entry.LabelToDisplay) { ForceToolTip = true }, true, false) { TrimText = true }
 					);
 					// Reset per node panel as well, because the previous entry's fields have
 					// advanced the shared offset.

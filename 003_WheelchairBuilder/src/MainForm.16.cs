@@ -6,14 +6,14 @@ using MiriRio;
 
 namespace WheelchairBuilder
 {
-    public partial class MainForm : PermobilMainForm
+    public partial class MainForm : LorvatixMainForm
     {
-        void Settings_Ics4_ShowTable(PermobilScrollPanel panel, int y, IdDefinition definition, SettingElement setting)
+        void Settings_Ics4_ShowTable(LorvatixScrollPanel panel, int y, IdDefinition definition, SettingElement setting)
         {
             // Only ids 0x908 to 0x90B, inclusive, get the layout picker button above the table.
             if ((definition.Id >= 0x908) && (definition.Id <= 0x90B))
             {
-                PermobilButton buttonSwitchbox = new PermobilButton(ToolTip, _xOffset, y, _nameWidth + _xOffset + _valueWidth, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.Language_SwitchboxLayout), (List<string> args) =>
+                LorvatixButton buttonSwitchbox = new LorvatixButton(ToolTip, _xOffset, y, _nameWidth + _xOffset + _valueWidth, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.Language_SwitchboxLayout), (List<string> args) =>
                 {
                     LogHandler.LogNewSection("{0}: layout selection", definition.Label);
 
@@ -26,7 +26,7 @@ namespace WheelchairBuilder
                     foreach (var layout in EnvironmentHandler.SwitchboxPrivateSettings.SwitchboxLayouts)
                         selectionList.Add(new KeyValuePair<string, bool>(layout.Name, true));
 
-                    if (InvokeShowDialog(new PermobilSelectionForm(this, TranslationKeys.Language_SwitchboxLayout, selectedLayoutName, selectionList, false, false)) != DialogResult.OK)
+                    if (InvokeShowDialog(new LorvatixSelectionForm(this, TranslationKeys.Language_SwitchboxLayout, selectedLayoutName, selectionList, false, false)) != DialogResult.OK)
                     {
                         LogHandler.Log("Cancelled");
 
@@ -76,7 +76,7 @@ namespace WheelchairBuilder
                 y = buttonSwitchbox.Bottom + _yOffsetExtra;
             }
 
-            PermobilLabel labelTitle = new PermobilLabel(ToolTip, _xOffset, y, _nameWidth, PermobilFonts.BoldSmall, new TranslationObject(definition.Label, definition.Label) { ForceToolTip = true });
+            LorvatixLabel labelTitle = new LorvatixLabel(ToolTip, _xOffset, y, _nameWidth, LorvatixFonts.BoldSmall, new TranslationObject(definition.Label, definition.Label) { ForceToolTip = true });
             InvokeAddControl(panel, labelTitle);
             _settingsRelocateActions.Add(() => labelTitle.Redraw(_xOffset, _nameWidth));
 
@@ -87,7 +87,7 @@ namespace WheelchairBuilder
                 var i = column;
                 // Column headers come from the first Columns entries of definition.Values, which
                 // means row 0 also supplies the header text.
-                PermobilLabel labelColumn = new PermobilLabel(ToolTip, _xOffset + _nameWidth + _xOffset + (i * (_valueWidth + _xTableOffset)), y, _valueWidth, PermobilFonts.BoldSmall, new TranslationObject(definition.Values[i].Column, definition.Values[i].Column) { ForceToolTip = true });
+                LorvatixLabel labelColumn = new LorvatixLabel(ToolTip, _xOffset + _nameWidth + _xOffset + (i * (_valueWidth + _xTableOffset)), y, _valueWidth, LorvatixFonts.BoldSmall, new TranslationObject(definition.Values[i].Column, definition.Values[i].Column) { ForceToolTip = true });
                 InvokeAddControl(panel, labelColumn);
                 _settingsRelocateActions.Add(() => labelColumn.Redraw(_xOffset + _nameWidth + _xOffset + (i * (_valueWidth + _xTableOffset)), _valueWidth));
             }
@@ -110,26 +110,26 @@ namespace WheelchairBuilder
                     {
                         // The values are stored row-major, so the cell in row r and column c is at
                         // r*Columns+c. Only column 0 supplies the row title.
-                        PermobilLabel labelRowTitle = new PermobilLabel(ToolTip, _xOffset, baseY, _nameWidth, PermobilFonts.RegularSmall, new TranslationObject(definition.Values[(int)(row * definition.Columns) + j].Label, definition.Values[(int)(row * definition.Columns) + j].Label) { ForceToolTip = true });
+                        LorvatixLabel labelRowTitle = new LorvatixLabel(ToolTip, _xOffset, baseY, _nameWidth, LorvatixFonts.RegularSmall, new TranslationObject(definition.Values[(int)(row * definition.Columns) + j].Label, definition.Values[(int)(row * definition.Columns) + j].Label) { ForceToolTip = true });
                         InvokeAddControl(panel, labelRowTitle);
                         _settingsRelocateActions.Add(() => labelRowTitle.Redraw(_xOffset, _nameWidth));
 
                         _yOffset = Math.Max(_yOffset, labelRowTitle.Bottom + _yOffsetExtra);
                     }
 
-                    PermobilLabel labelRowCell = Settings_Ics4_ShowValueNumeric(panel, _xOffset + _nameWidth + _xOffset + (j * (_valueWidth + _xTableOffset)), baseY, _valueWidth, definition, setting, (int)(row * definition.Columns) + j);
+                    LorvatixLabel labelRowCell = Settings_Ics4_ShowValueNumeric(panel, _xOffset + _nameWidth + _xOffset + (j * (_valueWidth + _xTableOffset)), baseY, _valueWidth, definition, setting, (int)(row * definition.Columns) + j);
                     _settingsRelocateActions.Add(() => labelRowCell.Redraw(_xOffset + _nameWidth + _xOffset + (j * (_valueWidth + _xTableOffset)), _valueWidth));
                 }
             }
         }
 
-        void Settings_Ics4_ShowNameValue(PermobilScrollPanel panel, int y, string name, string value)
+        void Settings_Ics4_ShowNameValue(LorvatixScrollPanel panel, int y, string name, string value)
         {
-            PermobilLabel labelName = new PermobilLabel(ToolTip, _xOffset, y, _nameWidth, PermobilFonts.RegularSmall, new TranslationObject(name, name) { ForceToolTip = true });
+            LorvatixLabel labelName = new LorvatixLabel(ToolTip, _xOffset, y, _nameWidth, LorvatixFonts.RegularSmall, new TranslationObject(name, name) { ForceToolTip = true });
             InvokeAddControl(panel, labelName);
             _settingsRelocateActions.Add(() => labelName.Redraw(_xOffset, _nameWidth));
 
-            PermobilLabel labelValue = new PermobilLabel(ToolTip, _xOffset + _nameWidth + _xOffset, y, _valueWidth * _valueWidthScale, PermobilFonts.RegularSmall, new TranslationObject(value, value) { ForceToolTip = true });
+            LorvatixLabel labelValue = new LorvatixLabel(ToolTip, _xOffset + _nameWidth + _xOffset, y, _valueWidth * _valueWidthScale, LorvatixFonts.RegularSmall, new TranslationObject(value, value) { ForceToolTip = true });
             InvokeAddControl(panel, labelValue);
             _settingsRelocateActions.Add(() => labelValue.Redraw(_xOffset + _nameWidth + _xOffset, _valueWidth * _valueWidthScale));
 
@@ -138,9 +138,9 @@ namespace WheelchairBuilder
             _yOffset = Math.Max(_yOffset, labelName.Bottom + _yOffsetExtra);
         }
 
-        void Settings_Ics4_ShowNameValueNumeric(PermobilScrollPanel panel, int y, string name, IdDefinition definition, SettingElement setting, int index = 0)
+        void Settings_Ics4_ShowNameValueNumeric(LorvatixScrollPanel panel, int y, string name, IdDefinition definition, SettingElement setting, int index = 0)
         {
-            PermobilLabel labelName = new PermobilLabel(ToolTip, _xOffset, y, _nameWidth, PermobilFonts.RegularSmall, new TranslationObject(name, name) { ForceToolTip = true });
+            LorvatixLabel labelName = new LorvatixLabel(ToolTip, _xOffset, y, _nameWidth, LorvatixFonts.RegularSmall, new TranslationObject(name, name) { ForceToolTip = true });
             InvokeAddControl(panel, labelName);
             _settingsRelocateActions.Add(() => labelName.Redraw(_xOffset, _nameWidth));
 
@@ -148,11 +148,11 @@ namespace WheelchairBuilder
             // turns out to be taller.
             _yOffset = Math.Max(_yOffset, labelName.Bottom + _yOffsetExtra);
 
-            PermobilLabel labelValue = Settings_Ics4_ShowValueNumeric(panel, _xOffset + _nameWidth + _xOffset, y, _valueWidth * _valueWidthScale, definition, setting, index);
+            LorvatixLabel labelValue = Settings_Ics4_ShowValueNumeric(panel, _xOffset + _nameWidth + _xOffset, y, _valueWidth * _valueWidthScale, definition, setting, index);
             _settingsRelocateActions.Add(() => labelValue.Redraw(_xOffset + _nameWidth + _xOffset, _valueWidth * _valueWidthScale));
         }
 
-        void Settings_Ics4_ShowNameValueBitmasked(PermobilScrollPanel panel, int y, IdDefinition definition, SettingElement setting, int index = 0)
+        void Settings_Ics4_ShowNameValueBitmasked(LorvatixScrollPanel panel, int y, IdDefinition definition, SettingElement setting, int index = 0)
         {
             Settings_Ics4_ShowTitle(panel, y, definition.Label);
 
@@ -162,15 +162,15 @@ namespace WheelchairBuilder
             {
                 int bit = bitmask.Bit;
 
-                PermobilLabel labelName = new PermobilLabel(ToolTip, _xOffset, _yOffset, _nameWidth, PermobilFonts.RegularSmall, new TranslationObject(bitmask.Label, bitmask.Label) { ForceToolTip = true });
+                LorvatixLabel labelName = new LorvatixLabel(ToolTip, _xOffset, _yOffset, _nameWidth, LorvatixFonts.RegularSmall, new TranslationObject(bitmask.Label, bitmask.Label) { ForceToolTip = true });
                 InvokeAddControl(panel, labelName);
                 _settingsRelocateActions.Add(() => labelName.Redraw(_xOffset, _nameWidth));
 
-                PermobilLabel labelValue = new PermobilLabel(ToolTip, _xOffset + _nameWidth + _xOffset, _yOffset, _valueWidth * _valueWidthScale, PermobilFonts.RegularSmall, new TranslationObject((((setting.Values[index].Value & (1 << bit)) == (1 << bit)).ToString()), TranslationKeys.Language_ToolTipValueDefault, string.Format("{0}", (((setting.Values[index].Value & (1 << bit)) == (1 << bit)).ToString())), string.Format("{0}", ((Settings_Ics4_GetDefault(definition, setting, index) & (1 << bit)) == (1 << bit)).ToString())) { ForceToolTip = true })
+                LorvatixLabel labelValue = new LorvatixLabel(ToolTip, _xOffset + _nameWidth + _xOffset, _yOffset, _valueWidth * _valueWidthScale, LorvatixFonts.RegularSmall, new TranslationObject((((setting.Values[index].Value & (1 << bit)) == (1 << bit)).ToString()), TranslationKeys.Language_ToolTipValueDefault, string.Format("{0}", (((setting.Values[index].Value & (1 << bit)) == (1 << bit)).ToString())), string.Format("{0}", ((Settings_Ics4_GetDefault(definition, setting, index) & (1 << bit)) == (1 << bit)).ToString())) { ForceToolTip = true })
                 {
                     // Yellow marks a bit that differs from the same bit in the definition's value.
                     // The other bits of the word do not affect this cell's colour.
-                    BackColor = (((setting.Values[index].Value & (1 << bit)) == (definition.Values[index].Value & (1 << bit))) ? PermobilColors.DefaultBackColor : PermobilColors.Yellow),
+                    BackColor = (((setting.Values[index].Value & (1 << bit)) == (definition.Values[index].Value & (1 << bit))) ? LorvatixColors.DefaultBackColor : LorvatixColors.Yellow),
                     Underlineable = true,
                 };
 
@@ -181,7 +181,7 @@ namespace WheelchairBuilder
 
                 Action settingsReloadAction = () =>
                 {
-                    InvokeSetTextAndBackColor(labelValue, (setting.Values[index].Value & (1 << bit)) == (definition.Values[index].Value & (1 << bit)) ? PermobilColors.DefaultBackColor : PermobilColors.Yellow, (((setting.Values[index].Value & (1 << bit)) == (1 << bit)).ToString()));
+                    InvokeSetTextAndBackColor(labelValue, (setting.Values[index].Value & (1 << bit)) == (definition.Values[index].Value & (1 << bit)) ? LorvatixColors.DefaultBackColor : LorvatixColors.Yellow, (((setting.Values[index].Value & (1 << bit)) == (1 << bit)).ToString()));
                     InvokeSetToolTip(labelValue, TranslationKeys.Language_ToolTipValueDefault, ((setting.Values[index].Value & (1 << bit)) == (1 << bit)).ToString(), ((Settings_Ics4_GetDefault(definition, setting, index) & (1 << bit)) == (1 << bit)).ToString());
                 };
 
@@ -216,7 +216,7 @@ namespace WheelchairBuilder
             }
         }
 
-        PermobilLabel Settings_Ics4_ShowValueNumeric(PermobilScrollPanel panel, int x, int y, int width, IdDefinition definition, SettingElement setting, int index = 0)
+        LorvatixLabel Settings_Ics4_ShowValueNumeric(LorvatixScrollPanel panel, int x, int y, int width, IdDefinition definition, SettingElement setting, int index = 0)
         {
             // Links set on the value itself replace the definition's links entirely. The two sets
             // are not merged.
@@ -226,16 +226,16 @@ namespace WheelchairBuilder
             if (links.Any(l => (l.Reference == SettingLinkReferences.LinkedValueIndex) && (l.Operation == SettingLinkOperations.ValueRange)))
                 return Settings_Ics4_ShowValueBoolean(panel, x, y, width, definition, setting, index, links);
 
-            PermobilLabel labelValue = new PermobilLabel(ToolTip, x, y, width, PermobilFonts.RegularSmall, definition.Live ? new TranslationObject(TranslationKeys.Language_LiveValue) : new TranslationObject(string.Format("{0}{1}", setting.Values[index].Value, definition.Unit), TranslationKeys.Language_ToolTipValueDefaultMinMax, string.Format("{0}{1}", setting.Values[index].Value, definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetDefault(definition, setting, index), definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetMinimum(links), definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetMaximum(links), definition.Unit)) { ForceToolTip = true })
+            LorvatixLabel labelValue = new LorvatixLabel(ToolTip, x, y, width, LorvatixFonts.RegularSmall, definition.Live ? new TranslationObject(TranslationKeys.Language_LiveValue) : new TranslationObject(string.Format("{0}{1}", setting.Values[index].Value, definition.Unit), TranslationKeys.Language_ToolTipValueDefaultMinMax, string.Format("{0}{1}", setting.Values[index].Value, definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetDefault(definition, setting, index), definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetMinimum(links), definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetMaximum(links), definition.Unit)) { ForceToolTip = true })
             {
                 // Live values are always yellow. Otherwise red means a link check failed, yellow
                 // means the value differs from the default, and the default back colour means it
                 // matches.
-                BackColor = (definition.Live ? PermobilColors.Yellow : (Settings_Ics4_VerifyLinks(setting, index, links) ? (setting.Values[index].Value.Equals(Settings_Ics4_GetDefault(definition, setting, index)) ? PermobilColors.DefaultBackColor : PermobilColors.Yellow) : PermobilColors.Red)),
+                BackColor = (definition.Live ? LorvatixColors.Yellow : (Settings_Ics4_VerifyLinks(setting, index, links) ? (setting.Values[index].Value.Equals(Settings_Ics4_GetDefault(definition, setting, index)) ? LorvatixColors.DefaultBackColor : LorvatixColors.Yellow) : LorvatixColors.Red)),
                 Underlineable = true,
             };
 
-            PermobilLabel label = labelValue;
+            LorvatixLabel label = labelValue;
             InvokeAddControl(panel, label);
             _yOffset = Math.Max(_yOffset, label.Bottom + _yOffsetExtra);
 
@@ -243,7 +243,7 @@ namespace WheelchairBuilder
             {
                 if (!definition.Live)
                 {
-                    InvokeSetTextAndBackColor(label, (Settings_Ics4_VerifyLinks(setting, index, links) ? (setting.Values[index].Value.Equals(Settings_Ics4_GetDefault(definition, setting, index)) ? PermobilColors.DefaultBackColor : PermobilColors.Yellow) : PermobilColors.Red), string.Format("{0}{1}", setting.Values[index].Value, definition.Unit));
+                    InvokeSetTextAndBackColor(label, (Settings_Ics4_VerifyLinks(setting, index, links) ? (setting.Values[index].Value.Equals(Settings_Ics4_GetDefault(definition, setting, index)) ? LorvatixColors.DefaultBackColor : LorvatixColors.Yellow) : LorvatixColors.Red), string.Format("{0}{1}", setting.Values[index].Value, definition.Unit));
                     InvokeSetToolTip(label, TranslationKeys.Language_ToolTipValueDefaultMinMax, string.Format("{0}{1}", setting.Values[index].Value, definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetDefault(definition, setting, index), definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetMinimum(links), definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetMaximum(links), definition.Unit));
                 }
                 else
@@ -287,7 +287,7 @@ namespace WheelchairBuilder
                                     // The range-limited dialog is used only when both the minimum
                                     // and the maximum parse as int. If either is missing or not
                                     // numeric, an unbounded numeric dialog is shown instead.
-                                    DialogResult result = (int.TryParse(Settings_Ics4_GetMinimum(links), out min) && int.TryParse(Settings_Ics4_GetMaximum(links), out max)) ? InvokeShowDialog(new PermobilNumericInputForm(this, TranslationKeys.Language_Value, input, min, max, false, true)) : InvokeShowDialog(new PermobilNumericInputForm(this, new List<TranslationKeys>() { TranslationKeys.Language_Value }, input, true, true, false, true));
+                                    DialogResult result = (int.TryParse(Settings_Ics4_GetMinimum(links), out min) && int.TryParse(Settings_Ics4_GetMaximum(links), out max)) ? InvokeShowDialog(new LorvatixNumericInputForm(this, TranslationKeys.Language_Value, input, min, max, false, true)) : InvokeShowDialog(new LorvatixNumericInputForm(this, new List<TranslationKeys>() { TranslationKeys.Language_Value }, input, true, true, false, true));
 
                                     if (result == DialogResult.OK)
                                     {
@@ -316,7 +316,7 @@ namespace WheelchairBuilder
             return label;
         }
 
-        PermobilLabel Settings_Ics4_ShowValueBoolean(PermobilScrollPanel panel, int x, int y, int width, IdDefinition definition, SettingElement setting, int index, List<SettingLink> links)
+        LorvatixLabel Settings_Ics4_ShowValueBoolean(LorvatixScrollPanel panel, int x, int y, int width, IdDefinition definition, SettingElement setting, int index, List<SettingLink> links)
         {
             // First() cannot throw here, because this method is reached only after the caller
             // checked that such a link exists.
@@ -324,13 +324,13 @@ namespace WheelchairBuilder
 
             // The toggle reads True only when the value equals link.Value2. Any other value,
             // including one that is neither Value1 nor Value2, reads False.
-            PermobilLabel labelValue = new PermobilLabel(ToolTip, x, y, width, PermobilFonts.RegularSmall, definition.Live ? new TranslationObject(TranslationKeys.Language_LiveValue) : new TranslationObject(((setting.Values[index].Value == link.Value2).ToString()), TranslationKeys.Language_ToolTipValueDefault, string.Format("{0}", (setting.Values[index].Value == link.Value2).ToString()), string.Format("{0}", (Settings_Ics4_GetDefault(definition, setting, index) == link.Value2).ToString())) { ForceToolTip = true })
+            LorvatixLabel labelValue = new LorvatixLabel(ToolTip, x, y, width, LorvatixFonts.RegularSmall, definition.Live ? new TranslationObject(TranslationKeys.Language_LiveValue) : new TranslationObject(((setting.Values[index].Value == link.Value2).ToString()), TranslationKeys.Language_ToolTipValueDefault, string.Format("{0}", (setting.Values[index].Value == link.Value2).ToString()), string.Format("{0}", (Settings_Ics4_GetDefault(definition, setting, index) == link.Value2).ToString())) { ForceToolTip = true })
             {
-                BackColor = (definition.Live ? PermobilColors.Yellow : (Settings_Ics4_VerifyLinks(setting, index, links) ? (setting.Values[index].Value.Equals(Settings_Ics4_GetDefault(definition, setting, index)) ? PermobilColors.DefaultBackColor : PermobilColors.Yellow) : PermobilColors.Red)),
+                BackColor = (definition.Live ? LorvatixColors.Yellow : (Settings_Ics4_VerifyLinks(setting, index, links) ? (setting.Values[index].Value.Equals(Settings_Ics4_GetDefault(definition, setting, index)) ? LorvatixColors.DefaultBackColor : LorvatixColors.Yellow) : LorvatixColors.Red)),
                 Underlineable = true
             };
 
-            PermobilLabel label = labelValue;
+            LorvatixLabel label = labelValue;
             InvokeAddControl(panel, label);
             _yOffset = Math.Max(_yOffset, label.Bottom + _yOffsetExtra);
 
@@ -338,7 +338,7 @@ namespace WheelchairBuilder
             {
                 if (!definition.Live)
                 {
-                    InvokeSetTextAndBackColor(label, (Settings_Ics4_VerifyLinks(setting, index, links) ? (setting.Values[index].Value.Equals(Settings_Ics4_GetDefault(definition, setting, index)) ? PermobilColors.DefaultBackColor : PermobilColors.Yellow) : PermobilColors.Red), string.Format("{0}", (setting.Values[index].Value == link.Value2).ToString()));
+                    InvokeSetTextAndBackColor(label, (Settings_Ics4_VerifyLinks(setting, index, links) ? (setting.Values[index].Value.Equals(Settings_Ics4_GetDefault(definition, setting, index)) ? LorvatixColors.DefaultBackColor : LorvatixColors.Yellow) : LorvatixColors.Red), string.Format("{0}", (setting.Values[index].Value == link.Value2).ToString()));
                     InvokeSetToolTip(label, TranslationKeys.Language_ToolTipValueDefault, (setting.Values[index].Value == link.Value2).ToString(), (Settings_Ics4_GetDefault(definition, setting, index) == link.Value2).ToString());
                 }
                 else

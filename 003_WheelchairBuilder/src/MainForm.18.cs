@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
 using MiriRio;
-using MiriRio.DialogResults;
+using static MiriRio.DialogResults;
 
 namespace WheelchairBuilder
 {
@@ -473,28 +473,28 @@ namespace WheelchairBuilder
                 // Hall sensor parameters are only required when the calibration type includes the
                 // WithHallSensor flag; without it an invalid lookup is tolerated and its Id is
                 // stored anyway.
-                if ((type & CalibrationTypes.WithHallSensor) > 0 && !num7.IsValid)
+                if ((type & CalibrationTypes.HasHallSensor) > 0 && !num7.IsValid)
                 {
                     mainForm.Calibration_Failed(form, node);
                     return;
                 }
                 mainForm._idHallSensorCalibrationA = num7.Id;
                 NodeTypeParameter num8 = EnvironmentHandler.GlobalSettings.GetParameterHallSensorCalibrationB(nodeTypeId);
-                if ((type & CalibrationTypes.WithHallSensor) > 0 && !num8.IsValid)
+                if ((type & CalibrationTypes.HasHallSensor) > 0 && !num8.IsValid)
                 {
                     mainForm.Calibration_Failed(form, node);
                     return;
                 }
                 mainForm._idHallSensorCalibrationB = num8.Id;
                 NodeTypeParameter num9 = EnvironmentHandler.GlobalSettings.GetParameterHallSensorA(nodeTypeId);
-                if ((type & CalibrationTypes.WithHallSensor) > 0 && !num9.IsValid)
+                if ((type & CalibrationTypes.HasHallSensor) > 0 && !num9.IsValid)
                 {
                     mainForm.Calibration_Failed(form, node);
                     return;
                 }
                 mainForm._idHallSensorA = num9.Id;
                 NodeTypeParameter num10 = EnvironmentHandler.GlobalSettings.GetParameterHallSensorB(nodeTypeId);
-                if ((type & CalibrationTypes.WithHallSensor) > 0 && !num10.IsValid)
+                if ((type & CalibrationTypes.HasHallSensor) > 0 && !num10.IsValid)
                 {
                     mainForm.Calibration_Failed(form, node);
                     return;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using MiriRio;
-using MiriRio.DialogResults;
+using static MiriRio.DialogResults;
 
 namespace WheelchairBuilder
 {
@@ -118,7 +118,7 @@ namespace WheelchairBuilder
                         InvokeCloseAndDispose(_progressFormForProgramming);
                         _progressFormForProgramming = null;
 
-                        form = new LorvatixDialogResultForm(this, false, TranslationKeys.CAPTION__INFO, TranslationKeys.MESSAGES__UPDATE_SUCCESSFUL, TranslationKeys.MESSAGES__UPDATE_SUCCESSFUL, false, TranslationKeys.BUTTONS__OK);
+                        form = new LorvatixDialogResultForm(this, false, TranslationKeys.CAPTION__INFO, TranslationKeys.MESSAGES__UPDATE_SUCCESSFUL, TranslationKeys.MESSAGES__UPDATE_SUCCESSFUL, false, TranslationKeys.Ok);
                         // The next step starts only once the success dialog is on screen, so the
                         // dialog stays visible while the chain goes on.
                         ExecuteActionWhenFormIsShown(form, () =>
@@ -186,7 +186,7 @@ namespace WheelchairBuilder
                                 InvokeCloseAndDispose(_progressFormForProgramming);
                                 _progressFormForProgramming = null;
 
-                                form = new LorvatixDialogResultForm(this, false, TranslationKeys.CAPTION__INFO, TranslationKeys.MESSAGES__UPDATE_SUCCESSFUL, TranslationKeys.MESSAGES__UPDATE_SUCCESSFUL, false, TranslationKeys.BUTTONS__OK);
+                                form = new LorvatixDialogResultForm(this, false, TranslationKeys.CAPTION__INFO, TranslationKeys.MESSAGES__UPDATE_SUCCESSFUL, TranslationKeys.MESSAGES__UPDATE_SUCCESSFUL, false, TranslationKeys.Ok);
                                 ExecuteActionWhenFormIsShown(form, () =>
                                 {
                                     Update_HandleMasterFirmwareUpdated(form, onlyUpdateMaster, actionSucceeded, actionFailed, settingsDownloaded, true);
@@ -270,7 +270,7 @@ namespace WheelchairBuilder
                                 InvokeCloseAndDispose(_progressFormForProgramming);
                                 _progressFormForProgramming = null;
 
-                                form = new LorvatixDialogResultForm(this, false, TranslationKeys.CAPTION__INFO, TranslationKeys.MESSAGES__UPDATE_SUCCESSFUL, TranslationKeys.MESSAGES__UPDATE_SUCCESSFUL, false, TranslationKeys.BUTTONS__OK);
+                                form = new LorvatixDialogResultForm(this, false, TranslationKeys.CAPTION__INFO, TranslationKeys.MESSAGES__UPDATE_SUCCESSFUL, TranslationKeys.MESSAGES__UPDATE_SUCCESSFUL, false, TranslationKeys.Ok);
                                 ExecuteActionWhenFormIsShown(form, () =>
                                 {
                                     // The follow-up call starts at the same system ID, so this

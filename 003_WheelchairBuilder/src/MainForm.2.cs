@@ -1,7 +1,6 @@
 using MiriRio;
-using MiriRio.DialogResults;
-using MiriRio.Meltdown;
-using MiriRio.WheelchairSystem;
+using static MiriRio.DialogResults;
+using static MiriRio.WheelchairSystem;
 
 using System;
 using System.Collections.Generic;
@@ -18,12 +17,12 @@ namespace WheelchairBuilder {
     using CAT = CategoryAttribute;
     using ICP = ITabControlProperty;
     using MF = MainForm;
-    using PF = PermobilFonts;
-    using PTC = PermobilTabControl;
+    using PF = LorvatixFonts;
+    using PTC = LorvatixTabControl;
     using SF = SizeAttribute;
     using TK = TranslationKeys;
 
-    public partial class MainForm : PermobilMainForm {
+    public partial class MainForm : LorvatixMainForm {
 
         #region Callbacks
 
@@ -36,7 +35,7 @@ namespace WheelchairBuilder {
         /// <param name="layout">The switchbox layout.</param>
         /// <param name="column">The column.</param>
         /// <param name="custom">Custom switchbox.</param>
-        private void Switchbox_LabelClick( PermobilLabel label, ActuatorLayout layout, SwitchboxColumns column, bool custom ) {
+        private void Switchbox_LabelClick( LorvatixLabel label, ActuatorLayout layout, SwitchboxColumns column, bool custom ) {
 
             bool saveSettings = false;
 
@@ -49,7 +48,7 @@ namespace WheelchairBuilder {
                     // Each dialog limits input to an unsigned range, so the cast to uint cannot
                     // overflow. The ranges are Type 0–3, Page 0–15, buttons 0–8, and the rest
                     // 0–100.
-                    DialogResult result = InvokeShowDialog( new PermobilNumericInputForm( this, string.Format( "{0} - Type", layout.Name ), input, 0, 3, signed: false ) );
+                    DialogResult result = InvokeShowDialog( new LorvatixNumericInputForm( this, string.Format( "{0} - Type", layout.Name ), input, 0, 3, signed: false ) );
 
                     if ( result == DialogResult.OK ) {
 
@@ -68,7 +67,7 @@ namespace WheelchairBuilder {
 
                     Generic<long> input = new Generic<long>( 0 );
 
-                    DialogResult result = InvokeShowDialog( new PermobilNumericInputForm( this, string.Format( "{0} - Page", layout.Name ), input, 0, 15, false ) );
+                    DialogResult result = InvokeShowDialog( new LorvatixNumericInputForm( this, string.Format( "{0} - Page", layout.Name ), input, 0, 15, false ) );
 
                     if ( result == DialogResult.OK ) {
 
@@ -85,7 +84,7 @@ namespace WheelchairBuilder {
 
                     Generic<long> input = new Generic<long>( 0 );
 
-                    DialogResult result = InvokeShowDialog( new PermobilNumericInputForm( this, string.Format( "{0} - Speed", layout.Name ), input, 0, 100, signed: false ) );
+                    DialogResult result = InvokeShowDialog( new LorvatixNumericInputForm( this, string.Format( "{0} - Speed", layout.Name ), input, 0, 100, signed: false ) );
 
                     if ( result == DialogResult.OK ) {
 
@@ -102,7 +101,7 @@ namespace WheelchairBuilder {
 
                     Generic<long> input = new Generic<long>( 0 );
 
-                    DialogResult result = InvokeShowDialog( new PermobilNumericInputForm( this, string.Format( "{0} - ButtonUp", layout.Name ), input, 0, 8, signed: false ) );
+                    DialogResult result = InvokeShowDialog( new LorvatixNumericInputForm( this, string.Format( "{0} - ButtonUp", layout.Name ), input, 0, 8, signed: false ) );
 
                     if ( result == DialogResult.OK ) {
 
@@ -119,7 +118,7 @@ namespace WheelchairBuilder {
 
                     Generic<long> input = new Generic<long>( 0 );
 
-                    DialogResult result = InvokeShowDialog( new PermobilNumericInputForm( this, string.Format( "{0} - ButtonDown", layout.Name ), input, 0, 8, signed: false ) );
+                    DialogResult result = InvokeShowDialog( new LorvatixNumericInputForm( this, string.Format( "{0} - ButtonDown", layout.Name ), input, 0, 8, signed: false ) );
 
                     if ( result == DialogResult.OK ) {
 
@@ -136,7 +135,7 @@ namespace WheelchairBuilder {
 
                     Generic<long> input = new Generic<long>( 0 );
 
-                    DialogResult result = InvokeShowDialog( new PermobilNumericInputForm( this, string.Format( "{0} - LatchTime", layout.Name ), input, 0, 100, signed: false ) );
+                    DialogResult result = InvokeShowDialog( new LorvatixNumericInputForm( this, string.Format( "{0} - LatchTime", layout.Name ), input, 0, 100, signed: false ) );
 
                     if ( result == DialogResult.OK ) {
 
@@ -153,7 +152,7 @@ namespace WheelchairBuilder {
 
                     Generic<long> input = new Generic<long>( 0 );
 
-                    DialogResult result = InvokeShowDialog( new PermobilNumericInputForm( this, string.Format( "{0} - Spare1", layout.Name ), input, 0, 100, signed: false ) );
+                    DialogResult result = InvokeShowDialog( new LorvatixNumericInputForm( this, string.Format( "{0} - Spare1", layout.Name ), input, 0, 100, signed: false ) );
 
                     if ( result == DialogResult.OK ) {
 
@@ -170,7 +169,7 @@ namespace WheelchairBuilder {
 
                     Generic<long> input = new Generic<long>( 0 );
 
-                    DialogResult result = InvokeShowDialog( new PermobilNumericInputForm( this, string.Format( "{0} - Spare2", layout.Name ), input, 0, 100, signed: false ) );
+                    DialogResult result = InvokeShowDialog( new LorvatixNumericInputForm( this, string.Format( "{0} - Spare2", layout.Name ), input, 0, 100, signed: false ) );
 
                     if ( result == DialogResult.OK ) {
 
@@ -219,30 +218,30 @@ namespace WheelchairBuilder {
             int offset = 10;
 
             _panelOfTabButtonSwitchbox.Controls.Add(
-                _switchboxTabControlPanel = new PermobilPanel() {
+                _switchboxTabControlPanel = new LorvatixPanel() {
                     Location    = new Point( offset, offset ),
                     Size        = new Size( _panelOfTabButtonSwitchbox.Width - ( 2 * offset ), _panelOfTabButtonSwitchbox.Height - ( 2 * offset ) ),
                     BorderStyle = BorderStyle.FixedSingle
                 }
             );
 
-            _switchboxTabControl = new PermobilTabControl( _switchboxTabControlPanel );
+            _switchboxTabControl = new LorvatixTabControl( _switchboxTabControlPanel );
 
-            PermobilPanel defaultPanel = new PermobilPanel();
+            LorvatixPanel defaultPanel = new LorvatixPanel();
 
-            PermobilTabButton defaultButton = new PermobilTabButton( ToolTip, defaultPanel, PF.ButtonLowRegularSmall, new TranslationObject( TK.DefaultH ), true, false );
+            LorvatixTabButton defaultButton = new LorvatixTabButton( ToolTip, defaultPanel, PF.ButtonLowRegularSmall, new TranslationObject( TK.DefaultH ), true, false );
 
             InvokeAddTabButton( _switchboxTabControl, defaultButton );
 
-            _switchboxTabControlDefault = new PermobilTabControl( defaultPanel );
+            _switchboxTabControlDefault = new LorvatixTabControl( defaultPanel );
 
-            PermobilPanel customPanel = new PermobilPanel();
+            LorvatixPanel customPanel = new LorvatixPanel();
 
-            PermobilTabButton customButton = new PermobilTabButton( ToolTip, customPanel, PF.ButtonLowRegularSmall, new TranslationObject( TK.CustomH ), true, false );
+            LorvatixTabButton customButton = new LorvatixTabButton( ToolTip, customPanel, PF.ButtonLowRegularSmall, new TranslationObject( TK.CustomH ), true, false );
 
             InvokeAddTabButton( _switchboxTabControl, customButton );
 
-            _switchboxTabControlCustom = new PermobilTabControl( customPanel );
+            _switchboxTabControlCustom = new LorvatixTabControl( customPanel );
 
             // Default layouts can only be edited on development machines. Custom layouts below are
             // always passed as editable.
@@ -271,7 +270,7 @@ namespace WheelchairBuilder {
             _switchboxTabControlPanel.Location = new Point( offset, offset );
             _switchboxTabControlPanel.Size     = new Size( _panelOfTabButtonSwitchbox.Width - ( 2 * offset ), _panelOfTabButtonSwitchbox.Height - ( 2 * offset ) );
 
-            InvokeRedraw( PF.ButtonLowRegularSmall, new PermobilTabControl[] {
+            InvokeRedraw( PF.ButtonLowRegularSmall, new LorvatixTabControl[] {
                 _switchboxTabControl,
                 _switchboxTabControlDefault,
                 _switchboxTabControlCustom
@@ -281,10 +280,10 @@ namespace WheelchairBuilder {
 
                 while ( pair.MoveNext() ) {
 
-                    PermobilScrollPanel   pictureBoxAndTablePanel = pair.Current.Key.Key;
-                    PermobilPictureBox    pictureBox              = pair.Current.Key.Value;
-                    PermobilButton        deleteButton            = pair.Current.Value.Key;
-                    PermobilTable         table                   = pair.Current.Value.Value;
+                    LorvatixScrollPanel   pictureBoxAndTablePanel = pair.Current.Key.Key;
+                    LorvatixPictureBox    pictureBox              = pair.Current.Key.Value;
+                    LorvatixButton        deleteButton            = pair.Current.Value.Key;
+                    LorvatixTable         table                   = pair.Current.Value.Value;
 
                     if ( null != deleteButton ) {
 
@@ -294,9 +293,9 @@ namespace WheelchairBuilder {
                         deleteButton.Location = new Point( pictureBoxAndTablePanel.Width - offset - 20 - deleteButton.Width, offset );
                     }
 
-                    PermobilFont             boldFont          = Fonts.Bold;
-                    PermobilFont             headerFont        = PF.BoldExtraSmall;
-                    PermobilFont             rowFont           = PF.RegularExtraSmall;
+                    LorvatixFont             boldFont          = Fonts.Bold;
+                    LorvatixFont             headerFont        = PF.BoldExtraSmall;
+                    LorvatixFont             rowFont           = PF.RegularExtraSmall;
                     // These nine widths must stay in step with the nine header labels created in
                     // Switchbox_DrawTab: 200 for the name column and 70 for each value column,
                     // each plus _extraColumnWidth.
@@ -318,38 +317,38 @@ namespace WheelchairBuilder {
         /// <param name="layout">The switchbox layout.</param>
         /// <param name="editable">Editable table values.</param>
         /// <param name="custom">Custom switchbox.</param>
-        private void Switchbox_DrawTab( PermobilTabControl tabControl, SwitchboxLayout layout, bool editable, bool custom, bool activate = false ) {
+        private void Switchbox_DrawTab( LorvatixTabControl tabControl, SwitchboxLayout layout, bool editable, bool custom, bool activate = false ) {
 
             int offset = 10;
 
-            PermobilScrollPanel panel = new PermobilScrollPanel();
+            LorvatixScrollPanel panel = new LorvatixScrollPanel();
 
-            PermobilTabButton tabButton = new PermobilTabButton(ToolTip, panel, PF.ButtonLowRegularSmall, new TranslationObject( layout.Name, layout.Name ) { ForceToolTip = true }, true, false ) { TrimText = true };
+            LorvatixTabButton tabButton = new LorvatixTabButton(ToolTip, panel, PF.ButtonLowRegularSmall, new TranslationObject( layout.Name, layout.Name ) { ForceToolTip = true }, true, false ) { TrimText = true };
                 
             InvokeAddTabButton( tabControl, tabButton );
 
-            PermobilPictureBox pictureBox = new PermobilPictureBox( ToolTip, layout.Name, 
+            LorvatixPictureBox pictureBox = new LorvatixPictureBox( ToolTip, layout.Name, 
                 new TranslationObject( TK.PicturesH ),
                 offset, offset, 541, 58, false, false
             ) { BackgroundImage = Properties.Resources.GetLayout( layout.Bitmap ), BackgroundImageLayout = ImageLayout.Stretch };
 
-            PermobilButton deleteButton = new PermobilButton( ToolTip, panel.Width - offset - 20 - 200, offset, 200, Fonts.ButtonRegular, new TranslationObject( custom ? TranslationKeys.DeleteMe : TranslationKeys.ReloadMe ), null, true, false );
+            LorvatixButton deleteButton = new LorvatixButton( ToolTip, panel.Width - offset - 20 - 200, offset, 200, Fonts.ButtonRegular, new TranslationObject( custom ? TranslationKeys.DeleteMe : TranslationKeys.ReloadMe ), null, true, false );
 
             // The cast gives the conditional operator a delegate type; two bare lambdas have none.
             // Custom layouts get a delete action and default layouts get a save action, which
             // matches the DeleteMe/ReloadMe caption.
             deleteButton.ClickAction = custom ? (Action<List<string>>)( ( list ) => SwitchboxDelete_ButtonClick( deleteButton, layout ) ) : ( list ) => SwitchboxSave_ButtonClick( layout );
 
-            PermobilTable table = new PermobilTable( ToolTip, offset, pictureBox.Bottom + offset, TK.PicturesH, PF.BoldExtraSmall, PF.RegularExtraSmall, layout.Actuators.Count, new List<PermobilLabel> { 
-                new PermobilLabel( ToolTip, 0, 0, 200 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.FunctionName ) ),
-                new PermobilLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.TypeH ) ),
-                new PermobilLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.Page ) ),
-                new PermobilLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.SpeedH ) ),
-                new PermobilLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.OutputH ) ),
-                new PermobilLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.InputH ) ),
-                new PermobilLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.LatchTimeH ) ),
-                new PermobilLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.ReserveH ) ),
-                new PermobilLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.ReserveH ) )
+            LorvatixTable table = new LorvatixTable( ToolTip, offset, pictureBox.Bottom + offset, TK.PicturesH, PF.BoldExtraSmall, PF.RegularExtraSmall, layout.Actuators.Count, new List<LorvatixLabel> { 
+                new LorvatixLabel( ToolTip, 0, 0, 200 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.FunctionName ) ),
+                new LorvatixLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.TypeH ) ),
+                new LorvatixLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.Page ) ),
+                new LorvatixLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.SpeedH ) ),
+                new LorvatixLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.OutputH ) ),
+                new LorvatixLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.InputH ) ),
+                new LorvatixLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.LatchTimeH ) ),
+                new LorvatixLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.ReserveH ) ),
+                new LorvatixLabel( ToolTip, 0, 0, 70 + _extraColumnWidth, PF.BoldExtraSmall, new TranslationObject( TK.ReserveH ) )
             } );
 
             // The table is centred horizontally in the scroll panel, 10 px below the 58 px high
@@ -360,7 +359,7 @@ namespace WheelchairBuilder {
 
             // Every drawn tab is recorded so Switchbox_RedrawPanel can reposition its button and
             // table after a resize.
-            _switchboxControls.Add( new KeyValuePair<KeyValuePair<PermobilScrollPanel, PermobilPictureBox>, KeyValuePair<PermobilButton, PermobilTable>>( new KeyValuePair<PermobilScrollPanel, PermobilPictureBox>( panel, pictureBox ), new KeyValuePair<PermobilButton, PermobilTable>( deleteButton, table ) ) );
+            _switchboxControls.Add( new KeyValuePair<KeyValuePair<LorvatixScrollPanel, LorvatixPictureBox>, KeyValuePair<LorvatixButton, LorvatixTable>>( new KeyValuePair<LorvatixScrollPanel, LorvatixPictureBox>( panel, pictureBox ), new KeyValuePair<LorvatixButton, LorvatixTable>( deleteButton, table ) ) );
 
             InvokeAddControl( panel, pictureBox );
             InvokeAddControl( panel, deleteButton );
@@ -383,7 +382,7 @@ namespace WheelchairBuilder {
         /// <param name="layout">The switchbox layout.</param>
         /// <param name="editable">Editable table values.</param>
         /// <param name="custom">Custom switchbox.</param>
-        private void Switchbox_DrawTable( PermobilTable table, SwitchboxLayout layout, bool editable, bool custom ) {
+        private void Switchbox_DrawTable( LorvatixTable table, SwitchboxLayout layout, bool editable, bool custom ) {
 
             for ( int i = 0; i < layout.Actuators.Count; i++ ) {
 
@@ -559,7 +558,7 @@ namespace WheelchairBuilder {
 
             // Input x keeps every x-th order file. For example, x = 3 processes files 0, 3, 6 and
             // so on, and x = 1 processes them all.
-            DialogResult result = InvokeShowDialog( new PermobilNumericInputForm( this, "Use every 'x' def file", input, 1, 100, false ) );
+            DialogResult result = InvokeShowDialog( new LorvatixNumericInputForm( this, "Use every 'x' def file", input, 1, 100, false ) );
 
             if ( result != DialogResult.OK || (long)(ulong)Master.SerialNumber == input.Value ) {
 
@@ -572,7 +571,7 @@ namespace WheelchairBuilder {
             // flag matches this choice are written.
             bool extended = ShowQuestion( "Use def files meant for extended master module?" );
 
-            PermobilProgressForm progressForm = new PermobilProgressForm( this, false, TK.PreparingOrders, true, TK.ClosePreparingOrders, false ) {
+            LorvatixProgressForm progressForm = new LorvatixProgressForm( this, false, TK.PreparingOrders, true, TK.ClosePreparingOrders, false ) {
 
                 OnClosingAction = ( manuallyClosed ) => { stop = true; }
             };

@@ -5,21 +5,20 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using MiriRio;
-using MiriRio.ConnectionHandler;
-using MiriRio.SaveAndRestoreHandler;
-using MiriRio.DialogResults;
+using static MiriRio.ConnectionHandler;
+using static MiriRio.DialogResults;
 
 namespace WheelchairBuilder
 {
-    public partial class MainForm : PermobilMainForm
+    public partial class MainForm : LorvatixMainForm
     {
         /// <summary>
         /// A zero inhibitOut means the contactors are open. The value is shown red and verification
         /// fails. Any value above zero continues with reading the master settings.
         /// </summary>
-        private void Verify_Ics3_Master_HandleInhibitOut(PermobilDialogResultForm form, bool onlyVerifyMaster, Action actionSucceeded, Action actionFailed, byte inhibitOut, bool log, bool writeSettingsIfRequired)
+        private void Verify_Ics3_Master_HandleInhibitOut(LorvatixDialogResultForm form, bool onlyVerifyMaster, Action actionSucceeded, Action actionFailed, byte inhibitOut, bool log, bool writeSettingsIfRequired)
         {
-            InvokeSetTextBackColorAndIsEnabled(_statusTableCanNode.LabelValue, inhibitOut == 0 ? PermobilColors.Red : PermobilColors.Green, true, inhibitOut);
+            InvokeSetTextBackColorAndIsEnabled(_statusTableCanNode.LabelValue, inhibitOut == 0 ? LorvatixColors.Red : LorvatixColors.Green, true, inhibitOut);
 
             // If contactors are closed, verify wheelchair master continue with verification
             if (inhibitOut > 0)
@@ -36,7 +35,7 @@ namespace WheelchairBuilder
         /// A zero downloaded count counts as failure. Otherwise the read settings become the
         /// profile's master settings before either the master-only result or the node chain runs.
         /// </summary>
-        private void Verify_Ics3_Master_HandleSettingsDownloaded(PermobilDialogResultForm form, bool onlyVerifyMaster, Action actionSucceeded, Action actionFailed, ushort settingsDownloaded, bool log, bool writeSettingsIfRequired)
+        private void Verify_Ics3_Master_HandleSettingsDownloaded(LorvatixDialogResultForm form, bool onlyVerifyMaster, Action actionSucceeded, Action actionFailed, ushort settingsDownloaded, bool log, bool writeSettingsIfRequired)
         {
             // If the master settings can be read the profile is readable, contactors closed - verification is succeeded
             if (settingsDownloaded > 0)
@@ -65,9 +64,9 @@ namespace WheelchairBuilder
         /// progress form. EndOfExecution is skipped when logging, so the logging path can finish
         /// the run itself.
         /// </summary>
-        private void Verify_Ics3_Succeeded(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed, bool log, bool writeSettingsIfRequired)
+        private void Verify_Ics3_Succeeded(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, bool log, bool writeSettingsIfRequired)
         {
-            InvokeSetTextBackColorAndIsEnabled(_statusInfoControlIcs3Verification.LabelValue, PermobilColors.Green, true, TranslationKeys.VERIFIED_SUCCESSFULLY);
+            InvokeSetTextBackColorAndIsEnabled(_statusInfoControlIcs3Verification.LabelValue, LorvatixColors.Green, true, TranslationKeys.VERIFIED_SUCCESSFULLY);
             // When using Verify when opening the tool this should be skipped as we want to download the settings without modifying the configuration
             if (Program.PublicSettings.Ics3UpdateMasterSettingsConfiguration && writeSettingsIfRequired)
             {
@@ -96,7 +95,7 @@ namespace WheelchairBuilder
         /// method or fail; otherwise the chain stops. When the queue is empty, the node check has
         /// succeeded.
         /// </summary>
-        private void Verify_Ics3_Node_HandleNextNode(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed, Dictionary<short, KeyValuePair<short, short>> positions, bool log)
+        private void Verify_Ics3_Node_HandleNextNode(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, Dictionary<short, KeyValuePair<short, short>> positions, bool log)
         {
             // Next node if any exist
             if (WheelchairSystem.Nodes.Any())
@@ -123,7 +122,7 @@ namespace WheelchairBuilder
         /// the chain simply moves on. Any other absent node ends verification through a message and
         /// actionFailed.
         /// </summary>
-        private void Verify_Ics3_Node_HandleNodeInfo(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool success, ushort nodeInfo, bool log)
+        private void Verify_Ics3_Node_HandleNodeInfo(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool success, ushort nodeInfo, bool log)
         {
             // If node info can be read the node is present, the configuration is valid and compatilble with any positions - go checking the serial number
             if (success)
@@ -165,7 +164,7 @@ namespace WheelchairBuilder
                 {
                     // Column 3 of the node table, addressed by SystemId, shows the serial number.
                     // Whether the user can edit it depends on AllowSerialNumberChange.
-                    InvokeSetTextBackColorAndIsEnabled(_statusTableNodes[3, node.SystemId], newSerialNumber == 0 ? PermobilColors.Red : PermobilColors.DefaultBackColor, Program.PublicSettings.AllowSerialNumberChange, newSerialNumber.ToString());
+                    InvokeSetTextBackColorAndIsEnabled(_statusTableNodes[3, node.SystemId], newSerialNumber == 0 ? LorvatixColors.Red : LorvatixColors.DefaultBackColor, Program.PublicSettings.AllowSerialNumberChange, newSerialNumber.ToString());
                     Verify_Ics3_Node_Continue2(form, actionSucceeded, actionFailed, node, positions, log);
                 }, true);
             }
@@ -211,7 +210,7 @@ namespace WheelchairBuilder
         /// Node types in the excluded ranges have no parameter buttons to read and go straight to
         /// the next node. The other types read their buttons before the chain continues.
         /// </summary>
-        private void Verify_Ics3_Node_Continue2(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool log)
+        private void Verify_Ics3_Node_Continue2(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, WheelchairNode node, Dictionary<short, KeyValuePair<short, short>> positions, bool log)
         {
             if (node.SystemId != SystemId.ClassicDriveControl
                 && node.SystemId != SystemId.ChargerNonCanBus
@@ -231,11 +230,11 @@ namespace WheelchairBuilder
         /// The form may be touched from a communication callback thread, so Close and Dispose are
         /// marshalled to the UI thread when required.
         /// </summary>
-        private void InvokeCloseAndDispose(PermobilProgressForm form)
+        private void InvokeCloseAndDispose(LorvatixProgressForm form)
         {
             if (form.InvokeRequired)
             {
-                Invoke(new Action<PermobilProgressForm>(p => { p.Close(); p.Dispose(); }), form);
+                Invoke(new Action<LorvatixProgressForm>(p => { p.Close(); p.Dispose(); }), form);
             }
             else
             {
@@ -250,7 +249,7 @@ namespace WheelchairBuilder
         /// that, the form is closed and actionAfterReset runs. Thread.Sleep blocks whichever thread
         /// runs the failure callback.
         /// </summary>
-        private void Reset_CheckConnection(PermobilProgressForm form, Action action, Action actionAfterReset, int count)
+        private void Reset_CheckConnection(LorvatixProgressForm form, Action action, Action actionAfterReset, int count)
         {
             RnetCommunicationHandler.ExecuteCommunicationAction(RnetCommunicationHandler.ReadTemperature, data => ExtensionMethods.Execute(action), () =>
             {
@@ -335,7 +334,7 @@ namespace WheelchairBuilder
         /// and the serial read from the chair is ignored. The validity result only sets the label
         /// colour, and processing continues either way.
         /// </summary>
-        private void SubFile_Ics3_HandleWheelchairSerialNumber(PermobilDialogResultForm form, Action<bool, bool> actionSucceeded, Action actionFailed, List<string> paths, string path, bool anythingWritten)
+        private void SubFile_Ics3_HandleWheelchairSerialNumber(LorvatixDialogResultForm form, Action<bool, bool> actionSucceeded, Action actionFailed, List<string> paths, string path, bool anythingWritten)
         {
             RnetCommunicationHandler.ReadWheelchairSerialNumber(serial =>
             {
@@ -344,12 +343,12 @@ namespace WheelchairBuilder
                 {
                     RnetCommunicationHandler.WriteWheelchairSerialNumber(Program.ProvidedSerialNumber);
                     validSerial = true;
-                    InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, PermobilColors.Green, Program.ProvidedSerialNumber.ToString());
+                    InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, LorvatixColors.Green, Program.ProvidedSerialNumber.ToString());
                 }
                 else
                 {
                     validSerial = EnvironmentHandler.GlobalSettings.IsValidSerialNumber(serial);
-                    InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? PermobilColors.Green : PermobilColors.Red, serial.ToString());
+                    InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? LorvatixColors.Green : LorvatixColors.Red, serial.ToString());
                 }
                 SubFile_HandleWheelchairSerialNumber_Continue(form, actionSucceeded, actionFailed, paths, path, anythingWritten);
             }, () => {
@@ -361,7 +360,7 @@ namespace WheelchairBuilder
         /// 999 in an entry acts as a wildcard for chassis or seating type. An entry is added only
         /// when both fields match. Entries keep their sub-file order.
         /// </summary>
-        private void SubFile_Ics3_HandleChassisType(PermobilDialogResultForm form, Action<bool, bool> actionSucceeded, Action actionFailed, SubFileIcs3 subFile, List<SubFileEntry> subFileEntries, List<string> paths, bool anythingWritten)
+        private void SubFile_Ics3_HandleChassisType(LorvatixDialogResultForm form, Action<bool, bool> actionSucceeded, Action actionFailed, SubFileIcs3 subFile, List<SubFileEntry> subFileEntries, List<string> paths, bool anythingWritten)
         {
             RnetCommunicationHandler.ReadChassisType(chassisType => RnetCommunicationHandler.ReadSeatingType(seatingType =>
             {
@@ -391,7 +390,7 @@ namespace WheelchairBuilder
         /// and then returns to the entry loop. anythingWritten is reported as true from this point
         /// on.
         /// </summary>
-        private void SubFile_Ics3_HandleNextLinParameter(PermobilDialogResultForm form, Action<bool, bool> actionSucceeded, Action actionFailed, List<SubFileEntry> entries, SubFileEntry entry, List<List<KeyValuePair<string, string>>> linParameters, List<string> paths, bool anythingWritten)
+        private void SubFile_Ics3_HandleNextLinParameter(LorvatixDialogResultForm form, Action<bool, bool> actionSucceeded, Action actionFailed, List<SubFileEntry> entries, SubFileEntry entry, List<List<KeyValuePair<string, string>>> linParameters, List<string> paths, bool anythingWritten)
         {
             SubFileEntryLinParameter par;
             if(entry.LinParameters.Any())

@@ -221,11 +221,11 @@ namespace WheelchairBuilder {
 		private readonly List<KeyValuePair<uint, Action>> _settingsReloadIdActions = [];
 		private ParameterIdSettings _parameterIdSettings = new ParameterIdSettings(string.Empty);
 		public MainForm() : base(Properties.Resources.WheelchairBuilderWhite, Properties.Resources.WB_Transparent, [
-			new KeyValuePair<string, Cultures>($"English", Cultures.En_GB),
-			new KeyValuePair<string, Cultures>($"Svenska", Cultures.Sv_SE),
-			new KeyValuePair<string, Cultures>($"Nederlands", Cultures.Nl_NL),
-			new KeyValuePair<string, Cultures>($"Français", Cultures.Fr_FR),
-			new KeyValuePair<string, Cultures>($"Deutsch", Cultures.De_DE)
+			new KeyValuePair<string, Cultures>($"English", Cultures.en),
+			new KeyValuePair<string, Cultures>($"Svenska", Cultures.sv),
+			new KeyValuePair<string, Cultures>($"Nederlands", Cultures.nl),
+			new KeyValuePair<string, Cultures>($"Français", Cultures.fr),
+			new KeyValuePair<string, Cultures>($"Deutsch", Cultures.de)
 		]) {
 		}
 		protected override void SetFonts(Size size) {
@@ -259,19 +259,19 @@ namespace WheelchairBuilder {
 			}
 		}
 		protected override void DefineUi() {
-			AddMenuButton("Connectivity", Bitmaps.Usb, TranslationKeys.Connectivity, PictureBoxConnectivity_Click);
+			AddMenuButton("Connectivity", Bitmaps.Usb, TranslationKeys.ToolTips_Connectivity, PictureBoxConnectivity_Click);
 			AddMenuButton("Settings", Bitmaps.Settings, TranslationKeys.Settings_menu, PictureBoxSettings_Click);
 			AddMenuButton("Restart", Bitmaps.Restart, TranslationKeys.Restart, PictureBoxRestart_Click);
 			AddMenuButton("Rescue", Bitmaps.Rescue, TranslationKeys.Rescue, PictureBoxRescueFirmware_Click);
 			AddMenuButton("Userlevel", Bitmaps.User, TranslationKeys.Userlevel, PictureBoxUserLevel_Click);
 			_tabControlMain = new LorvatixTabControl(PanelBody, [
-				_tabButtonStart = new LorvatixTabButton(ToolTip, _panelOfTabButtonStart = new LorvatixPanel(), Fonts.ButtonBold, TranslationKeys.Start.ToObject(), true, true),
-				_tabButtonSettings = new LorvatixTabButton(ToolTip, _panelOfTabButtonSettings = new LorvatixPanel(), Fonts.ButtonBold, TranslationKeys.Settings.ToObject(forceToolTip: true)),
-				_tabButtonStatus = new LorvatixTabButton(ToolTip, _panelOfTabButtonStatus = new LorvatixPanel(), Fonts.ButtonBold, TranslationKeys.Status.ToObject())
+				_tabButtonStart = new LorvatixTabButton(ToolTip, _panelOfTabButtonStart = new LorvatixPanel(), Fonts.ButtonBold, TranslationKeys.TabButtons_Start.ToObject(), true, true),
+				_tabButtonSettings = new LorvatixTabButton(ToolTip, _panelOfTabButtonSettings = new LorvatixPanel(), Fonts.ButtonBold, TranslationKeys.TabButtons_Settings.ToObject(forceToolTip: true)),
+				_tabButtonStatus = new LorvatixTabButton(ToolTip, _panelOfTabButtonStatus = new LorvatixPanel(), Fonts.ButtonBold, TranslationKeys.TabButtons_Status.ToObject())
 			]);
 			// These two tabs are always built and initialized below, even when the machine check
 			// leaves them out of the tab control.
-			_tabButtonSwitchbox = new LorvatixTabButton(ToolTip, _panelOfTabButtonSwitchbox = new LorvatixPanel(), Fonts.ButtonBold, TranslationKeys.Switchbox.ToObject(), true, false);
+			_tabButtonSwitchbox = new LorvatixTabButton(ToolTip, _panelOfTabButtonSwitchbox = new LorvatixPanel(), Fonts.ButtonBold, TranslationKeys.TabButtons_Switchbox.ToObject(), true, false);
 			_tabButtonTest = new LorvatixTabButton(ToolTip, _panelOfTabButtonTest = new LorvatixPanel(), Fonts.ButtonBold, TranslationKeys.Tests.ToObject(), true, false);
 			// The Switchbox tab is added only on development machines. The Test tab is added only
 			// on the main development PC.

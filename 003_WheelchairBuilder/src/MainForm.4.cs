@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using MiriRio;
-using MiriRio.DialogResults;
+using static MiriRio.DialogResults;
 
 namespace WheelchairBuilder
 {
-    public partial class MainForm : PermobilMainForm
+    public partial class MainForm : LorvatixMainForm
     {
         #region Methods
 
@@ -149,7 +149,7 @@ namespace WheelchairBuilder
             // InitializationForm.
             if (Program.ProvidedSerialNumber > 0)
             {
-                var searchForm = new PermobilDialogResultForm(this, false, TranslationKeys.PleaseWait.Translate(), TranslationKeys.Default, TranslationKeys.Default, false, TranslationKeys.Cancel);
+                var searchForm = new LorvatixDialogResultForm(this, false, TranslationKeys.Progress_PleaseWait.Translate(), TranslationKeys.Default, TranslationKeys.Default, false, TranslationKeys.Cancel);
                 ExecuteActionWhenFormIsShown(searchForm,
                     () =>
                     {
@@ -299,7 +299,7 @@ namespace WheelchairBuilder
             if (!AskForReadLiveValuesStop())
                 return;
 
-            InvokeShowDialog(new PermobilConnectivityForm(this, true, true, true));
+            InvokeShowDialog(new LorvatixConnectivityForm(this, true, true, true));
         }
 
         private void PictureBoxSettings_Click()
@@ -358,7 +358,7 @@ namespace WheelchairBuilder
 
             if (_tabButtonSettings.IsEnabled)
             {
-                var userLevelForm = new PermobilDialogResultForm(this, false, TranslationKeys.PleaseWait.Translate(), TranslationKeys.Default, TranslationKeys.Default, false, TranslationKeys.Cancel);
+                var userLevelForm = new LorvatixDialogResultForm(this, false, TranslationKeys.Progress_PleaseWait.Translate(), TranslationKeys.Default, TranslationKeys.Default, false, TranslationKeys.Cancel);
                 ExecuteActionWhenFormIsShown(userLevelForm,
                     () =>
                     {
@@ -373,7 +373,7 @@ namespace WheelchairBuilder
             if (!AskForReadLiveValuesStop() || !VerifyConnection())
                 return;
 
-            var restartForm = new PermobilDialogResultForm(this, false, TranslationKeys.PleaseWait.Translate(), TranslationKeys.Default, TranslationKeys.Default, false, TranslationKeys.Cancel);
+            var restartForm = new LorvatixDialogResultForm(this, false, TranslationKeys.Progress_PleaseWait.Translate(), TranslationKeys.Default, TranslationKeys.Default, false, TranslationKeys.Cancel);
             ExecuteActionWhenFormIsShown(restartForm,
                 () =>
                 {
@@ -393,7 +393,7 @@ namespace WheelchairBuilder
                                              {
                                                  InvokeCloseAndDispose(restartForm);
 
-                                                 var resetForm = new PermobilProgressForm(this, false, TranslationKeys.ResettingMaster.Translate(), false, TranslationKeys.Cancel, false)
+                                                 var resetForm = new LorvatixProgressForm(this, false, TranslationKeys.ResettingMaster.Translate(), false, TranslationKeys.Cancel, false)
                                                                  {
                                                                      Total = 50,
                                                                      Loop = true
@@ -472,9 +472,9 @@ namespace WheelchairBuilder
 
         #region Private
 
-        private void Blink(PermobilLabel label)
+        private void Blink(LorvatixLabel label)
         {
-            InvokeSetBackColor(label, PermobilColors.DefaultBackColor);
+            InvokeSetBackColor(label, LorvatixColors.DefaultBackColor);
             InvokeRefresh(label);
             System.Threading.Thread.Sleep(50);
         }
@@ -652,18 +652,18 @@ namespace WheelchairBuilder
             // Ics3
             if (Program.FileHandler.ConfigurationFileIcs3 != null)
             {
-                var writingForm = new PermobilProgressForm(this, false, TranslationKeys.WritingMaster, false, TranslationKeys.Cancel);
+                var writingForm = new LorvatixProgressForm(this, false, TranslationKeys.WritingMaster, false, TranslationKeys.Cancel);
                 ExecuteActionWhenFormIsShown(writingForm, () => ConnectToPortAndExecuteAction(message => ShowMessage(writingForm, message, actionFailed), () => WriteSettings_Ics3_EnterConfigurationMode(writingForm, actionSucceeded, actionFailed)));
                 return;
             }
 
-            var writingIcs4Form = new PermobilDialogResultForm(this, false, TranslationKeys.WritingMaster, TranslationKeys.Default, TranslationKeys.Default, false, TranslationKeys.Cancel);
+            var writingIcs4Form = new LorvatixDialogResultForm(this, false, TranslationKeys.WritingMaster, TranslationKeys.Default, TranslationKeys.Default, false, TranslationKeys.Cancel);
             ExecuteActionWhenFormIsShown(writingIcs4Form, () => ConnectToPortAndExecuteAction(message => ShowMessage(writingIcs4Form, message, actionFailed), () => WriteSettings_Ics4_EnterConfigurationMode(writingIcs4Form, actionSucceeded, actionFailed)));
         }
 
         #region Ics3
 
-        private void WriteSettings_Ics3_EnterConfigurationMode(PermobilProgressForm form, Action<bool> actionSucceeded, Action actionFailed)
+        private void WriteSettings_Ics3_EnterConfigurationMode(LorvatixProgressForm form, Action<bool> actionSucceeded, Action actionFailed)
         {
             // ReSharper disable once JoinDeclarationAndInitializer
             bool validNode;
@@ -690,7 +690,7 @@ namespace WheelchairBuilder
                 if (!validNode)
                 {
                     WheelchairSystem.QuickWrite = false;
-                    ShowMessage(form, TranslationKeys.IncompleteNODEInformationPleaseContactThePermobilService, actionFailed);
+                    ShowMessage(form, TranslationKeys.IncompleteNODEInformationPleaseContactTheLorvatixService, actionFailed);
                     return;
                 }
 
@@ -715,23 +715,23 @@ namespace WheelchairBuilder
             // Put into IcsMode,
             ConnectionHandler.RnetCommunicationHandler.WriteConfigurationMode(true,
                 modeChanged => WriteSettings_Ics3_HandleEnterConfigurationMode(form, actionSucceeded, actionFailed),
-                () => ShowMessage(form, TranslationKeys.IncompleteNODEInformationPleaseContactThePermobilService, actionFailed));
+                () => ShowMessage(form, TranslationKeys.IncompleteNODEInformationPleaseContactTheLorvatixService, actionFailed));
 
             #endregion
         }
 
-        private void WriteSettings_Ics3_HandleEnterConfigurationMode(PermobilProgressForm form, Action<bool> actionSucceeded, Action actionFailed)
+        private void WriteSettings_Ics3_HandleEnterConfigurationMode(LorvatixProgressForm form, Action<bool> actionSucceeded, Action actionFailed)
         {
-            ConnectionHandler.RnetCommunicationHandler.ReadWheelchairSerialNumber(serial => WriteSettings_Ics3_HandleWheelchairSerialNumber(form, actionSucceeded, actionFailed, serial), () => ShowMessage(form, TranslationKeys.IncompleteNODEInformationPleaseContactThePermobilService, actionFailed));
+            ConnectionHandler.RnetCommunicationHandler.ReadWheelchairSerialNumber(serial => WriteSettings_Ics3_HandleWheelchairSerialNumber(form, actionSucceeded, actionFailed, serial), () => ShowMessage(form, TranslationKeys.IncompleteNODEInformationPleaseContactTheLorvatixService, actionFailed));
         }
 
-        private void WriteSettings_Ics3_HandleWheelchairSerialNumber(PermobilProgressForm form, Action<bool> actionSucceeded, Action actionFailed, string serialNumber)
+        private void WriteSettings_Ics3_HandleWheelchairSerialNumber(LorvatixProgressForm form, Action<bool> actionSucceeded, Action actionFailed, string serialNumber)
         {
             long newSerialNumber;
             // A serial that does not parse as a long counts as invalid the same as one that is out
             // of range. Either way the label turns red and the fallback steps below run.
             var validSerial = long.TryParse(serialNumber, out newSerialNumber) && EnvironmentHandler.GlobalSettings.IsValidSerialNumber(newSerialNumber);
-            InvokeSetTextBackColorAndIsEnabled(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? PermobilColors.Green : PermobilColors.Red, true, serialNumber);
+            InvokeSetTextBackColorAndIsEnabled(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? LorvatixColors.Green : LorvatixColors.Red, true, serialNumber);
 
             if (validSerial)
             {
@@ -746,7 +746,7 @@ namespace WheelchairBuilder
                 ConnectionHandler.RnetCommunicationHandler.WriteWheelchairSerialNumber(Program.ProvidedSerialNumber.ToString(),
                     () =>
                     {
-                        InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, PermobilColors.Green, Program.ProvidedSerialNumber.ToString());
+                        InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, LorvatixColors.Green, Program.ProvidedSerialNumber.ToString());
                         // Go to next step
                         WriteSettings_Ics3_HandleWheelchairSerialNumber_Continue(form, actionSucceeded, actionFailed);
                     });
@@ -757,7 +757,7 @@ namespace WheelchairBuilder
             var input = new Generic<long>(0);
             // The serial number dialog is made more permissive on development and co-development
             // PCs.
-            var result = InvokeShowDialog(new PermobilWheelchairSerialNumberForm(this, input, EnvironmentHandler.RunningOnDevelopmentPc || EnvironmentHandler.RunningOnCoDevelopmentPc));
+            var result = InvokeShowDialog(new LorvatixWheelchairSerialNumberForm(this, input, EnvironmentHandler.RunningOnDevelopmentPc || EnvironmentHandler.RunningOnCoDevelopmentPc));
             if (result == DialogResult.OK)
             {
                 ConnectionHandler.RnetCommunicationHandler.WriteWheelchairSerialNumber(input.Value.ToString(),
@@ -766,7 +766,7 @@ namespace WheelchairBuilder
                         // The typed number is checked only after it has been written. An invalid
                         // value still gets written and shows red, and the write sequence goes on.
                         validSerial = EnvironmentHandler.GlobalSettings.IsValidSerialNumber(input.Value);
-                        InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? PermobilColors.Green : PermobilColors.Red, input.Value.ToString());
+                        InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? LorvatixColors.Green : LorvatixColors.Red, input.Value.ToString());
 
                         // Go to next step
                         WriteSettings_Ics3_HandleWheelchairSerialNumber_Continue(form, actionSucceeded, actionFailed);
@@ -778,11 +778,11 @@ namespace WheelchairBuilder
             WriteSettings_Ics3_HandleWheelchairSerialNumber_Continue(form, actionSucceeded, actionFailed);
         }
 
-        private void WriteSettings_Ics3_HandleWheelchairSerialNumber_Continue(PermobilProgressForm form, Action<bool> actionSucceeded, Action actionFailed)
+        private void WriteSettings_Ics3_HandleWheelchairSerialNumber_Continue(LorvatixProgressForm form, Action<bool> actionSucceeded, Action actionFailed)
         {
             form.Progress++;       // Writing Wheelchair SN (1x)
 
-            ConnectionHandler.RnetCommunicationHandler.ReadSeatingType(seatingType => WriteSettings_Ics3_HandleSeatingType(form, actionSucceeded, actionFailed, seatingType), () => ShowMessage(form, TranslationKeys.IncompleteNODEInformationPleaseContactThePermobilService, actionFailed));
+            ConnectionHandler.RnetCommunicationHandler.ReadSeatingType(seatingType => WriteSettings_Ics3_HandleSeatingType(form, actionSucceeded, actionFailed, seatingType), () => ShowMessage(form, TranslationKeys.IncompleteNODEInformationPleaseContactTheLorvatixService, actionFailed));
         }
 
         #endregion

@@ -5,18 +5,18 @@ namespace WheelchairBuilder {
   using System.Linq;
   using System.Windows.Forms;
 
-  public partial class MainForm : PermobilMainForm {
+  public partial class MainForm : LorvatixMainForm {
     #region ReadSettings - ICS3
     /// <summary>
     /// This is the first step of the ICS3 read chain. Each step starts the next one from its
     /// success callback, and any read failure shows a message and ends in actionFailed. An empty or
     /// non-numeric serial fails TryParse and is treated as invalid.
     /// </summary>
-    private void ReadSettings_Ics3_HandleWheelchairSerialNumber(PermobilProgressForm form, Action actionSucceeded, Action actionFailed, bool reloadScreens, string serialNumber) {
+    private void ReadSettings_Ics3_HandleWheelchairSerialNumber(LorvatixProgressForm form, Action actionSucceeded, Action actionFailed, bool reloadScreens, string serialNumber) {
       long serial;
       var validSerial = long.TryParse(serialNumber, out serial) && EnvironmentHandler.GlobalSettings.IsValidSerialNumber(serial);
       // Set label as valid or invalid (but most of the times valid)
-      InvokeSetTextBackColorAndIsEnabled(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? PermobilColors.Green : PermobilColors.Red, true, serialNumber);
+      InvokeSetTextBackColorAndIsEnabled(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? LorvatixColors.Green : LorvatixColors.Red, true, serialNumber);
       if (validSerial) {
         ReadSettings_Ics3_HandleWheelchairSerialNumber_Continue(form, actionSucceeded, actionFailed, reloadScreens);
         return;
@@ -25,7 +25,7 @@ namespace WheelchairBuilder {
       // Provided serial number on command line
       if (Program.ProvidedSerialNumber > 0) {
         ConnectionHandler.RnetCommunicationHandler.WriteWheelchairSerialNumber(Program.ProvidedSerialNumber.ToString(), () => {
-          InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, PermobilColors.Green, Program.ProvidedSerialNumber.ToString());
+          InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, LorvatixColors.Green, Program.ProvidedSerialNumber.ToString());
           ReadSettings_Ics3_HandleWheelchairSerialNumber_Continue(form, actionSucceeded, actionFailed, reloadScreens);
         });
         return;
@@ -33,7 +33,7 @@ namespace WheelchairBuilder {
 
       // Ask user for serial number
       DialogResults.Generic<long> input = new DialogResults.Generic<long>(0);
-      var dialogResult = InvokeShowDialog(new PermobilWheelchairSerialNumberForm(this, input, (EnvironmentHandler.RunningOnDevelopmentPc || EnvironmentHandler.RunningOnCoDevelopmentPc)));
+      var dialogResult = InvokeShowDialog(new LorvatixWheelchairSerialNumberForm(this, input, (EnvironmentHandler.RunningOnDevelopmentPc || EnvironmentHandler.RunningOnCoDevelopmentPc)));
       // If the dialog is cancelled, nothing is written and the read goes on with the serial number
       // left as it was.
       if (dialogResult == DialogResult.OK) {
@@ -41,7 +41,7 @@ namespace WheelchairBuilder {
           // The entered value is only checked after it has been written. An invalid value turns
           // the label red but does not stop the read.
           validSerial = EnvironmentHandler.GlobalSettings.IsValidSerialNumber(input.Value);
-          InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? PermobilColors.Green : PermobilColors.Red, input.Value.ToString());
+          InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? LorvatixColors.Green : LorvatixColors.Red, input.Value.ToString());
           ReadSettings_Ics3_HandleWheelchairSerialNumber_Continue(form, actionSucceeded, actionFailed, reloadScreens);
         });
         return;
@@ -51,7 +51,7 @@ namespace WheelchairBuilder {
       ReadSettings_Ics3_HandleWheelchairSerialNumber_Continue(form, actionSucceeded, actionFailed, reloadScreens);
     }
 
-    private void ReadSettings_Ics3_HandleWheelchairSerialNumber_Continue(PermobilProgressForm form, Action actionSucceeded, Action actionFailed, bool reloadScreens) {
+    private void ReadSettings_Ics3_HandleWheelchairSerialNumber_Continue(LorvatixProgressForm form, Action actionSucceeded, Action actionFailed, bool reloadScreens) {
       // Progress advances once per completed step. The settings and parameter loops add more per
       // item.
       form.Progress += 1;
@@ -65,7 +65,7 @@ namespace WheelchairBuilder {
       );
     }
 
-    private void ReadSettings_Ics3_HandleSettingsDownloaded(PermobilProgressForm form, Action actionSucceeded, Action actionFailed, ushort settingsDownloaded, bool reloadScreens) {
+    private void ReadSettings_Ics3_HandleSettingsDownloaded(LorvatixProgressForm form, Action actionSucceeded, Action actionFailed, ushort settingsDownloaded, bool reloadScreens) {
       form.Progress += 1;
       // A zero count means settings were never downloaded to the chair, so reading stops here.
       if (settingsDownloaded == 0) {
@@ -80,7 +80,7 @@ namespace WheelchairBuilder {
       });
     }
 
-    private void ReadSettings_Ics3_HandleSeatingType(PermobilProgressForm form, Action actionSucceeded, Action actionFailed, ushort seatingType, bool reloadScreens) {
+    private void ReadSettings_Ics3_HandleSeatingType(LorvatixProgressForm form, Action actionSucceeded, Action actionFailed, ushort seatingType, bool reloadScreens) {
       form.Progress += 1;
       ConnectionHandler.RnetCommunicationHandler.ReadChassisType((chassisType) => {
         ReadSettings_Ics3_HandleChassisType(form, actionSucceeded, actionFailed, seatingType, chassisType, reloadScreens);
@@ -89,7 +89,7 @@ namespace WheelchairBuilder {
       });
     }
 
-    private void ReadSettings_Ics3_HandleChassisType(PermobilProgressForm form, Action actionSucceeded, Action actionFailed, ushort seatingType, ushort chassisType, bool reloadScreens) {
+    private void ReadSettings_Ics3_HandleChassisType(LorvatixProgressForm form, Action actionSucceeded, Action actionFailed, ushort seatingType, ushort chassisType, bool reloadScreens) {
       // Verify type with config file
       if (Program.FileHandler.ConfigurationFileIcs3.Type.SeatType != seatingType ||
           Program.FileHandler.ConfigurationFileIcs3.Type.ChassisType != chassisType) {
@@ -111,7 +111,7 @@ namespace WheelchairBuilder {
       });
     }
 
-    private void ReadSettings_Ics3_HandleFirmwareVersion(PermobilProgressForm form, Action actionSucceeded, Action actionFailed, ushort firmwareRevision, bool reloadScreens) {
+    private void ReadSettings_Ics3_HandleFirmwareVersion(LorvatixProgressForm form, Action actionSucceeded, Action actionFailed, ushort firmwareRevision, bool reloadScreens) {
       // Passing false makes an outdated firmware only a logged note, and the read continues.
       if (!Program.FileHandler.ConfigurationFileIcs3.ValidFirmware(firmwareRevision, false)) {
         LogHandler.Log("The master is not up to date, chair: " + firmwareRevision);
@@ -124,7 +124,7 @@ namespace WheelchairBuilder {
       });
     }
 
-    private void ReadSettings_Ics3_HandleHistory(PermobilProgressForm form, Action actionSucceeded, Action actionFailed, List<string> history, bool reloadScreens) {
+    private void ReadSettings_Ics3_HandleHistory(LorvatixProgressForm form, Action actionSucceeded, Action actionFailed, List<string> history, bool reloadScreens) {
       var historyEntries = Program.FileHandler.ConfigurationFileIcs3.HistoryEntries;
       for (var index = 0; index < history.Count; index++) {
         // Each history line i goes into the history entry whose Index is i, so the lines must come
@@ -139,7 +139,7 @@ namespace WheelchairBuilder {
       ReadSettings_Ics3_HandleSetting(form, actionSucceeded, actionFailed, reloadScreens);
     }
 
-    private void ReadSettings_Ics3_HandleSetting(PermobilProgressForm form, Action actionSucceeded, Action actionFailed, bool reloadScreens) {
+    private void ReadSettings_Ics3_HandleSetting(LorvatixProgressForm form, Action actionSucceeded, Action actionFailed, bool reloadScreens) {
       // Each callback advances the enumerator by one entry and recurses, so only one request is
       // outstanding at a time. When the enumerator runs out, the chain moves on to the actuator
       // parameters.
@@ -178,7 +178,7 @@ namespace WheelchairBuilder {
       ReadSettings_Ics3_HandleParameter(form, actionSucceeded, actionFailed, reloadScreens);
     }
 
-    private void ReadSettings_Ics3_HandleParameter(PermobilProgressForm form, Action actionSucceeded, Action actionFailed, bool reloadScreens) {
+    private void ReadSettings_Ics3_HandleParameter(LorvatixProgressForm form, Action actionSucceeded, Action actionFailed, bool reloadScreens) {
       if (Program.FileHandler.ConfigurationFileIcs3.Parameters.MoveNext()) {
         var functionNodeToHandle = Program.FileHandler.ConfigurationFileIcs3.Parameters.Current;
         ConnectionHandler.RnetCommunicationHandler.ReadParameterListEntry((byte)functionNodeToHandle.FunctionId, (byte)functionNodeToHandle.FunctionType, (byte)functionNodeToHandle.ActuatorType, (value) => {
@@ -258,7 +258,7 @@ namespace WheelchairBuilder {
     /// This reads the ICS4 configuration after leaving configuration mode. It first checks the
     /// stored error codes, then reads every defined ID in one request.
     /// </summary>
-    private void ReadSettings_Ics4_ReadStatusInfo(PermobilDialogResultForm form, Action actionSucceeded, Action actionFailed) {
+    private void ReadSettings_Ics4_ReadStatusInfo(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed) {
       ConnectionHandler.RnetCommunicationHandler.WriteConfigurationMode(false, () => {
         ConnectionHandler.RnetFtdiHandler.ReadStatusInfo((status) => {
           if (status.ErrorCodes.Any(e => e.Key == 0x2F07)) { // Invalid parameters stored
@@ -383,7 +383,7 @@ namespace WheelchairBuilder {
       long serial;
       var validSerial = long.TryParse(serialNumber, out serial) && EnvironmentHandler.GlobalSettings.IsValidSerialNumber(serial);
       // Set label as valid or invalid (but most of the times valid)
-      InvokeSetTextBackColorAndIsEnabled(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? PermobilColors.Green : PermobilColors.Red, true, serialNumber);
+      InvokeSetTextBackColorAndIsEnabled(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? LorvatixColors.Green : LorvatixColors.Red, true, serialNumber);
       if (validSerial) {
         ReadLiveSettings_HandleWheelchairSerialNumber_Continue();
         return;
@@ -397,11 +397,11 @@ namespace WheelchairBuilder {
 
       // Ask user for serial number
       DialogResults.Generic<long> input = new DialogResults.Generic<long>(0);
-      var dialogResult = InvokeShowDialog(new PermobilWheelchairSerialNumberForm(this, input, (EnvironmentHandler.RunningOnDevelopmentPc || EnvironmentHandler.RunningOnCoDevelopmentPc)));
+      var dialogResult = InvokeShowDialog(new LorvatixWheelchairSerialNumberForm(this, input, (EnvironmentHandler.RunningOnDevelopmentPc || EnvironmentHandler.RunningOnCoDevelopmentPc)));
       if (dialogResult == DialogResult.OK) {
         ConnectionHandler.RnetCommunicationHandler.WriteWheelchairSerialNumber(input.Value.ToString(), () => {
           validSerial = EnvironmentHandler.GlobalSettings.IsValidSerialNumber(input.Value);
-          InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? PermobilColors.Green : PermobilColors.Red, input.Value.ToString());
+          InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, validSerial ? LorvatixColors.Green : LorvatixColors.Red, input.Value.ToString());
           ReadLiveSettings_HandleWheelchairSerialNumber_Continue();
         });
         return;

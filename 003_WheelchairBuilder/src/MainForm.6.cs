@@ -8,7 +8,7 @@ using MiriRio;
 
 namespace WheelchairBuilder
 {
-  public partial class MainForm : PermobilMainForm
+  public partial class MainForm : LorvatixMainForm
   {
     #region DefFile
     
@@ -48,7 +48,7 @@ namespace WheelchairBuilder
       {
         DefFile_Log(_defFile.Log.ToString());
         DefFile_Failed(ExitCodes.InvalidDefFile, action);
-        var form = new PermobilDialogResultForm(this, true, TranslationKeys.IDS_SERIOUS_ERROR, TranslationKeys.IDS_OK, TranslationKeys.IDS_OK, false, TranslationKeys.IDSE_COULD_NOT_PARSE_DEF_FILE);
+        var form = new LorvatixDialogResultForm(this, true, TranslationKeys.IDS_SERIOUS_ERROR, TranslationKeys.IDS_OK, TranslationKeys.IDS_OK, false, TranslationKeys.IDSE_COULD_NOT_PARSE_DEF_FILE);
         ShowMessage(form, TranslationKeys.IDS_SERIOUS_ERROR);
         return;
       }
@@ -350,7 +350,7 @@ namespace WheelchairBuilder
             ShowMessage(TranslationKeys.IDSE_ACTUATOR_FIRMWARE_TOO_OLD.Translate(name));
             return;
           }
-          if ((type & CalibrationTypes.HallSensor) > 0 || (type & CalibrationTypes.StrokeByActuator) > 0 || ((type & CalibrationTypes.StrokeByActuator) > 0 && ((type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MeasuredLengthIsCalibrationPoint) > 0)) || ((type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 && ((type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MeasuredLengthIsCalibrationPoint) > 0)) || ((type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 && ((type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MeasuredLengthIsCalibrationPoint) > 0)) || ((type & CalibrationTypes.MeasuredLengthIsCalibrationPoint) > 0 && ((type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0)))
+          if ((type & CalibrationTypes.Hall) > 0 || (type & CalibrationTypes.StrokeByActuator) > 0 || ((type & CalibrationTypes.StrokeByActuator) > 0 && ((type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MeasuredLengthAtCalibrationIsCalibrationPoint) > 0)) || ((type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 && ((type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MeasuredLengthAtCalibrationIsCalibrationPoint) > 0)) || ((type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 && ((type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MeasuredLengthAtCalibrationIsCalibrationPoint) > 0)) || ((type & CalibrationTypes.MeasuredLengthAtCalibrationIsCalibrationPoint) > 0 && ((type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0)))
           {
             LogHandler.Log("The {0} calibration type is invalid: {1}", name, type);
             ShowMessage(TranslationKeys.IDS_INVALID_CALIBRATION_SEQUENCE);
@@ -361,7 +361,7 @@ namespace WheelchairBuilder
         case NodeTypeIds.LINEAR_ACTUATOR:
         case NodeTypeIds.LINEAR_ACTUATOR_LEFT:
         case NodeTypeIds.LINEAR_ACTUATOR_RIGHT:
-          if ((type & CalibrationTypes.HallSensor) > 0 || (type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 || ((type & CalibrationTypes.StrokeByActuator) > 0 && ((type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MeasuredLengthIsCalibrationPoint) > 0)) || ((type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 && ((type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MeasuredLengthIsCalibrationPoint) > 0)) || ((type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 && ((type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MeasuredLengthIsCalibrationPoint) > 0)) || ((type & CalibrationTypes.MeasuredLengthIsCalibrationPoint) > 0 && ((type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0)))
+          if ((type & CalibrationTypes.Hall) > 0 || (type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 || ((type & CalibrationTypes.StrokeByActuator) > 0 && ((type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MeasuredLengthAtCalibrationIsCalibrationPoint) > 0)) || ((type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 && ((type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MeasuredLengthAtCalibrationIsCalibrationPoint) > 0)) || ((type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0 && ((type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MeasuredLengthAtCalibrationIsCalibrationPoint) > 0)) || ((type & CalibrationTypes.MeasuredLengthAtCalibrationIsCalibrationPoint) > 0 && ((type & CalibrationTypes.StrokeByActuator) > 0 || (type & CalibrationTypes.MinimumPositionIsCalibrationPoint) > 0 || (type & CalibrationTypes.MaximumPositionIsCalibrationPoint) > 0)))
           {
             LogHandler.Log("The {0} calibration type is invalid: {1}", name, type);
             ShowMessage(TranslationKeys.IDS_INVALID_CALIBRATION_SEQUENCE);
@@ -381,7 +381,7 @@ namespace WheelchairBuilder
       WheelchairSystem.QuickWrite = false;
       _calibrationCancelled = false;
 
-      var form = new PermobilDialogResultForm(this, false, TranslationKeys.IDSQ_CALIBRATING.Translate(name), TranslationKeys.IDS_OK, TranslationKeys.IDS_OK, true, TranslationKeys.IDS_CANCEL);
+      var form = new LorvatixDialogResultForm(this, false, TranslationKeys.IDSQ_CALIBRATING.Translate(name), TranslationKeys.IDS_OK, TranslationKeys.IDS_OK, true, TranslationKeys.IDS_CANCEL);
       // Only a manual close of the dialog cancels. The flag is checked at the start of each
       // calibration step, so a step already running completes first.
       form.OnClosingAction = (manuallyClosed) =>
@@ -432,18 +432,18 @@ namespace WheelchairBuilder
         });
     }
 
-    private void Calibration_HandleHasHallSensor(PermobilDialogResultForm form, WheelchairNode node, CalibrationTypes type)
+    private void Calibration_HandleHasHallSensor(LorvatixDialogResultForm form, WheelchairNode node, CalibrationTypes type)
     {
       // On cancel, the node's column 6 cell turns red and the dialog is closed without running
       // further steps.
       if (_calibrationCancelled)
       {
-        InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Red);
+        InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Red);
         InvokeCloseAndDispose(form);
       }
       else
       {
-        if ((type & CalibrationTypes.HallSensor) == 0)
+        if ((type & CalibrationTypes.Hall) == 0)
         {
           Calibration_HandleStrokeByActuator(form, node, type);
           return;
@@ -533,11 +533,11 @@ namespace WheelchairBuilder
       }
     }
 
-    private void Calibration_HandleStrokeByActuator(PermobilDialogResultForm form, WheelchairNode node, CalibrationTypes type)
+    private void Calibration_HandleStrokeByActuator(LorvatixDialogResultForm form, WheelchairNode node, CalibrationTypes type)
     {
       if (_calibrationCancelled)
       {
-        InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Red);
+        InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Red);
         InvokeCloseAndDispose(form);
       }
       else
@@ -596,11 +596,11 @@ namespace WheelchairBuilder
       }
     }
 
-    private void Calibration_HandleMinimumPositionIsCalibrationPoint(PermobilDialogResultForm form, WheelchairNode node, CalibrationTypes type)
+    private void Calibration_HandleMinimumPositionIsCalibrationPoint(LorvatixDialogResultForm form, WheelchairNode node, CalibrationTypes type)
     {
       if (_calibrationCancelled)
       {
-        InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Red);
+        InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Red);
         InvokeCloseAndDispose(form);
       }
       else
@@ -631,11 +631,11 @@ namespace WheelchairBuilder
       }
     }
 
-    private void Calibration_HandleMaximumPositionIsCalibrationPoint(PermobilDialogResultForm form, WheelchairNode node, CalibrationTypes type)
+    private void Calibration_HandleMaximumPositionIsCalibrationPoint(LorvatixDialogResultForm form, WheelchairNode node, CalibrationTypes type)
     {
       if (_calibrationCancelled)
       {
-        InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Red);
+        InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Red);
         InvokeCloseAndDispose(form);
       }
       else

@@ -8,13 +8,13 @@ using System.Windows.Forms;
 
 namespace WheelchairBuilder
 {
-    public partial class MainForm : PermobilMainForm
+    public partial class MainForm : LorvatixMainForm
     {
-        private void Calibration_HandleMeasuredLengthAtCalibrationIsCalibrationPoint(PermobilDialogResultForm form, WheelchairNode node, CalibrationTypes type)
+        private void Calibration_HandleMeasuredLengthAtCalibrationIsCalibrationPoint(LorvatixDialogResultForm form, WheelchairNode node, CalibrationTypes type)
         {
             if (_calibrationCancelled)
             {
-                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Red);
+                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Red);
                 InvokeCloseAndDispose(form);
                 return;
             }
@@ -37,11 +37,11 @@ namespace WheelchairBuilder
             });
         }
 
-        private void Calibration_HandleVerifyStroke(PermobilDialogResultForm form, WheelchairNode node, CalibrationTypes type)
+        private void Calibration_HandleVerifyStroke(LorvatixDialogResultForm form, WheelchairNode node, CalibrationTypes type)
         {
             if (_calibrationCancelled)
             {
-                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Red);
+                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Red);
                 InvokeCloseAndDispose(form);
                 return;
             }
@@ -108,11 +108,11 @@ namespace WheelchairBuilder
         /// Both peak current limits are written with the same value before driving, so the actuator
         /// stops on the configured calibration current rather than on its normal limit.
         /// </summary>
-        private void Calibration_DriveNodeOutwards(PermobilDialogResultForm form, WheelchairNode node, ushort current, Action action = null, bool logHallSensor = false)
+        private void Calibration_DriveNodeOutwards(LorvatixDialogResultForm form, WheelchairNode node, ushort current, Action action = null, bool logHallSensor = false)
         {
             if (_calibrationCancelled)
             {
-                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Red);
+                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Red);
                 InvokeCloseAndDispose(form);
                 return;
             }
@@ -128,8 +128,8 @@ namespace WheelchairBuilder
                     {
                         _hallSensorA.Clear();
                         _hallSensorB.Clear();
-                        InvokeSetBackColor(_statusInfoControlCurrent.LabelValue, PermobilColors.Yellow);
-                        InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Yellow);
+                        InvokeSetBackColor(_statusInfoControlCurrent.LabelValue, LorvatixColors.Yellow);
+                        InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Yellow);
                         Calibration_DriveNodeOutwards(form, node, action, logHallSensor);
                     });
                 }, () => Calibration_Failed(form, node));
@@ -141,11 +141,11 @@ namespace WheelchairBuilder
         /// reports error bit 4, which this flow treats as the end-stop current limit, then hands
         /// over to stabilizing.
         /// </summary>
-        private void Calibration_DriveNodeOutwards(PermobilDialogResultForm form, WheelchairNode node, Action action = null, bool logHallSensor = false)
+        private void Calibration_DriveNodeOutwards(LorvatixDialogResultForm form, WheelchairNode node, Action action = null, bool logHallSensor = false)
         {
             if (_calibrationCancelled)
             {
-                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Red);
+                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Red);
                 InvokeCloseAndDispose(form);
                 return;
             }
@@ -191,7 +191,7 @@ namespace WheelchairBuilder
         /// Unlike the outward variant this one does not check _calibrationCancelled itself; the
         /// check happens in the current-limit clearing and step methods it calls.
         /// </summary>
-        private void Calibration_DriveNodeInwards(PermobilDialogResultForm form, WheelchairNode node, ushort current, Action action = null)
+        private void Calibration_DriveNodeInwards(LorvatixDialogResultForm form, WheelchairNode node, ushort current, Action action = null)
         {
             LogHandler.Log("Moving inwards");
             ConnectionHandler.RnetCommunicationHandler.WriteParameter2Bytes((SystemId)node.SystemId, (byte)_idMaxAverageCurrentPeakIn, current, () =>
@@ -202,8 +202,8 @@ namespace WheelchairBuilder
                     // inward drive.
                     Calibration_ClearCurrentLimit(form, node, -2, () =>
                     {
-                        InvokeSetBackColor(_statusInfoControlCurrent.LabelValue, PermobilColors.Yellow);
-                        InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Yellow);
+                        InvokeSetBackColor(_statusInfoControlCurrent.LabelValue, LorvatixColors.Yellow);
+                        InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Yellow);
                         Calibration_DriveNodeInwards(form, node, action);
                     });
                 }, () => Calibration_Failed(form, node));
@@ -213,11 +213,11 @@ namespace WheelchairBuilder
         /// <summary>
         /// Mirrors the outward step loop with speed -100 and without hall sensor logging.
         /// </summary>
-        private void Calibration_DriveNodeInwards(PermobilDialogResultForm form, WheelchairNode node, Action action = null)
+        private void Calibration_DriveNodeInwards(LorvatixDialogResultForm form, WheelchairNode node, Action action = null)
         {
             if (_calibrationCancelled)
             {
-                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Red);
+                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Red);
                 InvokeCloseAndDispose(form);
                 return;
             }
@@ -247,11 +247,11 @@ namespace WheelchairBuilder
         /// so a node at one end stop backs away from it; this repeats until a read shows the bit
         /// clear.
         /// </summary>
-        private void Calibration_ClearCurrentLimit(PermobilDialogResultForm form, WheelchairNode node, int speed, Action action = null)
+        private void Calibration_ClearCurrentLimit(LorvatixDialogResultForm form, WheelchairNode node, int speed, Action action = null)
         {
             if (_calibrationCancelled)
             {
-                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Red);
+                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Red);
                 InvokeCloseAndDispose(form);
                 return;
             }
@@ -279,11 +279,11 @@ namespace WheelchairBuilder
             }, () => Calibration_Failed(form, node));
         }
 
-        private void Calibration_StabilizePosition(PermobilDialogResultForm form, WheelchairNode node, Action action = null, int counter = 0)
+        private void Calibration_StabilizePosition(LorvatixDialogResultForm form, WheelchairNode node, Action action = null, int counter = 0)
         {
             if (_calibrationCancelled)
             {
-                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Red);
+                InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Red);
                 InvokeCloseAndDispose(form);
                 return;
             }
@@ -339,10 +339,10 @@ namespace WheelchairBuilder
         /// After success the system is reset and verified again so the new calibration values are
         /// read back.
         /// </summary>
-        private void Calibration_Succeeded(PermobilDialogResultForm form, WheelchairNode node)
+        private void Calibration_Succeeded(LorvatixDialogResultForm form, WheelchairNode node)
         {
             LogHandler.Log("Calibrated");
-            InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Green);
+            InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Green);
             InvokeCloseAndDispose(form);
             Reset(false, true, () => Verify_ButtonClick(true));
         }
@@ -351,9 +351,9 @@ namespace WheelchairBuilder
 		/// The failure path leaves the dialog open to show the error message and does not leave
 		/// configuration mode.
 		/// </summary>
-		private void Calibration_Failed(PermobilDialogResultForm form, WheelchairNode node)
+		private void Calibration_Failed(LorvatixDialogResultForm form, WheelchairNode node)
         {
-            InvokeSetBackColor(_statusTableNodes[6, node.SystemId], PermobilColors.Red);
+            InvokeSetBackColor(_statusTableNodes[6, node.SystemId], LorvatixColors.Red);
             ShowMessage(form, TranslationKeys.AnErrorHasOccurred);
         }
 
@@ -382,7 +382,7 @@ namespace WheelchairBuilder
             {
                 return;
             }
-            var form = new PermobilDialogResultForm(this, false, TranslationKeys.Editing.Translate());
+            var form = new LorvatixDialogResultForm(this, false, TranslationKeys.Editing.Translate());
             ExecuteActionWhenFormIsShown(form, () =>
             {
                 var nodeTypeId = EnvironmentHandler.GlobalSettings.GetNodeTypeId(nodeType);
@@ -429,7 +429,7 @@ namespace WheelchairBuilder
             });
         }
 
-        private void FunctionNode_ChangeFunctionAndNode(PermobilDialogResultForm form, WheelchairFunctionAndNode newWheelchairFunctionAndNode, WheelchairNode originalNode, uint functionId, uint nodeTypeId, uint functionNodeIndex, uint actuatorType)
+        private void FunctionNode_ChangeFunctionAndNode(LorvatixDialogResultForm form, WheelchairFunctionAndNode newWheelchairFunctionAndNode, WheelchairNode originalNode, uint functionId, uint nodeTypeId, uint functionNodeIndex, uint actuatorType)
         {
             // The waiting dialog is closed before the modal function editor opens so both are
             // never shown at once.
@@ -439,7 +439,7 @@ namespace WheelchairBuilder
                 LogHandler.Log("Cancelled");
                 return;
             }
-            var form2 = new PermobilDialogResultForm(this, false, TranslationKeys.Editing.Translate());
+            var form2 = new LorvatixDialogResultForm(this, false, TranslationKeys.Editing.Translate());
             ExecuteActionWhenFormIsShown(form2, () =>
             {
                 WheelchairSystem.QuickWrite = false;

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using MiriRio;
-using MiriRio.DialogResults;
+using static MiriRio.DialogResults;
 
 namespace WheelchairBuilder
 {
@@ -25,7 +25,7 @@ namespace WheelchairBuilder
 				return;
 			}
 
-			LorvatixDialogResultForm updateNodeForm = new LorvatixDialogResultForm(this, false, TranslationKeys.Programming.Translate(), TranslationKeys.PleaseWait, TranslationKeys.PleaseWait, false, TranslationKeys.Building);
+			LorvatixDialogResultForm updateNodeForm = new LorvatixDialogResultForm(this, false, TranslationKeys.Programming.Translate(), TranslationKeys.Progress_PleaseWait, TranslationKeys.Progress_PleaseWait, false, TranslationKeys.Building);
 
 			ExecuteActionWhenFormIsShown(updateNodeForm, delegate
 			{
@@ -114,7 +114,7 @@ namespace WheelchairBuilder
 			// QuickWrite is cleared before the progress form starts the flash, which keeps it
 			// consistent with the other write paths.
 			WheelchairSystem.QuickWrite = false;
-			ExecuteActionWhenFormIsShown(_progressFormForProgramming = new LorvatixProgressForm(this, false, TranslationKeys.ProgrammingMaster, false, TranslationKeys.Building), () => new HexHandler().ProgramMaster(file.Key, UpdateProgrammingProcess, FinishProgrammingProcess));
+			ExecuteActionWhenFormIsShown(_progressFormForProgramming = new LorvatixProgressForm(this, false, TranslationKeys.Progress_ProgrammingMaster, false, TranslationKeys.Building), () => new HexHandler().ProgramMaster(file.Key, UpdateProgrammingProcess, FinishProgrammingProcess));
 		}
 
 		private void Firmware_MasterModel_LabelClick()
@@ -173,7 +173,7 @@ namespace WheelchairBuilder
 
 			WheelchairSystem.QuickWrite = false;
 
-			ExecuteActionWhenFormIsShown(_progressFormForProgramming = new LorvatixProgressForm(this, false, TranslationKeys.ProgrammingMasterModel, false, TranslationKeys.Building), () => new ModelHandler().ProgramMaster(file, UpdateProgrammingProcess, FinishProgrammingProcess));
+			ExecuteActionWhenFormIsShown(_progressFormForProgramming = new LorvatixProgressForm(this, false, TranslationKeys.Progress_ProgrammingMasterModel, false, TranslationKeys.Building), () => new ModelHandler().ProgramMaster(file, UpdateProgrammingProcess, FinishProgrammingProcess));
 		}
 
 		private void Firmware_MasterUi_LabelClick()
@@ -229,7 +229,7 @@ namespace WheelchairBuilder
 
 			WheelchairSystem.QuickWrite = false;
 
-			ExecuteActionWhenFormIsShown(_progressFormForProgramming = new LorvatixProgressForm(this, false, TranslationKeys.ProgrammingMasterUi, false, TranslationKeys.Building), () => new UserInterfaceHandler().ProgramMaster(file, UpdateProgrammingProcess, FinishProgrammingProcess));
+			ExecuteActionWhenFormIsShown(_progressFormForProgramming = new LorvatixProgressForm(this, false, TranslationKeys.Progress_ProgrammingMasterUi, false, TranslationKeys.Building), () => new UserInterfaceHandler().ProgramMaster(file, UpdateProgrammingProcess, FinishProgrammingProcess));
 		}
 
 		private void Firmware_Node_LabelClick(int systemId)
@@ -392,7 +392,7 @@ namespace WheelchairBuilder
 				return;
 			}
 
-			LorvatixDialogResultForm programSerialNumberForm = new LorvatixDialogResultForm(this, false, TranslationKeys.Programming.Translate(), TranslationKeys.PleaseWait, TranslationKeys.PleaseWait, false, TranslationKeys.Building);
+			LorvatixDialogResultForm programSerialNumberForm = new LorvatixDialogResultForm(this, false, TranslationKeys.Programming.Translate(), TranslationKeys.Progress_PleaseWait, TranslationKeys.Progress_PleaseWait, false, TranslationKeys.Building);
 
 			ExecuteActionWhenFormIsShown(programSerialNumberForm, delegate
 			{
@@ -444,7 +444,7 @@ namespace WheelchairBuilder
 				return;
 			}
 
-			LorvatixDialogResultForm programSerialNumberForm = new LorvatixDialogResultForm(this, false, TranslationKeys.Programming.Translate(), TranslationKeys.PleaseWait, TranslationKeys.PleaseWait, false, TranslationKeys.Building);
+			LorvatixDialogResultForm programSerialNumberForm = new LorvatixDialogResultForm(this, false, TranslationKeys.Programming.Translate(), TranslationKeys.Progress_PleaseWait, TranslationKeys.Progress_PleaseWait, false, TranslationKeys.Building);
 
 			ExecuteActionWhenFormIsShown(programSerialNumberForm, delegate
 			{
@@ -453,7 +453,7 @@ namespace WheelchairBuilder
 					ConnectionHandler.RnetCommunicationHandler.WriteMasterSerialNumber(input.Value, delegate
 					{
 						LogHandler.Log("New serial number: {0}", input.Value);
-						InvokeSetText(_startInfoControlMastertSerialNumber.LabelValue, input.Value);
+						InvokeSetText(_startInfoControlMasterSerialNumber.LabelValue, input.Value);
 						ConnectionHandler.RnetCommunicationHandler.WriteConfigurationMode(false, () => InvokeCloseAndDispose(programSerialNumberForm));
 					}, delegate (bool dongleNotConnected)
 					{
@@ -501,7 +501,7 @@ namespace WheelchairBuilder
 				return;
 			}
 
-			LorvatixDialogResultForm programSerialNumberForm = new LorvatixDialogResultForm(this, false, TranslationKeys.Programming.Translate(), TranslationKeys.PleaseWait, TranslationKeys.PleaseWait, false, TranslationKeys.Building);
+			LorvatixDialogResultForm programSerialNumberForm = new LorvatixDialogResultForm(this, false, TranslationKeys.Programming.Translate(), TranslationKeys.Progress_PleaseWait, TranslationKeys.Progress_PleaseWait, false, TranslationKeys.Building);
 
 			ExecuteActionWhenFormIsShown(programSerialNumberForm, delegate
 			{
@@ -542,7 +542,7 @@ namespace WheelchairBuilder
 					}
 
 					_readLiveValueState = ReadLiveValuesStates.ReadingStatus;
-					InvokeSetTextAndToolTip(_statusButtonReadLiveValues, TranslationKeys.Stop, TranslationKeys.ReadingLiveValues);
+					InvokeSetTextAndToolTip(_statusButtonReadLiveValues, TranslationKeys.Actions_Stop, TranslationKeys.ReadingLiveValues);
 
 					Action<string> stopAction = delegate (string message)
 					{

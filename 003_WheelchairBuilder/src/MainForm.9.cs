@@ -484,7 +484,7 @@ namespace WheelchairBuilder
             {
                 InvokeSetTextAndBackColor(_statusInfoControlSerialNumber.LabelValue, LorvatixColors.Red, serialNumber.ToString());
                 var input = new DialogResults.Generic<long>(0);
-                var dialogResult = InvokeShowDialog(new LorvatixNumericInputForm(this, new List<string> { TranslationKeys.SerialNumber.Translate(), TranslationKeys.Manual.Translate() }, input, EnvironmentHandler.RunningOnDevelopmentPc));
+                var dialogResult = InvokeShowDialog(new LorvatixNumericInputForm(this, new List<string> { TranslationKeys.Labels_SerialNumber.Translate(), TranslationKeys.Manual.Translate() }, input, EnvironmentHandler.RunningOnDevelopmentPc));
                 if (dialogResult == DialogResult.OK)
                 {
                     var newSerialNumber = (uint)input.Value;

@@ -6,7 +6,7 @@ using MiriRio;
 
 namespace WheelchairBuilder
 {
-    public partial class MainForm : PermobilMainForm
+    public partial class MainForm : LorvatixMainForm
     {
         private void Status_InitializePanel()
         {
@@ -18,15 +18,15 @@ namespace WheelchairBuilder
             // Integer division discards the remainder.
             var buttonWidth = (_panelOfTabButtonStatus.Width - (columns + 1) * spacing) / columns;
 
-            _panelOfTabButtonStatus.Controls.Add(_statusButtonVerifySystem = new PermobilButton(ToolTip, spacing, spacing, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.BUTTON__VERIFY_SYSTEM, TranslationKeys.TOOLTIP__VERIFY_SYSTEM), args => Verify_ButtonClick(true), true, false));
-            _panelOfTabButtonStatus.Controls.Add(_statusButtonUpdateSystem = new PermobilButton(ToolTip, _statusButtonVerifySystem.Right + spacing, spacing, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.BUTTON__UPDATE_SYSTEM, TranslationKeys.TOOLTIP__UPDATE_SYSTEM), args => Update_ButtonClick(), true, false));
-            _panelOfTabButtonStatus.Controls.Add(_statusButtonReadLiveValues = new PermobilButton(ToolTip, _statusButtonUpdateSystem.Right + spacing, spacing, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.BUTTON__READ_LIVE_VALUES, TranslationKeys.TOOLTIP__READ_LIVE_VALUES), args => ReadLiveStatus_ButtonClick(), true, false));
-            _panelOfTabButtonStatus.Controls.Add(_statusButtonBackupSystem = new PermobilButton(ToolTip, _statusButtonReadLiveValues.Right + spacing, spacing, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.BUTTON__BACKUP_SYSTEM, TranslationKeys.TOOLTIP__BACKUP_SYSTEM), args => BackupSystem_ButtonClick(), true, false));
+            _panelOfTabButtonStatus.Controls.Add(_statusButtonVerifySystem = new LorvatixButton(ToolTip, spacing, spacing, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.Actions_VerifySystem, TranslationKeys.Actions_VerifySystem), args => Verify_ButtonClick(true), true, false));
+            _panelOfTabButtonStatus.Controls.Add(_statusButtonUpdateSystem = new LorvatixButton(ToolTip, _statusButtonVerifySystem.Right + spacing, spacing, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.Actions_UpdateSystem, TranslationKeys.Actions_UpdateSystem), args => Update_ButtonClick(), true, false));
+            _panelOfTabButtonStatus.Controls.Add(_statusButtonReadLiveValues = new LorvatixButton(ToolTip, _statusButtonUpdateSystem.Right + spacing, spacing, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.BUTTON__READ_LIVE_VALUES, TranslationKeys.TOOLTIP__READ_LIVE_VALUES), args => ReadLiveStatus_ButtonClick(), true, false));
+            _panelOfTabButtonStatus.Controls.Add(_statusButtonBackupSystem = new LorvatixButton(ToolTip, _statusButtonReadLiveValues.Right + spacing, spacing, buttonWidth, Fonts.ButtonRegular, new TranslationObject(TranslationKeys.Actions_BackupSystem, TranslationKeys.Actions_BackupSystem), args => BackupSystem_ButtonClick(), true, false));
 
             // The write-settings checkbox uses the same column as the backup button, and both
             // start at ReadLiveValues.Right + spacing. It is centred vertically against the button
             // row using the regular font height.
-            _panelOfTabButtonStatus.Controls.Add(_statusCheckBoxWriteSettings = new PermobilCheckBox(ToolTip, _statusButtonReadLiveValues.Right + spacing, _statusButtonReadLiveValues.Top + (_statusButtonReadLiveValues.Height - Fonts.Regular.Height) / 2, buttonWidth, Fonts.Regular, new TranslationObject(TranslationKeys.CHECKBOX__WRITE_SETTINGS, TranslationKeys.TOOLTIP__WRITE_SETTINGS), false, true, true));
+            _panelOfTabButtonStatus.Controls.Add(_statusCheckBoxWriteSettings = new LorvatixCheckBox(ToolTip, _statusButtonReadLiveValues.Right + spacing, _statusButtonReadLiveValues.Top + (_statusButtonReadLiveValues.Height - Fonts.Regular.Height) / 2, buttonWidth, Fonts.Regular, new TranslationObject(TranslationKeys.CheckBoxes_WriteSettings, TranslationKeys.CheckBoxes_WriteSettings), false, true, true));
             // The location is set again after the checkbox exists, because its real width is only
             // known then. This centres it horizontally inside the button-width column.
             _statusCheckBoxWriteSettings.Location = new Point(_statusButtonReadLiveValues.Right + spacing + (buttonWidth - _statusCheckBoxWriteSettings.Width) / 2, _statusButtonReadLiveValues.Top + (_statusButtonReadLiveValues.Height - Fonts.Regular.Height) / 2);
@@ -40,25 +40,25 @@ namespace WheelchairBuilder
             var infoColumns = 2;
             // The starting X centres two columns of name + value pairs. The Y set here is
             // temporary and is replaced once the table height is known.
-            _panelOfTabButtonStatus.Controls.Add(_statusInfoControlGroupMaster = new PermobilInfoControlGroup(ToolTip, (_panelOfTabButtonStatus.Width - infoColumns * (infoWidth + valueWidth)) / 2, _statusButtonVerifySystem.Bottom + 20, infoWidth, valueWidth, TranslationKeys.TABLE__MASTER,
-            new List<PermobilInfoControl>
+            _panelOfTabButtonStatus.Controls.Add(_statusInfoControlGroupMaster = new LorvatixInfoControlGroup(ToolTip, (_panelOfTabButtonStatus.Width - infoColumns * (infoWidth + valueWidth)) / 2, _statusButtonVerifySystem.Bottom + 20, infoWidth, valueWidth, TranslationKeys.TABLE__MASTER,
+            new List<LorvatixInfoControl>
             {
-                _statusInfoControlSeatType = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__SEAT_TYPE),
-                _statusInfoControlChassisType = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__CHASSIS_TYPE),
-                _statusInfoControlSerialNumber = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__SERIAL_NUMBER,SerialNumber_Master_LabelClick),
-                _statusInfoControlFirmware = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__FIRMWARE,Firmware_Master_LabelClick),
-                _statusInfoControlModelRevision = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__MODEL_REVISION,Firmware_MasterModel_LabelClick),
-                _statusInfoControlUiRevision = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__UI_REVISION,Firmware_MasterUi_LabelClick),
-                _statusInfoControlUribFirmware = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__URIB_FIRMWARE),
-                _statusInfoControlSystemStatus = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__SYSTEM_STATUS),
-                _statusInfoControlCurrent = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__CURRENT),
-                _statusInfoControlVoltage = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__VOLTAGE),
-                _statusInfoControlCharging = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__CHARGING),
-                _statusInfoControlBrakeRelease = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__BRAKE_RELEASE),
-                _statusInfoControlInhibitOut = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__INHIBIT_OUT),
-                _statusInfoControlLight = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__LIGHT),
-                _statusInfoControlRightIndicator = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__RIGHT_INDICATOR),
-                _statusInfoControlLeftIndicator = new PermobilInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__LEFT_INDICATOR),
+                (_statusInfoControlSeatType = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.Labels_SeatType)),
+                (_statusInfoControlChassisType = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.Labels_ChassisType)),
+                (_statusInfoControlSerialNumber = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.Labels_SerialNumber,SerialNumber_Master_LabelClick)),
+                (_statusInfoControlFirmware = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__FIRMWARE,Firmware_Master_LabelClick)),
+                (_statusInfoControlModelRevision = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.Labels_ModelRevision,Firmware_MasterModel_LabelClick)),
+                (_statusInfoControlUiRevision = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.Labels_UiRevision,Firmware_MasterUi_LabelClick)),
+                (_statusInfoControlUribFirmware = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__URIB_FIRMWARE)),
+                (_statusInfoControlSystemStatus = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.Labels_SystemStatus)),
+                (_statusInfoControlCurrent = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__CURRENT)),
+                (_statusInfoControlVoltage = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__VOLTAGE)),
+                (_statusInfoControlCharging = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.Labels_Charging)),
+                (_statusInfoControlBrakeRelease = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.Labels_BrakeRelease)),
+                (_statusInfoControlInhibitOut = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.Labels_InhibitOut)),
+                (_statusInfoControlLight = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__LIGHT)),
+                (_statusInfoControlRightIndicator = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.Labels_RightIndicator)),
+                (_statusInfoControlLeftIndicator = new LorvatixInfoControl(ToolTip, 0, 0, infoWidth, valueWidth, TranslationKeys.Labels_LeftIndicator)),
             }, infoColumns));
             #endregion
 
@@ -67,22 +67,22 @@ namespace WheelchairBuilder
             // click-wiring loop below, so both stay in step.
             const int systemsMaster = 15;
 
-            var statusTableLabelsMaster = new List<PermobilLabel>
+            var statusTableLabelsMaster = new List<LorvatixLabel>
             {
-                new PermobilLabel(ToolTip, 0, 0, 30 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NR)),
-                new PermobilLabel(ToolTip, 0, 0, 150 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NODE)),
-                new PermobilLabel(ToolTip, 0, 0, 175 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__FUNCTION)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__SERIAL_NUMBER)),
-                new PermobilLabel(ToolTip, 0, 0, 110 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__FIRMWARE)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__STATE)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__POSITION)),
-                new PermobilLabel(ToolTip, 0, 0, 200 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__ERROR_CODE))
+                new LorvatixLabel(ToolTip, 0, 0, 30 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NR)),
+                new LorvatixLabel(ToolTip, 0, 0, 150 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NODE)),
+                new LorvatixLabel(ToolTip, 0, 0, 175 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__FUNCTION)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.Labels_SerialNumber)),
+                new LorvatixLabel(ToolTip, 0, 0, 110 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__FIRMWARE)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__STATE)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__POSITION)),
+                new LorvatixLabel(ToolTip, 0, 0, 200 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.Labels_ErrorCode))
             };
 
             // The total table width adds 1 pixel per column for a separator and drops the last
             // one. For example, three columns of 100 give 3 × 101 − 1 = 302. Half of what is left
             // is used as the left margin.
-            _panelOfTabButtonStatus.Controls.Add(_statusTableNodes = new PermobilTable(ToolTip, (_panelOfTabButtonStatus.Width - (statusTableLabelsMaster.Sum(c => c.Width + 1) - 1)) / 2, _statusInfoControlGroupMaster.Bottom + 20, TranslationKeys.TABLE__MASTER_STATUS, Fonts.Bold, Fonts.Regular, systemsMaster, statusTableLabelsMaster));
+            _panelOfTabButtonStatus.Controls.Add(_statusTableNodes = new LorvatixTable(ToolTip, (_panelOfTabButtonStatus.Width - (statusTableLabelsMaster.Sum(c => c.Width + 1) - 1)) / 2, _statusInfoControlGroupMaster.Bottom + 20, TranslationKeys.TABLE__MASTER_STATUS, Fonts.Bold, Fonts.Regular, systemsMaster, statusTableLabelsMaster));
             // The vertical space left under the buttons is split into three equal gaps: above the
             // info group, between the group and the table, and below the table. Both controls are
             // first placed roughly so their heights are known, and this line then moves them. The
@@ -120,7 +120,7 @@ namespace WheelchairBuilder
             // The seat-controller tab area fills the panel under the button row, with a margin of
             // spacing on the left, right and bottom. It overlaps the main-unit group and node
             // table, which take the same area.
-            _statusTabControlPanelIcs4 = new PermobilPanel
+            _statusTabControlPanelIcs4 = new LorvatixPanel
             {
                 Location = new Point(spacing, _statusButtonVerifySystem.Bottom + spacing),
                 Size = new Size(_panelOfTabButtonStatus.Width - 2 * spacing, _panelOfTabButtonStatus.Height - _statusButtonVerifySystem.Height - 3 * spacing),
@@ -129,25 +129,25 @@ namespace WheelchairBuilder
             _panelOfTabButtonStatus.Controls.Add(_statusTabControlPanelIcs4);
             // The tab control takes the panel as its host. The tab buttons are then added one by
             // one, and their order here is the order of the tabs.
-            _statusTabControlIcs4 = new PermobilTabControl(_statusTabControlPanelIcs4);
+            _statusTabControlIcs4 = new LorvatixTabControl(_statusTabControlPanelIcs4);
 
-            _statusPanelIcs4SystemConfiguration = new PermobilPanel();
+            _statusPanelIcs4SystemConfiguration = new LorvatixPanel();
             // Long tab titles are trimmed. ForceToolTip keeps the full text available on hover.
-            _statusTabButtonIcs4SystemConfiguration = new PermobilTabButton(ToolTip, _statusPanelIcs4SystemConfiguration, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TAB__SYSTEM_CONFIGURATION) { ForceToolTip = true }, true, false) { TrimText = true };
+            _statusTabButtonIcs4SystemConfiguration = new LorvatixTabButton(ToolTip, _statusPanelIcs4SystemConfiguration, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TabButtons_SystemConfiguration) { ForceToolTip = true }, true, false) { TrimText = true };
             InvokeAddTabButton(_statusTabControlIcs4, _statusTabButtonIcs4SystemConfiguration);
 
             // The status tabs use scroll panels because their tables can be taller than the
             // visible area.
-            _statusPanelIcs4SeatStatus = new PermobilScrollPanel();
-            _statusTabButtonIcs4SeatStatus = new PermobilTabButton(ToolTip, _statusPanelIcs4SeatStatus, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TAB__SEAT_STATUS) { ForceToolTip = true }, true, false) { TrimText = true };
+            _statusPanelIcs4SeatStatus = new LorvatixScrollPanel();
+            _statusTabButtonIcs4SeatStatus = new LorvatixTabButton(ToolTip, _statusPanelIcs4SeatStatus, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TabButtons_SeatStatus) { ForceToolTip = true }, true, false) { TrimText = true };
             InvokeAddTabButton(_statusTabControlIcs4, _statusTabButtonIcs4SeatStatus);
 
-            _statusPanelIcs4LinStatus = new PermobilScrollPanel();
-            _statusTabButtonIcs4LinStatus = new PermobilTabButton(ToolTip, _statusPanelIcs4LinStatus, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TAB__LIN_DEVICE_STATUS) { ForceToolTip = true }, true, false) { TrimText = true };
+            _statusPanelIcs4LinStatus = new LorvatixScrollPanel();
+            _statusTabButtonIcs4LinStatus = new LorvatixTabButton(ToolTip, _statusPanelIcs4LinStatus, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TAB__LIN_DEVICE_STATUS) { ForceToolTip = true }, true, false) { TrimText = true };
             InvokeAddTabButton(_statusTabControlIcs4, _statusTabButtonIcs4LinStatus);
 
-            _statusPanelIcs4LinConfiguration = new PermobilScrollPanel();
-            _statusTabButtonIcs4LinConfiguration = new PermobilTabButton(ToolTip, _statusPanelIcs4LinConfiguration, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TAB__LIN_DEVICE_CONFIGURATION) { ForceToolTip = true }, true, false) { TrimText = true };
+            _statusPanelIcs4LinConfiguration = new LorvatixScrollPanel();
+            _statusTabButtonIcs4LinConfiguration = new LorvatixTabButton(ToolTip, _statusPanelIcs4LinConfiguration, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TAB__LIN_DEVICE_CONFIGURATION) { ForceToolTip = true }, true, false) { TrimText = true };
             InvokeAddTabButton(_statusTabControlIcs4, _statusTabButtonIcs4LinConfiguration);
 
             #region System Configuration
@@ -155,29 +155,29 @@ namespace WheelchairBuilder
 
             // The X and Y given here are placeholders. The group is moved below once the
             // error-code table height is known.
-            _statusPanelIcs4SystemConfiguration.Controls.Add(_statusInfoControlGroupIcs4SystemStatus = new PermobilInfoControlGroup(ToolTip, (_statusPanelIcs4SystemConfiguration.Width - infoColumnsConfiguration * (infoWidth + valueWidth)) / 2, 20, infoWidth, valueWidth, TranslationKeys.LABEL__SYSTEM_STATUS,
-                new List<PermobilInfoControl>
+            _statusPanelIcs4SystemConfiguration.Controls.Add(_statusInfoControlGroupIcs4SystemStatus = new LorvatixInfoControlGroup(ToolTip, (_statusPanelIcs4SystemConfiguration.Width - infoColumnsConfiguration * (infoWidth + valueWidth)) / 2, 20, infoWidth, valueWidth, TranslationKeys.Labels_SystemStatus,
+                new List<LorvatixInfoControl>
                 {
-                    _statusInfoControlIcs4DongleConnected = new PermobilInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__DONGLE_CONNECTED),
-                    _statusInfoControlIcs4SerialNumber = new PermobilInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__SERIAL_NUMBER),
-                    _statusInfoControlIcs4OrganisationId = new PermobilInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__ORG_ID),
-                    _statusInfoControlIcs4ProductId = new PermobilInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__PRODUCT_ID),
-                    _statusInfoControlIcs4CommandProtocolVersion = new PermobilInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__COMMAND_PROTOCOL_VERSION),
-                    _statusInfoControlIcs4FirmwareVersion = new PermobilInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__FIRMWARE,Ics4_FirmwareVersion_labelClick),
-                    _statusInfoControlIcs4SeatPluginVersion = new PermobilInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__SEAT_PLUGIN_VERSION,Ics4_SeatPluginVersion_labelClick),
-                    _statusInfoControlIcs4SeatPluginType = new PermobilInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__SEAT_PLUGIN_TYPE),
-                    _statusInfoControlIcs4FirmwareFile = new PermobilInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__FIRMWARE_FILE,Ics4_FirmwareFile_labelClick),
-                    _statusInfoControlIcs4PlugAndPlayFile = new PermobilInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__PLUG_AND_PLAY_FILE,Ics4_PlugAndPlayFile_LabelClick)
+                    (_statusInfoControlIcs4DongleConnected = new LorvatixInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.Labels_DongleConnected)),
+                    (_statusInfoControlIcs4SerialNumber = new LorvatixInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.Labels_SerialNumber)),
+                    (_statusInfoControlIcs4OrganisationId = new LorvatixInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__ORG_ID)),
+                    (_statusInfoControlIcs4ProductId = new LorvatixInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.Labels_ProductId)),
+                    (_statusInfoControlIcs4CommandProtocolVersion = new LorvatixInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.Labels_CommandProtocolVersion)),
+                    (_statusInfoControlIcs4FirmwareVersion = new LorvatixInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.LABEL__FIRMWARE,Ics4_FirmwareVersion_labelClick)),
+                    (_statusInfoControlIcs4SeatPluginVersion = new LorvatixInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.Labels_SeatPluginVersion,Ics4_SeatPluginVersion_labelClick)),
+                    (_statusInfoControlIcs4SeatPluginType = new LorvatixInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.Labels_SeatPluginType)),
+                    (_statusInfoControlIcs4FirmwareFile = new LorvatixInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.Labels_FirmwareFile,Ics4_FirmwareFile_labelClick)),
+                    (_statusInfoControlIcs4PlugAndPlayFile = new LorvatixInfoControl(ToolTip,0, 0, infoWidth, valueWidth, TranslationKeys.Labels_PlugAndPlayFile,Ics4_PlugAndPlayFile_LabelClick))
                 }, infoColumnsConfiguration));
 
-            var statusTableLabelsIcs4Config = new List<PermobilLabel>
+            var statusTableLabelsIcs4Config = new List<LorvatixLabel>
             {
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__FIELD_NR)),
-                new PermobilLabel(ToolTip, 0, 0, 500 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__DESCRIPTION)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__CODE)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__FIELD_NR)),
+                new LorvatixLabel(ToolTip, 0, 0, 500 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__DESCRIPTION)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__CODE)),
             };
 
-            _statusPanelIcs4SystemConfiguration.Controls.Add(_statusTableErrorCodes = new PermobilTable(ToolTip, (_statusPanelIcs4SystemConfiguration.Width - (statusTableLabelsIcs4Config.Sum(c => c.Width + 1) - 1)) / 2, _statusInfoControlGroupIcs4SystemStatus.Bottom + spacing, TranslationKeys.TABLE__ERROR_CODES, Fonts.Bold, Fonts.Regular, 10, statusTableLabelsIcs4Config));
+            _statusPanelIcs4SystemConfiguration.Controls.Add(_statusTableErrorCodes = new LorvatixTable(ToolTip, (_statusPanelIcs4SystemConfiguration.Width - (statusTableLabelsIcs4Config.Sum(c => c.Width + 1) - 1)) / 2, _statusInfoControlGroupIcs4SystemStatus.Bottom + spacing, TranslationKeys.Labels_ErrorCodes, Fonts.Bold, Fonts.Regular, 10, statusTableLabelsIcs4Config));
             // This is the same three-gap vertical spread as the main-unit screen, inside the
             // configuration tab.
             var spaceIcs4 = (_statusPanelIcs4SystemConfiguration.Height - _statusInfoControlGroupIcs4SystemStatus.Height - _statusTableErrorCodes.Height) / 3;
@@ -187,42 +187,42 @@ namespace WheelchairBuilder
             #endregion
 
             #region Seat Status
-            var statusTableLabelsSeatStatus = new List<PermobilLabel>
+            var statusTableLabelsSeatStatus = new List<LorvatixLabel>
             {
-                new PermobilLabel(ToolTip, 0, 0, 30 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NR)),
-                new PermobilLabel(ToolTip, 0, 0, 150 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NAME)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__ERROR_CODE)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__POSITION)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__CHARGE)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__CURRENT)),
-                new PermobilLabel(ToolTip, 0, 0, 125 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__TEMPERATURE)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__OUTPUT)),
-                new PermobilLabel(ToolTip, 0, 0, 125 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__VOLTAGE))
+                new LorvatixLabel(ToolTip, 0, 0, 30 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NR)),
+                new LorvatixLabel(ToolTip, 0, 0, 150 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.Name)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.Labels_ErrorCode)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__POSITION)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__CHARGE)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__CURRENT)),
+                new LorvatixLabel(ToolTip, 0, 0, 125 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__TEMPERATURE)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__OUTPUT)),
+                new LorvatixLabel(ToolTip, 0, 0, 125 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__VOLTAGE))
             };
             // The seat status table is created with 39 rows, so the scroll panel is expected to
             // scroll it. It stays at the spacing offset from the top and is not repositioned.
-            _statusPanelIcs4SeatStatus.Controls.Add(_statusTableSeatStatus = new PermobilTable(ToolTip, (_statusPanelIcs4SeatStatus.Width - (statusTableLabelsSeatStatus.Sum(c => c.Width + 1) - 1)) / 2, spacing, TranslationKeys.TABLE__SEAT_STATUS, Fonts.Bold, Fonts.Regular, 39, statusTableLabelsSeatStatus));
+            _statusPanelIcs4SeatStatus.Controls.Add(_statusTableSeatStatus = new LorvatixTable(ToolTip, (_statusPanelIcs4SeatStatus.Width - (statusTableLabelsSeatStatus.Sum(c => c.Width + 1) - 1)) / 2, spacing, TranslationKeys.TabButtons_SeatStatus, Fonts.Bold, Fonts.Regular, 39, statusTableLabelsSeatStatus));
             #endregion
 
             #region LIN devices status
-            var statusTableLabelsIcs4LinActuators = new List<PermobilLabel>
+            var statusTableLabelsIcs4LinActuators = new List<LorvatixLabel>
             {
-                new PermobilLabel(ToolTip, 0, 0, 50 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NR)),
-                new PermobilLabel(ToolTip, 0, 0, 200 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__POSITION)),
-                new PermobilLabel(ToolTip, 0, 0, 200 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__ERROR_CODE)),
+                new LorvatixLabel(ToolTip, 0, 0, 50 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NR)),
+                new LorvatixLabel(ToolTip, 0, 0, 200 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__POSITION)),
+                new LorvatixLabel(ToolTip, 0, 0, 200 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.Labels_ErrorCode)),
             };
             // The actuator table has 16 rows and the switchbox table has 4 rows. Both are placed
             // side by side below.
-            _statusPanelIcs4LinStatus.Controls.Add(_statusTableActuators = new PermobilTable(ToolTip, (_statusPanelIcs4LinStatus.Width - (statusTableLabelsIcs4LinActuators.Sum(c => c.Width + 1) - 1)) / 2, spacing, TranslationKeys.TABLE__ACTUATORS, Fonts.Bold, Fonts.Regular, 16, statusTableLabelsIcs4LinActuators));
+            _statusPanelIcs4LinStatus.Controls.Add(_statusTableActuators = new LorvatixTable(ToolTip, (_statusPanelIcs4LinStatus.Width - (statusTableLabelsIcs4LinActuators.Sum(c => c.Width + 1) - 1)) / 2, spacing, TranslationKeys.TABLE__ACTUATORS, Fonts.Bold, Fonts.Regular, 16, statusTableLabelsIcs4LinActuators));
 
-            var statusTableLabelsIcs4LinSwitchboxes = new List<PermobilLabel>
+            var statusTableLabelsIcs4LinSwitchboxes = new List<LorvatixLabel>
             {
-                new PermobilLabel(ToolTip, 0, 0, 50 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NR)),
-                new PermobilLabel(ToolTip, 0, 0, 200 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__STATUS)),
+                new LorvatixLabel(ToolTip, 0, 0, 50 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NR)),
+                new LorvatixLabel(ToolTip, 0, 0, 200 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TabButtons_Status)),
             };
             // The Y position is only a first guess. The switchbox table is aligned with the
             // actuator table's top two lines below.
-            _statusPanelIcs4LinStatus.Controls.Add(_statusTableSwitchboxes = new PermobilTable(ToolTip, (_statusPanelIcs4LinStatus.Width - (statusTableLabelsIcs4LinSwitchboxes.Sum(c => c.Width + 1) - 1)) / 2, _statusTableActuators.Bottom + spacing, TranslationKeys.TABLE__SWITCHBOXES, Fonts.Bold, Fonts.Regular, 4, statusTableLabelsIcs4LinSwitchboxes));
+            _statusPanelIcs4LinStatus.Controls.Add(_statusTableSwitchboxes = new LorvatixTable(ToolTip, (_statusPanelIcs4LinStatus.Width - (statusTableLabelsIcs4LinSwitchboxes.Sum(c => c.Width + 1) - 1)) / 2, _statusTableActuators.Bottom + spacing, TranslationKeys.TABLE__SWITCHBOXES, Fonts.Bold, Fonts.Regular, 4, statusTableLabelsIcs4LinSwitchboxes));
 
 
             // The panel width is split into three equal horizontal gaps around the two tables
@@ -234,19 +234,19 @@ namespace WheelchairBuilder
             _statusTableActuators.Location = new Point(space, (_statusPanelIcs4LinStatus.Height - _statusTableActuators.Height) / 2);
             _statusTableSwitchboxes.Location = new Point(_statusTableActuators.Right + space, _statusTableActuators.Top);
 
-            var statusTableLabelsIcs4LinConfiguration = new List<PermobilLabel>
+            var statusTableLabelsIcs4LinConfiguration = new List<LorvatixLabel>
             {
-                new PermobilLabel(ToolTip, 0, 0, 30 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NR)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__DEVICE)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NODE)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__STATE)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__FUNCTION)),
-                new PermobilLabel(ToolTip, 0, 0, 250 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NAME)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__FIRMWARE)),
-                new PermobilLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__SERIAL_NUMBER)),
+                new LorvatixLabel(ToolTip, 0, 0, 30 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NR)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.Labels_Device)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__NODE)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__STATE)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__FUNCTION)),
+                new LorvatixLabel(ToolTip, 0, 0, 250 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.Name)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.TABLECOLUMN__FIRMWARE)),
+                new LorvatixLabel(ToolTip, 0, 0, 100 + _extraColumnWidth, Fonts.Bold, new TranslationObject(TranslationKeys.Labels_SerialNumber)),
             };
             // The device-configuration table has 32 rows and is only centred horizontally.
-            _statusPanelIcs4LinConfiguration.Controls.Add(_statusTableNodeConfiguration = new PermobilTable(ToolTip, (_statusPanelIcs4LinConfiguration.Width - (statusTableLabelsIcs4LinConfiguration.Sum(c => c.Width + 1) - 1)) / 2, spacing, TranslationKeys.TABLE__SEAT_STATUS, Fonts.Bold, Fonts.Regular, 32, statusTableLabelsIcs4LinConfiguration));
+            _statusPanelIcs4LinConfiguration.Controls.Add(_statusTableNodeConfiguration = new LorvatixTable(ToolTip, (_statusPanelIcs4LinConfiguration.Width - (statusTableLabelsIcs4LinConfiguration.Sum(c => c.Width + 1) - 1)) / 2, spacing, TranslationKeys.TabButtons_SeatStatus, Fonts.Bold, Fonts.Regular, 32, statusTableLabelsIcs4LinConfiguration));
             #endregion
             #endregion
         }

@@ -6,7 +6,7 @@ using MiriRio;
 
 namespace WheelchairBuilder
 {
-    public partial class MainForm : PermobilMainForm
+    public partial class MainForm : LorvatixMainForm
     {
         #region Components
 
@@ -88,7 +88,7 @@ namespace WheelchairBuilder
             if (!VerifyConnection())
                 return;
 
-            var progressForm = new PermobilProgressForm(this, false, "Reading all settings and parameters...", false, TranslationKeys.ReadAllSettings, false);
+            var progressForm = new LorvatixProgressForm(this, false, "Reading all settings and parameters...", false, TranslationKeys.ReadAllSettings, false);
             ExecuteActionWhenFormIsShown(progressForm, () => ConnectToPortAndExecuteAction(message => ShowMessage(progressForm, message), () =>
             {
                 // 1) Get parameter lists from functions in definition file
@@ -142,7 +142,7 @@ namespace WheelchairBuilder
             }, true));
         }
 
-        private void Test_ReadAllSettings_HandleNextSetting(PermobilProgressForm form, List<FunctionNodeToHandle> parameterLists, Action<string> action)
+        private void Test_ReadAllSettings_HandleNextSetting(LorvatixProgressForm form, List<FunctionNodeToHandle> parameterLists, Action<string> action)
         {
             // Settings are read one at a time. Each reply callback starts the next read, so only
             // one request is ever outstanding on the bus.
@@ -172,7 +172,7 @@ namespace WheelchairBuilder
             }
         }
 
-        private void Test_ReadAllSettings_HandleNextParameterList(PermobilProgressForm form, List<FunctionNodeToHandle> parameterLists, Action<string> action)
+        private void Test_ReadAllSettings_HandleNextParameterList(LorvatixProgressForm form, List<FunctionNodeToHandle> parameterLists, Action<string> action)
         {
             // Read parameter list node
             FunctionNodeToHandle parameterList = null;
@@ -296,7 +296,7 @@ namespace WheelchairBuilder
         {
             InvokeSetTextAndBackColor(
                 _startInfoControlWheelchairSerialNumber.LabelValue,
-                PermobilColors.Green,
+                LorvatixColors.Green,
                 Program.ProvidedSerialNumber.ToString());
             ReadLiveSettings_HandleWheelchairSerialNumber_Continue();
         }
@@ -382,7 +382,7 @@ namespace WheelchairBuilder
         {
             InvokeSetTextAndBackColor(
                 _startInfoControlWheelchairSerialNumber.LabelValue,
-                PermobilColors.Green,
+                LorvatixColors.Green,
                 Program.ProvidedSerialNumber.ToString());
             ReadLiveStatus_HandleWheelchairSerialNumber_Continue();
         }
@@ -392,7 +392,7 @@ namespace WheelchairBuilder
             WheelchairSystem.Master.StatusInformation = status;
             InvokeSetTextAndBackColor(
                 _statusInfoControlIcs4DongleConnected.LabelValue,
-                PermobilColors.Yellow,
+                LorvatixColors.Yellow,
                 status.DongleConnected ? TranslationKeys.Connected : TranslationKeys.NotConnected);
 
             InvokeReset(_statusTableErrorCodes);
@@ -408,7 +408,7 @@ namespace WheelchairBuilder
                     Ics4StatusInformation.TranslateErrorCode(errorCode.Key));
                 InvokeSetTextAndBackColor(
                     _statusTableErrorCodes[2, i],
-                    errorCode.Value == 0u ? PermobilColors.Yellow : PermobilColors.Red,
+                    errorCode.Value == 0u ? LorvatixColors.Yellow : LorvatixColors.Red,
                     errorCode.Value == 0u ? TranslationKeys.Inactive : TranslationKeys.Active);
             }
 
@@ -430,17 +430,17 @@ namespace WheelchairBuilder
                 {
                     InvokeSetTextAndBackColor(
                         _statusTableSeatStatus[0, i],
-                        PermobilColors.Red,
+                        LorvatixColors.Red,
                         seatStatus.Id.ToString());
                     ReadLiveStatus_Stop(TranslationKeys.FailedCommunication.Translate());
                     return;
                 }
-                InvokeSetTextAndBackColor(_statusTableSeatStatus[3, i], PermobilColors.Yellow, seatStatus.Position.ToString());
-                InvokeSetTextAndBackColor(_statusTableSeatStatus[4, i], PermobilColors.Yellow, seatStatus.Speed.ToString());
-                InvokeSetTextAndBackColor(_statusTableSeatStatus[5, i], PermobilColors.Yellow, seatStatus.SpeedMin.ToString());
-                InvokeSetTextAndBackColor(_statusTableSeatStatus[6, i], PermobilColors.Yellow, seatStatus.SpeedMinLimiter.ToString());
-                InvokeSetTextAndBackColor(_statusTableSeatStatus[7, i], PermobilColors.Yellow, seatStatus.SpeedMax.ToString());
-                InvokeSetTextAndBackColor(_statusTableSeatStatus[8, i], PermobilColors.Yellow, seatStatus.SpeedMaxLimiter.ToString());
+                InvokeSetTextAndBackColor(_statusTableSeatStatus[3, i], LorvatixColors.Yellow, seatStatus.Position.ToString());
+                InvokeSetTextAndBackColor(_statusTableSeatStatus[4, i], LorvatixColors.Yellow, seatStatus.Speed.ToString());
+                InvokeSetTextAndBackColor(_statusTableSeatStatus[5, i], LorvatixColors.Yellow, seatStatus.SpeedMin.ToString());
+                InvokeSetTextAndBackColor(_statusTableSeatStatus[6, i], LorvatixColors.Yellow, seatStatus.SpeedMinLimiter.ToString());
+                InvokeSetTextAndBackColor(_statusTableSeatStatus[7, i], LorvatixColors.Yellow, seatStatus.SpeedMax.ToString());
+                InvokeSetTextAndBackColor(_statusTableSeatStatus[8, i], LorvatixColors.Yellow, seatStatus.SpeedMaxLimiter.ToString());
             }
 
             for (var i = 1; i <= status.ActuatorStatus.Count; i++)
@@ -454,12 +454,12 @@ namespace WheelchairBuilder
                 var actuatorStatus = status.ActuatorStatus[i - 1];
                 if (InvokeGetText(_statusTableActuators[0, i]) != actuatorStatus.Id.ToString())
                 {
-                    InvokeSetBackColor(_statusTableActuators[0, i], PermobilColors.Red);
+                    InvokeSetBackColor(_statusTableActuators[0, i], LorvatixColors.Red);
                     ReadLiveStatus_Stop(TranslationKeys.FailedCommunication.Translate());
                     return;
                 }
-                InvokeSetTextAndBackColor(_statusTableActuators[1, i], PermobilColors.Yellow, actuatorStatus.Position.ToString());
-                InvokeSetTextAndBackColor(_statusTableActuators[2, i], PermobilColors.Yellow, actuatorStatus.Status.ToHexString(true, 2));
+                InvokeSetTextAndBackColor(_statusTableActuators[1, i], LorvatixColors.Yellow, actuatorStatus.Position.ToString());
+                InvokeSetTextAndBackColor(_statusTableActuators[2, i], LorvatixColors.Yellow, actuatorStatus.Status.ToHexString(true, 2));
                 InvokeSetToolTip(_statusTableActuators[2, i], actuatorStatus.StatusString);
             }
 
@@ -474,11 +474,11 @@ namespace WheelchairBuilder
                 var switchboxStatus = status.SwitchboxStatus[i - 1];
                 if (InvokeGetText(_statusTableSwitchboxes[0, i]) != switchboxStatus.Id.ToString())
                 {
-                    InvokeSetBackColor(_statusTableSwitchboxes[0, i], PermobilColors.Red);
+                    InvokeSetBackColor(_statusTableSwitchboxes[0, i], LorvatixColors.Red);
                     ReadLiveStatus_Stop(TranslationKeys.FailedCommunication.Translate());
                     return;
                 }
-                InvokeSetTextAndBackColor(_statusTableSwitchboxes[1, i], PermobilColors.Yellow, switchboxStatus.Buttons.ToHexString(true, 2));
+                InvokeSetTextAndBackColor(_statusTableSwitchboxes[1, i], LorvatixColors.Yellow, switchboxStatus.Buttons.ToHexString(true, 2));
             }
             // Reading the next status is started only after every table updated cleanly. Any
             // return above ends the polling loop.

@@ -308,12 +308,12 @@ namespace WheelchairBuilder
                     break;
                 }
             }
-            InvokeSetTextBackColorAndIsEnabled(_statusInfoControlIcs4FirmwareFile.LabelValue, firmwaresOk ? LorvatixColors.Green : LorvatixColors.Red, true, firmwaresOk ? TranslationKeys.Ok : TranslationKeys.Error);
+            InvokeSetTextBackColorAndIsEnabled(_statusInfoControlIcs4FirmwareFile.LabelValue, firmwaresOk ? LorvatixColors.Green : LorvatixColors.Red, true, firmwaresOk ? TranslationKeys.Ok : TranslationKeys.Labels_Error);
             InvokeSetToolTip(_statusInfoControlIcs4FirmwareFile.LabelValue, TranslationKeys.FirmwareInformation);
 
             // The cell shows yellow "Reading" while the plug-and-play file is read asynchronously
             // from the master.
-            InvokeSetTextAndBackColor(_statusInfoControlIcs4PlugAndPlayFile.LabelValue, LorvatixColors.Yellow, TranslationKeys.Reading);
+            InvokeSetTextAndBackColor(_statusInfoControlIcs4PlugAndPlayFile.LabelValue, LorvatixColors.Yellow, TranslationKeys.Labels_Reading);
             ConnectionHandler.RnetFtdiHandler.ReadFile(RnetFtdiHandler.IcsFiles.uPNP, delegate(List<byte> pnp)
             {
                 var pnpFile = Program.FileHandler.ConfigurationFileIcs4.ConvertPnp(null);
@@ -332,7 +332,7 @@ namespace WheelchairBuilder
                         }
                     }
                 }
-                InvokeSetTextBackColorAndIsEnabled(_statusInfoControlIcs4PlugAndPlayFile.LabelValue, pnpOk ? LorvatixColors.Green : LorvatixColors.Red, true, pnpOk ? TranslationKeys.Ok : TranslationKeys.Error);
+                InvokeSetTextBackColorAndIsEnabled(_statusInfoControlIcs4PlugAndPlayFile.LabelValue, pnpOk ? LorvatixColors.Green : LorvatixColors.Red, true, pnpOk ? TranslationKeys.Ok : TranslationKeys.Labels_Error);
                 InvokeSetToolTip(_statusInfoControlIcs4PlugAndPlayFile.LabelValue, TranslationKeys.PnpInformation);
 
                 // Both verified flags are set once the file has been read, even if firmware,
@@ -353,7 +353,7 @@ namespace WheelchairBuilder
             {
                 // A failed read marks the cell red and ends through actionFailed, leaving the
                 // verified flags as they were.
-                InvokeSetTextBackColorAndIsEnabled(_statusInfoControlIcs4PlugAndPlayFile.LabelValue, LorvatixColors.Red, true, TranslationKeys.Error);
+                InvokeSetTextBackColorAndIsEnabled(_statusInfoControlIcs4PlugAndPlayFile.LabelValue, LorvatixColors.Red, true, TranslationKeys.Labels_Error);
                 InvokeCloseAndDispose(form);
                 actionFailed.Execute();
             });
@@ -369,7 +369,7 @@ namespace WheelchairBuilder
         /// </summary>
         private void Reset(bool extraReset, bool checkRestartRequired, Action actionAfterReset = null)
         {
-            var form = new LorvatixProgressForm(this, false, TranslationKeys.Initializing.Translate(), false, TranslationKeys.WaitingForReset, false) {Total = 100};
+            var form = new LorvatixProgressForm(this, false, TranslationKeys.Progress_Initializing.Translate(), false, TranslationKeys.WaitingForReset, false) {Total = 100};
             ExecuteActionWhenFormIsShown(form, delegate
             {
                 form.StartProgress(250);

@@ -185,7 +185,7 @@ namespace WheelchairBuilder
                 _ics4BackupSystemForm.Progress = 0;
                 ConnectToPortAndExecuteAction((message) =>
                 {
-                    ShowMessage(_ics4BackupSystemForm, TranslationKeys.failed);
+                    ShowMessage(_ics4BackupSystemForm, TranslationKeys.Labels_Failed);
                 },
                 () =>
                 {
@@ -233,22 +233,22 @@ namespace WheelchairBuilder
                                 },
                                 () =>
                                 {
-                                    ShowMessage(_ics4BackupSystemForm, TranslationKeys.failed);
+                                    ShowMessage(_ics4BackupSystemForm, TranslationKeys.Labels_Failed);
                                 });
                             },
                             () =>
                             {
-                                ShowMessage(_ics4BackupSystemForm, TranslationKeys.failed);
+                                ShowMessage(_ics4BackupSystemForm, TranslationKeys.Labels_Failed);
                             });
                         },
                         () =>
                         {
-                            ShowMessage(_ics4BackupSystemForm, TranslationKeys.failed);
+                            ShowMessage(_ics4BackupSystemForm, TranslationKeys.Labels_Failed);
                         });
                     },
                     () =>
                     {
-                        ShowMessage(_ics4BackupSystemForm, TranslationKeys.failed);
+                        ShowMessage(_ics4BackupSystemForm, TranslationKeys.Labels_Failed);
                     });
                 }, true);
             });
@@ -287,7 +287,7 @@ namespace WheelchairBuilder
             BootloaderHandler.ReadFlashEvent -= BootloaderHandler_ReadFlashEvent;
             FtdiHandler.Ics4MasterModuleHandler.Reset(false);
             LogHandler.Log("Auto baudrate not set");
-            ShowMessage(_ics4BackupSystemForm, TranslationKeys.failed);
+            ShowMessage(_ics4BackupSystemForm, TranslationKeys.Labels_Failed);
         }
 
         private void BootloaderHandler_ReadFlashEvent(List<byte> flash)
@@ -304,7 +304,7 @@ namespace WheelchairBuilder
             _ics4BackupSystemForm.Progress += 1;
             if (flash.IsNullOrEmpty())
             {
-                ShowMessage(_ics4BackupSystemForm, TranslationKeys.failed);
+                ShowMessage(_ics4BackupSystemForm, TranslationKeys.Labels_Failed);
                 return;
             }
 
@@ -348,7 +348,7 @@ namespace WheelchairBuilder
         {
             var saveAs = new MiriRio.DialogResults.Generic<string>(string.Empty);
             var dialogResult = InvokeShowDialog(new LorvatixTextInputForm(this,
-                new List<TranslationKeys> { TranslationKeys.name }, saveAs, true));
+                new List<TranslationKeys> { TranslationKeys.Name }, saveAs, true));
             if (dialogResult != DialogResult.OK)
             {
                 LogHandler.Log("Cancelled");

@@ -192,7 +192,7 @@ namespace WheelchairBuilder
                                     // The field label and the On/Off texts depend on
                                     // SystemPilotPlus, so the label is written again on every read
                                     // instead of once.
-                                    InvokeSetText(_statusInfoControlCharging.LabelName, WheelchairSystem.Master.SystemPilotPlus ? TranslationKeys.ChargerStatePlus : TranslationKeys.Charging);
+                                    InvokeSetText(_statusInfoControlCharging.LabelName, WheelchairSystem.Master.SystemPilotPlus ? TranslationKeys.ChargerStatePlus : TranslationKeys.Labels_Charging);
                                     Blink(_statusInfoControlCharging.LabelValue);
                                     InvokeSetTextAndBackColor(_statusInfoControlCharging.LabelValue, LorvatixColors.Yellow, WheelchairSystem.Master.ChargingOk ? (WheelchairSystem.Master.SystemPilotPlus ? TranslationKeys.ChargerOnPlus : TranslationKeys.ChargerOn) : (WheelchairSystem.Master.SystemPilotPlus ? TranslationKeys.ChargerOffPlus : TranslationKeys.ChargerOff));
 

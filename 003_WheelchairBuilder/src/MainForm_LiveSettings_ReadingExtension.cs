@@ -53,7 +53,7 @@ namespace WheelchairBuilder
                                        {
                                            Blink(entry.UiLabel);
                                            InvokeSetTextAndBackColor(entry.UiLabel,
-                                                                     PermobilColors.Yellow,
+                                                                     LorvatixColors.Yellow,
                                                                      $"{entry.DisplayedValue}{entry.Unit}");
                                        }
                                        // Chaining from the success callback keeps the loop going

@@ -27,7 +27,7 @@ namespace WheelchairBuilder
                 return;
             if (!VerifyConnection(false, false))
                 return;
-            var formResult = new PermobilDialogResultForm(this,
+            var formResult = new LorvatixDialogResultForm(this,
                                                           false,
                                                           TranslationKeys.ReadingWheelchairInformation.Translate(),
                                                           TranslationKeys.Cancel,
@@ -66,7 +66,7 @@ namespace WheelchairBuilder
                                          });
         }
 
-        private void MatchingFile_Ics3(PermobilDialogResultForm form)
+        private void MatchingFile_Ics3(LorvatixDialogResultForm form)
         {
             // Configuration mode is entered before any ICS3 read. The modeChanged value is
             // ignored, and the chain continues whenever the write reports success.
@@ -75,7 +75,7 @@ namespace WheelchairBuilder
                                                                               () => { ShowMessage(form, TranslationKeys.AttemptToReadFromIcsFailed); });
         }
 
-        private void MatchingFile_Ics3_HandleEnterConfigurationMode(PermobilDialogResultForm form)
+        private void MatchingFile_Ics3_HandleEnterConfigurationMode(LorvatixDialogResultForm form)
         {
             ConnectionHandler
                 .RnetCommunicationHandler
@@ -90,7 +90,7 @@ namespace WheelchairBuilder
                                             });
         }
 
-        private void MatchingFile_Ics3_HandleWheelchairSerialNumber(PermobilDialogResultForm form, string serialNumber)
+        private void MatchingFile_Ics3_HandleWheelchairSerialNumber(LorvatixDialogResultForm form, string serialNumber)
         {
             long number;
             // A serial is valid only if it parses as a long and passes the global settings check.
@@ -98,7 +98,7 @@ namespace WheelchairBuilder
             var validSerial = long.TryParse(serialNumber, out number)
                               && EnvironmentHandler.GlobalSettings.IsValidSerialNumber(number);
             InvokeSetTextBackColorAndIsEnabled(_startInfoControlWheelchairSerialNumber.LabelValue,
-                                               validSerial ? PermobilColors.Green : PermobilColors.Red,
+                                               validSerial ? LorvatixColors.Green : LorvatixColors.Red,
                                                true,
                                                serialNumber);
             InvokeSetToolTip(_startInfoControlWheelchairSerialNumber.LabelValue,
@@ -116,7 +116,7 @@ namespace WheelchairBuilder
                                                      () =>
                                                      {
                                                          InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue,
-                                                                                   PermobilColors.Green,
+                                                                                   LorvatixColors.Green,
                                                                                    Program.ProvidedSerialNumber.ToString());
                                                          MatchingFile_Ics3_HandleWheelchairSerialNumber_Continue(form);
                                                      });
@@ -126,7 +126,7 @@ namespace WheelchairBuilder
                     // The prompt starts at 0. It allows extra input on development PCs, following
                     // the flag passed to the form.
                     var newSerial = new DialogResults.Generic<long>(0L);
-                    var newResult = InvokeShowDialog(new PermobilWheelchairSerialNumberForm(this,
+                    var newResult = InvokeShowDialog(new LorvatixWheelchairSerialNumberForm(this,
                                                                                             newSerial,
                                                                                             EnvironmentHandler.RunningOnDevelopmentPc
                                                                                             || EnvironmentHandler.RunningOnCoDevelopmentPc));
@@ -141,7 +141,7 @@ namespace WheelchairBuilder
                                                                  .GlobalSettings
                                                                  .IsValidSerialNumber(newSerial.Value);
                                                              InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue,
-                                                                                       validSerial ? PermobilColors.Green : PermobilColors.Red,
+                                                                                       validSerial ? LorvatixColors.Green : LorvatixColors.Red,
                                                                                        newSerial.Value.ToString());
                                                              MatchingFile_Ics3_HandleWheelchairSerialNumber_Continue(form);
                                                          });
@@ -159,7 +159,7 @@ namespace WheelchairBuilder
             }
         }
 
-        private void MatchingFile_Ics3_HandleWheelchairSerialNumber_Continue(PermobilDialogResultForm form)
+        private void MatchingFile_Ics3_HandleWheelchairSerialNumber_Continue(LorvatixDialogResultForm form)
         {
             ConnectionHandler
                 .RnetCommunicationHandler
@@ -172,7 +172,7 @@ namespace WheelchairBuilder
         /// UI, latched drive, stored file. Each step starts the next from its success callback, so
         /// any failure ends the chain with a message.
         /// </summary>
-        private void MatchingFile_Ics3_HandleSerialNumber(PermobilDialogResultForm form, uint serialNumber)
+        private void MatchingFile_Ics3_HandleSerialNumber(LorvatixDialogResultForm form, uint serialNumber)
         {
             InvokeSetText(_startInfoControlMasterSerialNumber.LabelValue, serialNumber.ToString());
             WheelchairSystem.Master.SerialNumber = serialNumber;
@@ -189,7 +189,7 @@ namespace WheelchairBuilder
                                         });
         }
 
-        private void MatchingFile_Ics3_HandleSeatingType(PermobilDialogResultForm form, ushort seatingType)
+        private void MatchingFile_Ics3_HandleSeatingType(LorvatixDialogResultForm form, ushort seatingType)
         {
             var seating = EnvironmentHandler.GlobalSettings.GetSeatName(seatingType);
             InvokeSetText(_startInfoControlSeatType.LabelValue, seating);
@@ -207,7 +207,7 @@ namespace WheelchairBuilder
                                     });
         }
 
-        private void MatchingFile_Ics3_HandleChassisType(PermobilDialogResultForm form, ushort chassisType)
+        private void MatchingFile_Ics3_HandleChassisType(LorvatixDialogResultForm form, ushort chassisType)
         {
             var chassis = EnvironmentHandler.GlobalSettings.GetChassisName(chassisType);
             InvokeSetText(_startInfoControlChassisType.LabelValue, chassis);
@@ -226,7 +226,7 @@ namespace WheelchairBuilder
                                             });
         }
 
-        private void MatchingFile_Ics3_HandleFirmwareRevision(PermobilDialogResultForm form, ushort firmwareRevision)
+        private void MatchingFile_Ics3_HandleFirmwareRevision(LorvatixDialogResultForm form, ushort firmwareRevision)
         {
             InvokeSetText(_startInfoControlFirmware.LabelValue, firmwareRevision.ToString());
             WheelchairSystem.Type.FirmwareRevision = firmwareRevision;
@@ -243,7 +243,7 @@ namespace WheelchairBuilder
                                     });
         }
 
-        private void MatchingFile_Ics3_HandleModelRevision(PermobilDialogResultForm form, ushort modelRevision)
+        private void MatchingFile_Ics3_HandleModelRevision(LorvatixDialogResultForm form, ushort modelRevision)
         {
             InvokeSetText(_startInfoControlModelRevision.LabelValue, modelRevision.ToString());
             WheelchairSystem.Type.ModelRevision = modelRevision;
@@ -253,7 +253,7 @@ namespace WheelchairBuilder
                                 () => { ShowMessage(form, TranslationKeys.AttemptToReadFromIcsFailed); });
         }
 
-        private void MatchingFile_Ics3_HandleUiRevision(PermobilDialogResultForm form, ushort uiRevision)
+        private void MatchingFile_Ics3_HandleUiRevision(LorvatixDialogResultForm form, ushort uiRevision)
         {
             InvokeSetText(_startInfoControlUiRevision.LabelValue, uiRevision.ToString());
             WheelchairSystem.Type.UiRevision = uiRevision;
@@ -263,7 +263,7 @@ namespace WheelchairBuilder
                                   () => { ShowMessage(form, TranslationKeys.AttemptToReadFromIcsFailed); });
         }
 
-        private void MatchingFile_Ics3_HandleLatchedDrive(PermobilDialogResultForm form, ushort latchedDrive)
+        private void MatchingFile_Ics3_HandleLatchedDrive(LorvatixDialogResultForm form, ushort latchedDrive)
         {
             // Any nonzero value is shown as latched.
             InvokeSetText(_startInfoControlLatchedDrive.LabelValue,
@@ -284,7 +284,7 @@ namespace WheelchairBuilder
                                       });
         }
 
-        private void MatchingFile_Ics3_HandleStoredConfigFile(PermobilDialogResultForm form, string storedConfigFile)
+        private void MatchingFile_Ics3_HandleStoredConfigFile(LorvatixDialogResultForm form, string storedConfigFile)
         {
             InvokeSetText(_startInfoControlStoredConfigFile.LabelValue, storedConfigFile);
             // A null name is stored as empty so that the Replace calls below cannot throw. An
@@ -337,12 +337,12 @@ namespace WheelchairBuilder
                 InvokeSetTextBackColorAndIsEnabled(_startInfoControlMatchingConfigFile.LabelValue,
                                                    Program.FileHandler.MatchingConfigurationFile.FirmwareRevision
                                                    < WheelchairSystem.OldVersion
-                                                       ? PermobilColors.Red
+                                                       ? LorvatixColors.Red
                                                        : sameFirmware
                                                          && sameModel
                                                          && sameUi
-                                                             ? PermobilColors.Green
-                                                             : PermobilColors.LightGreen,
+                                                             ? LorvatixColors.Green
+                                                             : LorvatixColors.LightGreen,
                                                    true,
                                                    Program.FileHandler.MatchingConfigurationFile.Path.FileGetName(false));
                 InvokeSetToolTip(_startInfoControlMatchingConfigFile.LabelValue,
@@ -385,8 +385,8 @@ namespace WheelchairBuilder
                         InvokeSetTextBackColorAndIsEnabled(_startInfoControlMoreRecentConfigFile.LabelValue,
                                                            Program.FileHandler.MoreRecentConfigurationFile
                                                                   .FirmwareRevision < WheelchairSystem.OldVersion
-                                                               ? PermobilColors.Red
-                                                               : PermobilColors.Green,
+                                                               ? LorvatixColors.Red
+                                                               : LorvatixColors.Green,
                                                            true,
                                                            Program.FileHandler.MoreRecentConfigurationFile.Path
                                                                   .FileGetName(false));
@@ -412,7 +412,7 @@ namespace WheelchairBuilder
             InvokeCloseAndDispose(form);
         }
 
-        private void MatchingFile_Ics4(PermobilDialogResultForm form)
+        private void MatchingFile_Ics4(LorvatixDialogResultForm form)
         {
             ConnectionHandler
                 .RnetCommunicationHandler
@@ -428,7 +428,7 @@ namespace WheelchairBuilder
                                             });
         }
 
-        private void MatchingFile_Ics4_HandleWheelchairSerial(PermobilDialogResultForm form, string serialNumber)
+        private void MatchingFile_Ics4_HandleWheelchairSerial(LorvatixDialogResultForm form, string serialNumber)
         {
             // An ICS4 serial is valid only as exactly two space-separated parts with a numeric
             // first part. For example, "12345 A" qualifies but "12345" does not.
@@ -437,7 +437,7 @@ namespace WheelchairBuilder
             var validSerial = s.Length == 2 && long.TryParse(s[0], out number)
                               && EnvironmentHandler.GlobalSettings.IsValidSerialNumber(number);
             InvokeSetTextBackColorAndIsEnabled(_startInfoControlWheelchairSerialNumber.LabelValue,
-                                               validSerial ? PermobilColors.Green : PermobilColors.Red,
+                                               validSerial ? LorvatixColors.Green : LorvatixColors.Red,
                                                true,
                                                serialNumber);
             // Unlike ICS3, an invalid ICS4 serial is only coloured red; it is never rewritten or
@@ -455,7 +455,7 @@ namespace WheelchairBuilder
                                        });
         }
 
-        private void MatchingFile_Ics4_HandleConfigurationInfo(PermobilDialogResultForm form, Ics4ConfigurationInformation configInfo)
+        private void MatchingFile_Ics4_HandleConfigurationInfo(LorvatixDialogResultForm form, Ics4ConfigurationInformation configInfo)
         {
             InvokeSetText(_startInfoControlMasterSerialNumber.LabelValue, configInfo.SerialNumber.ToString());
             WheelchairSystem.Master.SerialNumber = configInfo.SerialNumber;
@@ -476,7 +476,7 @@ namespace WheelchairBuilder
                                                                  });
         }
 
-        private void MatchingFile_Ics4_HandleWheelchairType(PermobilDialogResultForm form, uint chassisType, uint seatingType)
+        private void MatchingFile_Ics4_HandleWheelchairType(LorvatixDialogResultForm form, uint chassisType, uint seatingType)
         {
             InvokeSetText(_startInfoControlSeatType.LabelValue,
                           EnvironmentHandler.GlobalSettings.GetSeatName(seatingType));
@@ -493,7 +493,7 @@ namespace WheelchairBuilder
                                                                                              new WheelchairType(),
                                                                                              false);
                 InvokeSetTextBackColorAndIsEnabled(_startInfoControlMatchingConfigFile.LabelValue,
-                                                   PermobilColors.Green,
+                                                   LorvatixColors.Green,
                                                    true,
                                                    "F5VS_gm-tilt");
                 InvokeSetToolTip(_startInfoControlMatchingConfigFile.LabelValue,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using MiriRio;
-using MiriRio.DialogResults;
+using static MiriRio.DialogResults;
 using static MiriRio.ConfigurationFileEntry;
 using static MiriRio.ExtensionMethods;
 using static MiriRio.LogHandler;

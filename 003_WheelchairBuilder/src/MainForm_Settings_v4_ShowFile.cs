@@ -6,14 +6,14 @@ using MiriRio;
 
 namespace WheelchairBuilder
 {
-    public partial class MainForm : PermobilMainForm
+    public partial class MainForm : LorvatixMainForm
     {
         /// <summary>
         /// Builds the label for one ICS3 setting whose value is picked from a list. Each option
         /// pairs a display key (Key) with a stored value (Value); the label shows the key when the
         /// value matches an option, else the raw value.
         /// </summary>
-        private PermobilLabel Settings_Ics3_ShowValueSelection(PermobilScrollPanel panel, int x, int y, int width, ConfigurationFileEntry entry)
+        private LorvatixLabel Settings_Ics3_ShowValueSelection(LorvatixScrollPanel panel, int x, int y, int width, ConfigurationFileEntry entry)
         {
             string originalValue = entry.OriginalValue;
             string valueToDisplay = entry.DisplayedValue;
@@ -27,11 +27,11 @@ namespace WheelchairBuilder
 
             // The tooltip is given the current selection, the entry default and the original
             // value, shown as its option key when one matches, else the raw original value.
-            PermobilLabel label = new PermobilLabel(ToolTip, x, y, width, PermobilFonts.RegularSmall, new TranslationObject(selection, TranslationKeys.UsingIcsValue, selection, entry.Default, options.Any(pair => pair.Value.Equals(originalValue)) ? options.First(pair => pair.Value.Equals(originalValue)).Key : originalValue) { ForceToolTip = true });
+            LorvatixLabel label = new LorvatixLabel(ToolTip, x, y, width, LorvatixFonts.RegularSmall, new TranslationObject(selection, TranslationKeys.UsingIcsValue, selection, entry.Default, options.Any(pair => pair.Value.Equals(originalValue)) ? options.First(pair => pair.Value.Equals(originalValue)).Key : originalValue) { ForceToolTip = true });
             // Default colour means the value is an option and equals the original value; yellow
             // means a different option was chosen; red means the displayed value is not one of the
             // options at all.
-            label.BackColor = (valueToDisplayIsOption ? (valueToDisplay.Equals(originalValue) ? PermobilColors.DefaultBackColor : PermobilColors.Yellow) : PermobilColors.Red);
+            label.BackColor = (valueToDisplayIsOption ? (valueToDisplay.Equals(originalValue) ? LorvatixColors.DefaultBackColor : LorvatixColors.Yellow) : LorvatixColors.Red);
             label.Underlineable = true;
             entry.UiLabel = label;
             _settingsEntriesWithControl.Add(entry);
@@ -47,7 +47,7 @@ namespace WheelchairBuilder
                     valueToDisplay = entry.DisplayedValue;
                     valueToDisplayIsOption = options.Any(pair => pair.Value.Equals(valueToDisplay, StringComparison.InvariantCultureIgnoreCase));
                     selection = (!valueToDisplayIsOption ? valueToDisplay : options.First(pair => pair.Value.Equals(valueToDisplay, StringComparison.InvariantCultureIgnoreCase)).Key);
-                    InvokeSetTextAndBackColor(label, (valueToDisplayIsOption ? (valueToDisplay.Equals(originalValue) ? PermobilColors.DefaultBackColor : PermobilColors.Yellow) : PermobilColors.Red), selection);
+                    InvokeSetTextAndBackColor(label, (valueToDisplayIsOption ? (valueToDisplay.Equals(originalValue) ? LorvatixColors.DefaultBackColor : LorvatixColors.Yellow) : LorvatixColors.Red), selection);
                     InvokeSetToolTip(label, TranslationKeys.UsingIcsValue, selection, entry.Default, options.Any(pair => pair.Value.Equals(originalValue)) ? options.First(pair => pair.Value.Equals(originalValue)).Key : originalValue);
                 };
             // Registered for a full reload; also registered under the entry's id below so a
@@ -76,7 +76,7 @@ namespace WheelchairBuilder
                     // or a raw value that matches no option.
                     DialogResults.Generic<string> result = new DialogResults.Generic<string>(selection);
                     // The dialog lists option keys paired with their translated text.
-                    DialogResult dialogResult = InvokeShowDialog(new PermobilSelectionForm(this, TranslationKeys.PleaseSelect, result, options.Select(o => new KeyValuePair<string, string>(o.Key, Translations.Translate(o.Key))).ToList(), true, true));
+                    DialogResult dialogResult = InvokeShowDialog(new LorvatixSelectionForm(this, TranslationKeys.PleaseSelect, result, options.Select(o => new KeyValuePair<string, string>(o.Key, Translations.Translate(o.Key))).ToList(), true, true));
                     if (dialogResult == DialogResult.OK)
                     {
                         selection = result.Value;
@@ -86,7 +86,7 @@ namespace WheelchairBuilder
                         entry.DisplayedValue = newValue;
                         // After a pick the value is always an option, so red is not possible here;
                         // only default or yellow applies.
-                        InvokeSetTextAndBackColor(label, (newValue.Equals(originalValue) ? PermobilColors.DefaultBackColor : PermobilColors.Yellow), selection);
+                        InvokeSetTextAndBackColor(label, (newValue.Equals(originalValue) ? LorvatixColors.DefaultBackColor : LorvatixColors.Yellow), selection);
                         InvokeSetToolTip(label, TranslationKeys.UsingIcsValue, selection, entry.Default, options.Any(pair => pair.Value.Equals(originalValue)) ? options.First(pair => pair.Value.Equals(originalValue)).Key : originalValue);
                         LogHandler.Log("New value: {0}", result.Value);
                     }
@@ -106,12 +106,12 @@ namespace WheelchairBuilder
         /// wheelchair hardware, in that order. Each tab gets its own scroll panel, and _yOffset is
         /// reset to 5 before filling it.
         /// </summary>
-        private void Settings_Ics4_ShowContent(PermobilTabControl tabControl, ConfigurationFileIcs4 configFile)
+        private void Settings_Ics4_ShowContent(LorvatixTabControl tabControl, ConfigurationFileIcs4 configFile)
         {
             if (Program.UserLevel <= configFile.Info.View)
             {
-				PermobilScrollPanel panel = new PermobilScrollPanel();
-				InvokeAddTabButton(tabControl, new PermobilTabButton(ToolTip, panel, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(configFile.Info.Label, configFile.Info.Label) { ForceToolTip = true }, true, false));
+				LorvatixScrollPanel panel = new LorvatixScrollPanel();
+				InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, panel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(configFile.Info.Label, configFile.Info.Label) { ForceToolTip = true }, true, false));
 				_settingsSubPanels.Add(panel);
 				_yOffset = 5;
                 Settings_Ics4_ShowInfo(panel, configFile.Info);
@@ -120,23 +120,23 @@ namespace WheelchairBuilder
             // either.
             foreach (SectionElement section in configFile.Sections.Where(s => Program.UserLevel <= s.View))
             {
-                PermobilScrollPanel panel = new PermobilScrollPanel();
-                InvokeAddTabButton(tabControl, new PermobilTabButton(ToolTip, panel, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(section.Label, section.Label) { ForceToolTip = true }, true, false));
+                LorvatixScrollPanel panel = new LorvatixScrollPanel();
+                InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, panel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(section.Label, section.Label) { ForceToolTip = true }, true, false));
                 _settingsSubPanels.Add(panel);
                 _yOffset = 5;
                 Settings_Ics4_ShowSection(panel, section, false);
             }
             if (Program.UserLevel <= configFile.Wheelchair.View)
             {
-                PermobilScrollPanel panel = new PermobilScrollPanel();
-                InvokeAddTabButton(tabControl, new PermobilTabButton(ToolTip, panel, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(configFile.Wheelchair.Label, configFile.Wheelchair.Label) { ForceToolTip = true }, true, false));
+                LorvatixScrollPanel panel = new LorvatixScrollPanel();
+                InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, panel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(configFile.Wheelchair.Label, configFile.Wheelchair.Label) { ForceToolTip = true }, true, false));
                 _settingsSubPanels.Add(panel);
                 _yOffset = 5;
                 Settings_Ics4_ShowWheelchair(panel, configFile.Wheelchair);
             }
         }
 
-        private void Settings_Ics4_ShowInfo(PermobilScrollPanel panel, InfoElement info)
+        private void Settings_Ics4_ShowInfo(LorvatixScrollPanel panel, InfoElement info)
         {
             if (Program.UserLevel <= info.Version.View)
             {
@@ -186,26 +186,26 @@ namespace WheelchairBuilder
         /// tab for its own settings, then one tab per visible subsection, built recursively.
         /// Otherwise its settings are drawn straight into the panel.
         /// </summary>
-        private void Settings_Ics4_ShowSection(PermobilScrollPanel panel, SectionElement section, bool showSectionLabel)
+        private void Settings_Ics4_ShowSection(LorvatixScrollPanel panel, SectionElement section, bool showSectionLabel)
         {
             if (section.Sections.Any(e => Program.UserLevel <= e.View))
             {
-                PermobilTabControl subTabControl = new PermobilTabControl(panel);
+                LorvatixTabControl subTabControl = new LorvatixTabControl(panel);
                 _settingsSubTabControls.Add(subTabControl);
                 // The "Settings" tab is made only when the section has settings of its own. Its
                 // notes are then shown only there, so with no own settings they are not drawn.
                 if (section.Settings.Count > 0)
                 {
-                    PermobilScrollPanel subPanel = new PermobilScrollPanel();
-                    InvokeAddTabButton(subTabControl, new PermobilTabButton(ToolTip, subPanel, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.Settings, TranslationKeys.Settings) { ForceToolTip = true }, true, false));
+                    LorvatixScrollPanel subPanel = new LorvatixScrollPanel();
+                    InvokeAddTabButton(subTabControl, new LorvatixTabButton(ToolTip, subPanel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TabButtons_Settings, TranslationKeys.TabButtons_Settings) { ForceToolTip = true }, true, false));
                     _settingsSubPanels.Add(subPanel);
                     _yOffset = 5;
                     Settings_Ics4_ShowSettings(subPanel, section, showSectionLabel);
                 }
                 foreach (SectionElement subsection in section.Sections.Where(e => Program.UserLevel <= e.View))
                 {
-                    PermobilScrollPanel subPanel = new PermobilScrollPanel();
-                    InvokeAddTabButton(subTabControl, new PermobilTabButton(ToolTip, subPanel, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(subsection.Label, subsection.Label) { ForceToolTip = true }, true, false));
+                    LorvatixScrollPanel subPanel = new LorvatixScrollPanel();
+                    InvokeAddTabButton(subTabControl, new LorvatixTabButton(ToolTip, subPanel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(subsection.Label, subsection.Label) { ForceToolTip = true }, true, false));
                     _settingsSubPanels.Add(subPanel);
                     _yOffset = 5;
                     // Nested sections never show their label as a title, since the tab button
@@ -219,7 +219,7 @@ namespace WheelchairBuilder
             }
         }
 
-        private void Settings_Ics4_ShowSettings(PermobilScrollPanel panel, SectionElement section, bool showSectionLabel)
+        private void Settings_Ics4_ShowSettings(LorvatixScrollPanel panel, SectionElement section, bool showSectionLabel)
         {
             if (showSectionLabel)
             {
@@ -301,16 +301,16 @@ namespace WheelchairBuilder
             }
         }
 
-        private void Settings_Ics4_ShowWheelchair(PermobilScrollPanel panel, WheelchairElement wheelchair)
+        private void Settings_Ics4_ShowWheelchair(LorvatixScrollPanel panel, WheelchairElement wheelchair)
         {
             // One sub-tab for the master node if visible, then one per visible node. Master and
             // node rows have no per-field view check.
-            PermobilTabControl tabControl = new PermobilTabControl(panel);
+            LorvatixTabControl tabControl = new LorvatixTabControl(panel);
             _settingsSubTabControls.Add(tabControl);
             if (Program.UserLevel <= wheelchair.Master.View)
             {
-                PermobilScrollPanel subPanel = new PermobilScrollPanel();
-                InvokeAddTabButton(tabControl, new PermobilTabButton(ToolTip, subPanel, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(wheelchair.Master.Label, wheelchair.Master.Label) { ForceToolTip = true }, true, false));
+                LorvatixScrollPanel subPanel = new LorvatixScrollPanel();
+                InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, subPanel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(wheelchair.Master.Label, wheelchair.Master.Label) { ForceToolTip = true }, true, false));
                 _settingsSubPanels.Add(subPanel);
                 _yOffset = 5;
 
@@ -323,8 +323,8 @@ namespace WheelchairBuilder
             }
             foreach (WheelchairNodeElement node in wheelchair.Nodes.Where(e => Program.UserLevel <= e.View))
             {
-                PermobilScrollPanel subPanel = new PermobilScrollPanel();
-                InvokeAddTabButton(tabControl, new PermobilTabButton(ToolTip, subPanel, PermobilFonts.ButtonLowRegularSmall, new TranslationObject(node.Label, node.Label) { ForceToolTip = true }, true, false));
+                LorvatixScrollPanel subPanel = new LorvatixScrollPanel();
+                InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, subPanel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(node.Label, node.Label) { ForceToolTip = true }, true, false));
                 _settingsSubPanels.Add(subPanel);
                 _yOffset = 5;
 
@@ -357,9 +357,9 @@ namespace WheelchairBuilder
             }
         }
        
-        private void Settings_Ics4_ShowTitle(PermobilScrollPanel panel, int y, string title)
+        private void Settings_Ics4_ShowTitle(LorvatixScrollPanel panel, int y, string title)
         {
-            PermobilLabel label = new PermobilLabel(ToolTip, _xOffset, y, _nameWidth, PermobilFonts.BoldSmall, new TranslationObject(title, title) {ForceToolTip = true});
+            LorvatixLabel label = new LorvatixLabel(ToolTip, _xOffset, y, _nameWidth, LorvatixFonts.BoldSmall, new TranslationObject(title, title) {ForceToolTip = true});
             InvokeAddControl(panel, label);
             // Title and note labels register a redraw so they follow later changes to _xOffset and
             // _nameWidth.
@@ -370,10 +370,10 @@ namespace WheelchairBuilder
             _yOffset = Math.Max(_yOffset, label.Bottom + _yOffsetExtra);
         }
 
-        private void Settings_Ics4_ShowNote(PermobilScrollPanel panel, int y, string note)
+        private void Settings_Ics4_ShowNote(LorvatixScrollPanel panel, int y, string note)
         {
             // Notes are three name columns wide to fit longer text.
-            PermobilLabel label = new PermobilLabel(ToolTip, _xOffset, y, 3 * _nameWidth, PermobilFonts.RegularSmall, new TranslationObject(note, note) { ForceToolTip = true });
+            LorvatixLabel label = new LorvatixLabel(ToolTip, _xOffset, y, 3 * _nameWidth, LorvatixFonts.RegularSmall, new TranslationObject(note, note) { ForceToolTip = true });
             InvokeAddControl(panel, label);
             _settingsRelocateActions.Add(delegate
             {

@@ -454,12 +454,12 @@ namespace WheelchairBuilder
 
             switch (idDefinition.Type)
             {
-                case MiriRio.RnetFtdiHandler.ParameterTypes.Unsigned8:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.Unsigned16:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.Unsigned32:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.Signed8:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.Signed16:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.Signed32:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Uint8:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Uint16:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Uint32:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Int8:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Int16:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Int32:
                 case MiriRio.RnetFtdiHandler.ParameterTypes.Boolean:
                     // Scalar types need exactly one value, both in the definition and in the
                     // setting.
@@ -468,12 +468,12 @@ namespace WheelchairBuilder
                     entries.Add(TlvEntry.CreateParameterTlv(idDefinition.Id, idDefinition.Type, setting.Values[0].Value));
                     return true;
                 
-                case MiriRio.RnetFtdiHandler.ParameterTypes.ArrayUnsigned8:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.ArrayUnsigned16:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.ArrayUnsigned32:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.ArraySigned8:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.ArraySigned16:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.ArraySigned32:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Uint8Array:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Uint16Array:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Uint32Array:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Int8Array:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Int16Array:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Int32Array:
                 case MiriRio.RnetFtdiHandler.ParameterTypes.ArrayBoolean:
                     // Arrays must have the same length as the definition.
                     if (idDefinition.Values.Count != setting.Values.Count) return false;
@@ -482,12 +482,12 @@ namespace WheelchairBuilder
                         setting.Values.Select(v => v.Value).ToArray()));
                     return true;
 
-                case MiriRio.RnetFtdiHandler.ParameterTypes.MatrixUnsigned8:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.MatrixUnsigned16:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.MatrixUnsigned32:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.MatrixSigned8:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.MatrixSigned16:
-                case MiriRio.RnetFtdiHandler.ParameterTypes.MatrixSigned32:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Uint8Matrix:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Uint16Matrix:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Uint32Matrix:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Int8Matrix:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Int16Matrix:
+                case MiriRio.RnetFtdiHandler.ParameterTypes.Int32Matrix:
                 case MiriRio.RnetFtdiHandler.ParameterTypes.MatrixBoolean:
                     // The matrix shape comes from the definition's Rows and Columns. Only the
                     // total value count is compared here.
