@@ -412,13 +412,13 @@ namespace MiriRio {
 			ConfigurationFileIcs4 configFile = new ConfigurationFileIcs4();
 			List<byte> bytes = path.FileReadBinary();
 			bool error = false;
-			List<TlvEntry> entries = TlvEntry.ConstructEntries(bytes,out error);
+			List<TlvEntry> entries = TlvEntry.ConstructEntries(bytes,ref error);
 			if (error) throw new FileException("TLV file is invalid", true);
 			foreach (TlvEntry entry in entries) {
 				if (entry.Class != TlvIdentifierClass.ContextSpecific || !entry.IsComposit) {
 					throw new FileException(string.Format("TLV required nodes contains invalid data: {0}", entry), true);
 				}
-				List<TlvEntry> entriesTlv = entry.Entries(out error);
+				List<TlvEntry> entriesTlv = entry.Entries(ref error);
 				if (error) throw new FileException("TLV contains invalid data", true);
 				switch (entry.Tag) {
 					case 0x01:
@@ -466,7 +466,7 @@ namespace MiriRio {
 							if (entryTlv.Class != TlvIdentifierClass.ContextSpecific || !entryTlv.IsComposit) {
 								throw new FileException(string.Format("TLV required nodes contains invalid data: {0}", entryTlv), true);
 							}
-							var innerEntriesTlev = entryTlv.Entries(out error);
+							var innerEntriesTlev = entryTlv.Entries(ref error);
 							switch (entryTlv.Tag) {
 								case 0x03:
 									for (int j=0; j < innerEntriesTlev.Count; j++) {

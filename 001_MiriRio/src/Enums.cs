@@ -365,11 +365,16 @@ namespace MiriRio
         [Description("Not all is up to date")]
         NotAllUpToDate = 0017,
         /// <summary>
-        /// Highest code in use. A new code should take the next free number rather than reuse one,
-        /// because the numbers are exit codes.
+        /// The process was killed.
         /// </summary>
         [Description("Process killed")]
         ProcessKilled = 0018,
+        /// <summary>
+        /// Highest code in use. A new code should take the next free number rather than reuse one,
+        /// because the numbers are exit codes.
+        /// </summary>
+        [Description("Process timed out")]
+        Timeout = 0019,
     }
 
     /// <summary>

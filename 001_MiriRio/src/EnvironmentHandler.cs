@@ -691,6 +691,11 @@ namespace MiriRio
             return files;
         }
 
+        public static List<string> ScanDir(string directory, string filter, bool oldFiles)
+        {
+            return ScanDir(directory, new[] { filter }, oldFiles);
+        }
+
         private static List<string> ScanFolder(string folder, string[] filters, bool oldFiles)
         {
             List<string> files = new List<string>();

@@ -141,6 +141,30 @@ namespace MiriRio
 
         #region TLV
         /// <summary>
+        /// One node firmware TLV per firmware of the package, back to back. Each range of a
+        /// firmware becomes one chunk: the hex file's bytes inside the range, gaps filled with the
+        /// range's padding byte, sent in blocks of the range's record length.
+        /// </summary>
+        public static List<byte> ConvertPackageToTlv(FirmwarePackage package)
+        {
+            List<byte> tlv = new List<byte>();
+            foreach (Firmware firmware in package.Firmwares)
+            {
+                HexFile hexFile = new HexFile(firmware.HexPath);
+                var programData = new List<KeyValuePair<MemorySector, MemoryChunk>>();
+                foreach (FirmwareRange range in firmware.Ranges)
+                {
+                    var sector = new MemorySector(MemoryType.Flash, range.StartValue, range.Size, range.AlignmentValue, range.RecordLengthValue) { PadValue = range.PaddingValue };
+                    var chunks = new MemoryChunkList(hexFile.ChunkList);
+                    chunks.PadToRange(sector, range.PaddingValue);
+                    programData.Add(new KeyValuePair<MemorySector, MemoryChunk>(sector, chunks.GetSingleChunk));
+                }
+                tlv.AddRange(CreateNodeFirmwareTlv(programData, firmware.UpperCase, firmware.NodeTypeId, firmware.Version, firmware.MinHardware, firmware.MaxHardware));
+            }
+            return tlv;
+        }
+
+        /// <summary>
         /// Composite entry holding six unsigned integers in this fixed order, then the
         /// LZW-compressed program under tag 4. The reader depends on this order, and the leading 0
         /// is a constant.

@@ -78,8 +78,9 @@ namespace MiriRio
             ActionFailure = failure;
         }
 
-        public List<TlvEntry> ResponseTlvEntries(ref bool invalid)
+        public List<TlvEntry> ResponseTlvEntries(out bool invalid)
         {
+            invalid = false;
             List<Byte> bytes = new List<Byte>();
             // Segment messages are joined in the order they sit in Response before the TLV entries
             // are parsed.

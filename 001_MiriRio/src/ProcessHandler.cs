@@ -14,7 +14,7 @@ namespace MiriRio
 		private bool _timedOut;
 
 		/// <summary>
-		/// Failure to start is reported through exitAction with ProcessNotStarted instead of an
+		/// Failure to start is reported through exitAction with ProcessCouldNotBeStarted instead of an
 		/// exception; a timeout of 0 or less means no timer.
 		/// </summary>
 		public ProcessHandler(string workingDirectory, string fileName, string arguments, Action startedEvent, Action<int> exitAction, long timeout = 0)
@@ -26,7 +26,7 @@ namespace MiriRio
 			{
 				LogHandler.Log("Process could not be started");
 				// With no process created, the event handlers and timer are never set up.
-				_exitAction.Execute((int)ExitCodes.ProcessNotStarted);
+				_exitAction.Execute((int)ExitCodes.ProcessCouldNotBeStarted);
 				return;
 			}
 
@@ -62,7 +62,7 @@ namespace MiriRio
 			{
 				LogHandler.Log(string.Format("'{0}' could not be started", _name));
 				//this is a failure of the named process
-				_exitAction.Execute((int)ExitCodes.ProcessNotStarted);
+				_exitAction.Execute((int)ExitCodes.ProcessCouldNotBeStarted);
 				return;
 			}
 			startedEvent.Execute();

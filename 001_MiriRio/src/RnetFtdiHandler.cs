@@ -100,6 +100,7 @@ namespace MiriRio
         /// </summary>
         public enum ParameterTypes
         {
+            Void = 0,
             Int8 = 1,
             Uint8 = 2,
             Int16 = 3,

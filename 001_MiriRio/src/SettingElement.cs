@@ -6,26 +6,6 @@ using System.Xml.Serialization;
 namespace MiriRio
 {
     /// <summary>
-    /// Type of setting link reference.
-    /// </summary>
-    public enum SettingLinkReferences
-    {
-        Value,
-        SettingId
-    }
-
-    /// <summary>
-    /// Operation of setting link.
-    /// </summary>
-    public enum SettingLinkOperations
-    {
-        Min,
-        Max,
-        Same,
-        Disabled,
-    }
-
-    /// <summary>
     /// Settings entry.
     /// </summary>
     [ClassName("SettingElement")]

@@ -23,6 +23,25 @@ namespace MiriRio
         Undefined6  = 9,
         Undefined7  = 10,
         Defined1    = 11,
-        Defined2    = 12
+        Defined2    = 12,
+        /// <summary>
+        /// The comparisons the settings views check: value1 is a constant or, for a Setting
+        /// reference, the id of the other setting. Each has its own number, so no two names
+        /// share a case.
+        /// </summary>
+        EqualToOrGreaterThan = 13,
+        EqualToOrLessThen = 14,
+        Between = 15,
+        ValueRange = 16,
+        EitherOr = 17,
+        EitherAnd = 18,
+        EitherEitherOr = 19,
+        EitherEitherEitherOr = 20,
+        EitherEitherEitherEitherOr = 21,
+        EitherEitherEitherEitherEitherOr = 22,
+        EitherEitherEitherEitherOrOr = 23,
+        EitherEitherEitherEitherEitherOrOr = 24,
+        NotEither = 25,
+        EitherAndNotEither = 26
     }
 }

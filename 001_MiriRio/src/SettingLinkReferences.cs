@@ -6,9 +6,11 @@ namespace MiriRio
     public enum SettingLinkReferences
     {
         /// <summary>
-        /// A link refers either to another setting's id or to a value.
+        /// A link refers either to another setting's id or to a value; LinkedValueIndex makes
+        /// the value an index into a linked range (shown as a two-state toggle).
         /// </summary>
-        Id      = 0,
-        Value   = 1
+        Setting = 0,
+        Value   = 1,
+        LinkedValueIndex = 2
     }
 }

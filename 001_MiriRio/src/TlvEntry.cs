@@ -405,6 +405,8 @@ namespace MiriRio
         /// </summary>
         /// <param name="entry">Entry to read.</param>
         /// <returns>String in byte format.</returns>
+        public List<byte> CreateStringValue() { return CreateStringValue(this); }
+
         public static List<byte> CreateStringValue(TlvEntry entry)
         {
             if (entry.Class != TlvIdentifierClass.Universal || entry.IsComposit || entry.Tag != 0x04)
@@ -442,6 +444,8 @@ namespace MiriRio
         /// </summary>
         /// <param name="entry">Entry to read.</param>
         /// <returns>Unsigned int value.</returns>
+        public uint CreateUnsignedIntValue() { return CreateUnsignedIntValue(this); }
+
         public static uint CreateUnsignedIntValue(TlvEntry entry)
         {
             // An empty value is rejected rather than read as 0.
