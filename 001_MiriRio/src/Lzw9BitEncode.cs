@@ -76,14 +76,13 @@ namespace MiriRio
 
 			_singleUse = false;
 
-			uint root = 0;                              // moving root of value being encoded
+			const uint NoRoot = uint.MaxValue;          // no pending root: a 0x00 byte is a root like any other
+			uint root = NoRoot;                         // moving root of value being encoded
 			uint newIndex = CodeFirstComposit;           // currently available reference
 
 			foreach (byte item in inputStream)
 			{
-				// A root of 0 is treated as "no pending root", so a leading 0x00 byte is held as
-				// pending data only until the next byte arrives.
-				if (root == 0)
+				if (root == NoRoot)
 				{
 					root = item;                            // assume root is fully written
 				}
@@ -128,7 +127,7 @@ namespace MiriRio
 			}       // have more input characters to encode
 
 			// may still have root unwritten if the stream ended with one
-			if (root != 0)
+			if (root != NoRoot)
 			{
 				foreach (byte bits in WriteBits(root))
 				{
