@@ -73,8 +73,18 @@ namespace MiriRio
             Acknowledged = false;
         }
 
-        public PacketSegmentIcs4(bool start, bool end, bool finish, Int32 txCounter, Int32 rxCounter, List<Byte> message)
-            : this(GetHeader(start, end, finish, txCounter, rxCounter), message) { }
+        /// <summary>
+        /// Without a message the segment is an (empty) acknowledgement.
+        /// </summary>
+        public PacketSegmentIcs4(bool start, bool end, bool finish, Int32 txCounter, Int32 rxCounter, List<Byte> message = null)
+            : this(GetHeader(start, end, finish, txCounter, rxCounter), message ?? new List<Byte>()) { }
+
+        /// <summary>
+        /// The acknowledgement that echoes a received one: it carries that segment's receive
+        /// counter, with a transmit counter of 0.
+        /// </summary>
+        public PacketSegmentIcs4(bool start, bool end, bool finish, Int32 rxCounter)
+            : this(start, end, finish, 0, rxCounter) { }
 
         #region Helper Functions
         public static Byte GetHeader(Boolean start, Boolean end, Boolean finish, Int32 txCounter, Int32 rxCounter)

@@ -16,6 +16,12 @@ namespace MiriRio
         public string SerialPortName { get; set; }
         public string RnetDongleName { get; set; }
         public bool ShowAllPorts { get; set; }
+        /// <summary>
+        /// The mail server EmailHandler hands log files and reports to, and their recipient.
+        /// </summary>
+        public string SmtpHost { get; set; }
+        public int SmtpPort { get; set; }
+        public string EmailAddress { get; set; }
 
         /// <summary>
         /// Parameterless constructor needed by the XML serializer.
@@ -37,6 +43,9 @@ namespace MiriRio
             SerialPortName = string.Empty;
             RnetDongleName = "R-Net Dongle";
             ShowAllPorts = false;
+            SmtpHost = "127.0.0.1";
+            SmtpPort = 25;
+            EmailAddress = "wheelchairbuilder@localhost";
         }
 
         protected override void Read(string filePath)
@@ -49,6 +58,10 @@ namespace MiriRio
             SerialPortName = portSettingsNew.SerialPortName;
             RnetDongleName = portSettingsNew.RnetDongleName;
             ShowAllPorts = portSettingsNew.ShowAllPorts;
+            // Files written before the mail entries existed keep the defaults.
+            if (portSettingsNew.SmtpHost.IsNotNullOrEmpty()) SmtpHost = portSettingsNew.SmtpHost;
+            if (portSettingsNew.SmtpPort > 0) SmtpPort = portSettingsNew.SmtpPort;
+            if (portSettingsNew.EmailAddress.IsNotNullOrEmpty()) EmailAddress = portSettingsNew.EmailAddress;
         }
     }
 }

@@ -191,8 +191,7 @@ namespace MiriRio
         protected bool ContinueConnecting;
 
         /// <summary>
-        /// This field is not started or cleared in the code here; the connection loop is managed by
-        /// subclasses.
+        /// Runs the subclass's CheckConnectionLoop once per Open.
         /// </summary>
         private Thread _connectionThread;
         private Thread _sendThread;
@@ -255,9 +254,37 @@ namespace MiriRio
         #region Methods
 
         /// <summary>
+        /// Starts the send and receive loops (once; later opens reuse them) and the connection
+        /// check of the subclass, which reports through the connection event. With
+        /// verifyConnection the check reads from the master before reporting connected.
+        /// </summary>
+        public void Open(bool verifyConnection)
+        {
+            VerifyConnection = verifyConnection;
+            IsOpen = true;
+            ContinueSending = true;
+            ContinueReceiving = true;
+            ContinueConnecting = true;
+
+            if (_sendThread == null)
+            {
+                _sendThread = new Thread(SendLoop) { Name = Name + " send", IsBackground = true };
+                _sendThread.Start();
+            }
+            if (_receiveThread == null)
+            {
+                _receiveThread = new Thread(ReceiveLoop) { Name = Name + " receive", IsBackground = true };
+                _receiveThread.Start();
+            }
+
+            _connectionThread = new Thread(CheckConnectionLoop) { Name = Name + " connection", IsBackground = true };
+            _connectionThread.Start();
+        }
+
+        /// <summary>
         /// Closes the connection. Releases lock.
         /// </summary>
-        public void Close(bool triggerConnectionEvent, bool closeThreads)
+        public void Close(bool triggerConnectionEvent, bool closeThreads = false)
         {
             // The flags are cleared before the threads are aborted, so a loop that survives the
             // abort falls into its idle branch instead of working on a closing port.
@@ -628,7 +655,7 @@ namespace MiriRio
             Timeout = timeout;
         }
 
-        protected void TriggerConnectionStateEvent(bool connected, bool error)
+        protected void TriggerConnectionStateEvent(bool connected, bool error = false)
         {
             LogHandler.Log("Connection state: {0} {1}", connected ? "connected" : "disconnected",
                 error ? " with error" : "");
