@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
+using static MiriRio.EnvironmentHandler;
 
 #endregion
 
