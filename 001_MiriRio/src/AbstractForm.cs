@@ -54,7 +54,6 @@ namespace MiriRio
 			MinimumWidth = Fonts.MinimumWidth;
 			BackColor = LorvatixColors.DefaultBackColor;
 			ForeColor = LorvatixColors.DefaultForeColor;
-			Font = Fonts.Regular.Font;
 			KeyPreview = true;
 		}
 

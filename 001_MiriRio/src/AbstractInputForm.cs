@@ -130,6 +130,7 @@ namespace MiriRio
 			else if (e.KeyCode == Keys.Enter)
 			{
 				e.Handled = true;
+				e.SuppressKeyPress = true;
 				Accept();
 
 				return;

@@ -21,6 +21,8 @@ namespace MiriRio
 		private readonly LorvatixPanel _panelMenu;
 		private readonly LorvatixPictureBox _pictureBoxApplication;
 		private int _menuButtonsRight;
+		private Size _lastSize;
+		private FormWindowState _lastWindowState;
 
 		#endregion
 
@@ -65,10 +67,22 @@ namespace MiriRio
 
 			Load += (sender, e) => Form_Load();
 			Shown += (sender, e) => Form_Shown();
-			ResizeEnd += (sender, e) => Form_ResizeEnd();
+			// Moving the window ends with ResizeEnd too, and maximizing raises none: the form
+			// reports a new size in both cases, and only a new size.
+			ResizeEnd += (sender, e) => OnNewSize();
+			Resize += (sender, e) =>
+			{
+				if (WindowState != _lastWindowState && WindowState != FormWindowState.Minimized)
+				{
+					OnNewSize();
+				}
+			};
 			FormClosing += (sender, e) => Form_Closing();
 
 			ResumeLayout(false);
+
+			_lastSize = Size;
+			_lastWindowState = WindowState;
 		}
 
 		#endregion
@@ -117,6 +131,24 @@ namespace MiriRio
 			_menuButtonsRight = button.Right + MenuButtonMargin;
 
 			_panelMenu.Controls.Add(button);
+		}
+
+		#endregion
+
+		#region Private methods
+
+		private void OnNewSize()
+		{
+			_lastWindowState = WindowState;
+
+			if (Size == _lastSize)
+			{
+				return;
+			}
+
+			_lastSize = Size;
+
+			Form_ResizeEnd();
 		}
 
 		#endregion

@@ -92,7 +92,7 @@ namespace MiriRio
 
 			SetMenuPanelSize(MinimumWidth, Space);
 
-			Load += (sender, e) => Form_Load();
+			Load += (sender, e) => CenterForm();
 			Shown += (sender, e) => Form_Shown();
 			KeyDown += (sender, e) => Form_KeyDown(e);
 			FormClosing += (sender, e) => Form_Closing();
@@ -180,7 +180,7 @@ namespace MiriRio
 
 		#region Private methods
 
-		private void Form_Load()
+		private void CenterForm()
 		{
 			var area = _centerParent && _parent != null && !_parent.IsDisposed ? _parent.Bounds : Screen.FromPoint(Cursor.Position).WorkingArea;
 
