@@ -95,7 +95,7 @@ namespace MiriRio
 
             if (ConfigFiles.IsNullOrEmpty())
             {
-                Labels.Add(new LorvatixLabel(toolTip, 0, 0, 0, LorvatixFonts.RegularSmall, new TranslationObject(TranslationKeys.Messages_NoConfigFileInDefFile))
+                Labels.Add(new LorvatixLabel(toolTip, 0, 0, 0, Fonts.RegularSmall, new TranslationObject(TranslationKeys.Messages_NoConfigFileInDefFile))
                 {
                     BackColor = LorvatixColors.Red
                 });
@@ -106,7 +106,7 @@ namespace MiriRio
                 {
                     // Every config label is marked red when there is more than one config file,
                     // because a definition must have exactly one.
-                    Labels.Add(new LorvatixLabel(toolTip, 0, 0, 0, LorvatixFonts.RegularSmall, new TranslationObject(pair.Value.FilePath))
+                    Labels.Add(new LorvatixLabel(toolTip, 0, 0, 0, Fonts.RegularSmall, new TranslationObject(pair.Value.FilePath))
                     {
                         BackColor = ConfigFiles.Count > 1 ? LorvatixColors.Red : LorvatixColors.DefaultBackColor
                     });
@@ -123,7 +123,7 @@ namespace MiriRio
                 var remote = pair.Key;
                 var local = pair.Value.FilePath;
 
-                LorvatixLabel label = new LorvatixLabel(toolTip, 0, 0, 0, LorvatixFonts.RegularSmall, new TranslationObject(local, TranslationKeys.ToolTips_RemoveSubFile));
+                LorvatixLabel label = new LorvatixLabel(toolTip, 0, 0, 0, Fonts.RegularSmall, new TranslationObject(local, TranslationKeys.ToolTips_RemoveSubFile));
                 label.IsEnabled = true;
                 label.ClickAction = () =>
                 {
@@ -132,7 +132,7 @@ namespace MiriRio
                 Labels.Add(label);
             }
 
-            var addSubFileLabel = new LorvatixLabel(toolTip, 0, 0, 0, LorvatixFonts.RegularSmall, new TranslationObject(TranslationKeys.Labels_AddSubFile, TranslationKeys.ToolTips_AddSubFile));
+            var addSubFileLabel = new LorvatixLabel(toolTip, 0, 0, 0, Fonts.RegularSmall, new TranslationObject(TranslationKeys.Labels_AddSubFile, TranslationKeys.ToolTips_AddSubFile));
             addSubFileLabel.IsEnabled = true;
             addSubFileLabel.ClickAction = () =>
             {
@@ -144,7 +144,7 @@ namespace MiriRio
             {
                 var other = pair.Key;
 
-                LorvatixLabel label = new LorvatixLabel(toolTip, 0, 0, 0, LorvatixFonts.RegularSmall, new TranslationObject(other, TranslationKeys.ToolTips_RemoveOtherFile))
+                LorvatixLabel label = new LorvatixLabel(toolTip, 0, 0, 0, Fonts.RegularSmall, new TranslationObject(other, TranslationKeys.ToolTips_RemoveOtherFile))
                 {
                     BackColor = LorvatixColors.Red
                 };

@@ -62,13 +62,13 @@ namespace MiriRio
             var y = _labelTitle != null ? _labelTitle.Bottom + 1 : 1;
             for (var i = 0; i < _labels.Count; i++)
             {
-                var width = TextRenderer.MeasureText(_labels[i].Text, LorvatixFonts.RegularSmall.Font).Width;
+                var width = TextRenderer.MeasureText(_labels[i].Text, Fonts.RegularSmall.Font).Width;
                 // Rows are the small font height plus 1 pixel apart, starting 1 pixel below the
                 // title.
-                _labels[i].Location = new Point(20, y + i * (LorvatixFonts.RegularSmall.Height + 1));
+                _labels[i].Location = new Point(20, y + i * (Fonts.RegularSmall.Height + 1));
                 // Each row is at least the panel width less 40; longer text widens it, which makes
                 // AutoScroll show a horizontal bar.
-                _labels[i].Size = new Size(Math.Max(Width - 40, width + 20), LorvatixFonts.RegularSmall.Height);
+                _labels[i].Size = new Size(Math.Max(Width - 40, width + 20), Fonts.RegularSmall.Height);
                 Controls.Add(_labels[i]);
             }
         }
@@ -89,9 +89,9 @@ namespace MiriRio
 
             for (var i = 0; i < _labels.Count; i++)
             {
-                var labelWidth = TextRenderer.MeasureText(_labels[i].Text, LorvatixFonts.RegularSmall.Font).Width;
-                _labels[i].Location = new Point(20, currentHeight + i * (LorvatixFonts.RegularSmall.Height + 1));
-                _labels[i].Size = new Size(Math.Max(Width - 40, labelWidth + 20), LorvatixFonts.RegularSmall.Height);
+                var labelWidth = TextRenderer.MeasureText(_labels[i].Text, Fonts.RegularSmall.Font).Width;
+                _labels[i].Location = new Point(20, currentHeight + i * (Fonts.RegularSmall.Height + 1));
+                _labels[i].Size = new Size(Math.Max(Width - 40, labelWidth + 20), Fonts.RegularSmall.Height);
             }
         }
 

@@ -70,18 +70,18 @@ namespace MiriRio
         {
             Labels.Clear();
 
-            var personality = new LorvatixLabel(null, 0, 0, 0, LorvatixFonts.RegularSmall, new TranslationObject(Personality), null);
+            var personality = new LorvatixLabel(null, 0, 0, 0, Fonts.RegularSmall, new TranslationObject(Personality), null);
             Labels.Add(personality);
 
             if (RnetFiles.IsNullOrEmpty())
             {
-                var labelMissing = new LorvatixLabel(toolTip, 0, 0, 0, LorvatixFonts.RegularSmall, new TranslationObject(TranslationKeys.Messages_NoRnssFileInTxtFile), null);
+                var labelMissing = new LorvatixLabel(toolTip, 0, 0, 0, Fonts.RegularSmall, new TranslationObject(TranslationKeys.Messages_NoRnssFileInTxtFile), null);
                 labelMissing.BackColor = LorvatixColors.Red;
                 // The warning is put at index 0, ahead of the personality label, so it shows
                 // first.
                 Labels.Insert(0, labelMissing);
 
-                var labelAdd = new LorvatixLabel(toolTip, 0, 0, 0, LorvatixFonts.RegularSmall, new TranslationObject(TranslationKeys.Labels_AddRnetFile, TranslationKeys.ToolTips_AddRnetFile), null);
+                var labelAdd = new LorvatixLabel(toolTip, 0, 0, 0, Fonts.RegularSmall, new TranslationObject(TranslationKeys.Labels_AddRnetFile, TranslationKeys.ToolTips_AddRnetFile), null);
                 labelAdd.IsEnabled = true;
                 labelAdd.ClickAction = () => { AddRnetFileAction.Execute(); };
                 Labels.Add(labelAdd);
@@ -98,7 +98,7 @@ namespace MiriRio
                 {
                     var remote = kvp.Key;
                     var local = kvp.Value.FilePath;
-                    var label = new LorvatixLabel(toolTip, 0, 0, 0, LorvatixFonts.RegularSmall, new TranslationObject(local, TranslationKeys.ToolTips_RemoveRnetFile), null);
+                    var label = new LorvatixLabel(toolTip, 0, 0, 0, Fonts.RegularSmall, new TranslationObject(local, TranslationKeys.ToolTips_RemoveRnetFile), null);
                     label.IsEnabled = true;
                     // The lambda captures the label, so the remove handler receives the exact
                     // label that was clicked.
@@ -106,7 +106,7 @@ namespace MiriRio
                     Labels.Add(label);
                 }
 
-                var labelAdd = new LorvatixLabel(toolTip, 0, 0, 0, LorvatixFonts.RegularSmall, new TranslationObject(TranslationKeys.Labels_AddRnetFile, TranslationKeys.ToolTips_AddRnetFile), null);
+                var labelAdd = new LorvatixLabel(toolTip, 0, 0, 0, Fonts.RegularSmall, new TranslationObject(TranslationKeys.Labels_AddRnetFile, TranslationKeys.ToolTips_AddRnetFile), null);
                 labelAdd.IsEnabled = true;
                 labelAdd.ClickAction = () => { AddRnetFileAction.Execute(); };
                 Labels.Add(labelAdd);
@@ -117,7 +117,7 @@ namespace MiriRio
                 foreach (var kvp in OtherFiles)
                 {
                     var other = kvp.Key;
-                    var label = new LorvatixLabel(toolTip, 0, 0, 0, LorvatixFonts.RegularSmall, new TranslationObject(other, TranslationKeys.ToolTips_RemoveOtherFile), null);
+                    var label = new LorvatixLabel(toolTip, 0, 0, 0, Fonts.RegularSmall, new TranslationObject(other, TranslationKeys.ToolTips_RemoveOtherFile), null);
                     // Other files are shown red because any one of them makes the file invalid.
                     label.BackColor = LorvatixColors.Red;
                     label.IsEnabled = true;

@@ -8,7 +8,7 @@ using static MiriRio.ConfigurationFileEntry;
 using static MiriRio.ExtensionMethods;
 using static MiriRio.LogHandler;
 using static MiriRio.LorvatixColors;
-using static MiriRio.LorvatixFonts;
+using static MiriRio.Fonts;
 using Label = MiriRio.LorvatixLabel;
 
 namespace WheelchairBuilder
