@@ -64,6 +64,14 @@ namespace MiriRio
         }
 
         /// <summary>
+        /// The text drawn on the button; Text itself is always the whole translation.
+        /// </summary>
+        protected virtual string DisplayedText
+        {
+            get { return Text; }
+        }
+
+        /// <summary>
         /// How the text is laid out in the button: centred, wrapped onto more lines if needed.
         /// </summary>
         protected virtual TextFormatFlags TextFormat
@@ -144,7 +152,7 @@ namespace MiriRio
             {
                 e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
             }
-            TextRenderer.DrawText(e.Graphics, Text, Font, new Rectangle(2, 0, Width - 4, Height), foreColor, TextFormat);
+            TextRenderer.DrawText(e.Graphics, DisplayedText, Font, new Rectangle(2, 0, Width - 4, Height), foreColor, TextFormat);
         }
 
         #endregion Events

@@ -56,12 +56,20 @@ namespace MiriRio
         /// </summary>
         internal LorvatixTabControl TabControl { get; set; }
 
+        /// <summary>
+        /// Trimmed with the library's Trim, leaving a margin of 10 pixels.
+        /// </summary>
+        protected override string DisplayedText
+        {
+            get { return TrimText ? GeneralMethods.Trim(Text, Font, Width, 10) : Text; }
+        }
+
         protected override TextFormatFlags TextFormat
         {
             get
             {
                 return TrimText
-                    ? TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix
+                    ? TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix
                     : base.TextFormat;
             }
         }

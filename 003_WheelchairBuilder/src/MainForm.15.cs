@@ -63,7 +63,7 @@ namespace WheelchairBuilder
 			// The ICS4 tab panel fills the area under the buttons, leaving 10 pixels at the top,
 			// bottom and sides.
 			_statusTabControlPanelIcs4.Size = new Size(_panelOfTabButtonStatus.Width - 2 * xOffset, _panelOfTabButtonStatus.Height - _statusButtonVerifySystem.Height - 3 * xOffset);
-			InvokeRedraw(MiriRio.LorvatixFonts.ButtonLowRegularSmall, _statusTabControlIcs4);
+			InvokeRedraw(MiriRio.Fonts.ButtonLowRegularSmall, _statusTabControlIcs4);
 
 			// The same three-way vertical split is used inside the ICS4 system configuration
 			// panel.
@@ -199,8 +199,8 @@ namespace WheelchairBuilder
 			// Sub-tab layout and relocate actions run only while the settings tab is enabled.
 			if (_tabButtonSettings.IsEnabled)
 			{
-				InvokeRedraw(LorvatixFonts.ButtonLowRegularSmall, _settingsTabControl);
-				InvokeRedraw(LorvatixFonts.ButtonLowRegularSmall, _settingsSubTabControls.ToArray());
+				InvokeRedraw(Fonts.ButtonLowRegularSmall, _settingsTabControl);
+				InvokeRedraw(Fonts.ButtonLowRegularSmall, _settingsSubTabControls.ToArray());
 
 				foreach (var relocate in _settingsRelocateActions)
 				{
@@ -350,7 +350,7 @@ namespace WheelchairBuilder
 			foreach (var entry in entries.Where(e => Program.UserLevel <= e.ViewLevel))
 			{
 				LorvatixScrollPanel panel = new LorvatixScrollPanel();
-				LorvatixTabButton tabButton = new LorvatixTabButton(ToolTip, panel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(entry.LabelToDisplay, entry.LabelToDisplay) { ForceToolTip = true }, true, false) { TrimText = true };
+				LorvatixTabButton tabButton = new LorvatixTabButton(ToolTip, panel, Fonts.ButtonLowRegularSmall, new TranslationObject(entry.LabelToDisplay, entry.LabelToDisplay) { ForceToolTip = true }, true, false) { TrimText = true };
 				InvokeAddTabButton(tabControl, tabButton);
 
 				// An entry whose sub-entries all lack both value and type is a pure group and
@@ -392,7 +392,7 @@ namespace WheelchairBuilder
 			foreach (var func in functions.Where(e => Program.UserLevel <= e.ViewLevel))
 			{
 				LorvatixScrollPanel panel = new LorvatixScrollPanel();
-				InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, panel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(func.LabelToDisplay, func.LabelToDisplay) { ForceToolTip = true }, true, false) { TrimText = true }
+				InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, panel, Fonts.ButtonLowRegularSmall, new TranslationObject(func.LabelToDisplay, func.LabelToDisplay) { ForceToolTip = true }, true, false) { TrimText = true }
 				);
 				LorvatixTabControl tcSub = new LorvatixTabControl(panel);
 				_settingsSubTabControls.Add(tcSub);
@@ -401,7 +401,7 @@ namespace WheelchairBuilder
 				foreach (var entry in func.SubEntries.Where(e => Program.UserLevel <= e.ViewLevel))
 				{
 					LorvatixScrollPanel almostLastNode = new LorvatixScrollPanel();
-					InvokeAddTabButton(tcSub, new LorvatixTabButton(ToolTip, almostLastNode, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(entry.LabelToDisplay, entry.LabelToDisplay) { ForceToolTip = true }, true, false) { TrimText = true }
+					InvokeAddTabButton(tcSub, new LorvatixTabButton(ToolTip, almostLastNode, Fonts.ButtonLowRegularSmall, new TranslationObject(entry.LabelToDisplay, entry.LabelToDisplay) { ForceToolTip = true }, true, false) { TrimText = true }
 					);
 					// Reset per node panel as well, because the previous entry's fields have
 					// advanced the shared offset.

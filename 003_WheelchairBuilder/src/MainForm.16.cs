@@ -13,7 +13,7 @@ namespace WheelchairBuilder
             // Only ids 0x908 to 0x90B, inclusive, get the layout picker button above the table.
             if ((definition.Id >= 0x908) && (definition.Id <= 0x90B))
             {
-                LorvatixButton buttonSwitchbox = new LorvatixButton(ToolTip, _xOffset, y, _nameWidth + _xOffset + _valueWidth, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.Language_SwitchboxLayout), (List<string> args) =>
+                LorvatixButton buttonSwitchbox = new LorvatixButton(ToolTip, _xOffset, y, _nameWidth + _xOffset + _valueWidth, Fonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.Language_SwitchboxLayout), (List<string> args) =>
                 {
                     LogHandler.LogNewSection("{0}: layout selection", definition.Label);
 
@@ -76,7 +76,7 @@ namespace WheelchairBuilder
                 y = buttonSwitchbox.Bottom + _yOffsetExtra;
             }
 
-            LorvatixLabel labelTitle = new LorvatixLabel(ToolTip, _xOffset, y, _nameWidth, LorvatixFonts.BoldSmall, new TranslationObject(definition.Label, definition.Label) { ForceToolTip = true });
+            LorvatixLabel labelTitle = new LorvatixLabel(ToolTip, _xOffset, y, _nameWidth, Fonts.BoldSmall, new TranslationObject(definition.Label, definition.Label) { ForceToolTip = true });
             InvokeAddControl(panel, labelTitle);
             _settingsRelocateActions.Add(() => labelTitle.Redraw(_xOffset, _nameWidth));
 
@@ -87,7 +87,7 @@ namespace WheelchairBuilder
                 var i = column;
                 // Column headers come from the first Columns entries of definition.Values, which
                 // means row 0 also supplies the header text.
-                LorvatixLabel labelColumn = new LorvatixLabel(ToolTip, _xOffset + _nameWidth + _xOffset + (i * (_valueWidth + _xTableOffset)), y, _valueWidth, LorvatixFonts.BoldSmall, new TranslationObject(definition.Values[i].Column, definition.Values[i].Column) { ForceToolTip = true });
+                LorvatixLabel labelColumn = new LorvatixLabel(ToolTip, _xOffset + _nameWidth + _xOffset + (i * (_valueWidth + _xTableOffset)), y, _valueWidth, Fonts.BoldSmall, new TranslationObject(definition.Values[i].Column, definition.Values[i].Column) { ForceToolTip = true });
                 InvokeAddControl(panel, labelColumn);
                 _settingsRelocateActions.Add(() => labelColumn.Redraw(_xOffset + _nameWidth + _xOffset + (i * (_valueWidth + _xTableOffset)), _valueWidth));
             }
@@ -110,7 +110,7 @@ namespace WheelchairBuilder
                     {
                         // The values are stored row-major, so the cell in row r and column c is at
                         // r*Columns+c. Only column 0 supplies the row title.
-                        LorvatixLabel labelRowTitle = new LorvatixLabel(ToolTip, _xOffset, baseY, _nameWidth, LorvatixFonts.RegularSmall, new TranslationObject(definition.Values[(int)(row * definition.Columns) + j].Label, definition.Values[(int)(row * definition.Columns) + j].Label) { ForceToolTip = true });
+                        LorvatixLabel labelRowTitle = new LorvatixLabel(ToolTip, _xOffset, baseY, _nameWidth, Fonts.RegularSmall, new TranslationObject(definition.Values[(int)(row * definition.Columns) + j].Label, definition.Values[(int)(row * definition.Columns) + j].Label) { ForceToolTip = true });
                         InvokeAddControl(panel, labelRowTitle);
                         _settingsRelocateActions.Add(() => labelRowTitle.Redraw(_xOffset, _nameWidth));
 
@@ -125,11 +125,11 @@ namespace WheelchairBuilder
 
         void Settings_Ics4_ShowNameValue(LorvatixScrollPanel panel, int y, string name, string value)
         {
-            LorvatixLabel labelName = new LorvatixLabel(ToolTip, _xOffset, y, _nameWidth, LorvatixFonts.RegularSmall, new TranslationObject(name, name) { ForceToolTip = true });
+            LorvatixLabel labelName = new LorvatixLabel(ToolTip, _xOffset, y, _nameWidth, Fonts.RegularSmall, new TranslationObject(name, name) { ForceToolTip = true });
             InvokeAddControl(panel, labelName);
             _settingsRelocateActions.Add(() => labelName.Redraw(_xOffset, _nameWidth));
 
-            LorvatixLabel labelValue = new LorvatixLabel(ToolTip, _xOffset + _nameWidth + _xOffset, y, _valueWidth * _valueWidthScale, LorvatixFonts.RegularSmall, new TranslationObject(value, value) { ForceToolTip = true });
+            LorvatixLabel labelValue = new LorvatixLabel(ToolTip, _xOffset + _nameWidth + _xOffset, y, _valueWidth * _valueWidthScale, Fonts.RegularSmall, new TranslationObject(value, value) { ForceToolTip = true });
             InvokeAddControl(panel, labelValue);
             _settingsRelocateActions.Add(() => labelValue.Redraw(_xOffset + _nameWidth + _xOffset, _valueWidth * _valueWidthScale));
 
@@ -140,7 +140,7 @@ namespace WheelchairBuilder
 
         void Settings_Ics4_ShowNameValueNumeric(LorvatixScrollPanel panel, int y, string name, IdDefinition definition, SettingElement setting, int index = 0)
         {
-            LorvatixLabel labelName = new LorvatixLabel(ToolTip, _xOffset, y, _nameWidth, LorvatixFonts.RegularSmall, new TranslationObject(name, name) { ForceToolTip = true });
+            LorvatixLabel labelName = new LorvatixLabel(ToolTip, _xOffset, y, _nameWidth, Fonts.RegularSmall, new TranslationObject(name, name) { ForceToolTip = true });
             InvokeAddControl(panel, labelName);
             _settingsRelocateActions.Add(() => labelName.Redraw(_xOffset, _nameWidth));
 
@@ -162,11 +162,11 @@ namespace WheelchairBuilder
             {
                 int bit = bitmask.Bit;
 
-                LorvatixLabel labelName = new LorvatixLabel(ToolTip, _xOffset, _yOffset, _nameWidth, LorvatixFonts.RegularSmall, new TranslationObject(bitmask.Label, bitmask.Label) { ForceToolTip = true });
+                LorvatixLabel labelName = new LorvatixLabel(ToolTip, _xOffset, _yOffset, _nameWidth, Fonts.RegularSmall, new TranslationObject(bitmask.Label, bitmask.Label) { ForceToolTip = true });
                 InvokeAddControl(panel, labelName);
                 _settingsRelocateActions.Add(() => labelName.Redraw(_xOffset, _nameWidth));
 
-                LorvatixLabel labelValue = new LorvatixLabel(ToolTip, _xOffset + _nameWidth + _xOffset, _yOffset, _valueWidth * _valueWidthScale, LorvatixFonts.RegularSmall, new TranslationObject((((setting.Values[index].Value & (1 << bit)) == (1 << bit)).ToString()), TranslationKeys.Language_ToolTipValueDefault, string.Format("{0}", (((setting.Values[index].Value & (1 << bit)) == (1 << bit)).ToString())), string.Format("{0}", ((Settings_Ics4_GetDefault(definition, setting, index) & (1 << bit)) == (1 << bit)).ToString())) { ForceToolTip = true })
+                LorvatixLabel labelValue = new LorvatixLabel(ToolTip, _xOffset + _nameWidth + _xOffset, _yOffset, _valueWidth * _valueWidthScale, Fonts.RegularSmall, new TranslationObject((((setting.Values[index].Value & (1 << bit)) == (1 << bit)).ToString()), TranslationKeys.Language_ToolTipValueDefault, string.Format("{0}", (((setting.Values[index].Value & (1 << bit)) == (1 << bit)).ToString())), string.Format("{0}", ((Settings_Ics4_GetDefault(definition, setting, index) & (1 << bit)) == (1 << bit)).ToString())) { ForceToolTip = true })
                 {
                     // Yellow marks a bit that differs from the same bit in the definition's value.
                     // The other bits of the word do not affect this cell's colour.
@@ -226,7 +226,7 @@ namespace WheelchairBuilder
             if (links.Any(l => (l.Reference == SettingLinkReferences.LinkedValueIndex) && (l.Operation == SettingLinkOperations.ValueRange)))
                 return Settings_Ics4_ShowValueBoolean(panel, x, y, width, definition, setting, index, links);
 
-            LorvatixLabel labelValue = new LorvatixLabel(ToolTip, x, y, width, LorvatixFonts.RegularSmall, definition.Live ? new TranslationObject(TranslationKeys.Language_LiveValue) : new TranslationObject(string.Format("{0}{1}", setting.Values[index].Value, definition.Unit), TranslationKeys.Language_ToolTipValueDefaultMinMax, string.Format("{0}{1}", setting.Values[index].Value, definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetDefault(definition, setting, index), definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetMinimum(links), definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetMaximum(links), definition.Unit)) { ForceToolTip = true })
+            LorvatixLabel labelValue = new LorvatixLabel(ToolTip, x, y, width, Fonts.RegularSmall, definition.Live ? new TranslationObject(TranslationKeys.Language_LiveValue) : new TranslationObject(string.Format("{0}{1}", setting.Values[index].Value, definition.Unit), TranslationKeys.Language_ToolTipValueDefaultMinMax, string.Format("{0}{1}", setting.Values[index].Value, definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetDefault(definition, setting, index), definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetMinimum(links), definition.Unit), string.Format("{0}{1}", Settings_Ics4_GetMaximum(links), definition.Unit)) { ForceToolTip = true })
             {
                 // Live values are always yellow. Otherwise red means a link check failed, yellow
                 // means the value differs from the default, and the default back colour means it
@@ -324,7 +324,7 @@ namespace WheelchairBuilder
 
             // The toggle reads True only when the value equals link.Value2. Any other value,
             // including one that is neither Value1 nor Value2, reads False.
-            LorvatixLabel labelValue = new LorvatixLabel(ToolTip, x, y, width, LorvatixFonts.RegularSmall, definition.Live ? new TranslationObject(TranslationKeys.Language_LiveValue) : new TranslationObject(((setting.Values[index].Value == link.Value2).ToString()), TranslationKeys.Language_ToolTipValueDefault, string.Format("{0}", (setting.Values[index].Value == link.Value2).ToString()), string.Format("{0}", (Settings_Ics4_GetDefault(definition, setting, index) == link.Value2).ToString())) { ForceToolTip = true })
+            LorvatixLabel labelValue = new LorvatixLabel(ToolTip, x, y, width, Fonts.RegularSmall, definition.Live ? new TranslationObject(TranslationKeys.Language_LiveValue) : new TranslationObject(((setting.Values[index].Value == link.Value2).ToString()), TranslationKeys.Language_ToolTipValueDefault, string.Format("{0}", (setting.Values[index].Value == link.Value2).ToString()), string.Format("{0}", (Settings_Ics4_GetDefault(definition, setting, index) == link.Value2).ToString())) { ForceToolTip = true })
             {
                 BackColor = (definition.Live ? LorvatixColors.Yellow : (Settings_Ics4_VerifyLinks(setting, index, links) ? (setting.Values[index].Value.Equals(Settings_Ics4_GetDefault(definition, setting, index)) ? LorvatixColors.DefaultBackColor : LorvatixColors.Yellow) : LorvatixColors.Red)),
                 Underlineable = true

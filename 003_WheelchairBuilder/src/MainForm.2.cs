@@ -17,7 +17,7 @@ namespace WheelchairBuilder {
     using CAT = CategoryAttribute;
     using ICP = ITabControlProperty;
     using MF = MainForm;
-    using PF = LorvatixFonts;
+    using PF = Fonts;
     using PTC = LorvatixTabControl;
     using SF = SizeAttribute;
     using TK = TranslationKeys;

@@ -133,21 +133,21 @@ namespace WheelchairBuilder
 
             _statusPanelIcs4SystemConfiguration = new LorvatixPanel();
             // Long tab titles are trimmed. ForceToolTip keeps the full text available on hover.
-            _statusTabButtonIcs4SystemConfiguration = new LorvatixTabButton(ToolTip, _statusPanelIcs4SystemConfiguration, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TabButtons_SystemConfiguration) { ForceToolTip = true }, true, false) { TrimText = true };
+            _statusTabButtonIcs4SystemConfiguration = new LorvatixTabButton(ToolTip, _statusPanelIcs4SystemConfiguration, Fonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TabButtons_SystemConfiguration) { ForceToolTip = true }, true, false) { TrimText = true };
             InvokeAddTabButton(_statusTabControlIcs4, _statusTabButtonIcs4SystemConfiguration);
 
             // The status tabs use scroll panels because their tables can be taller than the
             // visible area.
             _statusPanelIcs4SeatStatus = new LorvatixScrollPanel();
-            _statusTabButtonIcs4SeatStatus = new LorvatixTabButton(ToolTip, _statusPanelIcs4SeatStatus, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TabButtons_SeatStatus) { ForceToolTip = true }, true, false) { TrimText = true };
+            _statusTabButtonIcs4SeatStatus = new LorvatixTabButton(ToolTip, _statusPanelIcs4SeatStatus, Fonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TabButtons_SeatStatus) { ForceToolTip = true }, true, false) { TrimText = true };
             InvokeAddTabButton(_statusTabControlIcs4, _statusTabButtonIcs4SeatStatus);
 
             _statusPanelIcs4LinStatus = new LorvatixScrollPanel();
-            _statusTabButtonIcs4LinStatus = new LorvatixTabButton(ToolTip, _statusPanelIcs4LinStatus, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TAB__LIN_DEVICE_STATUS) { ForceToolTip = true }, true, false) { TrimText = true };
+            _statusTabButtonIcs4LinStatus = new LorvatixTabButton(ToolTip, _statusPanelIcs4LinStatus, Fonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TAB__LIN_DEVICE_STATUS) { ForceToolTip = true }, true, false) { TrimText = true };
             InvokeAddTabButton(_statusTabControlIcs4, _statusTabButtonIcs4LinStatus);
 
             _statusPanelIcs4LinConfiguration = new LorvatixScrollPanel();
-            _statusTabButtonIcs4LinConfiguration = new LorvatixTabButton(ToolTip, _statusPanelIcs4LinConfiguration, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TAB__LIN_DEVICE_CONFIGURATION) { ForceToolTip = true }, true, false) { TrimText = true };
+            _statusTabButtonIcs4LinConfiguration = new LorvatixTabButton(ToolTip, _statusPanelIcs4LinConfiguration, Fonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TAB__LIN_DEVICE_CONFIGURATION) { ForceToolTip = true }, true, false) { TrimText = true };
             InvokeAddTabButton(_statusTabControlIcs4, _statusTabButtonIcs4LinConfiguration);
 
             #region System Configuration

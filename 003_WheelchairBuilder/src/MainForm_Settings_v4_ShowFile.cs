@@ -27,7 +27,7 @@ namespace WheelchairBuilder
 
             // The tooltip is given the current selection, the entry default and the original
             // value, shown as its option key when one matches, else the raw original value.
-            LorvatixLabel label = new LorvatixLabel(ToolTip, x, y, width, LorvatixFonts.RegularSmall, new TranslationObject(selection, TranslationKeys.UsingIcsValue, selection, entry.Default, options.Any(pair => pair.Value.Equals(originalValue)) ? options.First(pair => pair.Value.Equals(originalValue)).Key : originalValue) { ForceToolTip = true });
+            LorvatixLabel label = new LorvatixLabel(ToolTip, x, y, width, Fonts.RegularSmall, new TranslationObject(selection, TranslationKeys.UsingIcsValue, selection, entry.Default, options.Any(pair => pair.Value.Equals(originalValue)) ? options.First(pair => pair.Value.Equals(originalValue)).Key : originalValue) { ForceToolTip = true });
             // Default colour means the value is an option and equals the original value; yellow
             // means a different option was chosen; red means the displayed value is not one of the
             // options at all.
@@ -111,7 +111,7 @@ namespace WheelchairBuilder
             if (Program.UserLevel <= configFile.Info.View)
             {
 				LorvatixScrollPanel panel = new LorvatixScrollPanel();
-				InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, panel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(configFile.Info.Label, configFile.Info.Label) { ForceToolTip = true }, true, false));
+				InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, panel, Fonts.ButtonLowRegularSmall, new TranslationObject(configFile.Info.Label, configFile.Info.Label) { ForceToolTip = true }, true, false));
 				_settingsSubPanels.Add(panel);
 				_yOffset = 5;
                 Settings_Ics4_ShowInfo(panel, configFile.Info);
@@ -121,7 +121,7 @@ namespace WheelchairBuilder
             foreach (SectionElement section in configFile.Sections.Where(s => Program.UserLevel <= s.View))
             {
                 LorvatixScrollPanel panel = new LorvatixScrollPanel();
-                InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, panel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(section.Label, section.Label) { ForceToolTip = true }, true, false));
+                InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, panel, Fonts.ButtonLowRegularSmall, new TranslationObject(section.Label, section.Label) { ForceToolTip = true }, true, false));
                 _settingsSubPanels.Add(panel);
                 _yOffset = 5;
                 Settings_Ics4_ShowSection(panel, section, false);
@@ -129,7 +129,7 @@ namespace WheelchairBuilder
             if (Program.UserLevel <= configFile.Wheelchair.View)
             {
                 LorvatixScrollPanel panel = new LorvatixScrollPanel();
-                InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, panel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(configFile.Wheelchair.Label, configFile.Wheelchair.Label) { ForceToolTip = true }, true, false));
+                InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, panel, Fonts.ButtonLowRegularSmall, new TranslationObject(configFile.Wheelchair.Label, configFile.Wheelchair.Label) { ForceToolTip = true }, true, false));
                 _settingsSubPanels.Add(panel);
                 _yOffset = 5;
                 Settings_Ics4_ShowWheelchair(panel, configFile.Wheelchair);
@@ -197,7 +197,7 @@ namespace WheelchairBuilder
                 if (section.Settings.Count > 0)
                 {
                     LorvatixScrollPanel subPanel = new LorvatixScrollPanel();
-                    InvokeAddTabButton(subTabControl, new LorvatixTabButton(ToolTip, subPanel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TabButtons_Settings, TranslationKeys.TabButtons_Settings) { ForceToolTip = true }, true, false));
+                    InvokeAddTabButton(subTabControl, new LorvatixTabButton(ToolTip, subPanel, Fonts.ButtonLowRegularSmall, new TranslationObject(TranslationKeys.TabButtons_Settings, TranslationKeys.TabButtons_Settings) { ForceToolTip = true }, true, false));
                     _settingsSubPanels.Add(subPanel);
                     _yOffset = 5;
                     Settings_Ics4_ShowSettings(subPanel, section, showSectionLabel);
@@ -205,7 +205,7 @@ namespace WheelchairBuilder
                 foreach (SectionElement subsection in section.Sections.Where(e => Program.UserLevel <= e.View))
                 {
                     LorvatixScrollPanel subPanel = new LorvatixScrollPanel();
-                    InvokeAddTabButton(subTabControl, new LorvatixTabButton(ToolTip, subPanel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(subsection.Label, subsection.Label) { ForceToolTip = true }, true, false));
+                    InvokeAddTabButton(subTabControl, new LorvatixTabButton(ToolTip, subPanel, Fonts.ButtonLowRegularSmall, new TranslationObject(subsection.Label, subsection.Label) { ForceToolTip = true }, true, false));
                     _settingsSubPanels.Add(subPanel);
                     _yOffset = 5;
                     // Nested sections never show their label as a title, since the tab button
@@ -310,7 +310,7 @@ namespace WheelchairBuilder
             if (Program.UserLevel <= wheelchair.Master.View)
             {
                 LorvatixScrollPanel subPanel = new LorvatixScrollPanel();
-                InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, subPanel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(wheelchair.Master.Label, wheelchair.Master.Label) { ForceToolTip = true }, true, false));
+                InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, subPanel, Fonts.ButtonLowRegularSmall, new TranslationObject(wheelchair.Master.Label, wheelchair.Master.Label) { ForceToolTip = true }, true, false));
                 _settingsSubPanels.Add(subPanel);
                 _yOffset = 5;
 
@@ -324,7 +324,7 @@ namespace WheelchairBuilder
             foreach (WheelchairNodeElement node in wheelchair.Nodes.Where(e => Program.UserLevel <= e.View))
             {
                 LorvatixScrollPanel subPanel = new LorvatixScrollPanel();
-                InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, subPanel, LorvatixFonts.ButtonLowRegularSmall, new TranslationObject(node.Label, node.Label) { ForceToolTip = true }, true, false));
+                InvokeAddTabButton(tabControl, new LorvatixTabButton(ToolTip, subPanel, Fonts.ButtonLowRegularSmall, new TranslationObject(node.Label, node.Label) { ForceToolTip = true }, true, false));
                 _settingsSubPanels.Add(subPanel);
                 _yOffset = 5;
 
@@ -359,7 +359,7 @@ namespace WheelchairBuilder
        
         private void Settings_Ics4_ShowTitle(LorvatixScrollPanel panel, int y, string title)
         {
-            LorvatixLabel label = new LorvatixLabel(ToolTip, _xOffset, y, _nameWidth, LorvatixFonts.BoldSmall, new TranslationObject(title, title) {ForceToolTip = true});
+            LorvatixLabel label = new LorvatixLabel(ToolTip, _xOffset, y, _nameWidth, Fonts.BoldSmall, new TranslationObject(title, title) {ForceToolTip = true});
             InvokeAddControl(panel, label);
             // Title and note labels register a redraw so they follow later changes to _xOffset and
             // _nameWidth.
@@ -373,7 +373,7 @@ namespace WheelchairBuilder
         private void Settings_Ics4_ShowNote(LorvatixScrollPanel panel, int y, string note)
         {
             // Notes are three name columns wide to fit longer text.
-            LorvatixLabel label = new LorvatixLabel(ToolTip, _xOffset, y, 3 * _nameWidth, LorvatixFonts.RegularSmall, new TranslationObject(note, note) { ForceToolTip = true });
+            LorvatixLabel label = new LorvatixLabel(ToolTip, _xOffset, y, 3 * _nameWidth, Fonts.RegularSmall, new TranslationObject(note, note) { ForceToolTip = true });
             InvokeAddControl(panel, label);
             _settingsRelocateActions.Add(delegate
             {
