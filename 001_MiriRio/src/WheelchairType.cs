@@ -44,6 +44,10 @@ namespace MiriRio
         public ushort SeatType { get; set; }
         public ushort LatchedDrive {get; set; }
         public string WrittenConfigFile { get; set; }
+        /// <summary>
+        /// The model revision as text, shown once the master's model has been programmed.
+        /// </summary>
+        public string VersionString { get { return ModelRevision.ToString(); } }
 
         /// <summary>
         /// Default constructor

@@ -36,6 +36,13 @@ namespace MiriRio
             }
         }
 
+        /// <summary>
+        /// The model and UI revisions of the master's node at index 1, which the master is
+        /// programmed with; 0 without a master or such a node.
+        /// </summary>
+        public uint Model { get { return (Master == null || Master.GetNode(1) == null) ? 0 : Master.GetNode(1).ModelRevision; } }
+        public uint UiModelRevision { get { return (Master == null || Master.GetNode(1) == null) ? 0 : Master.GetNode(1).UiRevision; } }
+
         public WheelchairDefinition()
         {
             Label = string.Empty;
