@@ -10,11 +10,11 @@ namespace MiriRio
         {
             get
             {
-                // Returns the stored revision when there is no master or NodeTypeId is 0. With a
-                // master of node type 14, a non-zero arm revision is returned instead. With a
-                // master whose node type differs from this one, that master type's default
-                // revision is returned.
-                if (WheelchairSystem.Master == null || NodeTypeId == 0)
+                // Returns the stored revision when there is no master (or none read yet, node
+                // type 0) or NodeTypeId is 0. With a master of node type 14, a non-zero arm
+                // revision is returned instead. With a master whose node type differs from this
+                // one, that master type's default revision is returned.
+                if (WheelchairSystem.Master == null || WheelchairSystem.Master.NodeTypeId == 0 || NodeTypeId == 0)
                 {
                     return _FirmwareRevision;
                 }
