@@ -10,12 +10,6 @@ namespace Tests
 {
     public class ConnectionTests
     {
-        public ConnectionTests()
-        {
-            // The refused segment is logged; no log thread or files for tests.
-            EnvironmentHandler.NoLogging = true;
-        }
-
         [Fact]
         public void ScanFindsTheComPortAndTheDongleTheStandInsPresent()
         {

@@ -40,7 +40,7 @@ namespace Tests
         /// </summary>
         private static string FilesDirectory()
         {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(DataModelTests).Assembly.Location));
             while (!Directory.Exists(Path.Combine(dir.FullName, "003_WheelchairBuilder", "Files")))
                 dir = dir.Parent;
             return Path.Combine(dir.FullName, "003_WheelchairBuilder", "Files");

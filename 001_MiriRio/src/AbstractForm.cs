@@ -374,12 +374,12 @@ namespace MiriRio
 
 		public void InvokeAddTabButton(LorvatixTabControl tabControl, LorvatixTabButton tabButton)
 		{
-			Execute(tabControl, () => tabControl.AddTabButton(tabButton));
+			Execute(this, () => tabControl.AddTabButton(tabButton));
 		}
 
 		public void InvokeRemoveTabButton(LorvatixTabControl tabControl, LorvatixTabButton tabButton)
 		{
-			Execute(tabControl, () => tabControl.RemoveTabButton(tabButton));
+			Execute(this, () => tabControl.RemoveTabButton(tabButton));
 		}
 
 		/// <summary>
@@ -428,7 +428,7 @@ namespace MiriRio
 		{
 			foreach (var tabControl in tabControls)
 			{
-				Execute(tabControl, () => tabControl.Redraw(font));
+				Execute(this, () => tabControl.Redraw(font));
 			}
 		}
 

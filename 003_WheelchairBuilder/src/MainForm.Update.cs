@@ -291,7 +291,7 @@ namespace WheelchairBuilder
             // In the forward-only case, the minimum revision is the current one plus one. For
             // example, if the master reports revision 12, only a file of revision 13 or higher is
             // accepted. Otherwise, exactly the configured revision is required.
-            KeyValuePair<string, List<byte>> file = Program.FileHandler.ConfigurationFileIcs3.Type.FirmwareRevision >= WheelchairSystem.OldVersion && (Program.PublicSettings.MasterUpdateOption == UpdateOptions.UpdateOnlyIfRequired || Program.PublicSettings.MasterUpdateOption == UpdateOptions.UpdateToLatestEvenIfUpdatingIsNotRequired)
+            KeyValuePair<string, List<byte>> file = Program.FileHandler.ConfigurationFileIcs3.Type.FirmwareRevision >= WheelchairSystem.OldVersion && (Program.PublicSettings.MasterUpdateOption == UpdateOptions.UpdateToLatestWhenUpdatingIsRequired || Program.PublicSettings.MasterUpdateOption == UpdateOptions.UpdateToLatestEvenIfUpdatingIsNotRequired)
                                                   ? GetFirmwarePath(WheelchairSystem.Master.FirmwareFileName, Program.FileHandler.ConfigurationFileIcs3.Type.FirmwareRevision, WheelchairSystem.Master.FirmwareRevision + 1, true) // We can only go forwards
                                                   : GetFirmwarePath(WheelchairSystem.Master.FirmwareFileName, Program.FileHandler.ConfigurationFileIcs3.Type.FirmwareRevision, Program.FileHandler.ConfigurationFileIcs3.Type.FirmwareRevision, false);    // We only want exact this
 
@@ -706,7 +706,7 @@ namespace WheelchairBuilder
         void Update_ProgramNode(LorvatixDialogResultForm form, Action actionSucceeded, Action actionFailed, int systemId, WheelchairNode node)
         {
             // We need to get the path again, since we might not have the latest version of the file
-            KeyValuePair<string, List<byte>> file = GetFirmwarePath(node.FunctionNode.FirmwareFileName, node.FunctionNode.FirmwareRevision, 0, Program.PublicSettings.NodeUpdateOption == UpdateOptions.UpdateOnlyIfRequired || Program.PublicSettings.NodeUpdateOption == UpdateOptions.UpdateToLatestEvenIfUpdatingIsNotRequired);
+            KeyValuePair<string, List<byte>> file = GetFirmwarePath(node.FunctionNode.FirmwareFileName, node.FunctionNode.FirmwareRevision, 0, Program.PublicSettings.NodeUpdateOption == UpdateOptions.UpdateToLatestWhenUpdatingIsRequired || Program.PublicSettings.NodeUpdateOption == UpdateOptions.UpdateToLatestEvenIfUpdatingIsNotRequired);
 
             if (file.Key.IsNullOrEmpty())
             {
