@@ -4,37 +4,8 @@ using System.Collections.Generic;
 
 namespace WheelchairBuilder
 {
-    [ClassName("MainForm")]
     public partial class MainForm : LorvatixMainForm
     {
-        #region Private Variables
-
-        private int _systemRestartNeededCounter;
-        private bool _systemRestartNeededFailed;
-
-        #endregion
-
-        #region Designer Controls
-
-        private LorvatixCheckBox _statusCheckBoxWriteSettings;
-
-        private LorvatixInfoControl _statusInfoControlSerialNumber;
-        private LorvatixInfoControl _statusInfoControlFirmware;
-        private LorvatixInfoControl _statusInfoControlModelRevision;
-        private LorvatixInfoControl _statusInfoControlUiRevision;
-        private LorvatixInfoControl _statusInfoControlUribFirmware;
-        private LorvatixInfoControl _statusInfoControlCharging;
-        private LorvatixInfoControl _statusInfoControlBrakeRelease;
-        private LorvatixInfoControl _statusInfoControlInhibitOut;
-        private LorvatixInfoControl _statusInfoControlCurrent;
-        private LorvatixInfoControl _statusInfoControlVoltage;
-        private LorvatixInfoControl _statusInfoControlLight;
-        private LorvatixInfoControl _statusInfoControlRightIndicator;
-        private LorvatixInfoControl _statusInfoControlLeftIndicator;
-        private LorvatixInfoControl _statusInfoControlSystemStatus;
-
-        #endregion
-
         #region Verify Ics3
 
         /// <summary>

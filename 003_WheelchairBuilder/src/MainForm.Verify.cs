@@ -9,32 +9,6 @@ namespace WheelchairBuilder
 {
     public partial class MainForm
     {
-        private bool _writeLogAfterEveryVerify;
-        private bool _systemRestartNeededFailed;
-
-        #region Status
-
-        private MiriRio.LorvatixInfoControlGroup _statusInfoControlGroupMaster;
-        private MiriRio.LorvatixTable _statusTableNodes;
-        private MiriRio.LorvatixInfoControlGroup _statusInfoControlGroupIcs4SystemStatus;
-        private MiriRio.LorvatixInfoControl _statusInfoControlIcs4DongleConnected;
-        private MiriRio.LorvatixInfoControl _statusInfoControlIcs4CommandProtocolVersion;
-        private MiriRio.LorvatixInfoControl _statusInfoControlIcs4OrganisationId;
-        private MiriRio.LorvatixInfoControl _statusInfoControlIcs4ProductId;
-        private MiriRio.LorvatixInfoControl _statusInfoControlIcs4SerialNumber;
-        private MiriRio.LorvatixInfoControl _statusInfoControlIcs4FirmwareVersion;
-        private MiriRio.LorvatixInfoControl _statusInfoControlIcs4SeatPluginVersion;
-        private MiriRio.LorvatixInfoControl _statusInfoControlIcs4SeatPluginType;
-        private MiriRio.LorvatixInfoControl _statusInfoControlIcs4PlugAndPlayFile;
-        private MiriRio.LorvatixInfoControl _statusInfoControlIcs4FirmwareFile;
-        private MiriRio.LorvatixTable _statusTableErrorCodes;
-        private MiriRio.LorvatixTable _statusTableSeatStatus;
-        private MiriRio.LorvatixTable _statusTableActuators;
-        private MiriRio.LorvatixTable _statusTableSwitchboxes;
-        private MiriRio.LorvatixTable _statusTableNodeConfiguration;
-
-        #endregion
-
         /// <summary>
         /// Position.Value is a set of fault bits: 1 sensor, 2 no load, 4 over current, 8 inhibit,
         /// 16 stall. Bits 1, 2 and 4 only set a status when the same bit is also set in
