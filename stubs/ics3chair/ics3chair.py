@@ -14,7 +14,8 @@ and stores what the program writes (back into the file with --save).
 --dongle-socket: listens on this unix socket for the dongle stand-in library, which carries the
         frames of Download/Upload(server, 0xFF0100, ...) to and from this chair (default
         WORKDIR/RnetDongle.sock; "" for none).
-The links and the socket are removed on SIGTERM/SIGINT.
+The links and the socket are removed on SIGTERM/SIGINT (with --stdin: also when standard input
+closes, as the tests stop it).
 
 Frames, as 001_MiriRio's RnetHandler builds and parses them: 02 LEN ... SUM, LEN+2 bytes in
 all, SUM = 255 - (sum of the other bytes, carry folded twice); command at [3]. Command 0x12
@@ -59,7 +60,7 @@ def finish(frame):
 
 
 def simple(command, payload=b"", sid=0):
-    return finish(bytes([0x02, len(payload) + 4, sid, command]) + bytes(payload) + b"\x00")
+    return finish(bytes([0x02, len(payload) + 3, sid, command]) + bytes(payload) + b"\x00")
 
 
 def ack(status=ACK_OK):
@@ -198,7 +199,7 @@ class Chair:
             return simple(28, b"\x00" + b"".join(int(v).to_bytes(2, "little", signed=True)
                                                  for v in position), frame[2])
         if command == 12:                                   # errors and positions of functions 1..13
-            data = bytearray(9)
+            data = bytearray(10)                            # functions from byte 14 on
             for function in range(1, 14):
                 error, position = self.extra.get("functionStatus", {}).get(str(function), [0, 0])
                 data += int(error).to_bytes(2, "big") + int(position).to_bytes(2, "big", signed=True)
@@ -404,6 +405,7 @@ def main():
     parser.add_argument("--port", default="")
     parser.add_argument("--dongle-socket", default=None)
     parser.add_argument("--save", action="store_true")
+    parser.add_argument("--stdin", action="store_true", help="stop when standard input closes")
     args = parser.parse_args()
     chair = Chair(args.state, args.save)
     workdir = os.path.abspath(args.dir)
@@ -439,6 +441,12 @@ def main():
         listener.bind(socket_path)
         listener.listen(4)
         created.append(socket_path)
+    if args.stdin:
+        def watch():
+            while sys.stdin.buffer.read(4096):
+                pass
+            os.kill(os.getpid(), signal.SIGTERM)
+        threading.Thread(target=watch, daemon=True).start()
     print("ready", flush=True)
 
     while True:
