@@ -122,6 +122,8 @@ namespace MiriRio
 					AddMenuButton("ChangeLanguage", Bitmaps.Language, TranslationKeys.ToolTips_ChangeLanguage, () => PictureBoxLanguage_Click(_languages));
 				}
 
+				AddMenuButton("Email", Bitmaps.Email, TranslationKeys.ToolTips_SendLogFiles, PictureBoxEmail_Click);
+
 				if (EnvironmentHandler.RunningOnDevelopmentPc || EnvironmentHandler.RunningOnCoDevelopmentPc)
 				{
 					AddMenuButton("ShowLogForm", Bitmaps.Info, TranslationKeys.ToolTips_ShowDebugnfo, PictureBoxInfo_Click);
