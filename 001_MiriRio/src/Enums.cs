@@ -375,6 +375,29 @@ namespace MiriRio
         /// </summary>
         [Description("Process timed out")]
         Timeout = 0019,
+        /// <summary>
+        /// The exit codes WheelchairBuilder itself ends with (a definition file run, see its
+        /// DefFile_ButtonClick), numbered on from the update process's codes above.
+        /// </summary>
+        Ok = 0020,
+        ProgramDownLoaded = 0021,
+        InvalidDefFile = 0022,
+        FilesToHandleMissing = 0023,
+        NotUnlockedForConfiguration = 0024,
+        NoResponseOnChallenge = 0025,
+        NoResponseOnChallengeReset = 0026,
+        ModelTypeNotOk = 0027,
+        QuestionnaireNotOk = 0028,
+        CouldNotReadSettingsFromIcs = 0029,
+        CouldNotWriteSettingsDownLoaded = 0030,
+        SubFileFailed = 0031,
+        VerifyWheelchairFailed = 0032,
+        Failed_wheelchair_verification = 0033,
+        UpdateWheelchairFailed = 0034,
+        Failed_wheelchair_update = 0035,
+        NotAllNodeStatusesOk = 0036,
+        NotAllNodeStatusesOkCalibrationRequired = 0037,
+        WheelchairBuilderTimedOut = 0038,
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Management;
 using System.Text;
@@ -117,6 +118,43 @@ namespace MiriRio
             var range = new byte[count];
             Array.Copy(bytes, index, range, 0, count);
             return range;
+        }
+
+        public static string[] GetRange(this string[] items, int index, int count)
+        {
+            var range = new string[count];
+            Array.Copy(items, index, range, 0, count);
+            return range;
+        }
+
+        /// <summary>
+        /// The items joined by single spaces, so command line arguments split at spaces become one
+        /// text again.
+        /// </summary>
+        public static string ToArrayString(this string[] items)
+        {
+            return string.Join(" ", items);
+        }
+
+        public static bool EqualsIgnoreCase(this string text, string other)
+        {
+            return string.Equals(text, other, StringComparison.InvariantCultureIgnoreCase);
+        }
+
+        /// <summary>
+        /// string.Format with the invariant culture, so numbers read the same on every PC.
+        /// </summary>
+        public static string FormatSpecial(this string format, params object[] args)
+        {
+            return string.Format(CultureInfo.InvariantCulture, format, args);
+        }
+
+        /// <summary>
+        /// A revision held in hundredths as its decimal text: 3400 gives "34.00".
+        /// </summary>
+        public static string ToDoubleString(this uint value)
+        {
+            return (value / 100.0).ToString("0.00", CultureInfo.InvariantCulture);
         }
 
         public static string ToEnumString<T>(this List<T> items)
@@ -324,6 +362,49 @@ namespace MiriRio
         public static string FileGetName(this string path, bool withExtension)
         {
             return withExtension ? Path.GetFileName(path) : Path.GetFileNameWithoutExtension(path);
+        }
+
+        /// <summary>
+        /// Writes a new zip (replacing one of that name) holding the files, each under its own name.
+        /// </summary>
+        public static void FileZip(this string zipPath, List<string> files, CompressionLevel level)
+        {
+            zipPath.FileDelete();
+            using (var archive = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+            {
+                foreach (var file in files)
+                {
+                    archive.CreateEntryFromFile(file, Path.GetFileName(file), level);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Extracts the first entry with the extension into the folder (replacing a file of that
+        /// name) and gives its path; empty when there is none or the zip cannot be read.
+        /// </summary>
+        public static string FileUnzip(this string zipPath, string folder, string extension)
+        {
+            try
+            {
+                using (var archive = ZipFile.OpenRead(zipPath))
+                {
+                    var entry = archive.Entries.FirstOrDefault(e => e.Name.EndsWith(extension, StringComparison.InvariantCultureIgnoreCase));
+                    if (entry == null)
+                    {
+                        return string.Empty;
+                    }
+                    folder.DirCreate();
+                    var path = folder.DirCombine(entry.Name, false);
+                    entry.ExtractToFile(path, true);
+                    return path;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogHandler.Log("Could not unzip {0}: {1}", zipPath, ex.Message);
+                return string.Empty;
+            }
         }
 
         public static string FileGetDirectoryName(this string path)

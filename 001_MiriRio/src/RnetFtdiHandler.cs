@@ -92,6 +92,16 @@ namespace MiriRio
             /// Firmware file
             /// </summary>
             FirmwarePackage = 0x81,
+            /// <summary>
+            /// The names the program gives these two files: the plug-and-play file (written from
+            /// the configuration, read back to verify it and to back the system up) and the
+            /// firmware package (uploaded, and read for the backup).
+            /// </summary>
+            FileMaster = PlugAndPlay,
+            uPNP = PlugAndPlay,
+            PluginPnpFile = PlugAndPlay,
+            FileMasterLower = FirmwarePackage,
+            FirmwareFile = FirmwarePackage,
         }
 
         /// <summary>
@@ -122,6 +132,32 @@ namespace MiriRio
             Int32Matrix = 19,
             Uint32Matrix = 20,
             Float32Matrix = 21,
+            // The ICS3 value and structure types of the program's settings, numbered on.
+            ArrayBoolean = 22,
+            Backlight = 23,
+            Bool = 24,
+            Boolean = 25,
+            Double = 26,
+            DrivingProgram = 27,
+            IcsInt16 = 28,
+            IcsInt16Array = 29,
+            IcsSpecial8x2 = 30,
+            IcsSpecial8x2Array = 31,
+            IcsUInt16 = 32,
+            IcsUInt16Array = 33,
+            IcsUInt8 = 34,
+            LcPortConfig = 35,
+            MatrixBoolean = 36,
+            MaxSpeedInc = 37,
+            MotorConfig = 38,
+            String128 = 39,
+            TimeController = 40,
+            Tsb2Settings = 41,
+            Unknown = 42,
+            Int16_Array9_StructAssending = 43,
+            Int16_Array15_Structure8x2 = 44,
+            Int16_Array9_2_Structure_8x2_Array = 45,
+            Double_Int16_Array10_Structure_8x2_Array = 46,
         }
 
         /// <summary>

@@ -34,6 +34,13 @@ namespace MiriRio
         /// <summary>
         /// 99 stands apart from the contiguous 0 to 17 block.
         /// </summary>
-        NotFittingNode = 99 //!< Non-described state
+        NotFittingNode = 99, //!< Non-described state
+        /// <summary>
+        /// The master's own parameters (system status, LIN current, voltages, inhibit out, light
+        /// status: the Master node type's parameters in SettingsGlobal.xml) are read at the
+        /// master's position; these names say which of them a caller reads.
+        /// </summary>
+        Devices     = Master, //!< Master device parameters
+        LIN         = Master  //!< Master LIN bus parameters
     }
 }
