@@ -43,13 +43,13 @@ namespace WheelchairBuilder
 			_originalNode = node;
 			_compatibleNodes = _originalNode.CompatibleNodes;
 
-			LorvatixLabel changeLbl = new LorvatixLabel(ToolTip, Space, Space, 0, Fonts.Bold, changeFunctionAndNode ? TranslationKeys.ChangeCompatibleFunctionAndNode : TranslationKeys.ChangeCompatibleNode,	null);
+			LorvatixLabel changeLbl = new LorvatixLabel(ToolTip, Space, Space, 0, Fonts.Bold, (changeFunctionAndNode ? TranslationKeys.ChangeCompatibleFunctionAndNode : TranslationKeys.ChangeCompatibleNode).ToObject(),	null);
 			AddControl(changeLbl);
 
-			LorvatixLabel systemLbl = new LorvatixLabel(ToolTip, Space, changeLbl.Bottom + Space, 0, Fonts.Regular, string.Format("{0}: {1}", TranslationKeys.System.Translate(), _originalNode.SystemId),	null);
+			LorvatixLabel systemLbl = new LorvatixLabel(ToolTip, Space, changeLbl.Bottom + Space, 0, Fonts.Regular, new TranslationObject(string.Format("{0}: {1}", TranslationKeys.System.Translate(), _originalNode.SystemId)),	null);
 			AddControl(systemLbl);
 
-			LorvatixLabel serialLbl = new LorvatixLabel(ToolTip, Space, systemLbl.Bottom + 2, 0, Fonts.Regular, string.Format("{0}: {1}", TranslationKeys.Labels_SerialNumber.Translate(), _originalNode.SerialNumber), null);
+			LorvatixLabel serialLbl = new LorvatixLabel(ToolTip, Space, systemLbl.Bottom + 2, 0, Fonts.Regular, new TranslationObject(string.Format("{0}: {1}", TranslationKeys.Labels_SerialNumber.Translate(), _originalNode.SerialNumber)), null);
 			AddControl(serialLbl);
 
 			// Either both function and node can be changed, or only the node within the given
@@ -91,7 +91,7 @@ namespace WheelchairBuilder
 				// number.
 				nameList.AddRange(compatibleNode.Value.Select(functionNode => string.Format("{0}: {1} ({2}) {3}", functionNode.Index, functionNode.Label, functionNode.ItemNumber, nodeType.Items.First(item => item.ItemNr.Equals(functionNode.ItemNumber)).Name)));
 
-				LorvatixCheckBox functionCheckBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, compatibleNode.Key.Label, false, true, true);
+				LorvatixCheckBox functionCheckBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, new TranslationObject(compatibleNode.Key.Label), false, true, true);
 				functionCheckBoxes.Add(functionCheckBox);
 
 				// Choosing a function rebuilds the node list and resets the node selection to
@@ -108,8 +108,8 @@ namespace WheelchairBuilder
 					for (int cbIndex = 0; cbIndex < _selectedCompatibleNode.Value.Count; cbIndex++)
 					{
 						WheelchairFunctionNode functionNode = _selectedCompatibleNode.Value[cbIndex];
-						LorvatixCheckBox checkBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, string.Format("{0}: {1} ({2}) {3}", functionNode.Index, functionNode.Label, functionNode.ItemNumber,
-							nodeType.Items.First(item => item.ItemNr.Equals(functionNode.ItemNumber)).Name), false, true, true);
+						LorvatixCheckBox checkBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, new TranslationObject(string.Format("{0}: {1} ({2}) {3}", functionNode.Index, functionNode.Label, functionNode.ItemNumber,
+							nodeType.Items.First(item => item.ItemNr.Equals(functionNode.ItemNumber)).Name)), false, true, true);
 						checkBoxes.Add(checkBox);
 
 						checkBox.CheckedAction = () =>
@@ -173,12 +173,12 @@ namespace WheelchairBuilder
 			// largest list.
 			for (int i = 0; i < longestNode; i++)
 			{
-				nodeCheckBoxes.Add(new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, longestName, false, true, true));
+				nodeCheckBoxes.Add(new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, new TranslationObject(longestName), false, true, true));
 			}
 
 			AddControl(_nodeCheckBoxGroup = new LorvatixCheckBoxGroup(ToolTip, Space, functionCheckBoxGroup.Bottom + 2 * Space, TranslationKeys.Nodes, Fonts.Bold, nodeCheckBoxes, false, false, false, 20));
 
-			AddControl(_updateButton = new LorvatixButton(ToolTip, Space, _nodeCheckBoxGroup.Bottom + 2 * Space, Math.Max(MinimumWidth - 2 * Space, Math.Max(functionCheckBoxGroup.Width, _nodeCheckBoxGroup.Width)), Fonts.ButtonRegular,	TranslationKeys.Ok, args => ButtonOkClick(), false, false));
+			AddControl(_updateButton = new LorvatixButton(ToolTip, Space, _nodeCheckBoxGroup.Bottom + 2 * Space, Math.Max(MinimumWidth - 2 * Space, Math.Max(functionCheckBoxGroup.Width, _nodeCheckBoxGroup.Width)), Fonts.ButtonRegular,	TranslationKeys.Ok.ToObject(), args => ButtonOkClick(), false, false));
 
 			SetMenuPanelSize(_updateButton.Right + Space, _updateButton.Bottom + Space);
 
@@ -214,7 +214,7 @@ namespace WheelchairBuilder
 			List<LorvatixCheckBox> nodeCheckBoxes = new List<LorvatixCheckBox>();
 
 			// "None" stores -1 and "controller none" stores 0, so the two are told apart by index.
-			LorvatixCheckBox noneCheckBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, string.Format("-: {0}", TranslationKeys.None.Translate()), false, true, true);
+			LorvatixCheckBox noneCheckBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, new TranslationObject(string.Format("-: {0}", TranslationKeys.None.Translate())), false, true, true);
 			nodeCheckBoxes.Add(noneCheckBox);
 
 			noneCheckBox.CheckedAction = () =>
@@ -228,7 +228,7 @@ namespace WheelchairBuilder
 				}
 			};
 
-			LorvatixCheckBox controllerNoneCheckBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, string.Format("0: {0}", TranslationKeys.ControllerNone.Translate()), false, true,	true);
+			LorvatixCheckBox controllerNoneCheckBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, new TranslationObject(string.Format("0: {0}", TranslationKeys.ControllerNone.Translate())), false, true,	true);
 			nodeCheckBoxes.Add(controllerNoneCheckBox);
 
 			controllerNoneCheckBox.CheckedAction = () =>
@@ -245,7 +245,7 @@ namespace WheelchairBuilder
 			for (int i = 0; i < _selectedFunction.Nodes.Count; i++)
 			{
 				WheelchairFunctionNode functionNode = _selectedFunction.Nodes[i];
-				LorvatixCheckBox checkBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, string.Format("{0}: {1} ({2})", functionNode.Index, functionNode.Label, functionNode.ItemNumber), false, true, true);
+				LorvatixCheckBox checkBox = new LorvatixCheckBox(ToolTip, 0, 0, Fonts.Regular, new TranslationObject(string.Format("{0}: {1} ({2})", functionNode.Index, functionNode.Label, functionNode.ItemNumber)), false, true, true);
 				nodeCheckBoxes.Add(checkBox);
 
 				checkBox.CheckedAction = () =>
@@ -273,7 +273,7 @@ namespace WheelchairBuilder
 
 			AddControl(_nodeCheckBoxGroup = new LorvatixCheckBoxGroup(ToolTip, Space, yOffset + 2 * Space, TranslationKeys.Nodes, Fonts.Bold, nodeCheckBoxes, false, false, false, 20));
 
-			AddControl(_updateButton = new LorvatixButton(ToolTip, Space, _nodeCheckBoxGroup.Bottom + 2 * Space, Math.Max(MinimumWidth - 2 * Space, _nodeCheckBoxGroup.Width), Fonts.ButtonRegular,	TranslationKeys.Ok, args => ButtonOkClick(), false, false));
+			AddControl(_updateButton = new LorvatixButton(ToolTip, Space, _nodeCheckBoxGroup.Bottom + 2 * Space, Math.Max(MinimumWidth - 2 * Space, _nodeCheckBoxGroup.Width), Fonts.ButtonRegular,	TranslationKeys.Ok.ToObject(), args => ButtonOkClick(), false, false));
 
 			SetMenuPanelSize(_updateButton.Right + Space, _updateButton.Bottom + Space);
 

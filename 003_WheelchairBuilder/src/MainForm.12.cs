@@ -483,7 +483,7 @@ namespace WheelchairBuilder
             {
                 // Files are processed in order of file name. For example, b.ics3sub and a.ics3sub
                 // are applied as a, then b.
-                SubFile_HandleSubFile(actionSucceeded, actionFailed, files.OrderBy(f => f.FileGetName()).ToList(), false);
+                SubFile_HandleSubFile(actionSucceeded, actionFailed, files.OrderBy(f => f.FileGetName(true)).ToList(), false);
             }
             else
             {
@@ -635,7 +635,7 @@ namespace WheelchairBuilder
                         Status_ClearInfo();
 
                         // With no success callback, the master is reset instead.
-                        if (actionSucceeded.IsNotNull_())
+                        if (actionSucceeded != null)
                         {
                             actionSucceeded(anythingWritten, _anyNotMeantForThisSystem);
                         }

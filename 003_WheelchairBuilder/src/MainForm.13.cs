@@ -482,7 +482,7 @@ namespace WheelchairBuilder
 
             LogHandler.Log(file);
 
-            var form = new LorvatixDialogResultForm(this, false, "OpenOtherConfigFileText".Translate(), TranslationKeys.Ok, TranslationKeys.Ok, false, TranslationKeys.ReadingText);
+            var form = new LorvatixDialogResultForm(this, false, "OpenOtherConfigFileText", TranslationKeys.Ok, TranslationKeys.Ok, false, TranslationKeys.ReadingText);
             ExecuteActionWhenFormIsShown(form, () =>
             {
                 // Only one configuration file is loaded at a time, so the other kind is cleared

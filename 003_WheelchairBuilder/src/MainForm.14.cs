@@ -166,9 +166,9 @@ namespace WheelchairBuilder
 						(Program.FileHandler.ConfigurationFileIcs3 != null) ? Program.FileHandler.ConfigurationFileIcs3.FilePath.FileGetName(false) : ((Program.FileHandler.ConfigurationFileIcs4 != null) ? Program.FileHandler.ConfigurationFileIcs4.FilePath.FileGetName(false) : string.Empty),
 						(Program.FileHandler.ConfigurationFileIcs3 != null) ?
 						((EnvironmentHandler.RunningOnDevelopmentPc || EnvironmentHandler.RunningOnCoDevelopmentPc) ?
-						string.Format("{0}|{1}|{2}|{3}", ("WM300 " + "configuration file").Translate(), Filters.Ics3Cfg, "I-SECURE4 configuration file".Translate(), Filters.Ics4Cfg) :
-						string.Format("{0}|{1}", ("WM300 " + "configuration file").Translate(), Filters.Ics3Cfg)) :
-						string.Format("{0}|{1}", ("I-SECURE4 " + "configuration file").Translate(), Filters.Ics4Cfg),
+						string.Format("{0}|{1}|{2}|{3}", TranslationKeys.IcsConfigurationContent.Translate(), Filters.Ics3Cfg, TranslationKeys.IcsNodeConfigurationContent.Translate(), Filters.Ics4Cfg) :
+						string.Format("{0}|{1}", TranslationKeys.IcsConfigurationContent.Translate(), Filters.Ics3Cfg)) :
+						string.Format("{0}|{1}", TranslationKeys.IcsNodeConfigurationContent.Translate(), Filters.Ics4Cfg),
 						false, 1);
 					if (file.IsNullOrEmpty())
 					{
@@ -177,7 +177,7 @@ namespace WheelchairBuilder
 					}
 				}
 
-				var _form = new LorvatixDialogResultForm(this, false, "Info".Translate(), TranslationKeys.done, TranslationKeys.this_form_will_close_automatically_when_done, false);
+				var _form = new LorvatixDialogResultForm(this, false, "Info", TranslationKeys.done, TranslationKeys.this_form_will_close_automatically_when_done, false);
 				ExecuteActionWhenFormIsShown(_form, () =>
 				{
 					try

@@ -580,24 +580,24 @@ namespace WheelchairBuilder {
             // form to report to.
             ExecuteActionWhenFormIsShown( progressForm, delegate() {
 
-                List<string> ConfigFiles = EnvironmentHandler.ScanDir( "C:\\Tillv\\Prog\\PG controllers\\ConfigurationFiles\\4 Rnet_ICS", new string[] { Filters.Ics3Cfg } );
+                List<string> ConfigFiles = EnvironmentHandler.ScanDir( "C:\\Tillv\\Prog\\PG controllers\\ConfigurationFiles\\4 Rnet_ICS", new string[] { Filters.Ics3Cfg }, true );
 
                 FileDescription.GetFileDescriptions( ref _configFiles, ConfigFiles );
 
-                List<string> SubFiles = EnvironmentHandler.ScanDir( "C:\\Tillv\\Prog\\PG controllers\\ConfigurationFiles\\4 Rnet_ICS", new string[] { Filters.Ics3Sub } );
+                List<string> SubFiles = EnvironmentHandler.ScanDir( "C:\\Tillv\\Prog\\PG controllers\\ConfigurationFiles\\4 Rnet_ICS", new string[] { Filters.Ics3Sub }, true );
 
                 FileDescription.GetFileDescriptions( ref _subFiles, SubFiles );
 
                 // The temp folder is emptied first, so it only holds the files written by this
                 // run.
-                List<string> files = EnvironmentHandler.ScanDir( Program.PublicSettings.OrdersFolder.DirCombine( "Temp folder" ), new string[] { Filters.Ics3Def } );
+                List<string> files = EnvironmentHandler.ScanDir( Program.PublicSettings.OrdersFolder.DirCombine( "Temp folder" ), new string[] { Filters.Ics3Def }, true );
 
                 foreach ( string file in files ) {
 
                     file.FileDelete( false );
                 }
 
-                files = EnvironmentHandler.ScanDir( Program.PublicSettings.OrdersFolder, new string[] { Filters.Ics3Def } );
+                files = EnvironmentHandler.ScanDir( Program.PublicSettings.OrdersFolder, new string[] { Filters.Ics3Def }, true );
 
                 // The total counts all orders, including skipped ones, so Progress is raised for
                 // every file.

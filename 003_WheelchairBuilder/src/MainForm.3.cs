@@ -194,8 +194,8 @@ namespace WheelchairBuilder {
 			_buttonStartTest.Location = new Point(_buttonPrepareOrders.Right + xOffset, _buttonResetAll.Bottom + xOffset);
 		}
 		private readonly List<KeyValuePair<KeyValuePair<LorvatixScrollPanel, LorvatixPictureBox>, KeyValuePair<LorvatixButton, LorvatixTable>>> _switchboxControls = [];
-		private readonly List<FileDescription> _configFiles = [];
-		private readonly List<FileDescription> _subFiles = [];
+		private List<FileDescription> _configFiles = [];
+		private List<FileDescription> _subFiles = [];
 		private int _xOffset = 5;
 		private int _xTableOffset = 2;
 		private int _yOffset = 5;

@@ -340,7 +340,7 @@ namespace WheelchairBuilder
 			// An ICS4 configuration takes firmware from the environment directory, otherwise from
 			// the configured firmware folder. The prefix match ignores case, so "ABC" also picks
 			// up "abc_12.hex".
-			List<string> files = (Program.FileHandler.ConfigurationFileIcs4 != null ? EnvironmentHandler.FirmwareDirectory : Program.PublicSettings.FirmwareFolder!).DirGetFiles().Where(file => new FileInfo(file).Name.StartsWith(fileName, StringComparison.InvariantCultureIgnoreCase)).ToList();
+			List<string> files = (Program.FileHandler.ConfigurationFileIcs4 != null ? EnvironmentHandler.FirmwareDirectory : Program.PublicSettings.FirmwareFolder!).DirGetFiles(false).Where(file => new FileInfo(file).Name.StartsWith(fileName, StringComparison.InvariantCultureIgnoreCase)).ToList();
 
 			List<KeyValuePair<string, int>> splittedFiles = new List<KeyValuePair<string, int>>();
 

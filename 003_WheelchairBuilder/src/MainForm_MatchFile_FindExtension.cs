@@ -31,9 +31,7 @@ namespace WheelchairBuilder
                                                           false,
                                                           TranslationKeys.ReadingWheelchairInformation.Translate(),
                                                           TranslationKeys.Cancel,
-                                                          TranslationKeys.Cancel,
-                                                          showClose: false,
-                                                          progressMaximum: TranslationKeys.NumberOfQuestions);
+                                                          TranslationKeys.Cancel);
             // The dialog is shown before the read chain starts, so every callback below can report
             // into it or close it.
             ExecuteActionWhenFormIsShown(formResult,

@@ -397,7 +397,7 @@ namespace WheelchairBuilder
         private void WriteSettings_Ics4_EnterConfigurationMode(LorvatixDialogResultForm form, Action<bool> actionSucceeded,
             Action actionFailed)
         {
-            RnetCommunicationHandler.WriteConfigurationMode(modeOn: true,
+            RnetCommunicationHandler.WriteConfigurationMode(active: true,
                 modeChanged =>
                 {
                     Program.FileHandler.ConfigurationFileIcs4.SettingsToWrite.Reset();
@@ -419,7 +419,7 @@ namespace WheelchairBuilder
                     }
                     
                     ConnectionHandler.RnetFtdiHandler.WriteParameters(parameters,
-                        () => RnetCommunicationHandler.WriteConfigurationMode(modeOn: false, () =>
+                        () => RnetCommunicationHandler.WriteConfigurationMode(active: false, () =>
                         {
                             LogHandler.Log("Written to ICS");
                             WheelchairSystem.QuickWrite = true;
@@ -431,7 +431,7 @@ namespace WheelchairBuilder
                             LogHandler.Log("Could not write settings");
 
                             // Attempt to reset the configuration mode so the ICS does not get stuck in configuration mode
-                            RnetCommunicationHandler.WriteConfigurationMode(modeOn: false, () =>
+                            RnetCommunicationHandler.WriteConfigurationMode(active: false, () =>
                             {
                                 ShowMessage(form,
                                     dongleNotConnected
