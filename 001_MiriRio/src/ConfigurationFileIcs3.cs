@@ -19,6 +19,23 @@ namespace MiriRio
     {
         private const string OptionName = "option";
 
+        /// <summary>
+        /// Node type ids of the R-net modules a chair can carry besides its own nodes (the ids
+        /// 2 to 14 are the chair's own node types). The verification asks an R-net module whether
+        /// it is required except for the FT and SFM, and offers the error read of the JSM, ICM,
+        /// ECU, SCM and ACCM.
+        /// </summary>
+        public enum NodeTypes
+        {
+            RNET_JSM = 20,
+            RNET_ICM = 21,
+            RNET_ECU = 22,
+            RNET_SCM = 23,
+            RNET_ACCM = 24,
+            RNET_FT = 25,
+            RNET_SFM = 26
+        }
+
         #region Constructors
         /// <summary>
         /// Reads the file at once. initializeEntries runs Initialize and Initialize2 on every entry

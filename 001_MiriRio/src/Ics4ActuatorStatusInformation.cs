@@ -59,6 +59,29 @@ namespace MiriRio
             }
         }
 
+        /// <summary>
+        /// The actuator's node id and the name of its type, from the node the master has
+        /// configured with this id.
+        /// </summary>
+        public uint NodeId { get { return Id; } }
+        public string NodeType { get { return Ics4StatusInformation.NodeTypeName(Ics4StatusInformation.ConfiguredNode(n => n.Id == Id)); } }
+
+        /// <summary>
+        /// The status bits one by one for the live status table. Bits 0 to 4 and 6 are those named
+        /// above; the others sit on bits 8 to 12.
+        /// </summary>
+        public Ics4StatusFlag PotokFault { get { return new Ics4StatusFlag("Potentiometer fault", Status, Ics4StatusFlag.PotokFaultBit); } }
+        public Ics4StatusFlag NoLoad { get { return new Ics4StatusFlag("No load", Status, Ics4StatusFlag.NoLoadBit); } }
+        public Ics4StatusFlag OverCurrent { get { return new Ics4StatusFlag("Over current", Status, Ics4StatusFlag.OverCurrentBit); } }
+        public Ics4StatusFlag Inhibited { get { return new Ics4StatusFlag("Inhibited", Status, Ics4StatusFlag.InhibitedBit); } }
+        public Ics4StatusFlag Stalled { get { return new Ics4StatusFlag("Stalled", Status, Ics4StatusFlag.StalledBit); } }
+        public Ics4StatusFlag GearboxOverheat { get { return new Ics4StatusFlag("Gearbox overheat", Status, Ics4StatusFlag.GearboxOverheatBit); } }
+        public Ics4StatusFlag Cip { get { return new Ics4StatusFlag("CIP", Status, Ics4StatusFlag.CipBit); } }
+        public Ics4StatusFlag RangeOutsideNormal { get { return new Ics4StatusFlag("Range outside normal", Status, Ics4StatusFlag.RangeOutsideNormalBit); } }
+        public Ics4StatusFlag InactivityShutdown { get { return new Ics4StatusFlag("Inactivity shutdown", Status, Ics4StatusFlag.InactivityShutdownBit); } }
+        public Ics4StatusFlag MblLockError { get { return new Ics4StatusFlag("MBL lock error", Status, Ics4StatusFlag.MblLockErrorBit); } }
+        public Ics4StatusFlag MblUnlockError { get { return new Ics4StatusFlag("MBL unlock error", Status, Ics4StatusFlag.MblUnlockErrorBit); } }
+
         public Ics4ActuatorStatusInformation()
         {
             Id = 0;

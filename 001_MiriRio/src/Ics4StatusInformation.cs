@@ -16,7 +16,7 @@ namespace MiriRio
         /// <summary>
         /// Block tags: dongle holds one unsigned int (non-zero: connected); errors holds one
         /// composite per code (code, active); seat, actuator and switchbox hold one composite per
-        /// item.
+        /// item (switchbox: id, buttons, status).
         /// </summary>
         public const byte DongleTag = 1;
         public const byte ErrorCodesTag = 2;
@@ -82,7 +82,7 @@ namespace MiriRio
                             foreach (var item in items)
                             {
                                 var values = item.Entries(ref invalid);
-                                SwitchboxStatus.Add(new Ics4SwitchboxStatusInformation { Id = values[0].CreateUnsignedIntValue(), Buttons = values[1].CreateUnsignedIntValue() });
+                                SwitchboxStatus.Add(new Ics4SwitchboxStatusInformation { Id = values[0].CreateUnsignedIntValue(), Buttons = values[1].CreateUnsignedIntValue(), Status = values[2].CreateUnsignedIntValue() });
                             }
                             break;
                     }
@@ -98,6 +98,82 @@ namespace MiriRio
         public static string TranslateErrorCode(uint code)
         {
             return _errorTexts.TryGetValue(code, out var text) ? text : "Unknown error";
+        }
+
+        /// <summary>
+        /// The node the master has configured with this id, from the configuration information
+        /// read last; null when there is none.
+        /// </summary>
+        internal static Ics4NodeConfiguration ConfiguredNode(Func<Ics4NodeConfiguration, bool> match)
+        {
+            return WheelchairSystem.Master.ConfigurationInformation.NodeConfigurations.FirstOrDefault(match);
+        }
+
+        /// <summary>
+        /// The name of a configured node's type from the global settings; empty when the node or
+        /// its type is unknown.
+        /// </summary>
+        internal static string NodeTypeName(Ics4NodeConfiguration node)
+        {
+            var nodeType = node != null ? EnvironmentHandler.GlobalSettings.GetNodeType(node.NodeType) : null;
+            return nodeType != null ? nodeType.Name : string.Empty;
+        }
+    }
+    #endregion
+
+    #region Ics4StatusFlag
+    /// <summary>
+    /// One bit of a status word, shown in the live status tables: its name when set (a fault),
+    /// otherwise Ok. The bit numbers are shared by seats and actuators where the names agree; the
+    /// actuator bits 0 to 6 are those Ics4ActuatorStatusInformation.StatusString names.
+    /// </summary>
+    [ClassName("Ics4StatusFlag")]
+    public struct Ics4StatusFlag
+    {
+        public const int PotokFaultBit = 0;
+        public const int NoLoadBit = 1;
+        public const int OverCurrentBit = 2;
+        public const int InhibitedBit = 3;
+        public const int StalledBit = 4;
+        public const int GearboxOverheatBit = 6;
+        public const int CipBit = 8;
+        public const int RangeOutsideNormalBit = 9;
+        public const int InactivityShutdownBit = 10;
+        public const int MblLockErrorBit = 11;
+        public const int MblUnlockErrorBit = 12;
+        /// <summary>
+        /// Seats only.
+        /// </summary>
+        public const int LockedBit = 5;
+
+        public string Name { get; private set; }
+        public bool Error { get; private set; }
+
+        public Ics4StatusFlag(string name, uint status, int bit)
+            : this()
+        {
+            Name = name;
+            Error = (status & (1u << bit)) != 0;
+        }
+
+        public bool GetError()
+        {
+            return Error;
+        }
+
+        public string Translate()
+        {
+            return Error ? Translations.Translate(Name) : TranslationKeys.Ok.Translate();
+        }
+
+        public static implicit operator string(Ics4StatusFlag flag)
+        {
+            return flag.Translate();
+        }
+
+        public override string ToString()
+        {
+            return Translate();
         }
     }
     #endregion
@@ -125,6 +201,20 @@ namespace MiriRio
         public string IdString { get { return EnvironmentHandler.GlobalSettings.GetFunctionName(Id); } }
 
         /// <summary>
+        /// The node the master has configured for this seat function, and its type.
+        /// </summary>
+        public uint NodeId { get { var node = Ics4StatusInformation.ConfiguredNode(n => n.FunctionId == Id); return node != null ? node.Id : 0; } }
+        public string NodeType { get { return Ics4StatusInformation.NodeTypeName(Ics4StatusInformation.ConfiguredNode(n => n.FunctionId == Id)); } }
+
+        public Ics4StatusFlag PotokFault { get { return new Ics4StatusFlag("Potentiometer fault", Status, Ics4StatusFlag.PotokFaultBit); } }
+        public Ics4StatusFlag NoLoad { get { return new Ics4StatusFlag("No load", Status, Ics4StatusFlag.NoLoadBit); } }
+        public Ics4StatusFlag OverCurrent { get { return new Ics4StatusFlag("Over current", Status, Ics4StatusFlag.OverCurrentBit); } }
+        public Ics4StatusFlag Inhibited { get { return new Ics4StatusFlag("Inhibited", Status, Ics4StatusFlag.InhibitedBit); } }
+        public Ics4StatusFlag Stalled { get { return new Ics4StatusFlag("Stalled", Status, Ics4StatusFlag.StalledBit); } }
+        public Ics4StatusFlag Locked { get { return new Ics4StatusFlag("Locked", Status, Ics4StatusFlag.LockedBit); } }
+        public Ics4StatusFlag RangeOutsideNormal { get { return new Ics4StatusFlag("Range outside normal", Status, Ics4StatusFlag.RangeOutsideNormalBit); } }
+
+        /// <summary>
         /// The set status bits, e.g. "Bit0|Bit3".
         /// </summary>
         public string StatusString
@@ -149,13 +239,29 @@ namespace MiriRio
 
     #region Ics4SwitchboxStatusInformation
     /// <summary>
-    /// One switchbox: its node id and the bits of the pressed buttons.
+    /// One switchbox: its node id, the bits of the pressed buttons and its status bits, in that
+    /// order in the entry. Status bits 0 to 7: CIP left, CIP right, joystick X and Y
+    /// potentiometers, inhibit relay, contact R, inactive for a long period, battery voltage
+    /// outside its normal range; a set bit is a fault.
     /// </summary>
     [ClassName("Ics4SwitchboxStatusInformation")]
     public class Ics4SwitchboxStatusInformation
     {
         public uint Id { get; set; }
         public uint Buttons { get; set; }
+        public uint Status { get; set; }
+
+        public uint NodeId { get { return Id; } }
+        public string NodeType { get { return Ics4StatusInformation.NodeTypeName(Ics4StatusInformation.ConfiguredNode(n => n.Id == Id)); } }
+
+        public Ics4StatusFlag Cipl { get { return new Ics4StatusFlag("CIP left", Status, 0); } }
+        public Ics4StatusFlag Cipr { get { return new Ics4StatusFlag("CIP right", Status, 1); } }
+        public Ics4StatusFlag JoyxPotLInside { get { return new Ics4StatusFlag("Joystick X potentiometer", Status, 2); } }
+        public Ics4StatusFlag JoyyPotLInside { get { return new Ics4StatusFlag("Joystick Y potentiometer", Status, 3); } }
+        public Ics4StatusFlag InhibitRelay { get { return new Ics4StatusFlag("Inhibit relay", Status, 4); } }
+        public Ics4StatusFlag ContactRFail { get { return new Ics4StatusFlag("Contact R failure", Status, 5); } }
+        public Ics4StatusFlag InactiveForLongPeriod { get { return new Ics4StatusFlag("Inactive for a long period", Status, 6); } }
+        public Ics4StatusFlag VbatOutsideNormalRange { get { return new Ics4StatusFlag("Battery voltage outside normal range", Status, 7); } }
     }
     #endregion
 }

@@ -1685,6 +1685,7 @@ namespace MiriRio
 		this_file_name_extension_is_not_supported,
 		this_form_will_close_automatically_after_2_seconds,
 		this_form_will_close_automatically_when_done,
-		wrong_wheelchair
+		wrong_wheelchair,
+		Labels_NodeCalibrated
 	}
 }

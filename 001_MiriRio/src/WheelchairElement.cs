@@ -72,6 +72,11 @@ namespace MiriRio
         [XmlAttribute]
         public byte Edit { get; set; }
         /// <summary>
+        /// Serial number of the master module the file was last programmed into (0: none).
+        /// </summary>
+        [XmlElement]
+        public uint Serial { get; set; }
+        /// <summary>
         /// Master information.
         /// </summary>
         [XmlElement]
@@ -94,6 +99,7 @@ namespace MiriRio
             Label = string.Empty;
             View = 0x05;
             Edit = 0x05;
+            Serial = 0;
 
             // The Master and the Node list are created up front, so a file without a Master or any
             // Node elements still reads with non-null members.
@@ -161,6 +167,11 @@ namespace MiriRio
         /// </summary>
         [XmlElement]
         public string SeatPluginFile { get; set; }
+        /// <summary>
+        /// Hardware revision of the master module the file was last programmed into (0: none).
+        /// </summary>
+        [XmlElement]
+        public ushort HardwareRevision { get; set; }
         #endregion
         #region Constructor
         /// <summary>
@@ -180,6 +191,7 @@ namespace MiriRio
             SeatPlugin = 0;
             SeatPluginType = 0;
             SeatPluginFile = string.Empty;
+            HardwareRevision = 0;
         }
         #endregion
     }

@@ -1,3 +1,5 @@
+using System;
+
 namespace MiriRio
 {
     /// <summary>
@@ -17,7 +19,7 @@ namespace MiriRio
         public bool Extended { get; set; }
 
         public uint SerialNumber { get; set; }
-        public string HardwareRevision { get; set; }
+        public ushort HardwareRevision { get; set; }
         public ulong SoftwareRevision { get; set; }
 
         public ushort SeatType { get; set; }
@@ -62,6 +64,56 @@ namespace MiriRio
 
         #endregion
 
+        #region Derived values
+
+        /// <summary>
+        /// Bits of the system status word: 1 the URIB answers correctly, 2 the system must be
+        /// restarted (the reset sequence restarts once more while it is set), 4 the URIB was updated
+        /// and must be restarted by hand, 8 the system is a Pilot+ (no URIB; the charging and brake
+        /// release inputs are forward signals).
+        /// </summary>
+        public const ushort SystemStatusUribOk = 0x0001;
+        public const ushort SystemStatusNeedRestart = 0x0002;
+        public const ushort SystemStatusUribRestartNeeded = 0x0004;
+        public const ushort SystemStatusPilotPlus = 0x0008;
+
+        /// <summary>
+        /// Bits of the light status word, in the order the status tab shows them.
+        /// </summary>
+        public const ushort LightStatusLight = 0x0001;
+        public const ushort LightStatusRightIndicator = 0x0002;
+        public const ushort LightStatusLeftIndicator = 0x0004;
+
+        public bool SystemUribOk { get { return (SystemStatus & SystemStatusUribOk) != 0; } }
+        public bool SystemNeedRestart { get { return (SystemStatus & SystemStatusNeedRestart) != 0; } }
+        public bool UribRestartNeeded { get { return (SystemStatus & SystemStatusUribRestartNeeded) != 0; } }
+        public bool SystemPilotPlus { get { return (SystemStatus & SystemStatusPilotPlus) != 0; } }
+
+        /// <summary>
+        /// A Pilot+ has no URIB, so its version is never read and counts as right; otherwise a
+        /// version must have been read.
+        /// </summary>
+        public bool UribVersionOk { get { return SystemPilotPlus || UribVersion > 0; } }
+
+        /// <summary>
+        /// The voltage input is read in millivolts; shown in volts with two decimals.
+        /// </summary>
+        public double ScaledVoltage { get { return Math.Round(UnScaledVoltage / 1000.0, 2); } }
+
+        /// <summary>
+        /// The charger sense and brake release inputs are active when not zero.
+        /// </summary>
+        public bool ChargingOk { get { return Charging != 0; } }
+        public bool BrakeReleaseOk { get { return BrakeRelease != 0; } }
+
+        public string InhibitOutText { get { return (InhibitOut != 0 ? TranslationKeys.On : TranslationKeys.Off).Translate(); } }
+
+        public bool LightOn { get { return (LightStatus & LightStatusLight) != 0; } }
+        public bool RightIndicatorOn { get { return (LightStatus & LightStatusRightIndicator) != 0; } }
+        public bool LeftIndicatorOn { get { return (LightStatus & LightStatusLeftIndicator) != 0; } }
+
+        #endregion
+
         public WheelchairMaster()
         {
             Initialize();
@@ -76,7 +128,7 @@ namespace MiriRio
             TiArmNode = false;
             Extended = false;
             SerialNumber = 0;
-            HardwareRevision = string.Empty;
+            HardwareRevision = 0;
             SoftwareRevision = 0;
             SeatType = 0;
             ChassisType = 0;

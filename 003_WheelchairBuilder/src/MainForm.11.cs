@@ -91,7 +91,7 @@ namespace WheelchairBuilder
                     // Only asks the node whether it is required when an expected function node
                     // exists and is not RNET_FT or RNET_SFM. Other unreadable nodes with a
                     // function get InvalidValue below.
-                    if (node.FunctionNodeIndex > 0 && node.FunctionNode != null && node.FunctionNode.NodeTypeId != (uint)ConfigurationFile.NodeTypes.RNET_FT && node.FunctionNode.NodeTypeId != (uint)ConfigurationFile.NodeTypes.RNET_SFM)
+                    if (node.FunctionNodeIndex > 0 && node.FunctionNode != null && node.FunctionNode.NodeTypeId != (uint)ConfigurationFileIcs3.NodeTypes.RNET_FT && node.FunctionNode.NodeTypeId != (uint)ConfigurationFileIcs3.NodeTypes.RNET_SFM)
                     {
                         ConnectionHandler.RnetCommunicationHandler.ReadNodeRequired(node.SystemId, required =>
                         {
@@ -253,11 +253,11 @@ namespace WheelchairBuilder
                     // offer an error read.
                     switch (node.NodeTypeId)
                     {
-                        case (uint)ConfigurationFile.NodeTypes.RNET_JSM:
-                        case (uint)ConfigurationFile.NodeTypes.RNET_ICM:
-                        case (uint)ConfigurationFile.NodeTypes.RNET_ECU:
-                        case (uint)ConfigurationFile.NodeTypes.RNET_SCM:
-                        case (uint)ConfigurationFile.NodeTypes.RNET_ACCM:
+                        case (uint)ConfigurationFileIcs3.NodeTypes.RNET_JSM:
+                        case (uint)ConfigurationFileIcs3.NodeTypes.RNET_ICM:
+                        case (uint)ConfigurationFileIcs3.NodeTypes.RNET_ECU:
+                        case (uint)ConfigurationFileIcs3.NodeTypes.RNET_SCM:
+                        case (uint)ConfigurationFileIcs3.NodeTypes.RNET_ACCM:
                             InvokeSetIsEnabled(_statusTableNodes[6, node.SystemId], true);
                             InvokeSetToolTip(_statusTableNodes[6, node.SystemId], TranslationKeys.NodeErrorReadStart, node.SystemId);
                             break;

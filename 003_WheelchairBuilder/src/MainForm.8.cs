@@ -274,7 +274,7 @@ namespace WheelchairBuilder
 
 			// For a node, revisions equal to or newer than the node's current revision are
 			// flagged.
-			if (InvokeShowDialog(new LorvatixSelectionForm(this, TranslationKeys.RevisionsFound, revision, firmwarePaths.Select(f => new KeyValuePair<string, bool>(f.Value.ToString(), node.FunctionNode.Revision <= f.Value)).ToList())) != DialogResult.OK)
+			if (InvokeShowDialog(new LorvatixSelectionForm(this, TranslationKeys.RevisionsFound, revision, firmwarePaths.Select(f => new KeyValuePair<string, bool>(f.Value.ToString(), node.FunctionNode.FirmwareRevision <= f.Value)).ToList())) != DialogResult.OK)
 			{
 				LogHandler.Log("Cancelled");
 				return;

@@ -305,7 +305,7 @@ namespace WheelchairBuilder
         /// Entry point for system verification. Each check that fails runs actionFailed exactly
         /// once and returns. An ICS3 configuration takes priority when both are loaded.
         /// </summary>
-        private void Verify_ButtonClick(bool clearWriteSettings, bool onlyVerifyMaster, Action actionSucceeded, Action actionFailed, bool log, bool writeSettingsIfRequired)
+        private void Verify_ButtonClick(bool clearWriteSettings, bool onlyVerifyMaster = false, Action actionSucceeded = null, Action actionFailed = null, bool log = true, bool writeSettingsIfRequired = false)
         {
             LogHandler.LogNewSection("VerifySystem");
             if (Program.FileHandler.ConfigurationFileIcs3 == null && Program.FileHandler.ConfigurationFileIcs4 == null)

@@ -8,6 +8,42 @@ namespace WheelchairBuilder
 {
     public partial class MainForm : LorvatixMainForm
     {
+        #region Status table columns
+        // Column indexes of the status tables, in the order their header labels are built below.
+        private const int NodesStatusError = 6;
+        private const int NodesStatus = 7;
+
+        private const int ErrorCodesId = 0;
+        private const int ErrorCodesString = 1;
+        private const int ErrorCodesStatus = 2;
+
+        private const int SeatStatusId = 0;
+        private const int SeatStatusIdString = 1;
+        private const int SeatStatusStatus = 2;
+        private const int SeatStatusPosition = 3;
+        private const int SeatStatusSpeed = 4;
+        private const int SeatStatusSpeedMin = 5;
+        private const int SeatStatusSpeedMinLimiter = 6;
+        private const int SeatStatusSpeedMax = 7;
+        private const int SeatStatusSpeedMaxLimiter = 8;
+
+        private const int ActuatorStatusId = 0;
+        private const int ActuatorStatusPosition = 1;
+        private const int ActuatorStatusStatus = 2;
+
+        private const int SwitchboxStatusId = 0;
+        private const int SwitchboxStatusButtons = 1;
+
+        private const int NodeConfigurationNodeId = 0;
+        private const int NodeConfigurationNodeLinBus = 1;
+        private const int NodeConfigurationNodeType = 2;
+        private const int NodeConfigurationNodeActuatorType = 3;
+        private const int NodeConfigurationFunctionId = 4;
+        private const int NodeConfigurationLabel = 5;
+        private const int NodeConfigurationSoftwareVersion = 6;
+        private const int NodeConfigurationSerialNumber = 7;
+        #endregion
+
         private void Status_InitializePanel()
         {
             const int spacing = 10;

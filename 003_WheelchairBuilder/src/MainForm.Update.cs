@@ -84,7 +84,7 @@ namespace WheelchairBuilder
                                 // The serial number and hardware revision read from the connected
                                 // module are copied into both the live system model and the loaded
                                 // configuration, so both describe the unit being programmed.
-                                WheelchairSystem.Master.SerialNumber = FtdiHandler.Ics4MasterModuleHandler.SerialNumber;
+                                WheelchairSystem.Master.SerialNumber = FtdiHandler.Ics4MasterModuleHandler.SerialNumber.ToUint();
                                 Program.FileHandler.ConfigurationFileIcs4.Wheelchair.Serial = WheelchairSystem.Master.SerialNumber;
                                 WheelchairSystem.Master.HardwareRevision = FtdiHandler.Ics4MasterModuleHandler.HardwareRevision;
                                 Program.FileHandler.ConfigurationFileIcs4.Wheelchair.Master.HardwareRevision = WheelchairSystem.Master.HardwareRevision;
@@ -309,7 +309,7 @@ namespace WheelchairBuilder
                 InvokeCloseAndDispose(form);
 
                 // We need the serial number after the programming, so we need to store it while programming
-                string serialNumberString = WheelchairSystem.Master.SerialNumber;
+                string serialNumberString = WheelchairSystem.Master.SerialNumber.ToString();
                 ulong softwareRevision = WheelchairSystem.Master.SoftwareRevision;
 
                 _progressFormForProgramming = new LorvatixProgressForm(this, false, TranslationKeys.Key_0870_Programming_sequence_1_of_4, false, TranslationKeys.Key_1086_Close);
@@ -326,7 +326,7 @@ namespace WheelchairBuilder
                                 // We need the serial number after the programming, so we need to restore it after programming
                                 if (serialNumberString.IsNotNullOrEmpty())
                                 {
-                                    WheelchairSystem.Master.SerialNumber = serialNumberString;
+                                    WheelchairSystem.Master.SerialNumber = serialNumberString.ToUint();
                                     // The saved values are restored only when a serial number was
                                     // known before programming. An empty one leaves whatever the
                                     // programming left behind.

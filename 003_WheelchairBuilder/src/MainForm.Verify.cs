@@ -288,7 +288,7 @@ namespace WheelchairBuilder
             // The cell shows yellow "Reading" while the plug-and-play file is read asynchronously
             // from the master.
             InvokeSetTextAndBackColor(_statusInfoControlIcs4PlugAndPlayFile.LabelValue, LorvatixColors.Yellow, TranslationKeys.Labels_Reading);
-            ConnectionHandler.RnetFtdiHandler.ReadFile(RnetFtdiHandler.IcsFiles.uPNP, delegate(List<byte> pnp)
+            ConnectionHandler.RnetFtdiHandler.ReadFile(RnetFtdiHandler.IcsFiles.PlugAndPlay, delegate(List<byte> pnp)
             {
                 var pnpFile = Program.FileHandler.ConfigurationFileIcs4.ConvertPnp(null);
 
@@ -363,7 +363,7 @@ namespace WheelchairBuilder
                         var param = EnvironmentHandler.GlobalSettings.GetParameterSystemStatus();
                         if (checkRestartRequired && param.IsValid)
                         {
-                            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.Devices, (byte) param.Id, delegate(ushort status)
+                            ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.Master, (byte) param.Id, delegate(ushort status)
                             {
                                 // Bit 2 of the system status asks for one more reset. Only a
                                 // single extra reset is made; the status is not read again

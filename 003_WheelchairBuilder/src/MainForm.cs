@@ -102,6 +102,7 @@ namespace WheelchairBuilder
         private LorvatixPanel _statusTabControlPanelIcs4;
         private LorvatixTabControl _statusTabControlIcs4;
         private LorvatixPanel _statusPanelIcs4SystemConfiguration;
+        private LorvatixTabButton _statusTabButtonIcs4SystemConfiguration;
         private LorvatixInfoControlGroup _statusInfoControlGroupIcs4SystemStatus;
         private LorvatixInfoControl _statusInfoControlIcs4DongleConnected;
         private LorvatixInfoControl _statusInfoControlIcs4CommandProtocolVersion;
@@ -115,11 +116,14 @@ namespace WheelchairBuilder
         private LorvatixInfoControl _statusInfoControlIcs4FirmwareFile;
         private LorvatixTable _statusTableErrorCodes;
         private LorvatixScrollPanel _statusPanelIcs4SeatStatus;
+        private LorvatixTabButton _statusTabButtonIcs4SeatStatus;
         private LorvatixTable _statusTableSeatStatus;
         private LorvatixScrollPanel _statusPanelIcs4LinStatus;
+        private LorvatixTabButton _statusTabButtonIcs4LinStatus;
         private LorvatixTable _statusTableActuators;
         private LorvatixTable _statusTableSwitchboxes;
         private LorvatixScrollPanel _statusPanelIcs4LinConfiguration;
+        private LorvatixTabButton _statusTabButtonIcs4LinConfiguration;
         private LorvatixTable _statusTableNodeConfiguration;
 
         private LorvatixButton _settingsButtonReadFromIcs;

@@ -158,7 +158,7 @@ namespace WheelchairBuilder
             {
                 // The parameter ids are uint but are sent as one byte. Only ids up to 255 reach
                 // the chair unchanged.
-                ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.LIN, (byte)linCurrentId, (current) =>
+                ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.Master, (byte)linCurrentId, (current) =>
                 {
                     WheelchairSystem.Master.Current = current;
                     Blink(_statusInfoControlCurrent.LabelValue);
@@ -171,7 +171,7 @@ namespace WheelchairBuilder
                     }
                     else
                     {
-                        ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.LIN, (byte)voltageId, (voltage) =>
+                        ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.Master, (byte)voltageId, (voltage) =>
                         {
                             WheelchairSystem.Master.UnScaledVoltage = voltage;
                             Blink(_statusInfoControlVoltage.LabelValue);
@@ -186,7 +186,7 @@ namespace WheelchairBuilder
                             }
                             else
                             {
-                                ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.LIN, (byte)chargeId, (charging) =>
+                                ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.Master, (byte)chargeId, (charging) =>
                                 {
                                     WheelchairSystem.Master.Charging = charging;
                                     // The field label and the On/Off texts depend on
@@ -203,7 +203,7 @@ namespace WheelchairBuilder
                                     }
                                     else
                                     {
-                                        ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.LIN, (byte)brakeReleaseId, (brakeRelease) =>
+                                        ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.Master, (byte)brakeReleaseId, (brakeRelease) =>
                                         {
                                             WheelchairSystem.Master.BrakeRelease = brakeRelease;
                                             InvokeSetText(_statusInfoControlBrakeRelease.LabelName, WheelchairSystem.Master.SystemPilotPlus ? TranslationKeys.BrakeReleaseOutputPlus : TranslationKeys.BrakeReleaseOutput);
@@ -217,7 +217,7 @@ namespace WheelchairBuilder
                                             }
                                             else
                                             {
-                                                ConnectionHandler.RnetCommunicationHandler.ReadParameterByte(SystemId.LIN, (byte)inhibitOutId, (inhibitOut) =>
+                                                ConnectionHandler.RnetCommunicationHandler.ReadParameterByte(SystemId.Master, (byte)inhibitOutId, (inhibitOut) =>
                                                 {
                                                     WheelchairSystem.Master.InhibitOut = inhibitOut;
                                                     Blink(_statusInfoControlInhibitOut.LabelValue);
@@ -230,7 +230,7 @@ namespace WheelchairBuilder
                                                     }
                                                     else
                                                     {
-                                                        ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.LIN, (byte)lightStatusId, (lightStatus) =>
+                                                        ConnectionHandler.RnetCommunicationHandler.ReadParameter2BytesAsInt(SystemId.Master, (byte)lightStatusId, (lightStatus) =>
                                                         {
                                                             WheelchairSystem.Master.LightStatus = lightStatus;
                                                             Blink(_statusInfoControlLight.LabelValue);
@@ -492,11 +492,11 @@ namespace WheelchairBuilder
                         // is not, unlike the ICS3 fields, which are always yellow.
                         InvokeSetTextAndBackColor(_statusInfoControlIcs4DongleConnected.LabelValue, WheelchairSystem.Master.StatusInformation.IcsDongleConnected ? LorvatixColors.Green : LorvatixColors.Red, WheelchairSystem.Master.StatusInformation.IcsDongleConnected ? "PlugApplication_On" : "PlugApplication_Off");
 
-                        // Entries are read from index 1 to Count, matching the table rows. Null
-                        // entries leave their row unchanged.
+                        // Table row i shows entry i - 1, since rows start at 1. Null entries
+                        // leave their row unchanged.
                         for (int i = 1; i <= WheelchairSystem.Master.StatusInformation.SeatStatus.Count; i++)
                         {
-                            var seat = WheelchairSystem.Master.StatusInformation.SeatStatus[i];
+                            var seat = WheelchairSystem.Master.StatusInformation.SeatStatus[i - 1];
                             if (seat != null)
                             {
                                 _statusTableSeatStatus[1, i].Text = seat.NodeType;
@@ -514,7 +514,7 @@ namespace WheelchairBuilder
                         }
                         for (int i = 1; i <= WheelchairSystem.Master.StatusInformation.ActuatorStatus.Count; i++)
                         {
-                            var actuator = WheelchairSystem.Master.StatusInformation.ActuatorStatus[i];
+                            var actuator = WheelchairSystem.Master.StatusInformation.ActuatorStatus[i - 1];
                             if (actuator != null)
                             {
                                 _statusTableActuators[1, i].Text = actuator.NodeType;
@@ -535,7 +535,7 @@ namespace WheelchairBuilder
                         }
                         for (int i = 1; i <= WheelchairSystem.Master.StatusInformation.SwitchboxStatus.Count; i++)
                         {
-                            var actuator = WheelchairSystem.Master.StatusInformation.SwitchboxStatus[i];
+                            var actuator = WheelchairSystem.Master.StatusInformation.SwitchboxStatus[i - 1];
                             if (actuator != null)
                             {
                                 _statusTableSwitchboxes[1, i].Text = actuator.NodeType;
