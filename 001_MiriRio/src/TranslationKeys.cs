@@ -1700,6 +1700,7 @@ namespace MiriRio
 		ReserveH,
 		PreparingOrders,
 		ClosePreparingOrders,
-		Erase
+		Erase,
+		Labels_NodeCalibrated
 	}
 }
