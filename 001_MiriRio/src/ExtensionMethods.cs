@@ -265,14 +265,6 @@ namespace MiriRio
             return ((long)value).ToHexString(prefix, digits);
         }
 
-        /// <summary>
-        /// A version kept in hundredths, shown as a number with two decimals: 102 gives "1.02".
-        /// </summary>
-        public static string ToDoubleString(this uint value)
-        {
-            return (value / 100.0).ToString("0.00", CultureInfo.InvariantCulture);
-        }
-
         public static string ToHexString(this int value, bool prefix, int digits = 0)
         {
             return (prefix ? "0x" : string.Empty) + value.ToString("X" + digits);
