@@ -162,8 +162,12 @@ namespace MiriRio
                     LogHandler.Log(e.Message);
                 }
             }
-            // The read loop ends by itself once its port is closed.
+            // The read loop ends by itself once its port is closed; it is waited for, since a
+            // port opened next may get the same descriptor, and two readers of it lose bytes.
+            Thread readThread = _readThread;
             _readThread = null;
+            if (readThread != null && readThread != Thread.CurrentThread)
+                readThread.Join(1000);
         }
 
         /// <summary>
