@@ -14,7 +14,8 @@ It answers, from a state kept in a small JSON file (saved back on every change):
     acknowledgement is answered by one more.
   - the payload: composite 0xA0 {command, arguments} and an unsigned int CRC over it; the answer
     has the same form. Commands: 0 status, 1 configuration information, 2 write file, 3 read
-    file, 4 write parameters, 5 read parameters {first, last}, 8 seat mode. Others: status 1.
+    file, 4 write parameters, 5 read parameters {first, last}, 8 seat mode. Others, and bad
+    arguments: status 1. A payload of another form or with a wrong CRC gets no answer.
   - a restart: the program reopens the port for a reset (FtdiDeviceHandler.Reset, which also
     empties the port's input buffer). The module notices that flush (pty packet mode) and starts
     afresh: link state dropped, seat mode back to normal.
