@@ -6,6 +6,7 @@
 #     once; what the program writes is kept there);
 #   - the R-net dongle: <workdir>/RnetDongle.wmi, which the WMI stand-in lists as the dongle
 #     (USB\VID_0403&PID_E128), while the dongle stand-in library tunnels to the socket above;
+#   - the stand-in ICS4 master module (stubs/ics4module/start.sh) on <workdir>/COM4;
 #   - stubs/ptyfix, compiled with cc into <workdir>/.standins/libptyfix.so, which Mono needs
 #     preloaded to open the pseudo-terminal as a serial port.
 # Prints the line to evaluate before starting mono in <workdir>:
@@ -31,6 +32,7 @@ else
     for _ in $(seq 50); do [ -e "$workdir/$port" ] && break; sleep 0.1; done
     [ -e "$workdir/$port" ] || { echo "stand-in chair did not start: see $own/ics3chair.log" >&2; exit 1; }
 fi
+"$stubs/ics4module/start.sh" "$workdir"
 printf '%s\n' "R-net USB Dongle" 'USB\VID_0403&PID_E128\RNET0001' >"$workdir/RnetDongle.wmi"
 echo "ICS3 chair on $workdir/$port and $workdir/RnetDongle.sock (dongle); state $own/chair.json" >&2
 echo "export LD_PRELOAD=\"$own/libptyfix.so\""

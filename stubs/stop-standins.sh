@@ -11,4 +11,5 @@ if [ -f "$pidfile" ]; then
     for _ in $(seq 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
     rm -f "$pidfile"
 fi
+"$(dirname "$0")/ics4module/stop.sh" "$workdir"
 rm -f "$workdir/RnetDongle.wmi"
