@@ -760,6 +760,25 @@ namespace MiriRio
         void WriteSerialNumber(uint serial, Action actionDone);
         void WriteSerialNumber(int sid, uint serial, Action success, Action failure);
         /// <summary>
+        /// Writes the master's serial number; the failure callback tells whether the dongle was
+        /// missing, as WriteWheelchairSerialNumber's does.
+        /// </summary>
+        void WriteMasterSerialNumber(long serial, Action success, Action<bool> failure);
+        /// <summary>
+        /// Writes the serial number of the node at system id sid.
+        /// </summary>
+        void WriteNodeSerialNumber(int sid, long serial, Action success, Action failure);
+        /// <summary>
+        /// Clears the system id of the nodes of one node type, so that a node whose address is
+        /// lost answers again (node rescue). actionDone runs on success and failure alike.
+        /// </summary>
+        void ResetNodeAddress(byte nodeTypeId, Action actionDone);
+        /// <summary>
+        /// Writes the settings-downloaded flag from its two parts: bit 0 master downloaded, bit 1
+        /// nodes downloaded. actionDone runs on success and failure alike.
+        /// </summary>
+        void WriteMasterDownloaded(bool masterDownloaded, bool nodesDownloaded, Action actionDone);
+        /// <summary>
         /// Firmware, model and UI revisions are each 16-bit values.
         /// </summary>
         void ReadFirmwareRevision(Action<ushort> success, Action failure);
@@ -824,7 +843,7 @@ namespace MiriRio
         /// The callbacks are optional. When waitForRunning is true, completion waits for the master
         /// to run again.
         /// </summary>
-        void ResetMaster(bool waitForRunning, Action success = null, Action failure = null);
+        void ResetMaster(bool waitForRunning = true, Action success = null, Action failure = null);
         /// <summary>
         /// Hard reset variant. Here the callbacks are required.
         /// </summary>
@@ -896,6 +915,11 @@ namespace MiriRio
         /// </summary>
         void ReadPositionAndErrorsFromActuators(Action<Dictionary<short, KeyValuePair<short, short>>> success, Action failure);
 
+        /// <summary>
+        /// Progress of ProgramMaster and ProgramNode: (progress, total), a total of 0 leaving the
+        /// total as it is.
+        /// </summary>
+        event Delegates.Generic<int, int> ProgramProgressEvent;
         /// <summary>
         /// Takes a file path and flashes it to the master.
         /// </summary>

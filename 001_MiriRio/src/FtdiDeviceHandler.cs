@@ -56,6 +56,11 @@ namespace MiriRio
         public bool IsOpen { get { return _port != null && _port.IsOpen; } }
 
         public event Delegates.Generic<byte[]> ReceivedEvent;
+        /// <summary>
+        /// Raised after each Reset, once the port is open again (BootloaderHandler starts its
+        /// handshake on it).
+        /// </summary>
+        public event Delegates.Empty ResetEvent;
 
         private SerialPort _port;
         private Thread _readThread;
@@ -179,6 +184,7 @@ namespace MiriRio
                 CloseInternal();
                 Open(baudrate, deviceReset, softResetOnly);
             }
+            ResetEvent?.Invoke();
         }
 
         public void Send(byte[] bytes, int offset)
@@ -394,7 +400,7 @@ namespace MiriRio
         /// <summary>
         /// Appends the XOR of the bytes.
         /// </summary>
-        private static byte[] WithChecksum(byte[] bytes)
+        internal static byte[] WithChecksum(byte[] bytes)
         {
             byte checksum = 0;
             foreach (byte b in bytes)
@@ -402,7 +408,7 @@ namespace MiriRio
             return bytes.Concat(new[] { checksum }).ToArray();
         }
 
-        private static byte[] ToBigEndian(uint value)
+        internal static byte[] ToBigEndian(uint value)
         {
             return new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
         }

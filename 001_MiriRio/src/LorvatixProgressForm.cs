@@ -33,6 +33,17 @@ namespace MiriRio
 
 		public bool Loop { get; set; }
 
+		/// <summary>
+		/// The first title line, which programming steps rewrite as they go.
+		/// </summary>
+		public LorvatixLabel Title => Titles.FirstOrDefault();
+
+		/// <summary>
+		/// True from the form's display until its panels are released in Form_Closing; progress
+		/// arriving outside that time is dropped by the callers.
+		/// </summary>
+		public bool Initialized => IsHandleCreated && !Disposing && !IsDisposed && _panelRed != null;
+
 		public int Progress
 		{
 			get => _progress;
@@ -215,6 +226,19 @@ namespace MiriRio
 				_timer.Dispose();
 				_timer = null;
 			}
+		}
+
+		/// <summary>
+		/// Adds a line to the log of the programming run shown by this form.
+		/// </summary>
+		public void AddLog(string text)
+		{
+			LogHandler.Log("{0}", text);
+		}
+
+		public void AddLog<T>(string format, T[] arguments)
+		{
+			AddLog(string.Format(format, arguments.Cast<object>().ToArray()));
 		}
 
 		public void RestartProgress(int interval)

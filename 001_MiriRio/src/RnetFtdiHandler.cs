@@ -658,6 +658,42 @@ namespace MiriRio
             failure.Execute();
         }
 
+        /// <summary>
+        /// The master module's serial number is parameter 256 (see ReadSerialNumbers).
+        /// </summary>
+        public void WriteMasterSerialNumber(long serial, Action success, Action<bool> failure)
+        {
+            WriteParameters(new List<TlvEntry> { TlvEntry.CreateParameterTlv(256, ParameterTypes.Uint32, (int)serial) }, success, (message, dongleNotConnected) =>
+            {
+                LogHandler.Log("Could not write the master serial number: {0}", message);
+                failure.Execute(dongleNotConnected);
+            });
+        }
+
+        /// <summary>
+        /// Parameters 256 and 257 hold the master and wheelchair serial numbers (ReadSerialNumbers);
+        /// the nodes behind an ICS4 master have no serial number parameter to write.
+        /// </summary>
+        public void WriteNodeSerialNumber(int sid, long serial, Action success, Action failure)
+        {
+            LogHandler.Log("No serial number parameter for node {0} on ICS4", sid);
+            failure.Execute();
+        }
+
+        /// <summary>
+        /// ICS4 nodes are not addressed by system ids, so there is no address to reset.
+        /// </summary>
+        public void ResetNodeAddress(byte nodeTypeId, Action actionDone)
+        {
+            LogHandler.Log("No node address to reset on ICS4 (node type {0})", nodeTypeId);
+            actionDone.Execute();
+        }
+
+        public void WriteMasterDownloaded(bool masterDownloaded, bool nodesDownloaded, Action actionDone)
+        {
+            WriteSettingsDownloaded((ushort)((masterDownloaded ? 1 : 0) | (nodesDownloaded ? 2 : 0)), actionDone, actionDone);
+        }
+
 
         /// <summary>
         /// Read FW revision number.

@@ -284,7 +284,7 @@ namespace MiriRio
         /// <summary>
         /// Closes the connection. Releases lock.
         /// </summary>
-        public void Close(bool triggerConnectionEvent, bool closeThreads = false)
+        public void Close(bool triggerConnectionEvent = true, bool closeThreads = false)
         {
             // The flags are cleared before the threads are aborted, so a loop that survives the
             // abort falls into its idle branch instead of working on a closing port.
@@ -1623,6 +1623,36 @@ namespace MiriRio
             WriteParameter3Bytes((SystemId)sid, 2, serial, success, failure);
         }
 
+        public void WriteMasterSerialNumber(long serial, Action success, Action<bool> failure)
+        {
+            WriteSerialNumber((uint)serial, success, () => failure.Execute(false));
+        }
+
+        public void WriteNodeSerialNumber(int sid, long serial, Action success, Action failure)
+        {
+            WriteSerialNumber(sid, (uint)serial, success, failure);
+        }
+
+        /// <summary>
+        /// The clear-system-id command (as ClearSystemId) limited to one node type at [6].
+        /// </summary>
+        public void ResetNodeAddress(byte nodeTypeId, Action actionDone)
+        {
+            var packet = new byte[] { 0x02, 9, 0x00, 07, 0x00, 1, nodeTypeId, 0x00, 0x00, 0x00, 0x00 };
+            AddPacketToSendBuffer(packet,
+                                  bytes => actionDone.Execute(),
+                                  () =>
+                                  {
+                                      LogHandler.Log("Could not reset the address of node type {0}", nodeTypeId);
+                                      actionDone.Execute();
+                                  });
+        }
+
+        public void WriteMasterDownloaded(bool masterDownloaded, bool nodesDownloaded, Action actionDone)
+        {
+            WriteSettingsDownloaded((ushort)((masterDownloaded ? 1 : 0) | (nodesDownloaded ? 2 : 0)), actionDone, actionDone);
+        }
+
         public void ReadFirmwareRevision(Action<ushort> success, Action failure)
         {
             ReadParameter2BytesAsInt(SystemId.Master, 7, success, failure);
@@ -2380,6 +2410,34 @@ namespace MiriRio
 
             // The progress total is the number of lines + 4, which covers the erase, erase
             // acknowledgement, "+P" check and reset steps along with the lines.
+            ProgramProgressEvent.Fire(0, hexFile.Lines.Count + 4);
+            EraseMaster(hexFile.Lines, success, failure);
+        }
+
+        /// <summary>
+        /// Programs the master as ProgramMaster does, from a hex file taken as it is: a master in
+        /// need of rescue has not been verified. Only an ARM master takes code below 0xC00000.
+        /// </summary>
+        public void RescueMaster(string file, bool tiArm, Action success, Action failure)
+        {
+            HexFile hexFile;
+            try
+            {
+                hexFile = new HexFile(file);
+            }
+            catch (Exception e)
+            {
+                LogHandler.Log("Could not read {0}: {1}", file, e.Message);
+                failure.Execute();
+                return;
+            }
+            if (!tiArm && hexFile.ChunkList.Bounds.Address < 0xC00000)
+            {
+                LogHandler.Log("{0} starts before address 0x00C00000", file);
+                failure.Execute();
+                return;
+            }
+
             ProgramProgressEvent.Fire(0, hexFile.Lines.Count + 4);
             EraseMaster(hexFile.Lines, success, failure);
         }
