@@ -388,7 +388,7 @@ namespace WheelchairBuilder
 
             string fileName = EnvironmentHandler.GlobalSettings.GetNodeType(input.Value1).DefaultFirmwareFileName;
 
-            KeyValuePair<string, string> file;
+            KeyValuePair<string, List<byte>> file;
             // Node type 2 with a name ending in "prior 2012" gets an explicit firmware version
             // passed to GetFirmwarePath. Every other node gets the default path lookup.
             if (input.Value1 == 2 && input.Value2.EndsWith("prior 2012"))
@@ -431,6 +431,7 @@ namespace WheelchairBuilder
                                                                                                          _rescueNodeResets = 3 + 1; // Add 1 for opening the file
 
                                                                                                          _rescueNodeFile = file;
+                                                                                                         _rescueNodeTypeId = input.Value1;
                                                                                                          // This branch is kept for an empty key, which
                                                                                                          // operates with no file. The earlier check has
                                                                                                          // already returned on an empty key, so on this path

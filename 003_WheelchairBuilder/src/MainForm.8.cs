@@ -292,15 +292,15 @@ namespace WheelchairBuilder
 			ExecuteActionWhenFormIsShown(_progressFormForProgramming = new LorvatixProgressForm(this, false, TranslationKeys.ProgrammingNodeName.Translate(node.FunctionName), false, TranslationKeys.Building), () => new HexHandler().ProgramNode(file.Key, systemId, UpdateProgrammingProcess, FinishProgrammingProcess));
 		}
 
-		private KeyValuePair<string, int> GetFirmwarePath(string fileName, int requiredVersion, uint minimumVersion, bool getLatest)
+		private KeyValuePair<string, List<byte>> GetFirmwarePath(string fileName, int requiredVersion = 0, uint minimumVersion = 0, bool getLatest = true)
 		{
 			List<KeyValuePair<string, int>> firmwarePaths = GetFirmwarePaths(fileName);
 
 			if (firmwarePaths.IsNullOrEmpty())
 			{
 				// No file meets both the required and the minimum version, so callers get an empty
-				// path with revision 0 rather than an exception.
-				return new KeyValuePair<string, int>(string.Empty, 0);
+				// path with no bytes rather than an exception.
+				return new KeyValuePair<string, List<byte>>(string.Empty, new List<byte>());
 			}
 
 			// Both bounds must hold. With required 10 and minimum 12, revisions 10 and 11 are
@@ -309,7 +309,7 @@ namespace WheelchairBuilder
 
 			if (firmwarePaths2.IsNullOrEmpty())
 			{
-				return new KeyValuePair<string, int>(string.Empty, 0);
+				return new KeyValuePair<string, List<byte>>(string.Empty, new List<byte>());
 			}
 
 			if (getLatest)
@@ -317,17 +317,25 @@ namespace WheelchairBuilder
 				// The list comes from GetFirmwarePaths already sorted by ascending revision, so
 				// Last is the highest eligible revision. For example, files at 12, 15 and 17 with
 				// required 14 give 17.
-				return firmwarePaths2.Last();
+				return ReadFirmware(firmwarePaths2.Last());
 			}
 
 			// Without getLatest only an exact match on the required revision is accepted. A higher
 			// file is never silently substituted, and no exact match yields the empty result.
 			if (firmwarePaths2.Any(f => f.Value == requiredVersion))
 			{
-				return firmwarePaths2.First(f => f.Value == requiredVersion);
+				return ReadFirmware(firmwarePaths2.First(f => f.Value == requiredVersion));
 			}
 
-			return new KeyValuePair<string, int>(string.Empty, 0);
+			return new KeyValuePair<string, List<byte>>(string.Empty, new List<byte>());
+		}
+
+		/// <summary>
+		/// The chosen file's path with its bytes, which the programming steps are handed.
+		/// </summary>
+		private static KeyValuePair<string, List<byte>> ReadFirmware(KeyValuePair<string, int> file)
+		{
+			return new KeyValuePair<string, List<byte>>(file.Key, file.Key.FileReadAllBytes());
 		}
 
 		private List<KeyValuePair<string, int>> GetFirmwarePaths(string fileName)
@@ -453,7 +461,7 @@ namespace WheelchairBuilder
 					ConnectionHandler.RnetCommunicationHandler.WriteMasterSerialNumber(input.Value, delegate
 					{
 						LogHandler.Log("New serial number: {0}", input.Value);
-						InvokeSetText(_startInfoControlMasterSerialNumber.LabelValue, input.Value);
+						InvokeSetText(_startInfoControlMasterSerialNumber.LabelValue, input.Value.ToString());
 						ConnectionHandler.RnetCommunicationHandler.WriteConfigurationMode(false, () => InvokeCloseAndDispose(programSerialNumberForm));
 					}, delegate (bool dongleNotConnected)
 					{
@@ -510,7 +518,7 @@ namespace WheelchairBuilder
 				ConnectionHandler.RnetCommunicationHandler.WriteNodeSerialNumber(originalNode.SystemId, input.Value, delegate
 				{
 					LogHandler.Log("New serial number: {0}", input.Value);
-					InvokeSetText(_statusTableNodes[2, originalNode.SystemId], input.Value);
+					InvokeSetText(_statusTableNodes[2, originalNode.SystemId], input.Value.ToString());
 					InvokeCloseAndDispose(programSerialNumberForm);
 				}, () => ShowMessage(programSerialNumberForm, TranslationKeys.CommunicationFailed));
 			});

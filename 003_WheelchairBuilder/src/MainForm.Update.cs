@@ -727,7 +727,7 @@ namespace WheelchairBuilder
                 _progressFormForProgramming = new LorvatixProgressForm(this, false, string.Format(MiriRio.ExtensionMethods.Translate(TranslationKeys.Key_0874_Programming_0), functionName), false, TranslationKeys.Key_1086_Close, false);
                 ExecuteActionWhenFormIsShown(_progressFormForProgramming, () =>
                 {
-                    Worker_Program_M3.ProgramFunction(ConnectionHandler.H26332CommunicationHandler, (byte)systemId, node, file.Value,
+                    Worker_Program_M3.ProgramFunction(ConnectionHandler.RnetCommunicationHandler, (byte)systemId, node, file.Value,
                     success =>
                     {
                         _progressFormForProgramming.AddLog(success ? "OK" : "Fail");
