@@ -292,7 +292,7 @@ namespace WheelchairBuilder
 			ExecuteActionWhenFormIsShown(_progressFormForProgramming = new LorvatixProgressForm(this, false, TranslationKeys.ProgrammingNodeName.Translate(node.FunctionName), false, TranslationKeys.Building), () => new HexHandler().ProgramNode(file.Key, systemId, UpdateProgrammingProcess, FinishProgrammingProcess));
 		}
 
-		private KeyValuePair<string, List<byte>> GetFirmwarePath(string fileName, int requiredVersion = 0, uint minimumVersion = 0, bool getLatest = true)
+		private KeyValuePair<string, List<byte>> GetFirmwarePath(string fileName, int requiredVersion = 0, long minimumVersion = 0, bool getLatest = true)
 		{
 			List<KeyValuePair<string, int>> firmwarePaths = GetFirmwarePaths(fileName);
 

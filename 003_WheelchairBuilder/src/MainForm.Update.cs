@@ -333,7 +333,7 @@ namespace WheelchairBuilder
                                     WheelchairSystem.Master.SoftwareRevision = softwareRevision;
                                 }
 
-                                InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, LorvatixColors.Green, WheelchairSystem.Master.SerialNumber);
+                                InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, LorvatixColors.Green, WheelchairSystem.Master.SerialNumber.ToString());
                                 // The value true for masterUpdated makes the later step reset the
                                 // controller before settings are handled.
                                 Update_HandleMasterFirmwareUpdated(form, onlyUpdateMaster, actionSucceeded, actionFailed, settingsDownloaded, true);
