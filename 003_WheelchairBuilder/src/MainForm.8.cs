@@ -518,7 +518,7 @@ namespace WheelchairBuilder
 				ConnectionHandler.RnetCommunicationHandler.WriteNodeSerialNumber(originalNode.SystemId, input.Value, delegate
 				{
 					LogHandler.Log("New serial number: {0}", input.Value);
-					InvokeSetText(_statusTableNodes[2, originalNode.SystemId], input.Value.ToString());
+					InvokeSetText(_statusTableNodes[3, originalNode.SystemId], input.Value.ToString());
 					InvokeCloseAndDispose(programSerialNumberForm);
 				}, () => ShowMessage(programSerialNumberForm, TranslationKeys.CommunicationFailed));
 			});
