@@ -79,7 +79,8 @@ namespace MiriRio
 			};
 			FormClosing += (sender, e) => Form_Closing();
 
-			ResumeLayout(false);
+			// Laid out now, so that the body has its size when the window defines its contents.
+			ResumeLayout(true);
 
 			_lastSize = Size;
 			_lastWindowState = WindowState;
