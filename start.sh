@@ -5,9 +5,10 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build WheelchairBuilder.slnx -v q -nologo
-out="$PWD/003_WheelchairBuilder/bin/Debug/net48"
+root="$PWD"
+out="$root/003_WheelchairBuilder/bin/Debug/net48"
 eval "$(stubs/start-standins.sh "$out")"
-trap 'stubs/stop-standins.sh "$out"' EXIT
+trap '"$root/stubs/stop-standins.sh" "$out"' EXIT
 cd "$out"
 if [ -n "${DISPLAY:-}" ]; then
     mono WheelchairBuilder.exe "$@"
