@@ -498,7 +498,9 @@ namespace MiriRio
             if (destination.DirExists())
                 destination = destination.DirCombine(path.FileGetName(true), false);
             destination.FileGetDirectoryName().DirCreate();
-            File.Copy(path, destination, overwrite);
+            // A file copied onto itself (a backup found in the backup folder) is already in place.
+            if (Path.GetFullPath(path) != Path.GetFullPath(destination))
+                File.Copy(path, destination, overwrite);
         }
 
         public static void FileOpenDirectory(this string path)

@@ -43,7 +43,8 @@ namespace MiriRio
 				{
 					LogHandler.Log("Opening {0}", path);
 
-					Process.Start(path);
+					// Mono opens no document itself (only programs): on Linux the desktop's opener does.
+					Process.Start(System.Environment.OSVersion.Platform == System.PlatformID.Unix ? new ProcessStartInfo("xdg-open", string.Format("\"{0}\"", path)) : new ProcessStartInfo(path));
 
 					CloseByUser(DialogResult.OK);
 				}));

@@ -461,8 +461,8 @@ namespace WheelchairBuilder
             if (file.IsNullOrEmpty())
             {
                 var filter = EnvironmentHandler.RunningOnDevelopmentPc || EnvironmentHandler.RunningOnCoDevelopmentPc ? 
-                    Filters.Ics3Cfg + "|" + Filters.Ics4Cfg :
-                    Filters.Ics3Cfg;
+                    string.Format("{0}|{1}|{2}|{3}", TranslationKeys.IcsConfigurationContent.Translate(), Filters.Ics3Cfg, TranslationKeys.IcsNodeConfigurationContent.Translate(), Filters.Ics4Cfg) :
+                    string.Format("{0}|{1}", TranslationKeys.IcsConfigurationContent.Translate(), Filters.Ics3Cfg);
 
                 // The initial filter index chooses the ICS4 filter when an ICS4 system is
                 // connected. That index exists only when both filters are listed.

@@ -266,9 +266,9 @@ namespace WheelchairBuilder
 			Status_ClearInfo();
 			Settings_DisplayAll();
 			// 1 activates the settings tab and 2 the status tab; any other value enables both and
-			// activates neither.
-			InvokeSetIsEnabledAndIsActive(_tabButtonSettings, true, (tabButtonToActivate == 1) ? true : false);
-			InvokeSetIsEnabledAndIsActive(_tabButtonStatus, true, (tabButtonToActivate == 2) ? true : false);
+			// activates neither, and the tab on show stays on show.
+			InvokeSetIsEnabledAndIsActive(_tabButtonSettings, true, (tabButtonToActivate == 1) ? true : _tabButtonSettings.IsActive);
+			InvokeSetIsEnabledAndIsActive(_tabButtonStatus, true, (tabButtonToActivate == 2) ? true : _tabButtonStatus.IsActive);
 		}
 		#endregion
 	}
