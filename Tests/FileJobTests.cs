@@ -1,0 +1,363 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using MiriRio;
+using WheelchairBuilder;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The file jobs of the main window (issue 6) through MainForm's own code: the window is shown as
+    /// Program.Main shows it (Form_Load, Form_Shown, Initialize with the start-up index), and the
+    /// buttons' handlers are called as their clicks call them. The program's folders are those of
+    /// Files/Settings.xml beside the tests (Data/...).
+    /// </summary>
+    public class FileJobTests : IDisposable
+    {
+        private const long Serial = 1051234;
+        private readonly string _sample;
+        private readonly List<string> _files = new List<string>();
+
+        public FileJobTests()
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(folder, "003_WheelchairBuilder", "Samples")))
+                folder = Path.GetDirectoryName(folder.TrimEnd('/'));
+            _sample = Path.Combine(folder, "003_WheelchairBuilder", "Samples", "Sample.icscfg");
+            Program.ProvidedFile = null;
+            Program.ProvidedSerialNumber = 0;
+            Program.UserLevel = 5;
+            Program.FileHandler.ConfigurationFileIcs3 = null;
+            WheelchairSystem.ReadFromIcs = false;
+        }
+
+        public void Dispose()
+        {
+            _files.ForEach(File.Delete);
+            Program.ProvidedFile = null;
+            Program.ProvidedSerialNumber = 0;
+            Program.UserLevel = 5;
+        }
+
+        [Fact]
+        public void StartShowsTheStartSettingsAndStatusTabsAfterIndexingTheChairsFolder()
+        {
+            string chair = Copy(_sample, Program.PublicSettings.ChairsFolder, "IndexedChair.icscfg");
+
+            RunWindow(form =>
+            {
+                var tabs = Field<LorvatixTabControl>(form, "_tabControlMain").TabButtons;
+                Assert.Equal(new[] { "TabButtons_Start", "TabButtons_Settings", "TabButtons_Status" }, tabs.Select(t => t.Text).ToArray());
+                Assert.True(tabs[0].IsActive);
+                Assert.False(tabs[1].IsEnabled);
+                Assert.Contains(Program.FileHandler.ConfigurationSummaryFile.Files, f => f.Path == chair);
+            });
+        }
+
+        [Fact]
+        public void AConfigFileOpensIntoTheSettingsTabAndIsSavedAsANewFileThatReopens()
+        {
+            RunWindow(form =>
+            {
+                Call(form, "OpenOtherConfigFile_ButtonClick", _sample, null);
+
+                Assert.True(Field<LorvatixTabButton>(form, "_tabButtonSettings").IsEnabled);
+                var texts = Texts(Field<Control>(form, "_panelOfTabButtonSettings"));
+                Assert.Contains("User weight", texts);
+                Assert.Contains("90 kg", texts);
+                Assert.Contains("On", texts);
+
+                string saved = Path.Combine(Program.PublicSettings.BackupFolder, "SavedAs.icscfg");
+                _files.Add(saved);
+                string result = null;
+                Call(form, "SaveAsConfigFile_ButtonClick", saved, (Action<string>)(f => result = f), (Action)(() => { }));
+                Pump(() => result != null);
+                Assert.Equal(saved, result);
+                // Only who changed it and when differ from the opened file.
+                Func<string, string[]> body = f => File.ReadAllLines(f).Where(l => !l.Contains("<lastchanged")).Select(l => l.Trim()).ToArray();
+                Assert.Equal(body(_sample), body(saved));
+
+                // Reopened from the Settings tab, the file stays on show there.
+                Field<LorvatixTabButton>(form, "_tabButtonSettings").IsActive = true;
+                Call(form, "OpenOtherConfigFile_ButtonClick", saved, null);
+                Assert.Equal(saved, Program.FileHandler.ConfigurationFileIcs3.FilePath);
+                Assert.True(Field<LorvatixTabButton>(form, "_tabButtonSettings").IsActive);
+            });
+        }
+
+        [Fact]
+        public void ASettingIsEditableOnlyAtAUserLevelAtOrBelowItsEditLevel()
+        {
+            RunWindow(form =>
+            {
+                Call(form, "OpenOtherConfigFile_ButtonClick", _sample, null);
+                Assert.Null(WeightLabel(form).ClickAction);
+
+                // The sample's settings have edit level 3 (expert mode 1 in the Userlevel menu).
+                var level = new DialogResults.Generic<ushort>(0);
+                using (var userLevelForm = new UserLevelForm(form, level))
+                {
+                    userLevelForm.Show();
+                    Controls(userLevelForm).OfType<LorvatixButton>().First(b => b.Text == "UserLevels_ExpertMode1").PerformClick();
+                    Assert.Equal(DialogResult.OK, userLevelForm.DialogResult);
+                }
+                Assert.Equal(3, level.Value);
+                Program.UserLevel = level.Value;
+
+                Call(form, "OpenOtherConfigFile_ButtonClick", _sample, null);
+                Assert.NotNull(WeightLabel(form).ClickAction);
+            });
+        }
+
+        [Fact]
+        public void ASerialNumberOnTheCommandLineOpensItsNewestBackupInThePlaceItWasFound()
+        {
+            // The shipped settings search the backup folder itself.
+            Assert.Contains(Program.PublicSettings.BackupFolder, Program.PublicSettings.BackupFinderFolders);
+            Copy(_sample, Program.PublicSettings.BackupFolder, Serial + "_100_2.icscfg");
+            string newest = Copy(_sample, Program.PublicSettings.BackupFolder, Serial + "_100_3.icscfg");
+            Copy(_sample, Program.PublicSettings.BackupFolder, (Serial + 1) + "_100_4.icscfg");
+            Program.ProvidedSerialNumber = Serial;
+
+            RunWindow(form =>
+            {
+                Assert.Equal(newest, Program.FileHandler.ConfigurationFileIcs3.FilePath);
+                Assert.Equal(File.ReadAllText(_sample), File.ReadAllText(newest));
+            });
+        }
+
+        [Fact]
+        public void TheChosenConnectionIsSavedInThePortSettings()
+        {
+            string port = Path.Combine(Environment.CurrentDirectory, "COM44");
+            File.WriteAllText(port, string.Empty);
+            _files.Add(port);
+            ConnectionHandler.ScanConnectedPorts(false);
+            try
+            {
+                using (var form = new LorvatixConnectivityForm(null, false, true, true))
+                {
+                    form.Show();
+                    Controls(form).OfType<LorvatixButton>().First(b => b.Text.Contains("COM44")).PerformClick();
+                }
+                Assert.Equal(ConnectionType.Ics3, EnvironmentHandler.PortSettings.Type);
+                Assert.Contains("<SerialPortName>COM44</SerialPortName>", File.ReadAllText(Directory.GetFiles(EnvironmentHandler.AppDataDirectory, "SettingsPort.xml").Single()));
+            }
+            finally
+            {
+                EnvironmentHandler.PortSettings.Type = ConnectionType.Undefined;
+            }
+        }
+
+        [Fact]
+        public void TheManualListsTheDocumentsFolder()
+        {
+            string documents = EnvironmentHandler.DocumentsDirectory;
+            Directory.CreateDirectory(documents);
+            try
+            {
+                File.WriteAllText(Path.Combine(documents, "Manual.pdf"), string.Empty);
+                using (var form = new ManualForm(null, null))
+                {
+                    Assert.Contains("Manual.pdf", Controls(form).OfType<LorvatixButton>().Select(b => b.Text));
+                }
+            }
+            finally
+            {
+                Directory.Delete(documents, true);
+            }
+        }
+
+        [Fact]
+        public void TheLogIsMailedToTheSmtpHostOfThePortSettings()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string mail = null;
+            var server = new Thread(() => mail = Receive(listener)) { IsBackground = true };
+            server.Start();
+            int smtpPort = EnvironmentHandler.PortSettings.SmtpPort;
+            try
+            {
+                EnvironmentHandler.PortSettings.SmtpHost = "127.0.0.1";
+                EnvironmentHandler.PortSettings.SmtpPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+                Assert.True(EmailHandler.SendEmail("log text", "Log file"));
+                server.Join(5000);
+                Assert.Contains("Subject: Log file", mail);
+                Assert.Contains("log text", mail);
+            }
+            finally
+            {
+                EnvironmentHandler.PortSettings.SmtpPort = smtpPort;
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void AStartWithAConnectionAndAMissingDefinitionFileSavesThePortSettingsAndEndsWithExitCode4()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "FileJobTests" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            try
+            {
+                string exe = typeof(Program).Assembly.Location;
+                var start = new ProcessStartInfo("mono", string.Format("\"{0}\" Ics3 COM9 \"{1}\"", exe, Path.Combine(home, "Missing.icsdef")))
+                {
+                    UseShellExecute = false,
+                    WorkingDirectory = Path.GetDirectoryName(exe)
+                };
+                // A home of its own, so the start leaves this user's settings alone.
+                start.EnvironmentVariables["HOME"] = home;
+                start.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+                using (var process = Process.Start(start))
+                {
+                    Assert.True(process.WaitForExit(120000));
+                    Assert.Equal(4, process.ExitCode);
+                }
+                string settings = File.ReadAllText(Directory.GetFiles(home, "SettingsPort.xml", SearchOption.AllDirectories).Single());
+                Assert.Contains("<Type>Ics3</Type>", settings);
+                Assert.Contains("<SerialPortName>COM9</SerialPortName>", settings);
+            }
+            finally
+            {
+                Directory.Delete(home, true);
+            }
+        }
+
+        #region Helpers
+
+        /// <summary>
+        /// Shows the main window as Application.Run does, waits until its start-up is done, hands it to
+        /// the job and closes it again (Form_Closing closes the connections).
+        /// </summary>
+        private static void RunWindow(Action<MainForm> job)
+        {
+            // On a thread of its own, as the window names the thread it is made on.
+            Exception failure = null;
+            var thread = new Thread(() =>
+            {
+                var form = new MainForm();
+                try
+                {
+                    form.Show();
+                    Pump(() => Field<LorvatixTabControl>(form, "_tabControlMain") != null && Application.OpenForms.Count == 1, 3000);
+                    job(form);
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
+                finally
+                {
+                    form.Close();
+                    form.Dispose();
+                    Application.DoEvents();
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(60000));
+            if (failure != null)
+                throw new Exception(failure.Message, failure);
+        }
+
+        private static void Pump(Func<bool> done, int milliseconds = 10000)
+        {
+            var watch = Stopwatch.StartNew();
+            do
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            while (watch.ElapsedMilliseconds < milliseconds && !done());
+            Application.DoEvents();
+        }
+
+        private string Copy(string file, string folder, string name)
+        {
+            Directory.CreateDirectory(folder);
+            string path = Path.Combine(folder, name);
+            File.Copy(file, path, true);
+            _files.Add(path);
+            return path;
+        }
+
+        private static LorvatixLabel WeightLabel(MainForm form)
+        {
+            var labels = Controls(Field<Control>(form, "_panelOfTabButtonSettings")).OfType<LorvatixLabel>().ToList();
+            return labels.First(l => l.Text == "90 kg");
+        }
+
+        private static void Call(MainForm form, string method, params object[] arguments)
+        {
+            typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, arguments);
+        }
+
+        private static T Field<T>(MainForm form, string name)
+        {
+            return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+        }
+
+        private static IEnumerable<Control> Controls(Control parent)
+        {
+            foreach (Control control in parent.Controls)
+            {
+                yield return control;
+                foreach (var child in Controls(control))
+                    yield return child;
+            }
+        }
+
+        private static List<string> Texts(Control parent)
+        {
+            return Controls(parent).Select(c => c.Text).ToList();
+        }
+
+        /// <summary>
+        /// One SMTP session: accepts the mail and returns its data.
+        /// </summary>
+        private static string Receive(TcpListener listener)
+        {
+            using (var client = listener.AcceptTcpClient())
+            using (var stream = client.GetStream())
+            using (var reader = new StreamReader(stream, Encoding.ASCII))
+            using (var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" })
+            {
+                var data = new StringBuilder();
+                writer.WriteLine("220 localhost");
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    if (line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase))
+                    {
+                        writer.WriteLine("354 go on");
+                        while ((line = reader.ReadLine()) != null && line != ".")
+                            data.AppendLine(line);
+                        writer.WriteLine("250 ok");
+                    }
+                    else if (line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase))
+                    {
+                        writer.WriteLine("221 bye");
+                        break;
+                    }
+                    else
+                    {
+                        writer.WriteLine("250 ok");
+                    }
+                }
+                return data.ToString();
+            }
+        }
+
+        #endregion
+    }
+}
