@@ -280,9 +280,11 @@ namespace MiriRio
 
 			InvokeShowDialog(form);
 
+			// The dialog ran on this form's thread, which also disposes it: a closed dialog has no
+			// handle of its own to invoke on.
 			if (!form.IsDisposed)
 			{
-				Execute(form, form.Dispose);
+				Execute(this, form.Dispose);
 			}
 		}
 

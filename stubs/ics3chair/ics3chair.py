@@ -17,12 +17,20 @@ and stores what the program writes (back into the file with --save).
 The links and the socket are removed on SIGTERM/SIGINT (with --stdin: also when standard input
 closes, as the tests stop it).
 
+Programming (RnetHandler.ProgramMaster/RescueMaster and ProgramNode): the stand-in takes the hex
+lines through the master's and the node's bootloader and learns the revision of what was programmed
+from a mark in the image's data: "ICS3-MASTER-REV=<n>", "ICS3-MODEL-REV=<n>" or "ICS3-UI-REV=<n>"
+sets the master's firmware, model or UI revision (parameters 7, 10, 11), "ICS3-NODE-REV=<n>" the
+programmed node's firmware revision (the node at the system id programmed, else the node of that
+node type, as a rescue addresses it). An image without a mark leaves the revisions as they are.
+
 Frames, as 001_MiriRio's RnetHandler builds and parses them: 02 LEN ... SUM, LEN+2 bytes in
 all, SUM = 255 - (sum of the other bytes, carry folded twice); command at [3]. Command 0x12
 carries the request type at [7] and an inner checksum before SUM.
 """
 import argparse
 import json
+import re
 import os
 import select
 import signal
@@ -41,6 +49,8 @@ NAMED = {"serial": (2, 3), "nodeType": (3, 1), "actuatorType": (6, 2), "firmware
          "model": (10, 2), "ui": (11, 2)}
 NODE_INFO_FIELDS = {"index": 1, "required": 7, "errorMask": 8}
 LIST_FIELDS = ["min", "max", "default", "speedIn", "speedOut", "errorsMask"]
+REVISION_MARK = re.compile(rb"ICS3-(MASTER|MODEL|UI|NODE)-REV=([0-9]+)")
+MARK_PARAMETER = {b"MASTER": 7, b"MODEL": 10, b"UI": 11, b"NODE": 7}
 
 
 def outer_checksum(frame):
@@ -215,10 +225,10 @@ class Chair:
         if command == 31:                                   # read a parameter list page
             return self.read_list_page(frame)
         if command == 0x0A:                                 # erase master: ACK, "+P", then hex lines
-            link.mode = "master"
+            link.mode, link.target, link.image = "master", MASTER, bytearray()
             return ack() + b"+P"
         if command == 5 and frame[5] == 1:                  # program node: ACK, then its bootloader
-            link.mode = "node"
+            link.mode, link.target, link.image = "node", self.node_at(frame[2]), bytearray()
             return ack()
         if command == 0x0D:                                 # read bootloader: ACK, 2 bytes, 8 KB
             return ack() + b"\x00\x00" + bytes(self.extra.get("bootloader", [0xFF] * 8192))
@@ -294,12 +304,32 @@ class Chair:
 
     # --- bootloaders (raw bytes, no frames) -------------------------------------------------
 
+    def node_at(self, sid):
+        """The node programmed at sid: the node with that system id, else one of that node type."""
+        if sid in self.nodes:
+            return sid
+        return next((s for s in self.nodes if s != MASTER and self.params.get((s, 3), b"\0")[0] == sid), sid)
+
+    def programmed(self, link):
+        """The image is written: the revision marks in its data set the revisions."""
+        for kind, revision in REVISION_MARK.findall(bytes(link.image)):
+            if (kind == b"NODE") == (link.target != MASTER):
+                self.params[(link.target, MARK_PARAMETER[kind])] = int(revision).to_bytes(2, "little")
+        link.image = bytearray()
+        self.save()
+
+    @staticmethod
+    def record_data(line):
+        """The data of a data record (type 0) of a hex line's bytes."""
+        return line[4:-1] if len(line) > 5 and line[3] == 0 else b""
+
     def bootloader(self, link):
         """Consumes raw bootloader bytes of link.buffer; returns False when more are needed."""
         buf = link.buffer
         if link.mode == "master":
             if buf[0] == 0x02:                              # a frame again (the reset after the lines)
                 link.mode = "frames"
+                self.programmed(link)
                 return True
             if buf[0] != ord(":"):
                 del buf[0]
@@ -307,6 +337,7 @@ class Chair:
             line = self.hex_line(buf, 0)
             if line is None:
                 return False
+            link.image += self.record_data(line)
             link.send(b"\x02")                              # line written
             return True
         # node: 0x55 until echoed, CONNECT / OK!, "S<line>F" answered "S<hex sum>\r", "SS", 0x02
@@ -325,11 +356,13 @@ class Chair:
             line = self.hex_line(buf, 1)
             if line is None:
                 return False
+            link.image += self.record_data(line)
             link.send(b"S" + ("%02X" % (sum(line[:-1]) & 0xFF)).encode() + b"\r")
             return True
         if buf[0] == 0x02:                                  # end of programming
             del buf[0]
             link.mode = "frames"
+            self.programmed(link)
             return True
         if len(buf) < 3 and b"OK!".startswith(bytes(buf)):
             return False
@@ -365,6 +398,7 @@ class Link:
         self.chair, self.fd, self.write = chair, fd, write
         self.buffer = bytearray()
         self.mode = "frames"
+        self.target, self.image = MASTER, bytearray()
 
     def send(self, data):
         try:
