@@ -278,12 +278,24 @@ namespace MiriRio
 				}
 			}) { Name = "FormShownAction", IsBackground = true }.Start();
 
+			// Called from another thread (such as a link's reply handler, whose thread the action may
+			// need to receive the next reply) the form is shown without waiting for it to close.
+			if (InvokeRequired && IsHandleCreated)
+			{
+				BeginInvoke(new Action(() => ShowDialogAndDispose(form)));
+				return;
+			}
+
+			ShowDialogAndDispose(form);
+		}
+
+		private void ShowDialogAndDispose(Form form)
+		{
 			InvokeShowDialog(form);
 
-			// The dialog ran on this form's thread, which also disposes it: a closed dialog has no
-			// handle of its own to invoke on.
 			if (!form.IsDisposed)
 			{
+				// A closed form has no handle left to invoke on: dispose it on this form's thread.
 				Execute(this, form.Dispose);
 			}
 		}

@@ -415,8 +415,9 @@ namespace MiriRio
         private void HandleToSendPackets()
         {
             // A quick check outside the locks to avoid locking on an empty queue. The count is
-            // checked again inside the locks.
-            if (_toSendPackets.IsNullOrEmpty()) return;
+            // checked again inside the locks. Count, as enumerating the list while another thread
+            // adds to it throws.
+            if (_toSendPackets.Count == 0) return;
 
             PacketIcs3 packet = null;
             // The locks are always taken in the order _toSendPackets then _sentPackets. Any code

@@ -334,6 +334,8 @@ namespace WheelchairBuilder
                                 }
 
                                 InvokeSetTextAndBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, LorvatixColors.Green, WheelchairSystem.Master.SerialNumber.ToString());
+                                // The step is done: its progress form closes before the next one opens.
+                                InvokeCloseAndDispose(_progressFormForProgramming);
                                 // The value true for masterUpdated makes the later step reset the
                                 // controller before settings are handled.
                                 Update_HandleMasterFirmwareUpdated(form, onlyUpdateMaster, actionSucceeded, actionFailed, settingsDownloaded, true);
@@ -396,6 +398,7 @@ namespace WheelchairBuilder
                                     // On success, the label shows the configuration's version
                                     // string rather than a value read back from the master.
                                     InvokeSetTextAndBackColor(_statusInfoControlModelRevision.LabelValue, LorvatixColors.Green, Program.FileHandler.ConfigurationFileIcs3.Type.VersionString);
+                                    InvokeCloseAndDispose(_progressFormForProgramming);
                                     Update_HandleMasterModelUpdated(form, onlyUpdateMaster, actionSucceeded, actionFailed, settingsDownloaded, masterUpdated);
                                     break;
 
@@ -453,6 +456,7 @@ namespace WheelchairBuilder
                             switch (result)
                             {
                                 case ProgramMs_Result.Succeeded:
+                                    InvokeCloseAndDispose(_progressFormForProgramming);
                                     Update_HandleMasterUiUpdated(form, onlyUpdateMaster, actionSucceeded, actionFailed, settingsDownloaded, masterUpdated);
                                     break;
 
@@ -738,6 +742,7 @@ namespace WheelchairBuilder
                             // anyNodeUpdated then triggers the final reset.
                             bool masterDownloaded = false;
                             bool anyNodeUpdated = true;
+                            InvokeCloseAndDispose(_progressFormForProgramming);
                             ConnectionHandler.RnetCommunicationHandler.WriteMasterDownloaded(masterDownloaded, false, () =>
                             {
                                 Update_HandleNextNode(form, actionSucceeded, actionFailed, systemId, anyNodeUpdated);

@@ -11,9 +11,10 @@ namespace WheelchairBuilder
 	public static class NodeStatusEnum
 	{
 		/// <summary>
-		/// What a node holds until a check finds a fault.
+		/// What a node holds until a check finds a fault: the verification starts every node (and
+		/// every free system id) at SoftwareNotDetected, shown green.
 		/// </summary>
-		public const TranslationKeys OK = TranslationKeys.General_Ok;
+		public const TranslationKeys OK = TranslationKeys.SoftwareNotDetected;
 		public const TranslationKeys Restart = TranslationKeys.Labels_RestartRequired;
 		public const TranslationKeys Calibrated = TranslationKeys.Labels_NodeCalibrated;
 		public const TranslationKeys CalibrationRequired = TranslationKeys.Labels_NodeCalibrationRequired;

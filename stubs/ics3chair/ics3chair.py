@@ -51,6 +51,7 @@ NODE_INFO_FIELDS = {"index": 1, "required": 7, "errorMask": 8}
 LIST_FIELDS = ["min", "max", "default", "speedIn", "speedOut", "errorsMask"]
 REVISION_MARK = re.compile(rb"ICS3-(MASTER|MODEL|UI|NODE)-REV=([0-9]+)")
 MARK_PARAMETER = {b"MASTER": 7, b"MODEL": 10, b"UI": 11, b"NODE": 7}
+SETTINGS_DOWNLOADED = (41, 0, 1)
 
 
 def outer_checksum(frame):
@@ -195,6 +196,10 @@ class Chair:
         if command == 7:                                    # clear system id
             return ack()
         if command == 32:                                   # reset: ACK, then the start-up text
+            # Settings once downloaded and cleared since (an update of a node) are downloaded
+            # to the nodes again at start-up.
+            if self.settings.get(SETTINGS_DOWNLOADED) == 0 and self.extra.get("settingsWritten"):
+                self.settings[SETTINGS_DOWNLOADED] = 1
             link.later(0.3, b"\r\nICS3 master running\r\n")
             return ack()
         if command in (9, 29, 34):                          # calibrate type, drive node, UI checksum
@@ -244,6 +249,8 @@ class Chair:
                     self.texts[(sid, x)] = bytes(frame[11:19])
                 else:
                     self.settings[(sid, x, y)] = frame[11] | (frame[12] << 8)
+                    if (sid, x, y) == SETTINGS_DOWNLOADED and self.settings[(sid, x, y)]:
+                        self.extra["settingsWritten"] = True
                 self.save()
             elif sid in TEXT_SETTINGS:
                 reply[11:19] = self.texts.get((sid, x), bytes(8))
