@@ -1,3 +1,14 @@
+#!/usr/bin/env python3
+"""Makes the small firmware, model, UI and rescue images the program ships for the stand-in chairs
+(run in 003_WheelchairBuilder): Data/Firmware/Master_<rev>.hex and Actuator_<rev>.hex (named as
+GetFirmwarePath looks them up), Data/Model/Model_12.hex, Data/Ui/Ui_7.hex (named in Sample.icscfg),
+and Firmware/Rescue/*. Each image holds the revision mark its stand-in takes ("ICS3-MASTER-REV=",
+"ICS3-MODEL-REV=", "ICS3-UI-REV=", "ICS3-NODE-REV=", "ICS4-MAIN-REV=", "ICS4-SEAT-REV=").
+ICS3 master images lie from 0xC00000 (firmware), 0xC20000 (model), 0xC30000 (UI), as
+Ics3MasterHexFile and the master's erase sectors take them (the ARM rescue images from 0); node
+images are 64-byte records from 0 with the mark at 0x80, in the range the node bootloader is sent;
+ICS4 rescue images carry the executable properties 0x1000 past their start (8 KiB), as
+HexFile.ConvertToBinFile needs."""
 import os, sys
 def rec(addr, typ, data):
     b = bytes([len(data), (addr >> 8) & 0xFF, addr & 0xFF, typ]) + data
@@ -28,10 +39,10 @@ for rev in (119, 120):
     w("Data/Firmware/Actuator_%d.hex" % rev, node("ICS3-NODE-REV=%d" % rev))
 w("Data/Model/Model_12.hex", image(0xC20000, "ICS3-MODEL-REV=12", 64, 32))
 w("Data/Ui/Ui_7.hex", image(0xC30000, "ICS3-UI-REV=7", 64, 32))
-w("Firmware/Rescue/Rescue_CitrusSystem_Ics3.hex", image(0xC00000, "ICS3-MASTER-REV=3400", 64, 32))
-w("Firmware/Rescue/Rescue_Speedie_Ics3.hex", image(0xC00000, "ICS3-MASTER-REV=3400", 64, 32))
-w("Firmware/Rescue/Rescue_CitrusSystem_Ics3_Arm.hex", image(0x000000, "ICS3-MASTER-REV=3400", 64, 32))
-w("Firmware/Rescue/Rescue_Speedie_Ics3_Arm.hex", image(0x000000, "ICS3-MASTER-REV=3400", 64, 32))
+w("Firmware/Rescue/Rescue_CitrusSystem_Ics3.hex", image(0xC00000, "ICS3-MASTER-REV=3000", 64, 32))
+w("Firmware/Rescue/Rescue_Speedie_Ics3.hex", image(0xC00000, "ICS3-MASTER-REV=3000", 64, 32))
+w("Firmware/Rescue/Rescue_CitrusSystem_Ics3_Arm.hex", image(0x000000, "ICS3-MASTER-REV=3000", 64, 32))
+w("Firmware/Rescue/Rescue_Speedie_Ics3_Arm.hex", image(0x000000, "ICS3-MASTER-REV=3000", 64, 32))
 def ics4(base, mark):
     # marker at the start; the executable properties 0x1000 on: Start, Size (8 KiB), org, product, version
     props = base.to_bytes(4, "little") + (0x2000).to_bytes(4, "little") + (1).to_bytes(2, "little") + (1).to_bytes(2, "little") + (1).to_bytes(2, "little") + bytes(2)

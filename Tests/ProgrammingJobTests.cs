@@ -1,0 +1,228 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using FENLANEX.RNetInterface;
+using MiriRio;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Firmware update, reflash, rescue and the unattended build (jobs 18, 22, 32, 10) through the
+    /// program's programming code and the files it ships (Data/, Firmware/Rescue/, Samples/), against
+    /// the stand-in ICS3 chair, which takes the revision of what is programmed from the image's
+    /// "ICS3-…-REV=" mark. The chair starts at model 11, UI 6 and node firmware 119 (the sample
+    /// configuration requires master firmware 3400, model 12, UI 7 and node firmware 120).
+    /// </summary>
+    public class ProgrammingJobTests : IDisposable
+    {
+        private const string Port = "COM45";
+        private Process _chair;
+        private readonly string _state = Path.GetTempFileName();
+        private readonly string _folder = Path.GetDirectoryName(typeof(ProgrammingJobTests).Assembly.Location);
+
+        private void StartChair(int firmware)
+        {
+            string stubs = Path.Combine(_folder, "ics3chair");
+            JObject state = JObject.Parse(File.ReadAllText(Path.Combine(stubs, "sample-chair.json")));
+            state["master"]["firmware"] = firmware;
+            state["master"]["model"] = 11;
+            state["master"]["ui"] = 6;
+            state["nodes"][0]["firmware"] = 119;
+            state["nodes"][0]["serial"] = 2400001;
+            state["texts"]["73"] = "1051234";
+            state["parameterLists"][0]["functionType"] = 1;
+            File.WriteAllText(_state, state.ToString());
+            _chair = Process.Start(new ProcessStartInfo("python3",
+                string.Format("\"{0}\" \"{1}\" --dir \"{2}\" --port {3} --stdin", Path.Combine(stubs, "ics3chair.py"), _state, _folder, Port))
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            });
+            Assert.Equal("ready", _chair.StandardOutput.ReadLine());
+        }
+
+        public void Dispose()
+        {
+            WheelchairSystem.MasterVerified = false;
+            ConnectionHandler.RnetSerialHandler.Close(false);
+            _chair?.StandardInput.Close();
+            _chair?.WaitForExit(5000);
+            File.Delete(_state);
+        }
+
+        [Fact]
+        public void UpdateProgramsMasterFirmwareModelUiAndNodeFromTheShippedFiles()
+        {
+            StartChair(3300);
+            RnetHandler handler = Connect();
+            WheelchairSystem.Master = new WheelchairMaster();
+            WheelchairSystem.MasterVerified = true;
+
+            // The update's steps (MainForm.Update.cs): the firmware as bytes, model and UI by file, the
+            // node's firmware as bytes.
+            Assert.IsType<ProgramMs_Result.Succeeded>(Call<ProgramMs_Result>((ok, fail) => Worker_Program_M3.ProgramMaster(Bytes("Data/Firmware/Master_3400.hex"), ok, null, null, null), 60000));
+            Assert.IsType<ProgramMs_Result.Succeeded>(Call<ProgramMs_Result>((ok, fail) => Worker_Program_M3.ProgramFromPcToMaster(Path.Combine(_folder, "Data/Model/Model_12.hex"), 12, ok, null, null, null), 60000));
+            Assert.IsType<ProgramMs_Result.Succeeded>(Call<ProgramMs_Result>((ok, fail) => Worker_Program_M3.ProgramFromPcToMaster(Path.Combine(_folder, "Data/Ui/Ui_7.hex"), 7, ok, null, null, null), 60000));
+            var node = new WheelchairNode(1, new WheelchairDefinition()) { NodeTypeId = 2 };
+            Assert.True(Call<bool>((ok, fail) => Worker_Program_M3.ProgramFunction(handler, 1, node, Bytes("Data/Firmware/Actuator_120.hex"), ok, null, null, null), 60000));
+
+            Assert.Equal(3400, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
+            Assert.Equal(12, Call<ushort>((ok, fail) => handler.ReadModelRevision(ok, fail)));
+            Assert.Equal(7, Call<ushort>((ok, fail) => handler.ReadUiRevision(ok, fail)));
+            Assert.Equal(120, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(1, ok, fail)));
+        }
+
+        [Fact]
+        public void ReflashTakesTheChosenRevisionAndRefusesMasterCodeBeforeTheMasterIsVerified()
+        {
+            StartChair(3400);
+            RnetHandler handler = Connect();
+            WheelchairSystem.Master = new WheelchairMaster();
+
+            // Ics3MasterHexFile: no master image goes out before the master is verified.
+            WheelchairSystem.MasterVerified = false;
+            Assert.False(Call<bool>((ok, fail) => new HexHandler().ProgramMaster(Path.Combine(_folder, "Data/Firmware/Master_3300.hex"), null, ok), 30000));
+            Assert.Equal(3400, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
+
+            // The firmware labels' path (MainForm.8.cs): a chosen file for the master and for node 1.
+            WheelchairSystem.MasterVerified = true;
+            Assert.True(Call<bool>((ok, fail) => new HexHandler().ProgramMaster(Path.Combine(_folder, "Data/Firmware/Master_3300.hex"), null, ok), 60000));
+            Assert.True(Call<bool>((ok, fail) => new HexHandler().ProgramNode(Path.Combine(_folder, "Data/Firmware/Actuator_120.hex"), 1, null, ok), 60000));
+            Assert.Equal(3300, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
+            Assert.Equal(120, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(1, ok, fail)));
+        }
+
+        [Fact]
+        public void RescueWritesTheShippedRescueImagesAndANodeAtItsNodeTypesAddress()
+        {
+            StartChair(3400);
+            var files = new WheelchairBuilder.FileHandler();
+
+            // RescueMaster_Ics3_ButtonClick: both images over the serial port, the master unverified.
+            RescueMasterMethods.RescueMaster(Port, files.RescueMainCitrusSystemRescueIcs3Path);
+            RescueMasterMethods.RescueArmMaster(Port, files.RescueMainCitrusSystemArmRescueIcs3Path);
+            RnetHandler handler = ConnectionHandler.RnetSerialHandler;
+            // The rescue firmware (3000) runs; the update that follows a rescue brings the required one.
+            Assert.Equal(3000, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
+
+            // RescueNode_ButtonClick: the node's address is reset and the node answers at its node
+            // type (2) until it has a system id.
+            Assert.True(Call<bool>((ok, fail) => handler.ResetNodeAddress(2, () => ok(true))));
+            Assert.True(Call<bool>((ok, fail) => handler.ProgramNode(Path.Combine(_folder, "Data/Firmware/Actuator_120.hex"), (SystemId)2, 2, () => ok(true), fail), 60000));
+            Assert.Equal(120, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(1, ok, fail)));
+        }
+
+        [Fact]
+        public void UnattendedBuildFromADefinitionFileSavesTheBackupAndExitsWithProgramDownloaded()
+        {
+            // The sample sub file asks for the required master firmware.
+            StartChair(3400);
+            // The program keeps its port settings in the user's settings folder: the command line
+            // chooses this chair's port for the run, the user's settings come back afterwards.
+            string portSettings = Path.Combine(EnvironmentHandler.AppDataDirectory, "SettingsPort.xml");
+            string saved = File.Exists(portSettings) ? File.ReadAllText(portSettings) : null;
+            string backup = Path.Combine(_folder, "Data/Backup/1051234_1001.icscfg");
+            File.Delete(backup);
+            var program = Process.Start(new ProcessStartInfo("mono", string.Format("WheelchairBuilder.exe Ics3 {0} Samples/1051234_1001.icsdef", Port))
+            {
+                WorkingDirectory = _folder,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            try
+            {
+                string line;
+                var watch = Stopwatch.StartNew();
+                while ((line = program.StandardOutput.ReadLine()) != null && !line.StartsWith("IDSI_NODE_STATUS"))
+                {
+                    Assert.True(watch.Elapsed.TotalMinutes < 3, "the build did not end");
+                }
+                Assert.True(File.Exists(backup));
+                Assert.Contains("1051234_1001.icsdef correctly written", File.ReadAllText(Path.ChangeExtension(backup, ".log")));
+
+                // The window stays until the user closes it, as a window manager's close button does.
+                CloseWindows("WheelchairBuilder");
+                Assert.True(program.WaitForExit(30000));
+                Assert.Equal((int)ExitCodes.ProgramDownLoaded, program.ExitCode);
+            }
+            finally
+            {
+                if (!program.HasExited)
+                    program.Kill();
+                if (saved != null)
+                    File.WriteAllText(portSettings, saved);
+            }
+        }
+
+        private System.Collections.Generic.List<byte> Bytes(string file)
+        {
+            return File.ReadAllBytes(Path.Combine(_folder, file)).ToList();
+        }
+
+        private static RnetHandler Connect()
+        {
+            EnvironmentHandler.PortSettings.Type = ConnectionType.Ics3;
+            EnvironmentHandler.PortSettings.SerialPortName = Port;
+            var handler = (RnetHandler)ConnectionHandler.RnetCommunicationHandler;
+            Assert.True(Call<bool>((ok, fail) =>
+            {
+                Delegates.Generic<bool, bool> onEvent = null;
+                onEvent = (state, error) =>
+                {
+                    handler.ConnectionEvent -= onEvent;
+                    if (state) ok(true); else fail();
+                };
+                handler.ConnectionEvent += onEvent;
+                handler.OpenPort(ConnectionHandler.ConnectionName, true);
+            }, 30000));
+            return handler;
+        }
+
+        private static T Call<T>(Action<Action<T>, Action> request, int timeout = 10000)
+        {
+            var done = new ManualResetEventSlim();
+            T result = default(T);
+            request(value => { result = value; done.Set(); }, () => done.Set());
+            Assert.True(done.Wait(timeout), "no answer");
+            return result;
+        }
+
+        /// <summary>
+        /// Sends WM_DELETE_WINDOW to the top-level windows of the display whose name holds name.
+        /// </summary>
+        private static void CloseWindows(string name)
+        {
+            const string script = @"import ctypes, ctypes.util, sys
+x = ctypes.cdll.LoadLibrary(ctypes.util.find_library('X11'))
+x.XOpenDisplay.restype = ctypes.c_void_p
+x.XDefaultRootWindow.restype = ctypes.c_ulong
+x.XInternAtom.restype = ctypes.c_ulong
+d = ctypes.c_void_p(x.XOpenDisplay(None))
+class Ev(ctypes.Structure):
+    _fields_ = [('type', ctypes.c_int), ('serial', ctypes.c_ulong), ('send_event', ctypes.c_int), ('display', ctypes.c_void_p),
+                ('window', ctypes.c_ulong), ('message_type', ctypes.c_ulong), ('format', ctypes.c_int), ('l', ctypes.c_long * 5), ('pad', ctypes.c_long * 12)]
+protocols, delete = x.XInternAtom(d, b'WM_PROTOCOLS', 0), x.XInternAtom(d, b'WM_DELETE_WINDOW', 0)
+r, p, kids, n = ctypes.c_ulong(), ctypes.c_ulong(), ctypes.POINTER(ctypes.c_ulong)(), ctypes.c_uint()
+x.XQueryTree(d, ctypes.c_ulong(x.XDefaultRootWindow(d)), ctypes.byref(r), ctypes.byref(p), ctypes.byref(kids), ctypes.byref(n))
+for i in range(n.value):
+    title = ctypes.c_char_p()
+    if x.XFetchName(d, ctypes.c_ulong(kids[i]), ctypes.byref(title)) and title.value and sys.argv[1].encode() in title.value:
+        e = Ev(type=33, window=kids[i], message_type=protocols, format=32)
+        e.l[0] = delete
+        x.XSendEvent(d, ctypes.c_ulong(kids[i]), 0, 0, ctypes.byref(e))
+x.XFlush(d)
+";
+            string file = Path.Combine(Path.GetTempPath(), "closewindows.py");
+            File.WriteAllText(file, script);
+            using (var close = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1}", file, name)) { UseShellExecute = false }))
+            {
+                close.WaitForExit(10000);
+            }
+        }
+    }
+}
