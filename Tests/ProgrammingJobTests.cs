@@ -124,7 +124,7 @@ namespace Tests
             StartChair(3400);
             // The program keeps its port settings in the user's settings folder: the command line
             // chooses this chair's port for the run, the user's settings come back afterwards.
-            string portSettings = Path.Combine(EnvironmentHandler.AppDataDirectory, "SettingsPort.xml");
+            string portSettings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lorvatix", "WheelchairBuilder", "SettingsPort.xml");
             string saved = File.Exists(portSettings) ? File.ReadAllText(portSettings) : null;
             string backup = Path.Combine(_folder, "Data/Backup/1051234_1001.icscfg");
             File.Delete(backup);
