@@ -57,7 +57,10 @@ namespace WheelchairBuilder
                 return;
             }
 
-            var form = new LorvatixProgressForm(this, false, TranslationKeys.CONNECTOR_MODELESSFORM_PLEASE_WAIT.Translate(), false, TranslationKeys.BACKGROUNDWORKER_CANCELBUTTON);
+            // The rescue's progress and end come through RescueMaster_EventAction, which ends this form.
+            RescueMasterMethods.RescueEvent -= RescueMaster_EventAction;
+            RescueMasterMethods.RescueEvent += RescueMaster_EventAction;
+            var form = _rescueMasterForm = new LorvatixProgressForm(this, false, TranslationKeys.CONNECTOR_MODELESSFORM_PLEASE_WAIT.Translate(), false, TranslationKeys.BACKGROUNDWORKER_CANCELBUTTON);
             ExecuteActionWhenFormIsShown(form, () =>
                                                    {
                                                        // Both rescue writes always run, each in its own
