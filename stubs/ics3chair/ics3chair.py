@@ -17,12 +17,20 @@ and stores what the program writes (back into the file with --save).
 The links and the socket are removed on SIGTERM/SIGINT (with --stdin: also when standard input
 closes, as the tests stop it).
 
+Programming (RnetHandler.ProgramMaster/RescueMaster and ProgramNode): the stand-in takes the hex
+lines through the master's and the node's bootloader and learns the revision of what was programmed
+from a mark in the image's data: "ICS3-MASTER-REV=<n>", "ICS3-MODEL-REV=<n>" or "ICS3-UI-REV=<n>"
+sets the master's firmware, model or UI revision (parameters 7, 10, 11), "ICS3-NODE-REV=<n>" the
+programmed node's firmware revision (the node at the system id programmed, else the node of that
+node type, as a rescue addresses it). An image without a mark leaves the revisions as they are.
+
 Frames, as 001_MiriRio's RnetHandler builds and parses them: 02 LEN ... SUM, LEN+2 bytes in
 all, SUM = 255 - (sum of the other bytes, carry folded twice); command at [3]. Command 0x12
 carries the request type at [7] and an inner checksum before SUM.
 """
 import argparse
 import json
+import re
 import os
 import select
 import signal
@@ -41,6 +49,9 @@ NAMED = {"serial": (2, 3), "nodeType": (3, 1), "actuatorType": (6, 2), "firmware
          "model": (10, 2), "ui": (11, 2)}
 NODE_INFO_FIELDS = {"index": 1, "required": 7, "errorMask": 8}
 LIST_FIELDS = ["min", "max", "default", "speedIn", "speedOut", "errorsMask"]
+REVISION_MARK = re.compile(rb"ICS3-(MASTER|MODEL|UI|NODE)-REV=([0-9]+)")
+MARK_PARAMETER = {b"MASTER": 7, b"MODEL": 10, b"UI": 11, b"NODE": 7}
+SETTINGS_DOWNLOADED = (41, 0, 1)
 
 
 def outer_checksum(frame):
@@ -185,6 +196,10 @@ class Chair:
         if command == 7:                                    # clear system id
             return ack()
         if command == 32:                                   # reset: ACK, then the start-up text
+            # Settings once downloaded and cleared since (an update of a node) are downloaded
+            # to the nodes again at start-up.
+            if self.settings.get(SETTINGS_DOWNLOADED) == 0 and self.extra.get("settingsWritten"):
+                self.settings[SETTINGS_DOWNLOADED] = 1
             link.later(0.3, b"\r\nICS3 master running\r\n")
             return ack()
         if command in (9, 29, 34):                          # calibrate type, drive node, UI checksum
@@ -215,10 +230,10 @@ class Chair:
         if command == 31:                                   # read a parameter list page
             return self.read_list_page(frame)
         if command == 0x0A:                                 # erase master: ACK, "+P", then hex lines
-            link.mode = "master"
+            link.mode, link.target, link.image = "master", MASTER, bytearray()
             return ack() + b"+P"
         if command == 5 and frame[5] == 1:                  # program node: ACK, then its bootloader
-            link.mode = "node"
+            link.mode, link.target, link.image = "node", self.node_at(frame[2]), bytearray()
             return ack()
         if command == 0x0D:                                 # read bootloader: ACK, 2 bytes, 8 KB
             return ack() + b"\x00\x00" + bytes(self.extra.get("bootloader", [0xFF] * 8192))
@@ -234,6 +249,8 @@ class Chair:
                     self.texts[(sid, x)] = bytes(frame[11:19])
                 else:
                     self.settings[(sid, x, y)] = frame[11] | (frame[12] << 8)
+                    if (sid, x, y) == SETTINGS_DOWNLOADED and self.settings[(sid, x, y)]:
+                        self.extra["settingsWritten"] = True
                 self.save()
             elif sid in TEXT_SETTINGS:
                 reply[11:19] = self.texts.get((sid, x), bytes(8))
@@ -294,12 +311,32 @@ class Chair:
 
     # --- bootloaders (raw bytes, no frames) -------------------------------------------------
 
+    def node_at(self, sid):
+        """The node programmed at sid: the node with that system id, else one of that node type."""
+        if sid in self.nodes:
+            return sid
+        return next((s for s in self.nodes if s != MASTER and self.params.get((s, 3), b"\0")[0] == sid), sid)
+
+    def programmed(self, link):
+        """The image is written: the revision marks in its data set the revisions."""
+        for kind, revision in REVISION_MARK.findall(bytes(link.image)):
+            if (kind == b"NODE") == (link.target != MASTER):
+                self.params[(link.target, MARK_PARAMETER[kind])] = int(revision).to_bytes(2, "little")
+        link.image = bytearray()
+        self.save()
+
+    @staticmethod
+    def record_data(line):
+        """The data of a data record (type 0) of a hex line's bytes."""
+        return line[4:-1] if len(line) > 5 and line[3] == 0 else b""
+
     def bootloader(self, link):
         """Consumes raw bootloader bytes of link.buffer; returns False when more are needed."""
         buf = link.buffer
         if link.mode == "master":
             if buf[0] == 0x02:                              # a frame again (the reset after the lines)
                 link.mode = "frames"
+                self.programmed(link)
                 return True
             if buf[0] != ord(":"):
                 del buf[0]
@@ -307,6 +344,7 @@ class Chair:
             line = self.hex_line(buf, 0)
             if line is None:
                 return False
+            link.image += self.record_data(line)
             link.send(b"\x02")                              # line written
             return True
         # node: 0x55 until echoed, CONNECT / OK!, "S<line>F" answered "S<hex sum>\r", "SS", 0x02
@@ -325,11 +363,13 @@ class Chair:
             line = self.hex_line(buf, 1)
             if line is None:
                 return False
+            link.image += self.record_data(line)
             link.send(b"S" + ("%02X" % (sum(line[:-1]) & 0xFF)).encode() + b"\r")
             return True
         if buf[0] == 0x02:                                  # end of programming
             del buf[0]
             link.mode = "frames"
+            self.programmed(link)
             return True
         if len(buf) < 3 and b"OK!".startswith(bytes(buf)):
             return False
@@ -365,6 +405,7 @@ class Link:
         self.chair, self.fd, self.write = chair, fd, write
         self.buffer = bytearray()
         self.mode = "frames"
+        self.target, self.image = MASTER, bytearray()
 
     def send(self, data):
         try:
