@@ -282,7 +282,8 @@ namespace MiriRio
 
 			if (!form.IsDisposed)
 			{
-				Execute(form, form.Dispose);
+				// A closed form has no handle left to invoke on: dispose it on this form's thread.
+				Execute(this, form.Dispose);
 			}
 		}
 
@@ -493,7 +494,8 @@ namespace MiriRio
 
 		/// <summary>
 		/// Shows the lines with an OK button over the given form (this form when it is gone), waits
-		/// for the user, then runs the action on the calling thread.
+		/// for the user, closes the given form (its job ends with the message), then runs the action
+		/// on the calling thread.
 		/// </summary>
 		public void ShowMessage(Form form, List<string> messages, Action action = null)
 		{
@@ -506,6 +508,11 @@ namespace MiriRio
 					dialog.ShowDialog(parent.Visible ? parent : null);
 				}
 			});
+
+			if (parent != this)
+			{
+				InvokeCloseAndDispose(parent);
+			}
 
 			action.Execute();
 		}
