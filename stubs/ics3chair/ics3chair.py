@@ -237,6 +237,9 @@ class Chair:
                 self.save()
             elif sid in TEXT_SETTINGS:
                 reply[11:19] = self.texts.get((sid, x), bytes(8))
+            elif kind == 6:                                 # live: the program asks with y 0
+                value = next((v for (i, vx, _), v in sorted(self.settings.items()) if (i, vx) == (sid, x)), 0)
+                reply[11:13] = self.settings.get((sid, x, y), value).to_bytes(2, "big")
             else:
                 reply[11:13] = self.settings.get((sid, x, y), 0).to_bytes(2, "big")
             return finish(reply)

@@ -1,0 +1,209 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using FENLANEX.RNetInterface;
+using MiriRio;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The ICS3 jobs of the main window, each through the link calls its chain makes (ConnectionHandler's
+    /// RnetHandler, chosen as the connectivity form does), against the stand-in chair (stubs/ics3chair on
+    /// COM44 and the dongle socket) loaded with the sample chair that matches Sample.icscfg.
+    /// </summary>
+    public class Ics3JobTests : IDisposable
+    {
+        private const string Port = "COM44";
+        private readonly Process _chair;
+        private readonly string _state = Path.GetTempFileName();
+        private RnetHandler _handler;
+
+        public Ics3JobTests()
+        {
+            string folder = Path.Combine(Path.GetDirectoryName(typeof(Ics3JobTests).Assembly.Location), "ics3chair");
+            File.Copy(Path.Combine(folder, "sample-chair.json"), _state, true);
+            _chair = Process.Start(new ProcessStartInfo("python3",
+                string.Format("\"{0}\" \"{1}\" --dir \"{2}\" --port {3} --stdin", Path.Combine(folder, "ics3chair.py"), _state, Environment.CurrentDirectory, Port))
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            });
+            Assert.Equal("ready", _chair.StandardOutput.ReadLine());
+        }
+
+        public void Dispose()
+        {
+            _handler?.Close(false);
+            _chair.StandardInput.Close();
+            _chair.WaitForExit(5000);
+            File.Delete(_state);
+        }
+
+        /// <summary>Job 8: what the match reads (wheelchair serial, seat, chassis, stored name) identifies Sample.icscfg.</summary>
+        [Fact]
+        public void TheMatchingFileReadsIdentifyTheSampleConfiguration()
+        {
+            Connect(ConnectionType.Ics3, Port);
+            var config = new ConfigurationFileIcs3(SamplePath("Sample.icscfg"));
+            string serial = Call<string>((ok, fail) => _handler.ReadWheelchairSerialNumber(ok, fail));
+            Assert.True(long.TryParse(serial, out long number) && EnvironmentHandler.GlobalSettings.IsValidSerialNumber(number), serial);
+            Assert.Equal(config.Type.SeatType, Call<ushort>((ok, fail) => _handler.ReadSeatingType(ok, fail)));
+            Assert.Equal(config.Type.ChassisType, Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)));
+            Assert.Equal("Sample", Call<string>((ok, fail) => _handler.ReadStoredConfigFile(ok, fail)));
+        }
+
+        /// <summary>Job 9: the sub-file's parameter is written and read back, and its requirements are the sample chair's.</summary>
+        [Fact]
+        public void TheSubFileParameterIsWrittenAndItsRequirementsMatchTheChair()
+        {
+            Connect(ConnectionType.Ics3, Port);
+            var entry = new SubFileIcs3(SamplePath("Sample.icssub")).Entries.Single();
+            Assert.Equal(Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)), entry.ChassisType);
+            Assert.Equal(Call<ushort>((ok, fail) => _handler.ReadSeatingType(ok, fail)), entry.SeatingType);
+            var parameter = new SubFileEntryParameter(entry.Parameters.Single());
+            Assert.True(Call<bool>((ok, fail) => _handler.WriteSettingInt((SettingId)parameter.Id, (ushort)parameter.Value, (byte)parameter.X, (byte)parameter.Y, () => ok(true), fail)));
+            Assert.Equal(100, Call<ushort>((ok, fail) => _handler.ReadSettingInt((SettingId)parameter.Id, (byte)parameter.X, (byte)parameter.Y, ok, fail)));
+        }
+
+        /// <summary>Job 11: the wheelchair serial number written as text reads back.</summary>
+        [Fact]
+        public void TheWheelchairSerialNumberIsWrittenAndReadBack()
+        {
+            Connect(ConnectionType.Ics3, Port);
+            Assert.True(Call<bool>((ok, fail) => _handler.WriteWheelchairSerialNumber("1059876", () => ok(true), notConnected => fail())));
+            Assert.Equal("1059876", Call<string>((ok, fail) => _handler.ReadWheelchairSerialNumber(ok, fail)));
+        }
+
+        /// <summary>Jobs 12 and 13 through the dongle: a setting written is read back; the chair counts as written.</summary>
+        [Fact]
+        public void ThroughTheDongleASettingIsWrittenAndReadBack()
+        {
+            Connect(ConnectionType.RnetDongle, "R-net USB Dongle");
+            Assert.NotEqual(0, Call<ushort>((ok, fail) => _handler.ReadSettingsDownloaded(ok, fail)));
+            Assert.True(Call<bool>((ok, fail) => _handler.WriteSettingInt(SettingId.UserWeight, 120, 0, 1, () => ok(true), fail)));
+            Assert.Equal(120, Call<ushort>((ok, fail) => _handler.ReadSettingInt(SettingId.UserWeight, 0, 1, ok, fail)));
+        }
+
+        /// <summary>Job 12: a chair of another chassis type is not the configuration's: the write refuses it.</summary>
+        [Fact]
+        public void AChairOfAnotherChassisDoesNotMatchTheConfiguration()
+        {
+            Connect(ConnectionType.Ics3, Port);
+            var config = new ConfigurationFileIcs3(SamplePath("Sample.icscfg"));
+            Assert.True(Call<bool>((ok, fail) => _handler.WriteChassisType(1, () => ok(true), fail)));
+            Assert.NotEqual(config.Type.ChassisType, Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)));
+        }
+
+        /// <summary>Job 14: a live value is asked for with y 0 and answers the chair's measurement.</summary>
+        [Fact]
+        public void ALiveValueIsRead()
+        {
+            Connect(ConnectionType.Ics3, Port);
+            Assert.Equal(245, Call<ushort>((ok, fail) => _handler.ReadLiveValue((SettingId)76, 0, 0, ok, fail)));
+        }
+
+        /// <summary>Jobs 17 and 21: verify reads a node's serial; a changed serial reads back, and a missing one reads 0.</summary>
+        [Fact]
+        public void ANodeSerialIsChangedAndAMissingOneReadsZero()
+        {
+            Connect(ConnectionType.Ics3, Port);
+            Assert.Equal(1100002u, Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
+            Assert.True(Call<bool>((ok, fail) => _handler.WriteNodeSerialNumber(1, 1100005, () => ok(true), fail)));
+            Assert.Equal(1100005u, Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
+            Assert.True(Call<bool>((ok, fail) => _handler.WriteNodeSerialNumber(1, 0, () => ok(true), fail)));
+            Assert.Equal(0u, Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
+        }
+
+        /// <summary>Job 23: a node's function and index are reassigned.</summary>
+        [Fact]
+        public void ANodesFunctionAndIndexAreReassigned()
+        {
+            Connect(ConnectionType.Ics3, Port);
+            Assert.True(Call<bool>((ok, fail) => _handler.WriteFunctionId(1, 4, () => ok(true), fail)));
+            Assert.True(Call<bool>((ok, fail) => _handler.WriteNodeInfo(1, 2, () => ok(true), fail)));
+            Assert.Equal(4, Call<byte>((ok, fail) => _handler.ReadFunctionId(1, ok, fail)));
+            Assert.Equal(2, Call<ushort>((ok, fail) => _handler.ReadNodeInfo(1, ok, fail)));
+        }
+
+        /// <summary>Job 24: the calibration type is written and the actuator is driven and its position read.</summary>
+        [Fact]
+        public void AnActuatorIsDrivenAndItsPositionRead()
+        {
+            Connect(ConnectionType.Ics3, Port);
+            Assert.True(Call<bool>((ok, fail) => _handler.WriteCalibrateType(SystemId.Node1, 1, () => ok(true), fail)));
+            Assert.True(Call<bool>((ok, fail) => _handler.DriveNode(SystemId.Node1, 1, 2, () => ok(true), fail)));
+            Assert.True(Call<bool>((ok, fail) => _handler.ReadPosition(SystemId.Node1, (a, b) => ok(true), fail)));
+        }
+
+        /// <summary>Job 31: the system id is cleared and the master restarts, saying it runs.</summary>
+        [Fact]
+        public void TheMasterIsRestarted()
+        {
+            Connect(ConnectionType.Ics3, Port);
+            Assert.True(Call<bool>((ok, fail) => _handler.ClearSystemId(bytes => ok(true), fail)));
+            Assert.True(Call<bool>((ok, fail) => _handler.ResetMaster(bytes => ok(true), fail), 30000));
+        }
+
+        /// <summary>Job 27 (dev): reset all clears the parameter lists, so the sample's list no longer reads.</summary>
+        [Fact]
+        public void ResetAllClearsTheParameterLists()
+        {
+            Connect(ConnectionType.Ics3, Port);
+            Assert.NotNull(Call<Node>((ok, fail) => _handler.ReadParameterListEntry(3, 1, 0, ok, fail)));
+            Assert.True(Call<bool>((ok, fail) => _handler.ClearParameterList(() => ok(true), fail)));
+            Assert.Null(Call<Node>((ok, fail) => _handler.ReadParameterListEntry(3, 1, 0, ok, fail)));
+        }
+
+        private static string SamplePath(string name)
+        {
+            var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(Ics3JobTests).Assembly.Location));
+            while (!Directory.Exists(Path.Combine(dir.FullName, "003_WheelchairBuilder", "Samples")))
+            {
+                dir = dir.Parent;
+            }
+            return Path.Combine(dir.FullName, "003_WheelchairBuilder", "Samples", name);
+        }
+
+        /// <summary>
+        /// Chooses the connection as the connectivity form does and opens it with the check that reads
+        /// the master's serial number.
+        /// </summary>
+        private void Connect(ConnectionType type, string name)
+        {
+            EnvironmentHandler.PortSettings.Type = type;
+            EnvironmentHandler.PortSettings.SerialPortName = type == ConnectionType.Ics3 ? name : string.Empty;
+            EnvironmentHandler.PortSettings.RnetDongleName = type == ConnectionType.RnetDongle ? name : string.Empty;
+            var handler = (RnetHandler)ConnectionHandler.RnetCommunicationHandler;
+            bool connected = Call<bool>((ok, fail) =>
+            {
+                Delegates.Generic<bool, bool> onEvent = null;
+                onEvent = (state, error) =>
+                {
+                    handler.ConnectionEvent -= onEvent;
+                    if (state) ok(true); else fail();
+                };
+                handler.ConnectionEvent += onEvent;
+                handler.OpenPort(ConnectionHandler.ConnectionName, true);
+            }, 30000);
+            Assert.True(connected);
+            _handler = handler;
+        }
+
+        /// <summary>
+        /// Runs one request of the handler and waits for its callback: the value on success, default on
+        /// failure.
+        /// </summary>
+        private static T Call<T>(Action<Action<T>, Action> request, int timeout = 10000)
+        {
+            var done = new ManualResetEventSlim();
+            T result = default(T);
+            request(value => { result = value; done.Set(); }, () => done.Set());
+            Assert.True(done.Wait(timeout), "no answer");
+            return result;
+        }
+    }
+}
