@@ -86,6 +86,13 @@ namespace Tests
             Assert.NotEqual(0, Call<ushort>((ok, fail) => _handler.ReadSettingsDownloaded(ok, fail)));
             Assert.True(Call<bool>((ok, fail) => _handler.WriteSettingInt(SettingId.UserWeight, 120, 0, 1, () => ok(true), fail)));
             Assert.Equal(120, Call<ushort>((ok, fail) => _handler.ReadSettingInt(SettingId.UserWeight, 0, 1, ok, fail)));
+            // Verify walks the node ids: an absent node answers that none responded.
+            Assert.Equal(0u, Call<uint>((ok, fail) => _handler.ReadSerialNumber(2, ok, fail)));
+            for (int sid = 2; sid <= 14; sid++)
+            {
+                Assert.Equal(0, Call<ushort>((ok, fail) => _handler.ReadNodeInfo(sid, ok, fail)));
+                Assert.Equal(0, Call<byte>((ok, fail) => _handler.ReadNodeType(sid, ok, fail)));
+            }
         }
 
         /// <summary>Job 12: a chair of another chassis type is not the configuration's: the write refuses it.</summary>

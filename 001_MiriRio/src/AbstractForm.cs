@@ -257,10 +257,18 @@ namespace MiriRio
 
 		/// <summary>
 		/// Shows the form modally and runs the action on a background thread once the form is
-		/// shown. The action closes the form (InvokeCloseAndDispose) when it is done.
+		/// shown. The action closes the form (InvokeCloseAndDispose) when it is done. Called from
+		/// another thread (a link's reply callback), it returns at once: the dialog must not hold
+		/// that thread, which the action's own replies need.
 		/// </summary>
 		public void ExecuteActionWhenFormIsShown(Form form, Action action)
 		{
+			if (InvokeRequired)
+			{
+				BeginInvoke(new Action(() => ExecuteActionWhenFormIsShown(form, action)));
+				return;
+			}
+
 			form.Shown += (sender, e) => new Thread(() =>
 			{
 				try
