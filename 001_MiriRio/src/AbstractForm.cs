@@ -257,10 +257,18 @@ namespace MiriRio
 
 		/// <summary>
 		/// Shows the form modally and runs the action on a background thread once the form is
-		/// shown. The action closes the form (InvokeCloseAndDispose) when it is done.
+		/// shown. The action closes the form (InvokeCloseAndDispose) when it is done. Called from
+		/// another thread (a link's reply callback), it returns at once: the dialog must not hold
+		/// that thread, which the action's own replies need.
 		/// </summary>
 		public void ExecuteActionWhenFormIsShown(Form form, Action action)
 		{
+			if (InvokeRequired)
+			{
+				BeginInvoke(new Action(() => ExecuteActionWhenFormIsShown(form, action)));
+				return;
+			}
+
 			form.Shown += (sender, e) => new Thread(() =>
 			{
 				try
@@ -507,7 +515,8 @@ namespace MiriRio
 
 		/// <summary>
 		/// Shows the lines with an OK button over the given form (this form when it is gone), waits
-		/// for the user, then runs the action on the calling thread.
+		/// for the user, closes the given form (its job ends with the message), then runs the action
+		/// on the calling thread.
 		/// </summary>
 		public void ShowMessage(Form form, List<string> messages, Action action = null)
 		{
@@ -520,6 +529,11 @@ namespace MiriRio
 					dialog.ShowDialog(parent.Visible ? parent : null);
 				}
 			});
+
+			if (parent != this)
+			{
+				InvokeCloseAndDispose(parent);
+			}
 
 			action.Execute();
 		}
