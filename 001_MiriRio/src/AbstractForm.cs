@@ -286,14 +286,6 @@ namespace MiriRio
 				}
 			}) { Name = "FormShownAction", IsBackground = true }.Start();
 
-			// Called from another thread (such as a link's reply handler, whose thread the action may
-			// need to receive the next reply) the form is shown without waiting for it to close.
-			if (InvokeRequired && IsHandleCreated)
-			{
-				BeginInvoke(new Action(() => ShowDialogAndDispose(form)));
-				return;
-			}
-
 			ShowDialogAndDispose(form);
 		}
 
