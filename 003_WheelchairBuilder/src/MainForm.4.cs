@@ -248,11 +248,11 @@ namespace WheelchairBuilder
 
             #region Form
 
-            // A provided icscfg is opened only after InitializationForm returns OK. Cancelling
+            // A provided icscfg or ics4cfg is opened only after InitializationForm returns OK. Cancelling
             // that form closes the app.
             if (InvokeShowDialog(new InitializationForm(this)) == DialogResult.OK)
             {
-                if (Program.ProvidedFile.FileHasExtension(".icscfg"))
+                if (Program.ProvidedFile.FileHasExtension(".icscfg") || Program.ProvidedFile.FileHasExtension(".ics4cfg"))
                 {
                     // Check if file exists
                     if (Program.ProvidedFile.FileExists())

@@ -111,7 +111,7 @@ namespace WheelchairBuilder
             {
                 InvokeSetBackColor(_statusInfoControlIcs4DongleConnected.LabelValue, LorvatixColors.DefaultBackColor);
                 // The status tables are indexed from 1 up to Count, the same way they are filled
-                // in ReadLiveStatus_Ics4_Read. Only the coloured status columns are reset. The
+                // in ReadLiveStatus_Ics4_HandleStatus. Only the coloured status columns are reset. The
                 // node type and id columns keep their text.
                 for (int i = 1; i <= WheelchairSystem.Master.StatusInformation.SeatStatus.Count; i++)
                 {
@@ -467,8 +467,9 @@ namespace WheelchairBuilder
         }
 
         /// <summary>
-        /// One ICS4 poll. It reads the whole status block in one request and then calls itself
-        /// again from the callback, so there is never more than one request on the bus at a time.
+        /// One ICS4 poll. It reads the whole status block in one request, whose handler
+        /// (ReadLiveStatus_Ics4_HandleStatus) fills the tables as Status_InitializePanel builds them
+        /// and then calls this again, so there is never more than one request on the bus at a time.
         /// </summary>
         private void ReadLiveStatus_Ics4_Read()
         {
@@ -479,91 +480,7 @@ namespace WheelchairBuilder
             }
             else
             {
-                ConnectionHandler.RnetFtdiHandler.ReadStatusInfo((statusInformation) =>
-                {
-                    // A null result leaves the fields as they were, but polling still goes on.
-                    // Only the failure callback stops the loop.
-                    if (statusInformation != null)
-                    {
-                        WheelchairSystem.Master.StatusInformation = statusInformation;
-
-                        Blink(_statusInfoControlIcs4DongleConnected.LabelValue);
-                        // The dongle field is green when the dongle is connected and red when it
-                        // is not, unlike the ICS3 fields, which are always yellow.
-                        InvokeSetTextAndBackColor(_statusInfoControlIcs4DongleConnected.LabelValue, WheelchairSystem.Master.StatusInformation.IcsDongleConnected ? LorvatixColors.Green : LorvatixColors.Red, WheelchairSystem.Master.StatusInformation.IcsDongleConnected ? "PlugApplication_On" : "PlugApplication_Off");
-
-                        // Table row i shows entry i - 1, since rows start at 1. Null entries
-                        // leave their row unchanged.
-                        for (int i = 1; i <= WheelchairSystem.Master.StatusInformation.SeatStatus.Count; i++)
-                        {
-                            var seat = WheelchairSystem.Master.StatusInformation.SeatStatus[i - 1];
-                            if (seat != null)
-                            {
-                                _statusTableSeatStatus[1, i].Text = seat.NodeType;
-                                _statusTableSeatStatus[2, i].Text = seat.NodeId.ToString();
-                                InvokeSetTextAndBackColor(_statusTableSeatStatus[3, i], seat.OverCurrent.GetError() ? LorvatixColors.Red : LorvatixColors.Green, seat.OverCurrent.Translate());
-                                InvokeSetTextAndBackColor(_statusTableSeatStatus[4, i], seat.NoLoad.GetError() ? LorvatixColors.Red : LorvatixColors.Green, seat.NoLoad.Translate());
-                                // Both PotokFault and RangeOutsideNormal make the cell red. When
-                                // RangeOutsideNormal is set, its text is shown instead of
-                                // PotokFault.
-                                InvokeSetTextAndBackColor(_statusTableSeatStatus[5, i], (seat.PotokFault.GetError() || seat.RangeOutsideNormal.GetError()) ? LorvatixColors.Red : LorvatixColors.Green, seat.RangeOutsideNormal.GetError() ? seat.RangeOutsideNormal : seat.PotokFault);
-                                InvokeSetTextAndBackColor(_statusTableSeatStatus[6, i], seat.Inhibited.GetError() ? LorvatixColors.Red : LorvatixColors.Green, seat.Inhibited.Translate());
-                                InvokeSetTextAndBackColor(_statusTableSeatStatus[7, i], seat.Locked.GetError() ? LorvatixColors.Red : LorvatixColors.Green, seat.Locked.Translate());
-                                InvokeSetTextAndBackColor(_statusTableSeatStatus[8, i], seat.Stalled.GetError() ? LorvatixColors.Red : LorvatixColors.Green, seat.Stalled.Translate());
-                            }
-                        }
-                        for (int i = 1; i <= WheelchairSystem.Master.StatusInformation.ActuatorStatus.Count; i++)
-                        {
-                            var actuator = WheelchairSystem.Master.StatusInformation.ActuatorStatus[i - 1];
-                            if (actuator != null)
-                            {
-                                _statusTableActuators[1, i].Text = actuator.NodeType;
-                                _statusTableActuators[2, i].Text = actuator.NodeId.ToString();
-                                InvokeSetTextAndBackColor(_statusTableActuators[3, i], actuator.Cip.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.Cip.Translate());
-                                InvokeSetTextAndBackColor(_statusTableActuators[4, i], actuator.OverCurrent.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.OverCurrent.Translate());
-                                InvokeSetTextAndBackColor(_statusTableActuators[5, i], actuator.Stalled.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.Stalled.Translate());
-                                // Same rule as for the seats: a range error is shown in place of a
-                                // potentiometer fault, and either one makes the cell red.
-                                InvokeSetTextAndBackColor(_statusTableActuators[6, i], (actuator.PotokFault.GetError() || actuator.RangeOutsideNormal.GetError()) ? LorvatixColors.Red : LorvatixColors.Green, actuator.RangeOutsideNormal.GetError() ? actuator.RangeOutsideNormal : actuator.PotokFault);
-                                InvokeSetTextAndBackColor(_statusTableActuators[7, i], actuator.NoLoad.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.NoLoad.Translate());
-                                InvokeSetTextAndBackColor(_statusTableActuators[8, i], actuator.Inhibited.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.Inhibited.Translate());
-                                InvokeSetTextAndBackColor(_statusTableActuators[9, i], actuator.InactivityShutdown.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.InactivityShutdown.Translate());
-                                InvokeSetTextAndBackColor(_statusTableActuators[10, i], actuator.GearboxOverheat.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.GearboxOverheat.Translate());
-                                InvokeSetTextAndBackColor(_statusTableActuators[11, i], actuator.MblLockError.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.MblLockError.Translate());
-                                InvokeSetTextAndBackColor(_statusTableActuators[12, i], actuator.MblUnlockError.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.MblUnlockError.Translate());
-                            }
-                        }
-                        for (int i = 1; i <= WheelchairSystem.Master.StatusInformation.SwitchboxStatus.Count; i++)
-                        {
-                            var actuator = WheelchairSystem.Master.StatusInformation.SwitchboxStatus[i - 1];
-                            if (actuator != null)
-                            {
-                                _statusTableSwitchboxes[1, i].Text = actuator.NodeType;
-                                _statusTableSwitchboxes[2, i].Text = actuator.NodeId.ToString();
-                                InvokeSetTextAndBackColor(_statusTableSwitchboxes[3, i], actuator.Cipl.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.Cipl.Translate());
-                                InvokeSetTextAndBackColor(_statusTableSwitchboxes[4, i], actuator.Cipr.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.Cipr.Translate());
-                                InvokeSetTextAndBackColor(_statusTableSwitchboxes[5, i], actuator.JoyxPotLInside.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.JoyxPotLInside.Translate());
-                                InvokeSetTextAndBackColor(_statusTableSwitchboxes[6, i], actuator.JoyyPotLInside.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.JoyyPotLInside.Translate());
-                                InvokeSetTextAndBackColor(_statusTableSwitchboxes[7, i], actuator.InhibitRelay.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.InhibitRelay.Translate());
-                                InvokeSetTextAndBackColor(_statusTableSwitchboxes[8, i], actuator.ContactRFail.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.ContactRFail.Translate());
-                                InvokeSetTextAndBackColor(_statusTableSwitchboxes[9, i], actuator.InactiveForLongPeriod.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.InactiveForLongPeriod.Translate());
-                                InvokeSetTextAndBackColor(_statusTableSwitchboxes[10, i], actuator.VbatOutsideNormalRange.GetError() ? LorvatixColors.Red : LorvatixColors.Green, actuator.VbatOutsideNormalRange.Translate());
-                            }
-                        }
-                    }
-
-                    // Cancelling is only checked after the block has been handled, so the last
-                    // status read is still shown before reading stops.
-                    if (_readLiveValueState == ReadLiveValuesStates.CancellingReadingStatus)
-                    {
-                        LogHandler.Log("Reading stopped");
-                        ReadLiveStatus_Stop();
-                    }
-                    else
-                    {
-                        ReadLiveStatus_Ics4_Read();
-                    }
-                }, () =>
+                ConnectionHandler.RnetFtdiHandler.ReadStatusInfo(ReadLiveStatus_Ics4_HandleStatus, () =>
                 {
                     ReadLiveStatus_Stop(TranslationKeys.ConnectionFailure.Translate());
                 });

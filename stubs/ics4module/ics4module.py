@@ -15,7 +15,8 @@ It answers, from a state kept in a small JSON file (saved back on every change):
   - the payload: composite 0xA0 {command, arguments} and an unsigned int CRC over it; the answer
     has the same form. Commands: 0 status, 1 configuration information, 2 write file, 3 read
     file, 4 write parameters, 5 read parameters {first, last}, 8 seat mode. Others, and bad
-    arguments: status 1. A payload of another form or with a wrong CRC gets no answer.
+    arguments: status 1. A payload of another form or with a wrong CRC gets no answer. A
+    parameter write that succeeds clears the status error 0x2F07 (invalid parameters stored).
   - a restart: the program reopens the port for a reset (FtdiDeviceHandler.Reset, which also
     empties the port's input buffer). The module notices that flush (pty packet mode) and starts
     afresh: link state dropped, seat mode back to normal.
@@ -447,6 +448,8 @@ class Module:
             written.append((str(pid), value))
         for pid, value in written:
             known[pid]["Value"] = value
+        # Valid parameters are stored now: the "invalid parameters stored" error (0x2F07) clears.
+        self.state["Status"]["ErrorCodes"] = [e for e in self.state["Status"]["ErrorCodes"] if e[0] != 0x2F07]
         self.save()
         return t_uint(0)
 
