@@ -53,8 +53,8 @@ namespace Tests
                 Assert.Equal(3400, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
                 Assert.Equal(12, Call<ushort>((ok, fail) => handler.ReadModelRevision(ok, fail)));
                 Assert.Equal(7, Call<ushort>((ok, fail) => handler.ReadUiRevision(ok, fail)));
-                // No node sits at system id 2: the master answers that none responded.
-                Assert.Equal(0u, Call<uint>((ok, fail) => handler.ReadSerialNumber(2, ok, fail)));
+                // No node sits at system id 3: the master answers that none responded.
+                Assert.Equal(0u, Call<uint>((ok, fail) => handler.ReadSerialNumber(3, ok, fail)));
             }
             finally
             {

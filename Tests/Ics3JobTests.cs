@@ -87,8 +87,8 @@ namespace Tests
             Assert.True(Call<bool>((ok, fail) => _handler.WriteSettingInt(SettingId.UserWeight, 120, 0, 1, () => ok(true), fail)));
             Assert.Equal(120, Call<ushort>((ok, fail) => _handler.ReadSettingInt(SettingId.UserWeight, 0, 1, ok, fail)));
             // Verify walks the node ids: an absent node answers that none responded.
-            Assert.Equal(0u, Call<uint>((ok, fail) => _handler.ReadSerialNumber(2, ok, fail)));
-            for (int sid = 2; sid <= 14; sid++)
+            Assert.Equal(0u, Call<uint>((ok, fail) => _handler.ReadSerialNumber(3, ok, fail)));
+            for (int sid = 3; sid <= 14; sid++)
             {
                 Assert.Equal(0, Call<ushort>((ok, fail) => _handler.ReadNodeInfo(sid, ok, fail)));
                 Assert.Equal(0, Call<byte>((ok, fail) => _handler.ReadNodeType(sid, ok, fail)));
@@ -136,14 +136,27 @@ namespace Tests
             Assert.Equal(2, Call<ushort>((ok, fail) => _handler.ReadNodeInfo(1, ok, fail)));
         }
 
-        /// <summary>Job 24: the calibration type is written and the actuator is driven and its position read.</summary>
+        /// <summary>Job 24: the sample's Lift node is one the calibration takes (a linear actuator, calibration type
+        /// MeasuredLengthAtCalibrationIsCalibrationPoint), and its chain's writes and inward drive to the end stop answer.</summary>
         [Fact]
-        public void AnActuatorIsDrivenAndItsPositionRead()
+        public void TheLiftActuatorIsCalibratedAtItsInwardEndStop()
         {
             Connect(ConnectionType.Ics3, Port);
-            Assert.True(Call<bool>((ok, fail) => _handler.WriteCalibrateType(SystemId.Node1, 1, () => ok(true), fail)));
-            Assert.True(Call<bool>((ok, fail) => _handler.DriveNode(SystemId.Node1, 1, 2, () => ok(true), fail)));
-            Assert.True(Call<bool>((ok, fail) => _handler.ReadPosition(SystemId.Node1, (a, b) => ok(true), fail)));
+            var node = new ConfigurationFileIcs3(SamplePath("Sample.icscfg")).WheelchairDefinition.Functions[2].GetNode(1);
+            Assert.Equal(WheelchairBuilder.NodeTypeIds.LINEAR_ACTUATOR, node.NodeTypeId);
+            Assert.Equal(CalibrationTypes.MeasuredLengthAtCalibrationIsCalibrationPoint, (CalibrationTypes)node.CalibrationType);
+            foreach (byte type in new byte[] { 0x10, 0x20, 0x40, 0x80 })
+                Assert.True(Call<bool>((ok, fail) => _handler.WriteCalibrateType((SystemId)2, type, () => ok(true), fail)));
+            // Calibration_DriveNodeInwards: speed -100 until the position read shows the end stop (error bit 4).
+            short position = 0, error = 0;
+            for (int step = 0; step < 5 && (error & 4) == 0; step++)
+            {
+                Assert.True(Call<bool>((ok, fail) => _handler.DriveNode((SystemId)2, 1, -100, () => ok(true), fail)));
+                Assert.True(Call<bool>((ok, fail) => _handler.ReadPosition((SystemId)2, (p, e) => { position = p; error = e; ok(true); }, fail)));
+            }
+            Assert.Equal(4, error & 4);
+            Assert.Equal(0, position);
+            Assert.True(Call<bool>((ok, fail) => _handler.WriteCalibrateType((SystemId)2, 1, () => ok(true), fail)));
         }
 
         /// <summary>Job 31: the system id is cleared and the master restarts, saying it runs.</summary>

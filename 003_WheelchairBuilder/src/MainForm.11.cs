@@ -261,6 +261,13 @@ namespace WheelchairBuilder
                             InvokeSetIsEnabled(_statusTableNodes[6, node.SystemId], true);
                             InvokeSetToolTip(_statusTableNodes[6, node.SystemId], TranslationKeys.NodeErrorReadStart, node.SystemId);
                             break;
+                        // The position cell starts the calibration, which takes only these types.
+                        case NodeTypeIds.ACTUATOR:
+                        case NodeTypeIds.LINEAR_ACTUATOR:
+                        case NodeTypeIds.LINEAR_ACTUATOR_LEFT:
+                        case NodeTypeIds.LINEAR_ACTUATOR_RIGHT:
+                            InvokeSetIsEnabled(_statusTableNodes[6, node.SystemId], true);
+                            break;
                     }
                 }
             }

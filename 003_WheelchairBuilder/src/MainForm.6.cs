@@ -408,7 +408,7 @@ namespace WheelchairBuilder
                   // Steps run in a fixed chain: hall sensor, stroke by actuator, minimum position,
                   // maximum position, measured length. Each step passes to the next when its flag
                   // is absent from the type.
-                  Calibration_HandleHasHallSensor(form, node, type);
+                  new CalibrationContext { node = node, nodeTypeId = nodeTypeId, type = type, form = form, mainForm = this, systemId = systemId }.Start();
                 },
                 () =>
                 {

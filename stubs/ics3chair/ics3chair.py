@@ -194,6 +194,8 @@ class Chair:
             self.extra["configurationMode"] = frame[5]
             return ack()
         if command == 7:                                    # clear system id
+            if frame[5] == 1:                               # reset a node type's address (rescue)
+                self.address_reset = frame[6]
             return ack()
         if command == 32:                                   # reset: ACK, then the start-up text
             # Settings once downloaded and cleared since (an update of a node) are downloaded
@@ -201,6 +203,16 @@ class Chair:
             if self.settings.get(SETTINGS_DOWNLOADED) == 0 and self.extra.get("settingsWritten"):
                 self.settings[SETTINGS_DOWNLOADED] = 1
             link.later(0.3, b"\r\nICS3 master running\r\n")
+            return ack()
+        if command == 29 and str(frame[2]) in self.extra.get("strokes", {}):
+            # drive an actuator with a stroke: the speed moves its position, which stops at 0 and
+            # at the stroke with error bit 4 (the end stop the calibration drives into)
+            stroke = self.extra["strokes"][str(frame[2])]
+            position = self.extra.setdefault("positions", {}).get(str(frame[2]), [0, 0])[0]
+            moved = position + int.from_bytes(frame[5:7], "little", signed=True)
+            self.extra["positions"][str(frame[2])] = [min(max(moved, 0), stroke),
+                                                       4 if not 0 <= moved <= stroke else 0]
+            self.save()
             return ack()
         if command in (9, 29, 34):                          # calibrate type, drive node, UI checksum
             return ack()
@@ -315,8 +327,9 @@ class Chair:
     # --- bootloaders (raw bytes, no frames) -------------------------------------------------
 
     def node_at(self, sid):
-        """The node programmed at sid: the node with that system id, else one of that node type."""
-        if sid in self.nodes:
+        """The node programmed at sid: the node with that system id, else one of that node type
+        (first the node type whose address a rescue reset)."""
+        if sid in self.nodes and sid != getattr(self, "address_reset", None):
             return sid
         return next((s for s in self.nodes if s != MASTER and self.params.get((s, 3), b"\0")[0] == sid), sid)
 
