@@ -81,7 +81,7 @@ namespace Tests
         /// Chooses the connection as the connectivity form does and opens it with the check that reads
         /// the master's serial number.
         /// </summary>
-        private static RnetHandler Connect(ConnectionType type, string name)
+        internal static RnetHandler Connect(ConnectionType type, string name)
         {
             EnvironmentHandler.PortSettings.Type = type;
             EnvironmentHandler.PortSettings.SerialPortName = type == ConnectionType.Ics3 ? name : string.Empty;
@@ -106,7 +106,7 @@ namespace Tests
         /// Runs one request of the handler and waits for its callback: the value on success, default on
         /// failure.
         /// </summary>
-        private static T Call<T>(Action<Action<T>, Action> request, int timeout = 10000)
+        internal static T Call<T>(Action<Action<T>, Action> request, int timeout = 10000)
         {
             var done = new ManualResetEventSlim();
             T result = default(T);

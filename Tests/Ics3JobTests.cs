@@ -49,11 +49,11 @@ namespace Tests
         {
             Connect(ConnectionType.Ics3, Port);
             var config = new ConfigurationFileIcs3(SamplePath("Sample.icscfg"));
-            string serial = Call<string>((ok, fail) => _handler.ReadWheelchairSerialNumber(ok, fail));
+            string serial = Ics3ChairTests.Call<string>((ok, fail) => _handler.ReadWheelchairSerialNumber(ok, fail));
             Assert.True(long.TryParse(serial, out long number) && EnvironmentHandler.GlobalSettings.IsValidSerialNumber(number), serial);
-            Assert.Equal(config.Type.SeatType, Call<ushort>((ok, fail) => _handler.ReadSeatingType(ok, fail)));
-            Assert.Equal(config.Type.ChassisType, Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)));
-            Assert.Equal("Sample", Call<string>((ok, fail) => _handler.ReadStoredConfigFile(ok, fail)));
+            Assert.Equal(config.Type.SeatType, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSeatingType(ok, fail)));
+            Assert.Equal(config.Type.ChassisType, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)));
+            Assert.Equal("Sample", Ics3ChairTests.Call<string>((ok, fail) => _handler.ReadStoredConfigFile(ok, fail)));
         }
 
         /// <summary>Job 9: the sub-file's parameter is written and read back, and its requirements are the sample chair's.</summary>
@@ -62,11 +62,11 @@ namespace Tests
         {
             Connect(ConnectionType.Ics3, Port);
             var entry = new SubFileIcs3(SamplePath("Sample.icssub")).Entries.Single();
-            Assert.Equal(Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)), entry.ChassisType);
-            Assert.Equal(Call<ushort>((ok, fail) => _handler.ReadSeatingType(ok, fail)), entry.SeatingType);
+            Assert.Equal(Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)), entry.ChassisType);
+            Assert.Equal(Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSeatingType(ok, fail)), entry.SeatingType);
             var parameter = new SubFileEntryParameter(entry.Parameters.Single());
-            Assert.True(Call<bool>((ok, fail) => _handler.WriteSettingInt((SettingId)parameter.Id, (ushort)parameter.Value, (byte)parameter.X, (byte)parameter.Y, () => ok(true), fail)));
-            Assert.Equal(100, Call<ushort>((ok, fail) => _handler.ReadSettingInt((SettingId)parameter.Id, (byte)parameter.X, (byte)parameter.Y, ok, fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteSettingInt((SettingId)parameter.Id, (ushort)parameter.Value, (byte)parameter.X, (byte)parameter.Y, () => ok(true), fail)));
+            Assert.Equal(100, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSettingInt((SettingId)parameter.Id, (byte)parameter.X, (byte)parameter.Y, ok, fail)));
         }
 
         /// <summary>Job 11: the wheelchair serial number written as text reads back.</summary>
@@ -74,8 +74,8 @@ namespace Tests
         public void TheWheelchairSerialNumberIsWrittenAndReadBack()
         {
             Connect(ConnectionType.Ics3, Port);
-            Assert.True(Call<bool>((ok, fail) => _handler.WriteWheelchairSerialNumber("1059876", () => ok(true), notConnected => fail())));
-            Assert.Equal("1059876", Call<string>((ok, fail) => _handler.ReadWheelchairSerialNumber(ok, fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteWheelchairSerialNumber("1059876", () => ok(true), notConnected => fail())));
+            Assert.Equal("1059876", Ics3ChairTests.Call<string>((ok, fail) => _handler.ReadWheelchairSerialNumber(ok, fail)));
         }
 
         /// <summary>Jobs 12 and 13 through the dongle: a setting written is read back; the chair counts as written.</summary>
@@ -83,15 +83,15 @@ namespace Tests
         public void ThroughTheDongleASettingIsWrittenAndReadBack()
         {
             Connect(ConnectionType.RnetDongle, "R-net USB Dongle");
-            Assert.NotEqual(0, Call<ushort>((ok, fail) => _handler.ReadSettingsDownloaded(ok, fail)));
-            Assert.True(Call<bool>((ok, fail) => _handler.WriteSettingInt(SettingId.UserWeight, 120, 0, 1, () => ok(true), fail)));
-            Assert.Equal(120, Call<ushort>((ok, fail) => _handler.ReadSettingInt(SettingId.UserWeight, 0, 1, ok, fail)));
+            Assert.NotEqual(0, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSettingsDownloaded(ok, fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteSettingInt(SettingId.UserWeight, 120, 0, 1, () => ok(true), fail)));
+            Assert.Equal(120, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSettingInt(SettingId.UserWeight, 0, 1, ok, fail)));
             // Verify walks the node ids: an absent node answers that none responded.
-            Assert.Equal(0u, Call<uint>((ok, fail) => _handler.ReadSerialNumber(3, ok, fail)));
+            Assert.Equal(0u, Ics3ChairTests.Call<uint>((ok, fail) => _handler.ReadSerialNumber(3, ok, fail)));
             for (int sid = 3; sid <= 14; sid++)
             {
-                Assert.Equal(0, Call<ushort>((ok, fail) => _handler.ReadNodeInfo(sid, ok, fail)));
-                Assert.Equal(0, Call<byte>((ok, fail) => _handler.ReadNodeType(sid, ok, fail)));
+                Assert.Equal(0, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadNodeInfo(sid, ok, fail)));
+                Assert.Equal(0, Ics3ChairTests.Call<byte>((ok, fail) => _handler.ReadNodeType(sid, ok, fail)));
             }
         }
 
@@ -101,8 +101,8 @@ namespace Tests
         {
             Connect(ConnectionType.Ics3, Port);
             var config = new ConfigurationFileIcs3(SamplePath("Sample.icscfg"));
-            Assert.True(Call<bool>((ok, fail) => _handler.WriteChassisType(1, () => ok(true), fail)));
-            Assert.NotEqual(config.Type.ChassisType, Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteChassisType(1, () => ok(true), fail)));
+            Assert.NotEqual(config.Type.ChassisType, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)));
         }
 
         /// <summary>Job 14: a live value is asked for with y 0 and answers the chair's measurement.</summary>
@@ -110,7 +110,7 @@ namespace Tests
         public void ALiveValueIsRead()
         {
             Connect(ConnectionType.Ics3, Port);
-            Assert.Equal(245, Call<ushort>((ok, fail) => _handler.ReadLiveValue((SettingId)76, 0, 0, ok, fail)));
+            Assert.Equal(245, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadLiveValue((SettingId)76, 0, 0, ok, fail)));
         }
 
         /// <summary>Jobs 17 and 21: verify reads a node's serial; a changed serial reads back, and a missing one reads 0.</summary>
@@ -118,11 +118,11 @@ namespace Tests
         public void ANodeSerialIsChangedAndAMissingOneReadsZero()
         {
             Connect(ConnectionType.Ics3, Port);
-            Assert.Equal(1100002u, Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
-            Assert.True(Call<bool>((ok, fail) => _handler.WriteNodeSerialNumber(1, 1100005, () => ok(true), fail)));
-            Assert.Equal(1100005u, Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
-            Assert.True(Call<bool>((ok, fail) => _handler.WriteNodeSerialNumber(1, 0, () => ok(true), fail)));
-            Assert.Equal(0u, Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
+            Assert.Equal(1100002u, Ics3ChairTests.Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteNodeSerialNumber(1, 1100005, () => ok(true), fail)));
+            Assert.Equal(1100005u, Ics3ChairTests.Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteNodeSerialNumber(1, 0, () => ok(true), fail)));
+            Assert.Equal(0u, Ics3ChairTests.Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
         }
 
         /// <summary>Job 23: a node's function and index are reassigned.</summary>
@@ -130,10 +130,10 @@ namespace Tests
         public void ANodesFunctionAndIndexAreReassigned()
         {
             Connect(ConnectionType.Ics3, Port);
-            Assert.True(Call<bool>((ok, fail) => _handler.WriteFunctionId(1, 4, () => ok(true), fail)));
-            Assert.True(Call<bool>((ok, fail) => _handler.WriteNodeInfo(1, 2, () => ok(true), fail)));
-            Assert.Equal(4, Call<byte>((ok, fail) => _handler.ReadFunctionId(1, ok, fail)));
-            Assert.Equal(2, Call<ushort>((ok, fail) => _handler.ReadNodeInfo(1, ok, fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteFunctionId(1, 4, () => ok(true), fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteNodeInfo(1, 2, () => ok(true), fail)));
+            Assert.Equal(4, Ics3ChairTests.Call<byte>((ok, fail) => _handler.ReadFunctionId(1, ok, fail)));
+            Assert.Equal(2, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadNodeInfo(1, ok, fail)));
         }
 
         /// <summary>Job 24: the sample's Lift node is one the calibration takes (a linear actuator, calibration type
@@ -146,17 +146,17 @@ namespace Tests
             Assert.Equal(WheelchairBuilder.NodeTypeIds.LINEAR_ACTUATOR, node.NodeTypeId);
             Assert.Equal(CalibrationTypes.MeasuredLengthAtCalibrationIsCalibrationPoint, (CalibrationTypes)node.CalibrationType);
             foreach (byte type in new byte[] { 0x10, 0x20, 0x40, 0x80 })
-                Assert.True(Call<bool>((ok, fail) => _handler.WriteCalibrateType((SystemId)2, type, () => ok(true), fail)));
+                Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteCalibrateType((SystemId)2, type, () => ok(true), fail)));
             // Calibration_DriveNodeInwards: speed -100 until the position read shows the end stop (error bit 4).
             short position = 0, error = 0;
             for (int step = 0; step < 5 && (error & 4) == 0; step++)
             {
-                Assert.True(Call<bool>((ok, fail) => _handler.DriveNode((SystemId)2, 1, -100, () => ok(true), fail)));
-                Assert.True(Call<bool>((ok, fail) => _handler.ReadPosition((SystemId)2, (p, e) => { position = p; error = e; ok(true); }, fail)));
+                Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.DriveNode((SystemId)2, 1, -100, () => ok(true), fail)));
+                Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.ReadPosition((SystemId)2, (p, e) => { position = p; error = e; ok(true); }, fail)));
             }
             Assert.Equal(4, error & 4);
             Assert.Equal(0, position);
-            Assert.True(Call<bool>((ok, fail) => _handler.WriteCalibrateType((SystemId)2, 1, () => ok(true), fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteCalibrateType((SystemId)2, 1, () => ok(true), fail)));
         }
 
         /// <summary>Job 31: the system id is cleared and the master restarts, saying it runs.</summary>
@@ -164,8 +164,8 @@ namespace Tests
         public void TheMasterIsRestarted()
         {
             Connect(ConnectionType.Ics3, Port);
-            Assert.True(Call<bool>((ok, fail) => _handler.ClearSystemId(bytes => ok(true), fail)));
-            Assert.True(Call<bool>((ok, fail) => _handler.ResetMaster(bytes => ok(true), fail), 30000));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.ClearSystemId(bytes => ok(true), fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.ResetMaster(bytes => ok(true), fail), 30000));
         }
 
         /// <summary>Job 27 (dev): reset all clears the parameter lists, so the sample's list no longer reads.</summary>
@@ -173,9 +173,9 @@ namespace Tests
         public void ResetAllClearsTheParameterLists()
         {
             Connect(ConnectionType.Ics3, Port);
-            Assert.NotNull(Call<Node>((ok, fail) => _handler.ReadParameterListEntry(3, 1, 0, ok, fail)));
-            Assert.True(Call<bool>((ok, fail) => _handler.ClearParameterList(() => ok(true), fail)));
-            Assert.Null(Call<Node>((ok, fail) => _handler.ReadParameterListEntry(3, 1, 0, ok, fail)));
+            Assert.NotNull(Ics3ChairTests.Call<Node>((ok, fail) => _handler.ReadParameterListEntry(3, 1, 0, ok, fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.ClearParameterList(() => ok(true), fail)));
+            Assert.Null(Ics3ChairTests.Call<Node>((ok, fail) => _handler.ReadParameterListEntry(3, 1, 0, ok, fail)));
         }
 
         private static string SamplePath(string name)
@@ -188,42 +188,10 @@ namespace Tests
             return Path.Combine(dir.FullName, "003_WheelchairBuilder", "Samples", name);
         }
 
-        /// <summary>
-        /// Chooses the connection as the connectivity form does and opens it with the check that reads
-        /// the master's serial number.
-        /// </summary>
         private void Connect(ConnectionType type, string name)
         {
-            EnvironmentHandler.PortSettings.Type = type;
-            EnvironmentHandler.PortSettings.SerialPortName = type == ConnectionType.Ics3 ? name : string.Empty;
-            EnvironmentHandler.PortSettings.RnetDongleName = type == ConnectionType.RnetDongle ? name : string.Empty;
-            var handler = (RnetHandler)ConnectionHandler.RnetCommunicationHandler;
-            bool connected = Call<bool>((ok, fail) =>
-            {
-                Delegates.Generic<bool, bool> onEvent = null;
-                onEvent = (state, error) =>
-                {
-                    handler.ConnectionEvent -= onEvent;
-                    if (state) ok(true); else fail();
-                };
-                handler.ConnectionEvent += onEvent;
-                handler.OpenPort(ConnectionHandler.ConnectionName, true);
-            }, 30000);
-            Assert.True(connected);
-            _handler = handler;
+            _handler = Ics3ChairTests.Connect(type, name);
         }
 
-        /// <summary>
-        /// Runs one request of the handler and waits for its callback: the value on success, default on
-        /// failure.
-        /// </summary>
-        private static T Call<T>(Action<Action<T>, Action> request, int timeout = 10000)
-        {
-            var done = new ManualResetEventSlim();
-            T result = default(T);
-            request(value => { result = value; done.Set(); }, () => done.Set());
-            Assert.True(done.Wait(timeout), "no answer");
-            return result;
-        }
     }
 }

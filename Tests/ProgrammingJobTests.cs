@@ -65,16 +65,16 @@ namespace Tests
 
             // The update's steps (MainForm.Update.cs): the firmware as bytes, model and UI by file, the
             // node's firmware as bytes.
-            Assert.IsType<ProgramMs_Result.Succeeded>(Call<ProgramMs_Result>((ok, fail) => Worker_Program_M3.ProgramMaster(Bytes("Data/Firmware/Master_3400.hex"), ok, null, null, null), 60000));
-            Assert.IsType<ProgramMs_Result.Succeeded>(Call<ProgramMs_Result>((ok, fail) => Worker_Program_M3.ProgramFromPcToMaster(Path.Combine(_folder, "Data/Model/Model_12.hex"), 12, ok, null, null, null), 60000));
-            Assert.IsType<ProgramMs_Result.Succeeded>(Call<ProgramMs_Result>((ok, fail) => Worker_Program_M3.ProgramFromPcToMaster(Path.Combine(_folder, "Data/Ui/Ui_7.hex"), 7, ok, null, null, null), 60000));
+            Assert.IsType<ProgramMs_Result.Succeeded>(Ics3ChairTests.Call<ProgramMs_Result>((ok, fail) => Worker_Program_M3.ProgramMaster(Bytes("Data/Firmware/Master_3400.hex"), ok, null, null, null), 60000));
+            Assert.IsType<ProgramMs_Result.Succeeded>(Ics3ChairTests.Call<ProgramMs_Result>((ok, fail) => Worker_Program_M3.ProgramFromPcToMaster(Path.Combine(_folder, "Data/Model/Model_12.hex"), 12, ok, null, null, null), 60000));
+            Assert.IsType<ProgramMs_Result.Succeeded>(Ics3ChairTests.Call<ProgramMs_Result>((ok, fail) => Worker_Program_M3.ProgramFromPcToMaster(Path.Combine(_folder, "Data/Ui/Ui_7.hex"), 7, ok, null, null, null), 60000));
             var node = new WheelchairNode(1, new WheelchairDefinition()) { NodeTypeId = 2 };
-            Assert.True(Call<bool>((ok, fail) => Worker_Program_M3.ProgramFunction(handler, 1, node, Bytes("Data/Firmware/Actuator_120.hex"), ok, null, null, null), 60000));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => Worker_Program_M3.ProgramFunction(handler, 1, node, Bytes("Data/Firmware/Actuator_120.hex"), ok, null, null, null), 60000));
 
-            Assert.Equal(3400, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
-            Assert.Equal(12, Call<ushort>((ok, fail) => handler.ReadModelRevision(ok, fail)));
-            Assert.Equal(7, Call<ushort>((ok, fail) => handler.ReadUiRevision(ok, fail)));
-            Assert.Equal(120, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(1, ok, fail)));
+            Assert.Equal(3400, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
+            Assert.Equal(12, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadModelRevision(ok, fail)));
+            Assert.Equal(7, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadUiRevision(ok, fail)));
+            Assert.Equal(120, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(1, ok, fail)));
         }
 
         [Fact]
@@ -86,15 +86,15 @@ namespace Tests
 
             // Ics3MasterHexFile: no master image goes out before the master is verified.
             WheelchairSystem.MasterVerified = false;
-            Assert.False(Call<bool>((ok, fail) => new HexHandler().ProgramMaster(Path.Combine(_folder, "Data/Firmware/Master_3300.hex"), null, ok), 30000));
-            Assert.Equal(3400, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
+            Assert.False(Ics3ChairTests.Call<bool>((ok, fail) => new HexHandler().ProgramMaster(Path.Combine(_folder, "Data/Firmware/Master_3300.hex"), null, ok), 30000));
+            Assert.Equal(3400, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
 
             // The firmware labels' path (MainForm.8.cs): a chosen file for the master and for node 1.
             WheelchairSystem.MasterVerified = true;
-            Assert.True(Call<bool>((ok, fail) => new HexHandler().ProgramMaster(Path.Combine(_folder, "Data/Firmware/Master_3300.hex"), null, ok), 60000));
-            Assert.True(Call<bool>((ok, fail) => new HexHandler().ProgramNode(Path.Combine(_folder, "Data/Firmware/Actuator_120.hex"), 1, null, ok), 60000));
-            Assert.Equal(3300, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
-            Assert.Equal(120, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(1, ok, fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => new HexHandler().ProgramMaster(Path.Combine(_folder, "Data/Firmware/Master_3300.hex"), null, ok), 60000));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => new HexHandler().ProgramNode(Path.Combine(_folder, "Data/Firmware/Actuator_120.hex"), 1, null, ok), 60000));
+            Assert.Equal(3300, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
+            Assert.Equal(120, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(1, ok, fail)));
         }
 
         [Fact]
@@ -108,13 +108,13 @@ namespace Tests
             RescueMasterMethods.RescueArmMaster(Port, files.RescueMainCitrusSystemArmRescueIcs3Path);
             RnetHandler handler = ConnectionHandler.RnetSerialHandler;
             // The rescue firmware (3000) runs; the update that follows a rescue brings the required one.
-            Assert.Equal(3000, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
+            Assert.Equal(3000, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
 
             // RescueNode_ButtonClick: the node's address is reset and the node answers at its node
             // type (2) until it has a system id.
-            Assert.True(Call<bool>((ok, fail) => handler.ResetNodeAddress(2, () => ok(true))));
-            Assert.True(Call<bool>((ok, fail) => handler.ProgramNode(Path.Combine(_folder, "Data/Firmware/Actuator_120.hex"), (SystemId)2, 2, () => ok(true), fail), 60000));
-            Assert.Equal(120, Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(1, ok, fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => handler.ResetNodeAddress(2, () => ok(true))));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => handler.ProgramNode(Path.Combine(_folder, "Data/Firmware/Actuator_120.hex"), (SystemId)2, 2, () => ok(true), fail), 60000));
+            Assert.Equal(120, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(1, ok, fail)));
         }
 
         [Fact]
@@ -166,31 +166,9 @@ namespace Tests
 
         private static RnetHandler Connect()
         {
-            EnvironmentHandler.PortSettings.Type = ConnectionType.Ics3;
-            EnvironmentHandler.PortSettings.SerialPortName = Port;
-            var handler = (RnetHandler)ConnectionHandler.RnetCommunicationHandler;
-            Assert.True(Call<bool>((ok, fail) =>
-            {
-                Delegates.Generic<bool, bool> onEvent = null;
-                onEvent = (state, error) =>
-                {
-                    handler.ConnectionEvent -= onEvent;
-                    if (state) ok(true); else fail();
-                };
-                handler.ConnectionEvent += onEvent;
-                handler.OpenPort(ConnectionHandler.ConnectionName, true);
-            }, 30000));
-            return handler;
+            return Ics3ChairTests.Connect(ConnectionType.Ics3, Port);
         }
 
-        private static T Call<T>(Action<Action<T>, Action> request, int timeout = 10000)
-        {
-            var done = new ManualResetEventSlim();
-            T result = default(T);
-            request(value => { result = value; done.Set(); }, () => done.Set());
-            Assert.True(done.Wait(timeout), "no answer");
-            return result;
-        }
 
         /// <summary>
         /// Sends WM_DELETE_WINDOW to the top-level windows of the display whose name holds name.
