@@ -233,6 +233,29 @@ namespace Tests
             }
         }
 
+        /// <summary>Job 27 (behind the development-PC gate): two read-all files compare equal to themselves, and
+        /// the comparison names the first setting where they differ.</summary>
+        [Fact]
+        public void TheParameterFileComparisonNamesTheFirstSettingThatDiffers()
+        {
+            var settings = new ParameterIdSettings(string.Empty);
+            string first = Path.GetTempFileName(), second = Path.GetTempFileName();
+            _files.AddRange(new[] { first, second });
+            settings.SaveAs(first);
+            settings.ParameterIds[1].Value = 7;
+            settings.SaveAs(second);
+            var results = new List<Tuple<bool, string>>();
+            Action<bool, string> result = (equal, reason) => results.Add(Tuple.Create(equal, reason));
+            RunWindow(form =>
+            {
+                Call(form, "Test_CompareParameterFiles_ButtonClick", new List<string> { first, first }, result);
+                Call(form, "Test_CompareParameterFiles_ButtonClick", new List<string> { first, second }, result);
+            });
+            Assert.True(results[0].Item1);
+            Assert.False(results[1].Item1);
+            Assert.StartsWith(string.Format("Setting {0} (0,1) = 0 against", settings.ParameterIds[1].Id), results[1].Item2);
+        }
+
         #region Helpers
 
         /// <summary>
