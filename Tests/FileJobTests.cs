@@ -233,6 +233,23 @@ namespace Tests
             }
         }
 
+        /// <summary>Job 15 (behind the development-PC gate): an open .icscfg saved as .ics4cfg is converted into an
+        /// ICS4 configuration.</summary>
+        [Fact]
+        public void AConfigFileSavedAsIcs4cfgIsConvertedIntoAnIcs4Configuration()
+        {
+            string saved = Path.Combine(Path.GetTempPath(), "Converted.ics4cfg"), result = null;
+            _files.Add(saved);
+            RunWindow(form =>
+            {
+                Call(form, "OpenOtherConfigFile_ButtonClick", _sample, null);
+                Call(form, "SaveAsConfigFile_ButtonClick", saved, (Action<string>)(f => result = f), (Action)(() => result = string.Empty));
+                Pump(() => result != null);
+            });
+            Assert.Equal(saved, result);
+            Assert.Equal(Program.FileHandler.ConfigurationFileIcs3.GetEntry("ics").Label, new ConfigurationFileIcs4(saved).Label);
+        }
+
         /// <summary>Job 27 (behind the development-PC gate): two read-all files compare equal to themselves, and
         /// the comparison names the first setting where they differ.</summary>
         [Fact]

@@ -100,6 +100,20 @@ namespace Tests
             Assert.Equal("One of the parameters could not be written", refusal);
         }
 
+        /// <summary>Job 9 (ICS4): of the sample .ics4sub, the subset whose condition the module meets (chassis 1)
+        /// is written, as the sub-file chain checks and writes it: seating type 2.</summary>
+        [Fact]
+        public void TheSubFileSubsetWhoseConditionTheModuleMeetsIsWritten()
+        {
+            Func<string, SettingElement> read = id => Call<SettingElement>((ok, failed) => Ics4.ReadParameter(EnvironmentHandler.IdSettings.GetIdDefinition(id), ok, failed));
+            var file = new SubFileIcs4(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Files", "Samples", "Sample.ics4sub"));
+            var subset = file.Subsets.Single(s => s.Conditions.All(condition => read(condition.Id).HaveSameValues(condition)));
+
+            Call<bool>((ok, failed) => Ics4.WriteParameters(subset.Settings.Select(setting => setting.ConvertToParameterTlvEntry()).ToList(), () => ok(true), (message, dongle) => failed()));
+
+            Assert.Equal(2, read("SeatingType").Values.Single().Value);
+        }
+
         [Fact]
         public void ConfigurationInformationAndStatusParse()
         {
