@@ -130,6 +130,49 @@ namespace Tests
             Assert.Equal(120, status.ActuatorStatus.Single().Position);
         }
 
+        /// <summary>Job 31 (ICS4): the restart reopens the link, and the module, started afresh, answers again.</summary>
+        [Fact]
+        public void AfterARestartTheModuleAnswersAgain()
+        {
+            FtdiHandler.Ics4MasterModuleHandler.Reset();
+
+            Assert.Equal(4001234u, Call<Ics4ConfigurationInformation>(Ics4.ReadConfigurationInfo).SerialNumber);
+        }
+
+        /// <summary>Job 20 (ICS4): the backup's flash image is read through the module's bootloader (1 MiB), and the
+        /// module runs again after it.</summary>
+        [Fact]
+        public void TheBackupReadsTheFlashThroughTheBootloader()
+        {
+            var flash = new System.Threading.Tasks.TaskCompletionSource<List<byte>>();
+            Delegates.Generic<bool> baudrate = set =>
+            {
+                if (set)
+                    new Thread(() => BootloaderHandler.ReadFlash(false)).Start();
+                else
+                    flash.TrySetResult(null);
+            };
+            Delegates.Generic<List<byte>> read = data => flash.TrySetResult(data);
+            BootloaderHandler.AutoBaudrateEvent += baudrate;
+            BootloaderHandler.ReadFlashEvent += read;
+            try
+            {
+                BootloaderHandler.Open(null);
+                FtdiHandler.Ics4MasterModuleHandler.Reset(true);
+                Assert.True(flash.Task.Wait(60000), "no flash read");
+            }
+            finally
+            {
+                BootloaderHandler.Close();
+                BootloaderHandler.AutoBaudrateEvent -= baudrate;
+                BootloaderHandler.ReadFlashEvent -= read;
+                FtdiHandler.Ics4MasterModuleHandler.Reset(false);
+            }
+
+            Assert.Equal(0x100000, flash.Task.Result.Count);
+            Assert.Equal(4001234u, Call<Ics4ConfigurationInformation>(Ics4.ReadConfigurationInfo).SerialNumber);
+        }
+
         [Fact]
         public void FileWrittenInSeveralSegmentsIsReadBackWithItsChecksum()
         {
