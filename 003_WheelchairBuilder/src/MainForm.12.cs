@@ -425,9 +425,9 @@ namespace WheelchairBuilder
 
             _rescueNodeForm = new LorvatixProgressForm(this, false, TranslationKeys.WHEELCHAIRBUILDER_MAINFORM_RESCUE_PROGRESS.Translate(input.Value2), false, TranslationKeys.BACKGROUNDWORKER_CANCELBUTTON);
 
-            // The node address is reset first. Only after its callback is the reset count set and
-            // the firmware file chosen.
-            ExecuteActionWhenFormIsShown(_rescueNodeForm, () => ConnectionHandler.RnetCommunicationHandler.ResetNodeAddress((byte) input.Value1, () =>
+            // The port is opened and the node address reset first. Only after its callback is the
+            // reset count set and the firmware file chosen.
+            ExecuteActionWhenFormIsShown(_rescueNodeForm, () => ConnectToPortAndExecuteAction(message => ShowMessage(_rescueNodeForm, message), () => ConnectionHandler.RnetCommunicationHandler.ResetNodeAddress((byte) input.Value1, () =>
                                                                                                      {
                                                                                                          // We'll try to reset the node a total of x times to ensure that the address is reset,
                                                                                                          // because of unstable power
@@ -454,7 +454,7 @@ namespace WheelchairBuilder
                                                                                                              // Open the program file
                                                                                                              RescueNode_Reset(_rescueNodeFile.Key);
                                                                                                          }
-                                                                                                     }));
+                                                                                                     })));
         }
 
         #endregion
