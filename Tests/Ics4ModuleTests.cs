@@ -139,37 +139,76 @@ namespace Tests
             Assert.Equal(4001234u, Call<Ics4ConfigurationInformation>(Ics4.ReadConfigurationInfo).SerialNumber);
         }
 
+        /// <summary>
+        /// Restarts the module into its bootloader as the backup and the rescue do, runs the job once the
+        /// baud rate is set and waits until it is finished; the module is restarted to run again after.
+        /// </summary>
+        private static void InTheBootloader(Action job, System.Threading.Tasks.Task finished, bool deviceReset = false)
+        {
+            Delegates.Generic<bool> baudrate = set =>
+            {
+                if (set)
+                    new Thread(() => job()).Start();
+            };
+            BootloaderHandler.AutoBaudrateEvent += baudrate;
+            try
+            {
+                BootloaderHandler.Open(null);
+                FtdiHandler.Ics4MasterModuleHandler.Reset(true, deviceReset);
+                Assert.True(finished.Wait(60000), "the bootloader did not finish");
+            }
+            finally
+            {
+                BootloaderHandler.Close();
+                BootloaderHandler.AutoBaudrateEvent -= baudrate;
+                FtdiHandler.Ics4MasterModuleHandler.Reset(false, deviceReset);
+            }
+        }
+
         /// <summary>Job 20 (ICS4): the backup's flash image is read through the module's bootloader (1 MiB), and the
         /// module runs again after it.</summary>
         [Fact]
         public void TheBackupReadsTheFlashThroughTheBootloader()
         {
             var flash = new System.Threading.Tasks.TaskCompletionSource<List<byte>>();
-            Delegates.Generic<bool> baudrate = set =>
-            {
-                if (set)
-                    new Thread(() => BootloaderHandler.ReadFlash(false)).Start();
-                else
-                    flash.TrySetResult(null);
-            };
             Delegates.Generic<List<byte>> read = data => flash.TrySetResult(data);
-            BootloaderHandler.AutoBaudrateEvent += baudrate;
             BootloaderHandler.ReadFlashEvent += read;
             try
             {
-                BootloaderHandler.Open(null);
-                FtdiHandler.Ics4MasterModuleHandler.Reset(true);
-                Assert.True(flash.Task.Wait(60000), "no flash read");
+                InTheBootloader(() => BootloaderHandler.ReadFlash(false), flash.Task);
             }
             finally
             {
-                BootloaderHandler.Close();
-                BootloaderHandler.AutoBaudrateEvent -= baudrate;
                 BootloaderHandler.ReadFlashEvent -= read;
-                FtdiHandler.Ics4MasterModuleHandler.Reset(false);
             }
 
             Assert.Equal(0x100000, flash.Task.Result.Count);
+            Assert.Equal(4001234u, Call<Ics4ConfigurationInformation>(Ics4.ReadConfigurationInfo).SerialNumber);
+        }
+
+        /// <summary>Job 32 (ICS4): the master rescue programs both rescue images through the bootloader and verifies
+        /// them, and the module runs again after it.</summary>
+        [Fact]
+        public void TheMasterRescueProgramsAndVerifiesBothRescueImages()
+        {
+            var programmed = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            Delegates.Generic<uint, uint, uint, bool> progress = (erasing, programming, verification, done) =>
+            {
+                if (done)
+                    programmed.TrySetResult(programming == 100 && verification == 100);
+            };
+            string main = WheelchairBuilder.Program.FileHandler.RescueMainCitrusSystemRescueIcs4Path, seat = WheelchairBuilder.Program.FileHandler.RescueS200CitrusSystemRescueIcs4Path;
+            BootloaderHandler.ProgrammingEvent += progress;
+            try
+            {
+                InTheBootloader(() => BootloaderHandler.ProgramBinFiles(false, HexFile.ConvertToBinFile(false, main), HexFile.ConvertToBinFile(false, seat), true), programmed.Task, true);
+            }
+            finally
+            {
+                BootloaderHandler.ProgrammingEvent -= progress;
+            }
+
+            Assert.True(programmed.Task.Result);
             Assert.Equal(4001234u, Call<Ics4ConfigurationInformation>(Ics4.ReadConfigurationInfo).SerialNumber);
         }
 
