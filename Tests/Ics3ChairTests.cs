@@ -19,18 +19,30 @@ namespace Tests
         private readonly Process _chair;
         private readonly string _state = Path.GetTempFileName();
 
+        /// <summary>The stand-in chair's folder beside the tests (its script and the sample chair's state).</summary>
+        internal static readonly string ChairFolder = Path.Combine(Path.GetDirectoryName(typeof(Ics3ChairTests).Assembly.Location), "ics3chair");
+
         public Ics3ChairTests()
         {
-            string folder = Path.Combine(Path.GetDirectoryName(typeof(Ics3ChairTests).Assembly.Location), "ics3chair");
-            File.Copy(Path.Combine(folder, "sample-chair.json"), _state, true);
-            _chair = Process.Start(new ProcessStartInfo("python3",
-                string.Format("\"{0}\" \"{1}\" --dir \"{2}\" --port {3} --stdin", Path.Combine(folder, "ics3chair.py"), _state, Environment.CurrentDirectory, Port))
+            File.Copy(Path.Combine(ChairFolder, "sample-chair.json"), _state, true);
+            _chair = StartChair(_state, Port, Environment.CurrentDirectory);
+        }
+
+        /// <summary>
+        /// Starts the stand-in chair from a state file on a port linked in a folder; it stops when its
+        /// standard input is closed.
+        /// </summary>
+        internal static Process StartChair(string state, string port, string folder)
+        {
+            var chair = Process.Start(new ProcessStartInfo("python3",
+                string.Format("\"{0}\" \"{1}\" --dir \"{2}\" --port {3} --stdin", Path.Combine(ChairFolder, "ics3chair.py"), state, folder, port))
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true
             });
-            Assert.Equal("ready", _chair.StandardOutput.ReadLine());
+            Assert.Equal("ready", chair.StandardOutput.ReadLine());
+            return chair;
         }
 
         public void Dispose()

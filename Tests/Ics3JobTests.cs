@@ -23,16 +23,8 @@ namespace Tests
 
         public Ics3JobTests()
         {
-            string folder = Path.Combine(Path.GetDirectoryName(typeof(Ics3JobTests).Assembly.Location), "ics3chair");
-            File.Copy(Path.Combine(folder, "sample-chair.json"), _state, true);
-            _chair = Process.Start(new ProcessStartInfo("python3",
-                string.Format("\"{0}\" \"{1}\" --dir \"{2}\" --port {3} --stdin", Path.Combine(folder, "ics3chair.py"), _state, Environment.CurrentDirectory, Port))
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            });
-            Assert.Equal("ready", _chair.StandardOutput.ReadLine());
+            File.Copy(Path.Combine(Ics3ChairTests.ChairFolder, "sample-chair.json"), _state, true);
+            _chair = Ics3ChairTests.StartChair(_state, Port, Environment.CurrentDirectory);
         }
 
         public void Dispose()

@@ -26,8 +26,7 @@ namespace Tests
 
         private void StartChair(int firmware)
         {
-            string stubs = Path.Combine(_folder, "ics3chair");
-            JObject state = JObject.Parse(File.ReadAllText(Path.Combine(stubs, "sample-chair.json")));
+            JObject state = JObject.Parse(File.ReadAllText(Path.Combine(Ics3ChairTests.ChairFolder, "sample-chair.json")));
             state["master"]["firmware"] = firmware;
             state["master"]["model"] = 11;
             state["master"]["ui"] = 6;
@@ -36,14 +35,7 @@ namespace Tests
             state["texts"]["73"] = "1051234";
             state["parameterLists"][0]["functionType"] = 1;
             File.WriteAllText(_state, state.ToString());
-            _chair = Process.Start(new ProcessStartInfo("python3",
-                string.Format("\"{0}\" \"{1}\" --dir \"{2}\" --port {3} --stdin", Path.Combine(stubs, "ics3chair.py"), _state, _folder, Port))
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            });
-            Assert.Equal("ready", _chair.StandardOutput.ReadLine());
+            _chair = Ics3ChairTests.StartChair(_state, Port, _folder);
         }
 
         public void Dispose()

@@ -23,6 +23,18 @@ namespace MiriRio
 
 		#endregion
 
+		#region Protected properties
+
+		/// <summary>
+		/// The box the text is typed or scanned into.
+		/// </summary>
+		protected TextBox InputTextBox
+		{
+			get { return _textBox; }
+		}
+
+		#endregion
+
 		#region Constructors
 
 		/// <param name="input">Holds the starting text and gets the accepted one.</param>
