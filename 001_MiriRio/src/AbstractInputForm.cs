@@ -21,8 +21,6 @@ namespace MiriRio
 
 		private readonly DialogResults.Generic<long> _input;
 		private readonly bool _signed;
-		private LorvatixButton _buttonOk;
-		private LorvatixButton _buttonExtra;
 
 		#endregion
 
@@ -55,11 +53,11 @@ namespace MiriRio
 
 			Offset = LabelValue.Bottom + Space;
 
-			_buttonOk = AddButton(new TranslationObject(TranslationKeys.General_Ok, TranslationKeys.ToolTips_InputReturn), Accept);
+			AddButton(new TranslationObject(TranslationKeys.General_Ok, TranslationKeys.ToolTips_InputReturn), Accept);
 
 			if (buttonExtra != TranslationKeys.Empty)
 			{
-				_buttonExtra = AddButton(new TranslationObject(buttonExtra, buttonExtraToolTip), ButtonExtraAction);
+				AddButton(new TranslationObject(buttonExtra, buttonExtraToolTip), ButtonExtraAction);
 			}
 
 			SetLabelValue();
@@ -156,8 +154,6 @@ namespace MiriRio
 		protected override void Form_Closing()
 		{
 			LabelValue.Dispose();
-			_buttonOk.Dispose();
-			_buttonExtra?.Dispose();
 
 			base.Form_Closing();
 		}

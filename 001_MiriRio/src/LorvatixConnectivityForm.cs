@@ -16,12 +16,6 @@ namespace MiriRio
 	[ClassName("LorvatixConnectivityForm")]
 	public class LorvatixConnectivityForm : LorvatixTitlesSubForm
 	{
-		#region Private fields
-
-		private readonly List<LorvatixButton> _buttons = new List<LorvatixButton>();
-
-		#endregion
-
 		#region Constructors
 
 		/// <param name="rnetDongle">Lists the R-net dongle too.</param>
@@ -54,21 +48,10 @@ namespace MiriRio
 				}
 			}
 
-			if (_buttons.Count == 0)
+			if (ButtonCount == 0)
 			{
 				AddButton(new TranslationObject(TranslationKeys.Messages_NoConnectionDefined), () => { }, false);
 			}
-		}
-
-		#endregion
-
-		#region Protected methods
-
-		protected override void Form_Closing()
-		{
-			_buttons.ForEach(b => b.Dispose());
-
-			base.Form_Closing();
 		}
 
 		#endregion
@@ -115,8 +98,6 @@ namespace MiriRio
 			{
 				button.BackColor = LorvatixColors.Green;
 			}
-
-			_buttons.Add(button);
 		}
 
 		#endregion

@@ -15,12 +15,6 @@ namespace MiriRio
 	[ClassName("LorvatixLanguageForm")]
 	public class LorvatixLanguageForm : LorvatixTitlesSubForm
 	{
-		#region Private fields
-
-		private readonly List<LorvatixButton> _buttons = new List<LorvatixButton>();
-
-		#endregion
-
 		#region Constructors
 
 		/// <param name="languages">Name shown for each language, in that language.</param>
@@ -42,20 +36,7 @@ namespace MiriRio
 				{
 					button.BackColor = LorvatixColors.Green;
 				}
-
-				_buttons.Add(button);
 			}
-		}
-
-		#endregion
-
-		#region Protected methods
-
-		protected override void Form_Closing()
-		{
-			_buttons.ForEach(b => b.Dispose());
-
-			base.Form_Closing();
 		}
 
 		#endregion

@@ -15,12 +15,6 @@ namespace MiriRio
 	[ClassName("LorvatixSelectionForm")]
 	public class LorvatixSelectionForm : LorvatixTitlesSubForm
 	{
-		#region Private fields
-
-		private readonly List<LorvatixButton> _buttons = new List<LorvatixButton>();
-
-		#endregion
-
 		#region Constructors
 
 		/// <param name="choices">Text of each choice, and whether it is a recommended one (shown green).</param>
@@ -52,20 +46,7 @@ namespace MiriRio
 				{
 					button.BackColor = LorvatixColors.Green;
 				}
-
-				_buttons.Add(button);
 			}
-		}
-
-		#endregion
-
-		#region Protected methods
-
-		protected override void Form_Closing()
-		{
-			_buttons.ForEach(b => b.Dispose());
-
-			base.Form_Closing();
 		}
 
 		#endregion

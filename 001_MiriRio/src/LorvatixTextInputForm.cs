@@ -19,7 +19,6 @@ namespace MiriRio
 
 		private readonly DialogResults.Generic<string> _input;
 		private TextBox _textBox;
-		private LorvatixButton _buttonOk;
 
 		#endregion
 
@@ -54,7 +53,7 @@ namespace MiriRio
 
 			Offset = _textBox.Bottom + Space;
 
-			_buttonOk = AddButton(new TranslationObject(TranslationKeys.General_Ok, TranslationKeys.ToolTips_InputReturn), Accept);
+			AddButton(new TranslationObject(TranslationKeys.General_Ok, TranslationKeys.ToolTips_InputReturn), Accept);
 		}
 
 		#endregion
@@ -80,13 +79,6 @@ namespace MiriRio
 					CloseByUser(DialogResult.Cancel);
 					break;
 			}
-		}
-
-		protected override void Form_Closing()
-		{
-			_buttonOk.Dispose();
-
-			base.Form_Closing();
 		}
 
 		#endregion

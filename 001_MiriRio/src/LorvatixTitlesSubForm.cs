@@ -23,6 +23,12 @@ namespace MiriRio
 
 		#endregion
 
+		#region Private fields
+
+		private readonly List<LorvatixButton> _buttons = new List<LorvatixButton>();
+
+		#endregion
+
 		#region Constructors
 
 		/// <param name="titles">One label per line; the body is widened to fit the longest.</param>
@@ -65,14 +71,23 @@ namespace MiriRio
 		#region Protected methods
 
 		/// <summary>
+		/// How many buttons AddButton has added.
+		/// </summary>
+		protected int ButtonCount
+		{
+			get { return _buttons.Count; }
+		}
+
+		/// <summary>
 		/// Adds a button across the body at Offset, moves Offset below it and sizes the body to
-		/// hold it.
+		/// hold it; the form disposes it when it closes.
 		/// </summary>
 		protected LorvatixButton AddButton(TranslationObject translation, Action action, bool enabled = true)
 		{
 			var button = new LorvatixButton(ToolTip, Space, Offset, PanelBody.Width - 2 * Space, Fonts.ButtonRegular, translation, args => action(), enabled, false);
 
 			AddControl(button);
+			_buttons.Add(button);
 
 			Offset = button.Bottom + Space;
 
@@ -89,6 +104,9 @@ namespace MiriRio
 			}
 
 			Titles.Clear();
+
+			_buttons.ForEach(b => b.Dispose());
+			_buttons.Clear();
 
 			base.Form_Closing();
 		}

@@ -16,12 +16,6 @@ namespace MiriRio
 	[ClassName("ManualForm")]
 	public class ManualForm : LorvatixTitlesSubForm
 	{
-		#region Private fields
-
-		private readonly List<LorvatixButton> _buttons = new List<LorvatixButton>();
-
-		#endregion
-
 		#region Constructors
 
 		/// <param name="extraFiles">Files listed after the manuals; may be null.</param>
@@ -39,7 +33,7 @@ namespace MiriRio
 			{
 				var path = file;
 
-				_buttons.Add(AddButton(new TranslationObject(path.FileGetName(true), path), () =>
+				AddButton(new TranslationObject(path.FileGetName(true), path), () =>
 				{
 					LogHandler.Log("Opening {0}", path);
 
@@ -47,24 +41,13 @@ namespace MiriRio
 					Process.Start(System.Environment.OSVersion.Platform == System.PlatformID.Unix ? new ProcessStartInfo("xdg-open", string.Format("\"{0}\"", path)) : new ProcessStartInfo(path));
 
 					CloseByUser(DialogResult.OK);
-				}));
+				});
 			}
 
-			if (_buttons.Count == 0)
+			if (ButtonCount == 0)
 			{
 				AddButton(new TranslationObject(TranslationKeys.Messages_FilesNotFound), () => { }, false);
 			}
-		}
-
-		#endregion
-
-		#region Protected methods
-
-		protected override void Form_Closing()
-		{
-			_buttons.ForEach(b => b.Dispose());
-
-			base.Form_Closing();
 		}
 
 		#endregion

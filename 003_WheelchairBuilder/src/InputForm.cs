@@ -12,7 +12,6 @@ namespace WheelchairBuilder
 	public class InputForm : LorvatixTextInputForm
 	{
 		private readonly DialogResults.Generic<string> _input;
-		private readonly LorvatixButton _buttonErase;
 
 		/// <summary>
 		/// The value accepted (the starting value until then), without surrounding spaces.
@@ -29,18 +28,8 @@ namespace WheelchairBuilder
 
 			if (eraseButton)
 			{
-				_buttonErase = AddButton(new TranslationObject(TranslationKeys.Erase), () => InputTextBox.Text = string.Empty);
+				AddButton(new TranslationObject(TranslationKeys.Erase), () => InputTextBox.Text = string.Empty);
 			}
-		}
-
-		protected override void Form_Closing()
-		{
-			if (_buttonErase != null)
-			{
-				_buttonErase.Dispose();
-			}
-
-			base.Form_Closing();
 		}
 	}
 }

@@ -17,8 +17,6 @@ namespace WheelchairBuilder
 	{
 		private const string Prior2012 = "prior 2012";
 
-		private readonly List<LorvatixButton> _buttons = new List<LorvatixButton>();
-
 		public RescueForm(Form parent, DialogResults.Generic<uint, string> rescue)
 			: base(parent, true, new List<string> { TranslationKeys.Requests_SelectMasterOrNodeToRescue.Translate() }, true, TranslationKeys.ToolTips_Close, false, Fonts.MinimumWidth)
 		{
@@ -35,22 +33,15 @@ namespace WheelchairBuilder
 			}
 		}
 
-		protected override void Form_Closing()
-		{
-			_buttons.ForEach(b => b.Dispose());
-
-			base.Form_Closing();
-		}
-
 		private void Add(uint nodeTypeId, string name, DialogResults.Generic<uint, string> rescue)
 		{
-			_buttons.Add(AddButton(new TranslationObject(name), () =>
+			AddButton(new TranslationObject(name), () =>
 			{
 				rescue.Value1 = nodeTypeId;
 				rescue.Value2 = name;
 
 				CloseByUser(DialogResult.OK);
-			}));
+			});
 		}
 	}
 }

@@ -13,8 +13,6 @@ namespace WheelchairBuilder
 	[ClassName("UserLevelForm")]
 	public class UserLevelForm : LorvatixTitlesSubForm
 	{
-		private readonly List<LorvatixButton> _buttons = new List<LorvatixButton>();
-
 		public UserLevelForm(Form parent, DialogResults.Generic<ushort> userLevel)
 			: base(parent, true, new List<string> { TranslationKeys.Requests_SelectUserLevel.Translate() }, true, TranslationKeys.ToolTips_Close, false, Fonts.MinimumWidth)
 		{
@@ -23,13 +21,6 @@ namespace WheelchairBuilder
 			Add(TranslationKeys.UserLevels_ExpertMode1, 3, userLevel);
 			Add(TranslationKeys.UserLevels_ExpertMode2, 2, userLevel);
 			Add(TranslationKeys.UserLevels_ExpertMode3, 1, userLevel);
-		}
-
-		protected override void Form_Closing()
-		{
-			_buttons.ForEach(b => b.Dispose());
-
-			base.Form_Closing();
 		}
 
 		private void Add(TranslationKeys name, ushort level, DialogResults.Generic<ushort> userLevel)
@@ -45,8 +36,6 @@ namespace WheelchairBuilder
 			{
 				button.BackColor = LorvatixColors.Green;
 			}
-
-			_buttons.Add(button);
 		}
 	}
 }
