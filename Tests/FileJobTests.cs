@@ -279,7 +279,7 @@ namespace Tests
         /// Shows the main window as Application.Run does, waits until its start-up is done, hands it to
         /// the job and closes it again (Form_Closing closes the connections).
         /// </summary>
-        private static void RunWindow(Action<MainForm> job)
+        internal static void RunWindow(Action<MainForm> job)
         {
             // On a thread of its own, as the window names the thread it is made on.
             Exception failure = null;
@@ -310,7 +310,7 @@ namespace Tests
                 throw new Exception(failure.Message, failure);
         }
 
-        private static void Pump(Func<bool> done, int milliseconds = 10000)
+        internal static void Pump(Func<bool> done, int milliseconds = 10000)
         {
             var watch = Stopwatch.StartNew();
             do
@@ -337,7 +337,7 @@ namespace Tests
             return labels.First(l => l.Text == "90 kg");
         }
 
-        private static void Call(MainForm form, string method, params object[] arguments)
+        internal static void Call(MainForm form, string method, params object[] arguments)
         {
             typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, arguments);
         }

@@ -160,6 +160,29 @@ namespace Tests
             Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.ResetMaster(bytes => ok(true), fail), 30000));
         }
 
+        /// <summary>Job 27 (behind the development-PC gate): read all, through MainForm, saves the chair's revisions,
+        /// its settings and the parameter list of each node of the open configuration's definition.</summary>
+        [Fact]
+        public void ReadAllSavesTheChairsRevisionsSettingsAndParameterLists()
+        {
+            string saved = null;
+            FileJobTests.RunWindow(form =>
+            {
+                FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", SamplePath("Sample.icscfg"), null);
+                EnvironmentHandler.PortSettings.Type = ConnectionType.Ics3;
+                EnvironmentHandler.PortSettings.SerialPortName = Port;
+                FileJobTests.Call(form, "Test_ReadAllSettings_ButtonClick", (Action<string>)(file => saved = file));
+                FileJobTests.Pump(() => saved != null, 60000);
+            });
+            var read = new WheelchairBuilder.ParameterIdSettings(saved);
+            File.Delete(saved);
+
+            Assert.Equal(3400, read.Firmware);
+            Assert.Equal(90, read.ParameterIds.Single(setting => setting.Id == (uint)SettingId.UserWeight).Value);
+            // Tilt's two nodes and Lift's: the second tilt node's list holds its longer stroke.
+            Assert.Equal(new[] { 450, 600, 300 }, read.Nodes.Select(node => node.Settings.ActMax).ToArray());
+        }
+
         /// <summary>Job 27 (dev): reset all clears the parameter lists, so the sample's list no longer reads.</summary>
         [Fact]
         public void ResetAllClearsTheParameterLists()
