@@ -250,6 +250,40 @@ namespace Tests
             Assert.Equal(Program.FileHandler.ConfigurationFileIcs3.GetEntry("ics").Label, new ConfigurationFileIcs4(saved).Label);
         }
 
+        /// <summary>Job 26 (behind the development-PC gate): the default switchbox layout is copied to a custom one
+        /// under the name typed, kept in the user's settings, and deleting it removes it again.</summary>
+        [Fact]
+        public void ADefaultSwitchboxLayoutIsCopiedToACustomOneAndDeleted()
+        {
+            const string name = "Copied layout";
+            RunWindow(form =>
+            {
+                var layout = EnvironmentHandler.SwitchboxPublicSettings.SwitchboxLayouts.Single();
+                // The name is asked for in a dialog, answered as a user types it and presses OK.
+                var answer = new System.Windows.Forms.Timer { Interval = 200 };
+                answer.Tick += (sender, e) =>
+                {
+                    var dialog = Application.OpenForms.OfType<LorvatixTextInputForm>().FirstOrDefault();
+                    if (dialog == null)
+                        return;
+                    answer.Stop();
+                    Controls(dialog).OfType<TextBox>().Single().Text = name;
+                    Controls(dialog).OfType<LorvatixButton>().Single(b => b.Text == "General_Ok").PerformClick();
+                };
+                answer.Start();
+                Call(form, "SwitchboxSave_ButtonClick", layout);
+                Pump(() => EnvironmentHandler.SwitchboxPrivateSettings.SwitchboxLayouts.Any(l => l.Name == name));
+
+                var copy = EnvironmentHandler.SwitchboxPrivateSettings.SwitchboxLayouts.Single(l => l.Name == name);
+                Assert.Equal(layout.Actuators.Select(a => a.ButtonUp), copy.Actuators.Select(a => a.ButtonUp));
+                Assert.Equal("Tilt and lift", layout.Name);
+
+                var drawn = Field<List<KeyValuePair<KeyValuePair<LorvatixScrollPanel, LorvatixPictureBox>, KeyValuePair<LorvatixButton, LorvatixTable>>>>(form, "_switchboxControls");
+                Call(form, "SwitchboxDelete_ButtonClick", drawn.Last().Value.Key, copy);
+                Assert.DoesNotContain(EnvironmentHandler.SwitchboxPrivateSettings.SwitchboxLayouts, l => l.Name == name);
+            });
+        }
+
         /// <summary>Job 27 (behind the development-PC gate): two read-all files compare equal to themselves, and
         /// the comparison names the first setting where they differ.</summary>
         [Fact]
