@@ -40,10 +40,7 @@ namespace Tests
         /// </summary>
         private static string FilesDirectory()
         {
-            var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(DataModelTests).Assembly.Location));
-            while (!Directory.Exists(Path.Combine(dir.FullName, "003_WheelchairBuilder", "Files")))
-                dir = dir.Parent;
-            return Path.Combine(dir.FullName, "003_WheelchairBuilder", "Files");
+            return Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Files");
         }
 
         [Fact]

@@ -29,10 +29,7 @@ namespace Tests
 
         public FileJobTests()
         {
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(folder, "003_WheelchairBuilder", "Samples")))
-                folder = Path.GetDirectoryName(folder.TrimEnd('/'));
-            _sample = Path.Combine(folder, "003_WheelchairBuilder", "Samples", "Sample.icscfg");
+            _sample = Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Samples", "Sample.icscfg");
             Program.ProvidedFile = null;
             Program.ProvidedSerialNumber = 0;
             Program.UserLevel = 5;

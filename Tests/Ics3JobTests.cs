@@ -195,12 +195,7 @@ namespace Tests
 
         private static string SamplePath(string name)
         {
-            var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(Ics3JobTests).Assembly.Location));
-            while (!Directory.Exists(Path.Combine(dir.FullName, "003_WheelchairBuilder", "Samples")))
-            {
-                dir = dir.Parent;
-            }
-            return Path.Combine(dir.FullName, "003_WheelchairBuilder", "Samples", name);
+            return Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Samples", name);
         }
 
         private void Connect(ConnectionType type, string name)

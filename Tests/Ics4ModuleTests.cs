@@ -26,10 +26,7 @@ namespace Tests
 
             public Module()
             {
-                string stubs = AppDomain.CurrentDomain.BaseDirectory;
-                while (!Directory.Exists(Path.Combine(stubs, "stubs", "ics4module")))
-                    stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
-                string folder = Path.Combine(stubs, "stubs", "ics4module");
+                string folder = Path.Combine(TestSetup.Root, "stubs", "ics4module");
                 File.Copy(Path.Combine(folder, "Sample.json"), _state, true);
                 _process = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" --com {2} --state \"{3}\"",
                     Path.Combine(folder, "ics4module.py"), Environment.CurrentDirectory, Port, _state))

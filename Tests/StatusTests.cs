@@ -114,13 +114,10 @@ namespace Tests
         [Fact]
         public void Ics4ConfigurationKeepsSerialAndHardwareRevision()
         {
-            var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(StatusTests).Assembly.Location));
-            while (!Directory.Exists(Path.Combine(dir.FullName, "003_WheelchairBuilder", "Files")))
-                dir = dir.Parent;
             var path = Path.Combine(Path.GetTempPath(), "StatusTests_" + Guid.NewGuid().ToString("N") + ".ics4cfg");
             try
             {
-                var config = new ConfigurationFileIcs4(Path.Combine(dir.FullName, "003_WheelchairBuilder", "Files", "Samples", "Sample.ics4cfg"));
+                var config = new ConfigurationFileIcs4(Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Files", "Samples", "Sample.ics4cfg"));
                 config.Wheelchair.Serial = 1051234;
                 config.Wheelchair.Master.HardwareRevision = 0x0102;
                 config.Save(path);

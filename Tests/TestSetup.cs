@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.CompilerServices;
 using MiriRio;
 
@@ -13,6 +14,19 @@ namespace Tests
 {
     internal static class TestSetup
     {
+        /// <summary>
+        /// The project's folder (holding 003_WheelchairBuilder and stubs), found upwards from the tests.
+        /// </summary>
+        internal static readonly string Root = FindRoot();
+
+        private static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "003_WheelchairBuilder", "Samples")))
+                dir = dir.Parent;
+            return dir.FullName;
+        }
+
         /// <summary>
         /// The library's log thread keeps a process alive until the program stops logging at its close;
         /// the tests log nothing.
