@@ -42,7 +42,6 @@ namespace MiriRio
         public static event Delegates.Generic<List<byte>> ReadFlashEvent;
 
         private static FtdiDeviceHandler _handler;
-        private static readonly List<byte> _received = new List<byte>();
 
         #endregion
 
@@ -50,13 +49,13 @@ namespace MiriRio
 
         /// <summary>
         /// Attaches to the given handler, by default FtdiHandler.BootloaderFtdiHandler (the ICS4
-        /// master module).
+        /// master module), whose received bytes are then the bootloader's.
         /// </summary>
         public static void Open(FtdiDeviceHandler handler = null)
         {
             Close();
             _handler = handler ?? FtdiHandler.BootloaderFtdiHandler;
-            _handler.ReceivedEvent += Handler_ReceivedEvent;
+            _handler.BootloaderBegin();
             _handler.ResetEvent += Handler_ResetEvent;
         }
 
@@ -66,8 +65,60 @@ namespace MiriRio
             _handler = null;
             if (handler == null)
                 return;
-            handler.ReceivedEvent -= Handler_ReceivedEvent;
+            handler.BootloaderEnd();
             handler.ResetEvent -= Handler_ResetEvent;
+        }
+
+        /// <summary>
+        /// The update of a master module's program (FtdiDeviceHandler.WriteUpdateFile, on the
+        /// handler's port already at the update rate): the handshake, a mass erase, the blocks
+        /// written in order with the percentage done, then the program started at start.
+        /// </summary>
+        internal static bool WriteBlocks(FtdiDeviceHandler handler, List<KeyValuePair<uint, List<byte>>> blocks, uint start, Action<int> progress)
+        {
+            Open(handler);
+            try
+            {
+                // Synchronise: the bootloader measures the rate from 0x7F and acknowledges.
+                bool synchronised = false;
+                for (int attempt = 0; attempt < 3 && !synchronised; attempt++)
+                {
+                    synchronised = Acknowledged(new byte[] { 0x7F });
+                }
+                if (!synchronised)
+                {
+                    LogHandler.Log("Bootloader did not answer");
+                    return false;
+                }
+
+                // Mass erase: 0xFFFF and its checksum.
+                ushort massErase = (ushort)BootloaderExtendedEraseModes.GlobalMassErase;
+                if (!Command(BootloaderCommands.ExtendedErase) || !Acknowledged(WithChecksum(new[] { (byte)(massErase >> 8), (byte)massErase }), EraseTimeout))
+                {
+                    LogHandler.Log("Bootloader erase failed");
+                    return false;
+                }
+
+                int total = blocks.Sum(b => b.Value.Count);
+                int written = 0;
+                foreach (KeyValuePair<uint, List<byte>> block in blocks)
+                {
+                    if (!WriteMemory(block.Key, block.Value.ToArray()))
+                    {
+                        LogHandler.Log("Bootloader write at 0x{0} failed", block.Key.ToString("X8"));
+                        return false;
+                    }
+                    written += block.Value.Count;
+                    progress.Execute(written * 100 / total);
+                }
+
+                // Start the written program.
+                return Go(start);
+            }
+            finally
+            {
+                Close();
+            }
         }
 
         /// <summary>
@@ -159,14 +210,6 @@ namespace MiriRio
             return urib2 ? (SystemDefinition)new Urib2SystemDefinition() : new UribSystemDefinition();
         }
 
-        private static void Handler_ReceivedEvent(byte[] bytes)
-        {
-            lock (_received)
-            {
-                _received.AddRange(bytes);
-            }
-        }
-
         /// <summary>
         /// The module restarts into the bootloader on the reset; the handshake runs on a thread of
         /// its own so that the reset's caller goes on.
@@ -192,38 +235,8 @@ namespace MiriRio
         /// </summary>
         private static int Exchange(byte[] bytes, int timeout)
         {
-            lock (_received)
-            {
-                _received.Clear();
-            }
             FtdiDeviceHandler handler = _handler;
-            if (handler == null)
-                return -1;
-            handler.Send(bytes, 0);
-            return Receive(1, timeout)?[0] ?? -1;
-        }
-
-        /// <summary>
-        /// Waits for count bytes (or fewer, null, on timeout) and takes them.
-        /// </summary>
-        private static byte[] Receive(int count, int timeout)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(timeout);
-            do
-            {
-                lock (_received)
-                {
-                    if (_received.Count >= count)
-                    {
-                        byte[] bytes = _received.GetRange(0, count).ToArray();
-                        _received.RemoveRange(0, count);
-                        return bytes;
-                    }
-                }
-                Thread.Sleep(1);
-            }
-            while (DateTime.Now < end);
-            return null;
+            return handler != null ? handler.BootloaderExchange(bytes, timeout) : -1;
         }
 
         private static bool Acknowledged(byte[] bytes, int timeout = AnswerTimeout)
@@ -244,14 +257,14 @@ namespace MiriRio
             List<byte> data = new List<byte> { (byte)((pages.Count - 1) >> 8), (byte)(pages.Count - 1) };
             foreach (int page in pages)
                 data.AddRange(new[] { (byte)(page >> 8), (byte)page });
-            return Command(BootloaderCommands.ExtendedErase) && Acknowledged(FtdiDeviceHandler.WithChecksum(data.ToArray()), EraseTimeout);
+            return Command(BootloaderCommands.ExtendedErase) && Acknowledged(WithChecksum(data.ToArray()), EraseTimeout);
         }
 
         private static bool WriteMemory(uint address, byte[] data)
         {
             return Command(BootloaderCommands.WriteMemory)
-                   && Acknowledged(FtdiDeviceHandler.WithChecksum(FtdiDeviceHandler.ToBigEndian(address)))
-                   && Acknowledged(FtdiDeviceHandler.WithChecksum(new[] { (byte)(data.Length - 1) }.Concat(data).ToArray()));
+                   && Acknowledged(WithChecksum(ToBigEndian(address)))
+                   && Acknowledged(WithChecksum(new[] { (byte)(data.Length - 1) }.Concat(data).ToArray()));
         }
 
         /// <summary>
@@ -260,15 +273,32 @@ namespace MiriRio
         private static byte[] ReadMemory(uint address, int count)
         {
             if (!Command(BootloaderCommands.ReadMemory)
-                || !Acknowledged(FtdiDeviceHandler.WithChecksum(FtdiDeviceHandler.ToBigEndian(address)))
+                || !Acknowledged(WithChecksum(ToBigEndian(address)))
                 || !Acknowledged(new[] { (byte)(count - 1), (byte)~(byte)(count - 1) }))
                 return null;
-            return Receive(count, AnswerTimeout);
+            FtdiDeviceHandler handler = _handler;
+            return handler?.BootloaderReceive(count, AnswerTimeout);
         }
 
         private static bool Go(uint address)
         {
-            return Command(BootloaderCommands.Go) && Acknowledged(FtdiDeviceHandler.WithChecksum(FtdiDeviceHandler.ToBigEndian(address)));
+            return Command(BootloaderCommands.Go) && Acknowledged(WithChecksum(ToBigEndian(address)));
+        }
+
+        /// <summary>
+        /// Appends the XOR of the bytes.
+        /// </summary>
+        private static byte[] WithChecksum(byte[] bytes)
+        {
+            byte checksum = 0;
+            foreach (byte b in bytes)
+                checksum ^= b;
+            return bytes.Concat(new[] { checksum }).ToArray();
+        }
+
+        private static byte[] ToBigEndian(uint value)
+        {
+            return new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
         }
 
         #endregion

@@ -23,8 +23,6 @@ namespace MiriRio
         #region Properties
 
         private const int FlashStartAddress = 0x08000000;
-        private const int BootloaderTimeout = 1000;
-        private const int EraseTimeout = 30000;
 
         public FtdiVendorIds VendorId { get; private set; }
         public FtdiProductIds ProductId { get; private set; }
@@ -228,7 +226,6 @@ namespace MiriRio
                 return false;
 
             bool programmed = false;
-            _bootloaderBytes = new List<byte>();
             try
             {
                 lock (_portLock)
@@ -238,52 +235,11 @@ namespace MiriRio
                 }
                 Thread.Sleep(100);
 
-                // Synchronise: the bootloader measures the rate from 0x7F and acknowledges.
-                bool synchronised = false;
-                for (int attempt = 0; attempt < 3 && !synchronised; attempt++)
-                {
-                    synchronised = BootloaderSend(new byte[] { 0x7F }, BootloaderTimeout);
-                }
-                if (!synchronised)
-                {
-                    LogHandler.Log("Bootloader did not answer");
-                    return false;
-                }
-
-                // Mass erase: 0xFFFF and its checksum.
-                ushort massErase = (ushort)BootloaderExtendedEraseModes.GlobalMassErase;
-                if (!BootloaderCommand(BootloaderCommands.ExtendedErase)
-                    || !BootloaderSend(WithChecksum(new[] { (byte)(massErase >> 8), (byte)massErase }), EraseTimeout))
-                {
-                    LogHandler.Log("Bootloader erase failed");
-                    return false;
-                }
-
-                int total = blocks.Sum(b => b.Value.Count);
-                int written = 0;
-                foreach (KeyValuePair<uint, List<byte>> block in blocks)
-                {
-                    List<byte> data = new List<byte> { (byte)(block.Value.Count - 1) };
-                    data.AddRange(block.Value);
-                    if (!BootloaderCommand(BootloaderCommands.WriteMemory)
-                        || !BootloaderSend(WithChecksum(ToBigEndian(block.Key)), BootloaderTimeout)
-                        || !BootloaderSend(WithChecksum(data.ToArray()), BootloaderTimeout))
-                    {
-                        LogHandler.Log("Bootloader write at 0x{0} failed", block.Key.ToString("X8"));
-                        return false;
-                    }
-                    written += block.Value.Count;
-                    progress.Execute(written * 100 / total);
-                }
-
-                // Start the written program.
-                programmed = BootloaderCommand(BootloaderCommands.Go)
-                             && BootloaderSend(WithChecksum(ToBigEndian((uint)FlashStartAddress)), BootloaderTimeout);
+                programmed = BootloaderHandler.WriteBlocks(this, blocks, FlashStartAddress, progress);
                 return programmed;
             }
             finally
             {
-                _bootloaderBytes = null;
                 lock (_portLock)
                 {
                     CloseInternal();
@@ -373,48 +329,60 @@ namespace MiriRio
             }
         }
 
-        private bool BootloaderCommand(BootloaderCommands command)
+        /// <summary>
+        /// From BootloaderBegin to BootloaderEnd the received bytes are kept for the bootloader
+        /// (BootloaderExchange, BootloaderReceive) instead of being passed on.
+        /// </summary>
+        internal void BootloaderBegin()
         {
-            return BootloaderSend(new[] { (byte)command, (byte)~(byte)command }, BootloaderTimeout);
+            _bootloaderBytes = new List<byte>();
+        }
+
+        internal void BootloaderEnd()
+        {
+            _bootloaderBytes = null;
         }
 
         /// <summary>
-        /// Sends and waits for the bootloader's answer: true on ACK, false on NACK or timeout.
+        /// Sends the bytes and waits for the first byte answered; -1 on timeout.
         /// </summary>
-        private bool BootloaderSend(byte[] bytes, int timeout)
+        internal int BootloaderExchange(byte[] bytes, int timeout)
         {
-            lock (_bootloaderBytes)
+            List<byte> received = _bootloaderBytes;
+            if (received == null)
+                return -1;
+            lock (received)
             {
-                _bootloaderBytes.Clear();
+                received.Clear();
             }
             Send(bytes, 0);
+            return BootloaderReceive(1, timeout)?[0] ?? -1;
+        }
+
+        /// <summary>
+        /// Waits for count bytes and takes them; null when fewer came in time.
+        /// </summary>
+        internal byte[] BootloaderReceive(int count, int timeout)
+        {
+            List<byte> received = _bootloaderBytes;
             DateTime end = DateTime.Now.AddMilliseconds(timeout);
-            while (DateTime.Now < end)
+            do
             {
-                lock (_bootloaderBytes)
+                if (received == null)
+                    return null;
+                lock (received)
                 {
-                    if (_bootloaderBytes.Count > 0)
-                        return _bootloaderBytes[0] == (byte)BootloaderCommands.Ack;
+                    if (received.Count >= count)
+                    {
+                        byte[] bytes = received.GetRange(0, count).ToArray();
+                        received.RemoveRange(0, count);
+                        return bytes;
+                    }
                 }
                 Thread.Sleep(1);
             }
-            return false;
-        }
-
-        /// <summary>
-        /// Appends the XOR of the bytes.
-        /// </summary>
-        internal static byte[] WithChecksum(byte[] bytes)
-        {
-            byte checksum = 0;
-            foreach (byte b in bytes)
-                checksum ^= b;
-            return bytes.Concat(new[] { checksum }).ToArray();
-        }
-
-        internal static byte[] ToBigEndian(uint value)
-        {
-            return new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
+            while (DateTime.Now < end);
+            return null;
         }
 
         /// <summary>
