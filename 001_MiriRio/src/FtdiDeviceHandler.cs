@@ -397,21 +397,19 @@ namespace MiriRio
                 uint baseAddress = 0;
                 foreach (string line in text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).Where(l => l.StartsWith(":")))
                 {
-                    byte[] record = Enumerable.Range(0, (line.Length - 1) / 2).Select(i => byte.Parse(line.Substring(1 + i * 2, 2), NumberStyles.HexNumber)).ToArray();
-                    if (record.Length < 5 || record.Length != record[0] + 5 || record.Aggregate(0, (sum, b) => sum + b) % 256 != 0)
-                        throw new FormatException("Bad record " + line);
-                    uint offset = (uint)((record[1] << 8) | record[2]);
-                    switch (record[3])
+                    HexFileLine record = new HexFileLine(line);
+                    List<byte> data = record.Data;
+                    switch (record.RecordType)
                     {
-                        case 0x00:
-                            for (int i = 0; i < record[0]; i++)
-                                image[baseAddress + offset + (uint)i] = record[4 + i];
+                        case RecordTypes.Data:
+                            for (int i = 0; i < data.Count; i++)
+                                image[baseAddress + (uint)record.Address + (uint)i] = data[i];
                             break;
-                        case 0x02:
-                            baseAddress = (uint)(((record[4] << 8) | record[5]) << 4);
+                        case RecordTypes.ExtendedSegmentAddress:
+                            baseAddress = (uint)(((data[0] << 8) | data[1]) << 4);
                             break;
-                        case 0x04:
-                            baseAddress = (uint)(((record[4] << 8) | record[5]) << 16);
+                        case RecordTypes.ExtendedLinearAddress:
+                            baseAddress = (uint)record.Address;
                             break;
                     }
                 }
