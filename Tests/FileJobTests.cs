@@ -373,7 +373,7 @@ namespace Tests
             typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, arguments);
         }
 
-        private static T Field<T>(MainForm form, string name)
+        internal static T Field<T>(MainForm form, string name)
         {
             return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         }

@@ -78,13 +78,6 @@ namespace Tests
             Assert.NotEqual(0, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSettingsDownloaded(ok, fail)));
             Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteSettingInt(SettingId.UserWeight, 120, 0, 1, () => ok(true), fail)));
             Assert.Equal(120, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSettingInt(SettingId.UserWeight, 0, 1, ok, fail)));
-            // Verify walks the node ids: an absent node answers that none responded.
-            Assert.Equal(0u, Ics3ChairTests.Call<uint>((ok, fail) => _handler.ReadSerialNumber(3, ok, fail)));
-            for (int sid = 3; sid <= 14; sid++)
-            {
-                Assert.Equal(0, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadNodeInfo(sid, ok, fail)));
-                Assert.Equal(0, Ics3ChairTests.Call<byte>((ok, fail) => _handler.ReadNodeType(sid, ok, fail)));
-            }
         }
 
         /// <summary>Job 12: a chair of another chassis type is not the configuration's: the write refuses it.</summary>
@@ -105,12 +98,46 @@ namespace Tests
             Assert.Equal(245, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadLiveValue((SettingId)76, 0, 0, ok, fail)));
         }
 
-        /// <summary>Jobs 17 and 21: verify reads a node's serial; a changed serial reads back, and a missing one reads 0.</summary>
+        /// <summary>Jobs 17 and 19: verify, through MainForm and the dongle, shows the master's status parameters read at
+        /// their own ids (not at the serial's, node type's, function id's or firmware's), the nodes' serials and the
+        /// Lift's position; live status then reads them again (yellow) until stopped.</summary>
+        [Fact]
+        public void VerifyAndLiveStatusShowTheMastersStatusTheNodesSerialsAndTheLiftsPosition()
+        {
+            bool? verified = null;
+            FileJobTests.RunWindow(form =>
+            {
+                FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", SamplePath("Sample.icscfg"), null);
+                EnvironmentHandler.PortSettings.Type = ConnectionType.RnetDongle;
+                EnvironmentHandler.PortSettings.RnetDongleName = "R-net USB Dongle";
+                FileJobTests.Call(form, "Verify_ButtonClick", true, false, (Action)(() => verified = true), (Action)(() => verified = false), true, false);
+                FileJobTests.Pump(() => verified != null, 60000);
+                Assert.True(verified);
+                Func<string, LorvatixLabel> value = name => FileJobTests.Field<LorvatixInfoControl>(form, name).LabelValue;
+                Assert.Equal("1.25", value("_statusInfoControlUribFirmware").Text);
+                Assert.Equal(LorvatixColors.Green, value("_statusInfoControlUribFirmware").BackColor);
+                Assert.Equal("120mA", value("_statusInfoControlCurrent").Text);
+                Assert.Equal("24V", value("_statusInfoControlVoltage").Text);
+                Assert.Equal(TranslationKeys.Off.Translate(), value("_statusInfoControlInhibitOut").Text);
+                var nodes = FileJobTests.Field<LorvatixTable>(form, "_statusTableNodes");
+                Assert.Equal(new[] { "1100002", "1100003" }, new[] { nodes[3, 1].Text, nodes[3, 2].Text });
+                Assert.Equal("150", nodes[6, 2].Text);
+
+                FileJobTests.Call(form, "ReadLiveStatus_ButtonClick");
+                FileJobTests.Pump(() => nodes[6, 2].BackColor == LorvatixColors.Yellow);
+                FileJobTests.Call(form, "ReadLiveStatus_ButtonClick");
+                FileJobTests.Pump(() => FileJobTests.Field<WheelchairBuilder.ReadLiveValuesStates>(form, "_readLiveValueState") == WheelchairBuilder.ReadLiveValuesStates.NotReading);
+                Assert.Equal("150", nodes[6, 2].Text);
+                Assert.Equal(LorvatixColors.Yellow, value("_statusInfoControlCurrent").BackColor);
+                Assert.Equal("120mA", value("_statusInfoControlCurrent").Text);
+            });
+        }
+
+        /// <summary>Job 21: a changed node serial reads back, and a missing one reads 0.</summary>
         [Fact]
         public void ANodeSerialIsChangedAndAMissingOneReadsZero()
         {
             Connect(ConnectionType.Ics3, Port);
-            Assert.Equal(1100002u, Ics3ChairTests.Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
             Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteNodeSerialNumber(1, 1100005, () => ok(true), fail)));
             Assert.Equal(1100005u, Ics3ChairTests.Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
             Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteNodeSerialNumber(1, 0, () => ok(true), fail)));

@@ -225,11 +225,13 @@ class Chair:
             position = self.extra.get("positions", {}).get(str(frame[2]), [0, 0])
             return simple(28, b"\x00" + b"".join(int(v).to_bytes(2, "little", signed=True)
                                                  for v in position), frame[2])
-        if command == 12:                                   # errors and positions of functions 1..13
-            data = bytearray(10)                            # functions from byte 14 on
-            for function in range(1, 14):
-                error, position = self.extra.get("functionStatus", {}).get(str(function), [0, 0])
-                data += int(error).to_bytes(2, "big") + int(position).to_bytes(2, "big", signed=True)
+        if command == 12:                                   # errors and positions of system ids 1..13
+            # (as verify and live status take them) from byte 14 on; the end stop's error answers
+            # only the drive's position reads, so none here
+            data = bytearray(10)
+            for sid in range(1, 14):
+                position = self.extra.get("positions", {}).get(str(sid), [0, 0])[0]
+                data += bytes(2) + int(position).to_bytes(2, "big", signed=True)
             return simple(12, data)
         if command == 26:                                   # write a parameter list page
             return self.write_list_page(frame)
