@@ -132,26 +132,23 @@ namespace Tests
             });
         }
 
+        /// <summary>Job 29: the Connectivity menu offers the ICS4 master module connected, though the program started
+        /// with another connection, and the module chosen is saved in the port settings.</summary>
         [Fact]
-        public void TheChosenConnectionIsSavedInThePortSettings()
+        public void TheConnectivityMenuOffersTheConnectedIcs4ModuleAndSavesItsChoice()
         {
-            string port = Path.Combine(Environment.CurrentDirectory, "COM44");
-            File.WriteAllText(port, string.Empty);
-            _files.Add(port);
-            ConnectionHandler.ScanConnectedPorts(false);
-            try
+            using (new Ics4ModuleTests.Module())
             {
-                using (var form = new LorvatixConnectivityForm(null, false, true, true))
-                {
-                    form.Show();
-                    Controls(form).OfType<LorvatixButton>().First(b => b.Text.Contains("COM44")).PerformClick();
-                }
-                Assert.Equal(ConnectionType.Ics3, EnvironmentHandler.PortSettings.Type);
-                Assert.Contains("<SerialPortName>COM44</SerialPortName>", File.ReadAllText(Directory.GetFiles(EnvironmentHandler.AppDataDirectory, "SettingsPort.xml").Single()));
-            }
-            finally
-            {
+                // Closed, as after a start with another connection.
+                FtdiHandler.Ics4MasterModuleHandler.Close();
                 EnvironmentHandler.PortSettings.Type = ConnectionType.Undefined;
+                RunWindow(form =>
+                {
+                    Answer<LorvatixConnectivityForm>(dialog => Press(dialog, "ICS4 ICS40001"));
+                    Call(form, "PictureBoxConnectivity_Click");
+                });
+                Assert.Equal(ConnectionType.Ics4, EnvironmentHandler.PortSettings.Type);
+                Assert.Contains("<Type>Ics4</Type>", File.ReadAllText(EnvironmentHandler.PortSettings.FilePath));
             }
         }
 
@@ -257,17 +254,11 @@ namespace Tests
             {
                 var layout = EnvironmentHandler.SwitchboxPublicSettings.SwitchboxLayouts.Single();
                 // The name is asked for in a dialog, answered as a user types it and presses OK.
-                var answer = new System.Windows.Forms.Timer { Interval = 200 };
-                answer.Tick += (sender, e) =>
+                Answer<LorvatixTextInputForm>(dialog =>
                 {
-                    var dialog = Application.OpenForms.OfType<LorvatixTextInputForm>().FirstOrDefault();
-                    if (dialog == null)
-                        return;
-                    answer.Stop();
                     Controls(dialog).OfType<TextBox>().Single().Text = name;
-                    Controls(dialog).OfType<LorvatixButton>().Single(b => b.Text == "General_Ok").PerformClick();
-                };
-                answer.Start();
+                    Press(dialog, "General_Ok");
+                });
                 Call(form, "SwitchboxSave_ButtonClick", layout);
                 Pump(() => EnvironmentHandler.SwitchboxPrivateSettings.SwitchboxLayouts.Any(l => l.Name == name));
 
@@ -351,6 +342,35 @@ namespace Tests
             }
             while (watch.ElapsedMilliseconds < milliseconds && !done());
             Application.DoEvents();
+        }
+
+        /// <summary>
+        /// Answers the next dialog of type T once it is shown, as its user would.
+        /// </summary>
+        internal static void Answer<T>(Action<T> answer) where T : Form
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (sender, e) =>
+            {
+                var dialog = Application.OpenForms.OfType<T>().FirstOrDefault();
+                if (dialog == null)
+                    return;
+                timer.Stop();
+                answer(dialog);
+            };
+            timer.Start();
+        }
+
+        /// <summary>
+        /// Presses the dialog's button whose text holds text; a dialog without one is closed.
+        /// </summary>
+        internal static void Press(Form dialog, string text)
+        {
+            var button = Controls(dialog).OfType<LorvatixButton>().FirstOrDefault(b => b.Text.Contains(text));
+            if (button == null)
+                dialog.Close();
+            else
+                button.PerformClick();
         }
 
         private string Copy(string file, string folder, string name)

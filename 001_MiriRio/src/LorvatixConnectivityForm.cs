@@ -9,7 +9,7 @@ using System.Windows.Forms;
 namespace MiriRio
 {
 	/// <summary>
-	/// Lists the connections ConnectionHandler found: the ICS4 master, the serial ports and, where
+	/// Lists the connections found when it opens: the ICS4 master, the serial ports and, where
 	/// asked, the R-net dongle. Pressing one stores it in the port settings, saves them and ends the
 	/// form with OK. The connection in use is shown green.
 	/// </summary>
@@ -25,6 +25,10 @@ namespace MiriRio
 			: base(parent, centerParent, Titles(message), close, TranslationKeys.ToolTips_Close, false, Fonts.MinimumWidth)
 		{
 			var settings = EnvironmentHandler.PortSettings;
+
+			// What is connected now: the ports scanned again and the ICS4 master module opened where it is there.
+			ConnectionHandler.ScanConnectedPorts(settings.ShowAllPorts);
+			FtdiHandler.Ics4MasterModuleHandler.Open();
 
 			if (ConnectionHandler.Ics4Connected)
 			{
