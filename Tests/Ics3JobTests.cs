@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using FENLANEX.RNetInterface;
 using MiriRio;
 using Xunit;
@@ -19,12 +20,14 @@ namespace Tests
         private const string Port = "COM44";
         private readonly Process _chair;
         private readonly string _state = Path.GetTempFileName();
+        /// <summary>The frames the chair received: their link (port or dongle) and command.</summary>
+        private readonly string _trace = Path.GetTempFileName();
         private RnetHandler _handler;
 
         public Ics3JobTests()
         {
             File.Copy(Path.Combine(Ics3ChairTests.ChairFolder, "sample-chair.json"), _state, true);
-            _chair = Ics3ChairTests.StartChair(_state, Port, Environment.CurrentDirectory);
+            _chair = Ics3ChairTests.StartChair(_state, Port, Environment.CurrentDirectory, string.Format("--trace \"{0}\"", _trace));
         }
 
         public void Dispose()
@@ -33,6 +36,7 @@ namespace Tests
             _chair.StandardInput.Close();
             _chair.WaitForExit(5000);
             File.Delete(_state);
+            File.Delete(_trace);
         }
 
         /// <summary>Job 8: what the match reads (wheelchair serial, seat, chassis, stored name) identifies Sample.icscfg.</summary>
@@ -151,13 +155,40 @@ namespace Tests
             Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteCalibrateType((SystemId)2, 1, () => ok(true), fail)));
         }
 
-        /// <summary>Job 31: the system id is cleared and the master restarts, saying it runs.</summary>
+        /// <summary>Jobs 31 and 29: the Restart menu restarts the master over the COM port, and again through the dongle,
+        /// plugged in since the start and chosen in the Connectivity menu: the frames of that restart reach the dongle
+        /// only.</summary>
         [Fact]
-        public void TheMasterIsRestarted()
+        public void AfterASwitchFromTheComPortToTheDongleTheRestartsFramesReachTheDongleOnly()
         {
-            Connect(ConnectionType.Ics3, Port);
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.ClearSystemId(bytes => ok(true), fail)));
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.ResetMaster(bytes => ok(true), fail), 30000));
+            string dongle = Path.Combine(Environment.CurrentDirectory, "RnetDongle.wmi");
+            FileJobTests.RunWindow(form =>
+            {
+                EnvironmentHandler.PortSettings.Type = ConnectionType.Ics3;
+                EnvironmentHandler.PortSettings.SerialPortName = Port;
+                Restart(form, "port 32");
+
+                File.WriteAllLines(dongle, new[] { "R-net USB Dongle", @"USB\VID_0403&PID_E128\RNET0001" });
+                FileJobTests.Answer<LorvatixConnectivityForm>(dialog => FileJobTests.Press(dialog, "R-net USB Dongle"));
+                FileJobTests.Call(form, "PictureBoxConnectivity_Click");
+                int before = File.ReadAllLines(_trace).Length;
+                Restart(form, "dongle 32");
+                Assert.All(File.ReadAllLines(_trace).Skip(before), frame => Assert.StartsWith("dongle ", frame));
+            });
+            File.Delete(dongle);
+        }
+
+        /// <summary>
+        /// The Restart menu, until the master's reset (command 32) has reached it on the link and the
+        /// progress forms are closed.
+        /// </summary>
+        private void Restart(WheelchairBuilder.MainForm form, string reset)
+        {
+            int before = File.ReadAllLines(_trace).Length;
+            FileJobTests.Call(form, "PictureBoxRestart_Click");
+            FileJobTests.Pump(() => File.ReadAllLines(_trace).Skip(before).Contains(reset) && Application.OpenForms.Count == 1, 30000);
+            Assert.Contains(reset, File.ReadAllLines(_trace).Skip(before));
+            Assert.Single(Application.OpenForms);
         }
 
         /// <summary>Job 27 (behind the development-PC gate): read all, through MainForm, saves the chair's revisions,

@@ -39,6 +39,7 @@ namespace WheelchairBuilder
             if (!ConnectionHandler.ConnectedToIcs3)
             {
                 ShowMessage(TranslationKeys.WHEELCHAIRBUILDER_MAINFORM_CONNECT_TO_ICS3);
+                ClosePorts();
                 InvokeShowDialog(new LorvatixConnectivityForm(this, true, false, true));
                 if (!ConnectionHandler.ConnectedToIcs3)
                 {
@@ -321,6 +322,7 @@ namespace WheelchairBuilder
             if (!ConnectionHandler.ConnectedToIcs4)
             {
                 ShowMessage(TranslationKeys.WHEELCHAIRBUILDER_MAINFORM_CONNECT_TO_ICS4);
+                ClosePorts();
                 InvokeShowDialog(new LorvatixConnectivityForm(this, true, false, true));
                 if (!ConnectionHandler.ConnectedToIcs4)
                 {

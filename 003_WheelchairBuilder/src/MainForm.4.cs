@@ -299,6 +299,9 @@ namespace WheelchairBuilder
             if (!AskForReadLiveValuesStop())
                 return;
 
+            // The link in use is closed first: the ICS3 links share their packet queues, and the
+            // old link's send thread would take from them after the connection changed.
+            ClosePorts();
             InvokeShowDialog(new LorvatixConnectivityForm(this, true, true, true));
         }
 

@@ -7,7 +7,7 @@ It keeps the chair's state (settings, parameters, serial numbers, revisions, par
 loads it from a JSON file (see sample-chair.json), answers the program's ICS3 frames from it
 and stores what the program writes (back into the file with --save).
 
-    ics3chair.py STATE.json --dir WORKDIR [--port COM7] [--dongle-socket PATH] [--save]
+    ics3chair.py STATE.json --dir WORKDIR [--port COM7] [--dongle-socket PATH] [--save] [--trace FILE]
 
 --port: creates a pseudo-terminal and links it as WORKDIR/COM<n>, where Mono opens the port
         name as a relative path (the program then needs stubs/ptyfix through LD_PRELOAD).
@@ -16,6 +16,7 @@ and stores what the program writes (back into the file with --save).
         WORKDIR/RnetDongle.sock; "" for none).
 The links and the socket are removed on SIGTERM/SIGINT (with --stdin: also when standard input
 closes, as the tests stop it).
+--trace: appends a line to FILE for each frame received: its link ("port" or "dongle") and command.
 
 Programming (RnetHandler.ProgramMaster/RescueMaster and ProgramNode): the stand-in takes the hex
 lines through the master's and the node's bootloader and learns the revision of what was programmed
@@ -449,6 +450,9 @@ class Link:
                     return
                 frame = bytes(self.buffer[:self.buffer[1] + 2])
                 del self.buffer[:len(frame)]
+                if self.chair.trace:
+                    with open(self.chair.trace, "a") as f:
+                        f.write("%s %d\n" % ("port" if isinstance(self.fd, int) else "dongle", frame[3]))
                 if frame[1] < 4 or outer_checksum(frame) != frame[-1]:
                     self.send(simple(0xFE, bytes([2])))     # master error: wrong SUM / LEN
                     continue
@@ -463,8 +467,10 @@ def main():
     parser.add_argument("--dongle-socket", default=None)
     parser.add_argument("--save", action="store_true")
     parser.add_argument("--stdin", action="store_true", help="stop when standard input closes")
+    parser.add_argument("--trace", default="")
     args = parser.parse_args()
     chair = Chair(args.state, args.save)
+    chair.trace = args.trace
     workdir = os.path.abspath(args.dir)
     created = []
     readers = {}
