@@ -152,6 +152,35 @@ namespace Tests
             }
         }
 
+        /// <summary>Job 30: a choice in the Settings menu is saved in the program's settings file, whose folders stay
+        /// relative to the program's folder.</summary>
+        [Fact]
+        public void TheSettingsMenuSavesItsChoiceAndKeepsTheFoldersRelative()
+        {
+            string file = Program.PublicSettings.FilePath, shipped = File.ReadAllText(file);
+            try
+            {
+                RunWindow(form =>
+                {
+                    Answer<SettingsForm>(dialog =>
+                    {
+                        Controls(dialog).OfType<LorvatixCheckBox>().Single(c => c.Label.Text == "Settings_AllowSerialnumberChange").ClickEvent();
+                        dialog.Close();
+                    });
+                    Call(form, "PictureBoxSettings_Click");
+                });
+                string saved = File.ReadAllText(file);
+                Assert.Contains("<AllowSerialNumberChange>true</AllowSerialNumberChange>", saved);
+                Assert.Contains("<BackupFolder>Data/Backup</BackupFolder>", saved);
+                Assert.Contains("<string>Data/Backup</string>", saved);
+            }
+            finally
+            {
+                File.WriteAllText(file, shipped);
+                Program.PublicSettings.AllowSerialNumberChange = false;
+            }
+        }
+
         [Fact]
         public void TheManualListsTheDocumentsFolder()
         {

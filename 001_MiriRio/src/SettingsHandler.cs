@@ -39,7 +39,16 @@ namespace MiriRio
         public void Save()
         {
             _filePath.FileGetDirectoryName().DirCreate();
-            ((T)this).Serialize(_filePath);
+            Stored().Serialize(_filePath);
+        }
+
+        /// <summary>
+        /// The settings as the file holds them; a handler that changes values on reading gives them
+        /// back as they were read.
+        /// </summary>
+        protected virtual T Stored()
+        {
+            return (T)this;
         }
     }
 }

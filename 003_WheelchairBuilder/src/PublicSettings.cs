@@ -28,6 +28,11 @@ namespace WheelchairBuilder
 		public UpdateOptions NodeUpdateOption { get; set; }
 		public List<string> BackupFinderFolders { get; set; }
 
+		/// <summary>
+		/// The settings as read, whose folders are relative to the program's folder.
+		/// </summary>
+		private PublicSettings _read;
+
 		private PublicSettings()
 		{ }
 
@@ -54,7 +59,7 @@ namespace WheelchairBuilder
 
 		protected override void Read(string filePath)
 		{
-			PublicSettings storage = this.Deserialize(filePath);
+			PublicSettings storage = _read = this.Deserialize(filePath);
 			BackupFolder = Rooted(storage.BackupFolder);
 			ChairsFolder = Rooted(storage.ChairsFolder);
 			FirmwareFolder = Rooted(storage.FirmwareFolder);
@@ -69,6 +74,26 @@ namespace WheelchairBuilder
 			MasterUpdateOption = storage.MasterUpdateOption;
 			NodeUpdateOption = storage.NodeUpdateOption;
 			BackupFinderFolders = storage.BackupFinderFolders.ConvertAll(Rooted);
+		}
+
+		/// <summary>
+		/// The folders are saved as they were read, the other values as they are now.
+		/// </summary>
+		protected override PublicSettings Stored()
+		{
+			if (_read == null)
+				return this;
+
+			var stored = (PublicSettings)MemberwiseClone();
+			stored.BackupFolder = _read.BackupFolder;
+			stored.ChairsFolder = _read.ChairsFolder;
+			stored.FirmwareFolder = _read.FirmwareFolder;
+			stored.ModelFolder = _read.ModelFolder;
+			stored.UiFolder = _read.UiFolder;
+			stored.OrdersFolder = _read.OrdersFolder;
+			stored.PreviousWheelchairBuilderFolder = _read.PreviousWheelchairBuilderFolder;
+			stored.BackupFinderFolders = _read.BackupFinderFolders;
+			return stored;
 		}
 
 		/// <summary>
