@@ -505,7 +505,16 @@ namespace MiriRio
 
         public static void FileOpenDirectory(this string path)
         {
-            System.Diagnostics.Process.Start(path.FileGetDirectoryName());
+            path.FileGetDirectoryName().FileOpen();
+        }
+
+        /// <summary>
+        /// Opens a file or folder with the program the system links to it. Mono starts programs only:
+        /// on Linux the desktop's opener (xdg-open) does.
+        /// </summary>
+        public static void FileOpen(this string path)
+        {
+            System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new System.Diagnostics.ProcessStartInfo("xdg-open", string.Format("\"{0}\"", path)) : new System.Diagnostics.ProcessStartInfo(path));
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 #region Using
 
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -37,8 +36,7 @@ namespace MiriRio
 				{
 					LogHandler.Log("Opening {0}", path);
 
-					// Mono opens no document itself (only programs): on Linux the desktop's opener does.
-					Process.Start(System.Environment.OSVersion.Platform == System.PlatformID.Unix ? new ProcessStartInfo("xdg-open", string.Format("\"{0}\"", path)) : new ProcessStartInfo(path));
+					path.FileOpen();
 
 					CloseByUser(DialogResult.OK);
 				});
