@@ -110,17 +110,24 @@ namespace Tests
         }
 
         [Fact]
-        public void UnattendedBuildFromADefinitionFileSavesTheBackupAndExitsWithProgramDownloaded()
+        public void UnattendedBuildFromADefinitionFileWritesTheConfigurationSavesTheBackupAndExitsWithProgramDownloaded()
         {
             // The sample sub file asks for the required master firmware.
             StartChair(3400);
+            // The definition names a copy of the sample whose seat maximum and brake release differ
+            // from the chair's (250, on), and the sample sub file.
+            string config = Path.Combine(Path.GetTempPath(), "Sample280.icscfg");
+            File.WriteAllText(config, File.ReadAllText(Path.Combine(_folder, "Samples/Sample.icscfg"))
+                .Replace(">250</Max>", ">280</Max>").Replace("type=\"combo\">1<", "type=\"combo\">0<"));
+            string definition = Path.Combine(Path.GetTempPath(), "1051234_1002.icsdef");
+            File.WriteAllLines(definition, new[] { config, "Samples/Sample.icssub" });
             // The program keeps its port settings in the user's settings folder: the command line
             // chooses this chair's port for the run, the user's settings come back afterwards.
             string portSettings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lorvatix", "WheelchairBuilder", "SettingsPort.xml");
             string saved = File.Exists(portSettings) ? File.ReadAllText(portSettings) : null;
-            string backup = Path.Combine(_folder, "Data/Backup/1051234_1001.icscfg");
+            string backup = Path.Combine(_folder, "Data/Backup/1051234_1002.icscfg");
             File.Delete(backup);
-            var program = Process.Start(new ProcessStartInfo("mono", string.Format("WheelchairBuilder.exe Ics3 {0} Samples/1051234_1001.icsdef", Port))
+            var program = Process.Start(new ProcessStartInfo("mono", string.Format("WheelchairBuilder.exe Ics3 {0} \"{1}\"", Port, definition))
             {
                 WorkingDirectory = _folder,
                 UseShellExecute = false,
@@ -134,13 +141,16 @@ namespace Tests
                 {
                     Assert.True(watch.Elapsed.TotalMinutes < 3, "the build did not end");
                 }
-                Assert.True(File.Exists(backup));
-                Assert.Contains("1051234_1001.icsdef correctly written", File.ReadAllText(Path.ChangeExtension(backup, ".log")));
+                Assert.Contains("<Max label=\"Maximum\" id=\"27\">280</Max>", File.ReadAllText(backup));
+                Assert.Contains("1051234_1002.icsdef correctly written", File.ReadAllText(Path.ChangeExtension(backup, ".log")));
 
                 // The window stays until the user closes it, as a window manager's close button does.
                 CloseWindows("WheelchairBuilder");
                 Assert.True(program.WaitForExit(30000));
                 Assert.Equal((int)ExitCodes.ProgramDownLoaded, program.ExitCode);
+                RnetHandler handler = Connect();
+                Assert.Equal(280, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadSettingInt(SettingId.SeatHeightMax, 0, 1, ok, fail)));
+                Assert.Equal(0, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadSettingInt(SettingId.EnableBrakeRelease, 0, 1, ok, fail)));
             }
             finally
             {
@@ -148,6 +158,8 @@ namespace Tests
                     program.Kill();
                 if (saved != null)
                     File.WriteAllText(portSettings, saved);
+                File.Delete(config);
+                File.Delete(definition);
             }
         }
 

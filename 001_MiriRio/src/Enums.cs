@@ -370,8 +370,7 @@ namespace MiriRio
         [Description("Process killed")]
         ProcessKilled = 0018,
         /// <summary>
-        /// Highest code in use. A new code should take the next free number rather than reuse one,
-        /// because the numbers are exit codes.
+        /// The process timed out.
         /// </summary>
         [Description("Process timed out")]
         Timeout = 0019,
@@ -397,6 +396,10 @@ namespace MiriRio
         Failed_wheelchair_update = 0035,
         NotAllNodeStatusesOk = 0036,
         NotAllNodeStatusesOkCalibrationRequired = 0037,
+        /// <summary>
+        /// Highest code in use. A new code should take the next free number rather than reuse one,
+        /// because the numbers are exit codes.
+        /// </summary>
         WheelchairBuilderTimedOut = 0038,
     }
 

@@ -63,7 +63,7 @@ namespace WheelchairBuilder
       // taken one at a time by DefFile_HandleSubFile.
       _defFile.FilesToHandle.Reset();
       if (_defFile.FilesToHandle.MoveNext())
-        OpenOtherConfigFile_ButtonClick(_defFile.FilesToHandle.Current, () => DefFile_HandleSubFile(action));
+        OpenOtherConfigFile_ButtonClick(_defFile.FilesToHandle.Current, new DefFileContext { mainForm = this, file = file, action = action }.HandleConfigFileOpened);
       else
       {
         DefFile_Log(_defFile.Log.ToString());
