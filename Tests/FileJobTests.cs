@@ -304,13 +304,48 @@ namespace Tests
             Assert.StartsWith(string.Format("Setting {0} (0,1) = 0 against", settings.ParameterIds[1].Id), results[1].Item2);
         }
 
+        /// <summary>Job 27 (behind the development-PC gate): prepare order files writes each order of the orders folder
+        /// into its Temp folder with the newest files of the configuration library that its lines name by item number.</summary>
+        [Fact]
+        public void PreparedOrderFilesNameTheLibrarysNewestFiles()
+        {
+            string library = Path.Combine(Path.GetTempPath(), "Library" + Guid.NewGuid().ToString("N")), folder = Program.PublicSettings.ConfigurationFilesFolder;
+            string order = Path.Combine(Program.PublicSettings.OrdersFolder, "1051234_1003.icsdef"), written = Path.Combine(Program.PublicSettings.OrdersFolder, "Temp folder", "1051234_1003.icsdef");
+            Directory.CreateDirectory(library);
+            Directory.CreateDirectory(Program.PublicSettings.OrdersFolder);
+            File.WriteAllLines(order, new[] { "ab_100001 Sample v1", "ab_100002 Sample v1" });
+            _files.Add(order);
+            File.Copy(_sample, Path.Combine(library, "ab_100001 Sample v1.icscfg"));
+            File.Copy(_sample, Path.Combine(library, "ab_100001 Sample v2.icscfg"));
+            File.Copy(Path.ChangeExtension(_sample, ".icssub"), Path.Combine(library, "ab_100002 Sample v1.icssub"));
+            try
+            {
+                Program.PublicSettings.ConfigurationFilesFolder = library;
+                RunWindow(form =>
+                {
+                    // Every order, and not those meant for the extended master module.
+                    Answer("General_No", "General_Ok");
+                    Call(form, "Test_PrepareOrderFiles");
+                    Pump(() => File.Exists(written) && Application.OpenForms.Count == 1);
+                });
+                Assert.Equal(new[] { Path.Combine(library, "ab_100001 Sample v2.icscfg"), Path.Combine(library, "ab_100002 Sample v1.icssub") }, File.ReadAllLines(written));
+            }
+            finally
+            {
+                Program.PublicSettings.ConfigurationFilesFolder = folder;
+                Directory.Delete(library, true);
+                // The Temp folder is made by the job.
+                Directory.Delete(Path.GetDirectoryName(written), true);
+            }
+        }
+
         #region Helpers
 
         /// <summary>
         /// Shows the main window as Application.Run does, waits until its start-up is done, hands it to
         /// the job and closes it again (Form_Closing closes the connections).
         /// </summary>
-        internal static void RunWindow(Action<MainForm> job)
+        internal static void RunWindow(Action<MainForm> job, int milliseconds = 60000)
         {
             // On a thread of its own, as the window names the thread it is made on.
             Exception failure = null;
@@ -336,7 +371,7 @@ namespace Tests
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            Assert.True(thread.Join(60000));
+            Assert.True(thread.Join(milliseconds));
             if (failure != null)
                 throw new Exception(failure.Message, failure);
         }
@@ -351,6 +386,20 @@ namespace Tests
             }
             while (watch.ElapsedMilliseconds < milliseconds && !done());
             Application.DoEvents();
+        }
+
+        /// <summary>
+        /// Answers the dialogs the job opens as a user does, with the first of the buttons named that a dialog has.
+        /// </summary>
+        internal static void Answer(params string[] buttons)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (sender, e) =>
+            {
+                foreach (var dialog in Application.OpenForms.OfType<Form>().Where(f => !(f is MainForm)).ToList())
+                    buttons.Select(name => Controls(dialog).OfType<LorvatixButton>().FirstOrDefault(b => b.Text == name)).FirstOrDefault(b => b != null)?.PerformClick();
+            };
+            timer.Start();
         }
 
         private string Copy(string file, string folder, string name)
@@ -396,7 +445,7 @@ namespace Tests
         /// <summary>
         /// One SMTP session: accepts the mail and returns its data.
         /// </summary>
-        private static string Receive(TcpListener listener)
+        internal static string Receive(TcpListener listener)
         {
             using (var client = listener.AcceptTcpClient())
             using (var stream = client.GetStream())

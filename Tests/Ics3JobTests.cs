@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
 using FENLANEX.RNetInterface;
 using MiriRio;
 using Xunit;
@@ -183,14 +187,45 @@ namespace Tests
             Assert.Equal(new[] { 450, 600, 300 }, read.Nodes.Select(node => node.Settings.ActMax).ToArray());
         }
 
-        /// <summary>Job 27 (dev): reset all clears the parameter lists, so the sample's list no longer reads.</summary>
+        /// <summary>Job 27 (dev): the validation run, through MainForm, resets all and builds the chair from a definition
+        /// file, reads it, resets all again, starts the previous builder (its stand-in programs nothing), reads again and
+        /// mails the comparison of the two reads.</summary>
         [Fact]
-        public void ResetAllClearsTheParameterLists()
+        public void TheValidationRunMailsTheComparisonOfTheChairsReadsAfterBothBuilders()
         {
-            Connect(ConnectionType.Ics3, Port);
-            Assert.NotNull(Ics3ChairTests.Call<Node>((ok, fail) => _handler.ReadParameterListEntry(3, 1, 0, ok, fail)));
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.ClearParameterList(() => ok(true), fail)));
-            Assert.Null(Ics3ChairTests.Call<Node>((ok, fail) => _handler.ReadParameterListEntry(3, 1, 0, ok, fail)));
+            string definition = Path.Combine(Path.GetTempPath(), "1051234_1001.icsdef");
+            File.WriteAllLines(definition, new[] { SamplePath("Sample.icscfg"), SamplePath("Sample.icssub") });
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string mail = null;
+            new Thread(() => { try { mail = FileJobTests.Receive(listener); } catch (SocketException) { } }) { IsBackground = true }.Start();
+            int smtpPort = EnvironmentHandler.PortSettings.SmtpPort;
+            try
+            {
+                EnvironmentHandler.PortSettings.SmtpHost = "127.0.0.1";
+                EnvironmentHandler.PortSettings.SmtpPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+                EnvironmentHandler.PortSettings.Type = ConnectionType.Ics3;
+                EnvironmentHandler.PortSettings.SerialPortName = Port;
+                // Reset all clears the wheelchair serial: the build writes the one the definition names, as from the command line.
+                WheelchairBuilder.Program.ProvidedSerialNumber = 1051234;
+                FileJobTests.RunWindow(form =>
+                {
+                    // The run ends with the message "Done!".
+                    FileJobTests.Answer("General_Ok");
+                    FileJobTests.Call(form, "Test_StartTest_ButtonClick", new List<string> { definition });
+                    FileJobTests.Pump(() => mail != null && Application.OpenForms.Count == 1, 240000);
+                }, 240000);
+            }
+            finally
+            {
+                EnvironmentHandler.PortSettings.SmtpPort = smtpPort;
+                WheelchairBuilder.Program.ProvidedSerialNumber = 0;
+                listener.Stop();
+                File.Delete(definition);
+            }
+            // The second read finds the settings the reset cleared and the stand-in left so.
+            Assert.Contains("Subject: Fail", mail);
+            Assert.Contains("Setting 25 (0,1) = 100 against setting 25 (0,1) = 0", mail);
         }
 
         private static string SamplePath(string name)

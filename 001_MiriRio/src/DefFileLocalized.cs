@@ -159,6 +159,7 @@ namespace MiriRio
 
         public void Write(string file)
         {
+            file.FileGetDirectoryName().DirCreate();
             using (StreamWriter sw = new StreamWriter(file, false))
             {
                 if (ConfigFiles.IsNotNullOrEmpty())

@@ -376,9 +376,10 @@ namespace MiriRio
         Timeout = 0019,
         /// <summary>
         /// The exit codes WheelchairBuilder itself ends with (a definition file run, see its
-        /// DefFile_ButtonClick), numbered on from the update process's codes above.
+        /// DefFile_ButtonClick), numbered on from the update process's codes above. Its success is
+        /// ProgramDownLoaded, and a timed-out run is the process's Timeout.
         /// </summary>
-        Ok = 0020,
+        Ok = ProgramDownLoaded,
         ProgramDownLoaded = 0021,
         InvalidDefFile = 0022,
         FilesToHandleMissing = 0023,
@@ -395,12 +396,12 @@ namespace MiriRio
         UpdateWheelchairFailed = 0034,
         Failed_wheelchair_update = 0035,
         NotAllNodeStatusesOk = 0036,
-        NotAllNodeStatusesOkCalibrationRequired = 0037,
         /// <summary>
         /// Highest code in use. A new code should take the next free number rather than reuse one,
         /// because the numbers are exit codes.
         /// </summary>
-        WheelchairBuilderTimedOut = 0038,
+        NotAllNodeStatusesOkCalibrationRequired = 0037,
+        WheelchairBuilderTimedOut = Timeout,
     }
 
     /// <summary>

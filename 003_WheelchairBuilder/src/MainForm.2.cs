@@ -580,11 +580,11 @@ namespace WheelchairBuilder {
             // form to report to.
             ExecuteActionWhenFormIsShown( progressForm, delegate() {
 
-                List<string> ConfigFiles = EnvironmentHandler.ScanDir( "C:\\Tillv\\Prog\\PG controllers\\ConfigurationFiles\\4 Rnet_ICS", new string[] { Filters.Ics3Cfg }, true );
+                List<string> ConfigFiles = EnvironmentHandler.ScanDir( Program.PublicSettings.ConfigurationFilesFolder, new string[] { Filters.Ics3Cfg }, true );
 
                 FileDescription.GetFileDescriptions( ref _configFiles, ConfigFiles );
 
-                List<string> SubFiles = EnvironmentHandler.ScanDir( "C:\\Tillv\\Prog\\PG controllers\\ConfigurationFiles\\4 Rnet_ICS", new string[] { Filters.Ics3Sub }, true );
+                List<string> SubFiles = EnvironmentHandler.ScanDir( Program.PublicSettings.ConfigurationFilesFolder, new string[] { Filters.Ics3Sub }, true );
 
                 FileDescription.GetFileDescriptions( ref _subFiles, SubFiles );
 

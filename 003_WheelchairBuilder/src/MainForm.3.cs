@@ -41,9 +41,9 @@ namespace WheelchairBuilder {
 										// mail sent on a nonzero exit.
 										Test_StartWheelchairBuilder_ButtonClick(file, delegate (int exitCode2) {
 											// The one-second pause comes before the reset that
-											// follows the builder exiting.
+											// follows the builder exiting, on the link opened again.
 											Thread.Sleep(1000);
-											Reset(true, false, delegate () {
+											ConnectToPortAndExecuteAction(message => ShowMessage(message), () => Reset(true, false, delegate () {
 												if(exitCode2 == 0) {
 													Test_ReadAllSettings_ButtonClick(delegate (string file2) {
 														Test_CompareParameterFiles_ButtonClick([file1, file2], delegate (bool success, string log2) {
@@ -77,7 +77,7 @@ namespace WheelchairBuilder {
 														ShowMessage("Done!");
 													}
 												}
-											});
+											}), true);
 										}, 600000);
 									});
 								});

@@ -19,6 +19,7 @@ namespace WheelchairBuilder
 		public string ModelFolder { get; set; }
 		public string UiFolder { get; set; }
 		public string OrdersFolder { get; set; }
+		public string ConfigurationFilesFolder { get; set; }
 		public string PreviousWheelchairBuilderFolder { get; set; }
 		public string PreviousWheelchairBuilderExe { get; set; }
 		public bool AllowSerialNumberChange { get; set; }
@@ -42,6 +43,7 @@ namespace WheelchairBuilder
 			ModelFolder = EnvironmentHandler.FirmwareDirectory.DirCombine("Models");
 			UiFolder = EnvironmentHandler.FirmwareDirectory.DirCombine("UserInterfaces");
 			OrdersFolder = EnvironmentHandler.RootDirectory.DirCombine("Orders");
+			ConfigurationFilesFolder = "C:\\Tillv\\Prog\\PG controllers\\ConfigurationFiles\\4 Rnet_ICS";
 			PreviousWheelchairBuilderFolder = string.Empty;
 			PreviousWheelchairBuilderExe = string.Empty;
 			AllowSerialNumberChange = false;
@@ -61,8 +63,9 @@ namespace WheelchairBuilder
 			ModelFolder = Rooted(storage.ModelFolder);
 			UiFolder = Rooted(storage.UiFolder);
 			OrdersFolder = Rooted(storage.OrdersFolder);
+			ConfigurationFilesFolder = Rooted(storage.ConfigurationFilesFolder);
 			PreviousWheelchairBuilderFolder = Rooted(storage.PreviousWheelchairBuilderFolder);
-			PreviousWheelchairBuilderExe = storage.PreviousWheelchairBuilderExe;
+			PreviousWheelchairBuilderExe = Rooted(storage.PreviousWheelchairBuilderExe);
 			AllowSerialNumberChange = storage.AllowSerialNumberChange;
 			VerifyAci = storage.VerifyAci;
 			Ics3UpdateMasterSettingsConfiguration = storage.Ics3UpdateMasterSettingsConfiguration;
@@ -72,7 +75,7 @@ namespace WheelchairBuilder
 		}
 
 		/// <summary>
-		/// A folder given relative to the program's folder.
+		/// A folder or file given relative to the program's folder.
 		/// </summary>
 		private static string Rooted(string folder)
 		{
