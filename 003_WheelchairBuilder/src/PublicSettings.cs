@@ -19,6 +19,7 @@ namespace WheelchairBuilder
 		public string ModelFolder { get; set; }
 		public string UiFolder { get; set; }
 		public string OrdersFolder { get; set; }
+		public string ConfigurationFilesFolder { get; set; }
 		public string PreviousWheelchairBuilderFolder { get; set; }
 		public string PreviousWheelchairBuilderExe { get; set; }
 		public bool AllowSerialNumberChange { get; set; }
@@ -47,6 +48,7 @@ namespace WheelchairBuilder
 			ModelFolder = EnvironmentHandler.FirmwareDirectory.DirCombine("Models");
 			UiFolder = EnvironmentHandler.FirmwareDirectory.DirCombine("UserInterfaces");
 			OrdersFolder = EnvironmentHandler.RootDirectory.DirCombine("Orders");
+			ConfigurationFilesFolder = "C:\\Tillv\\Prog\\PG controllers\\ConfigurationFiles\\4 Rnet_ICS";
 			PreviousWheelchairBuilderFolder = string.Empty;
 			PreviousWheelchairBuilderExe = string.Empty;
 			AllowSerialNumberChange = false;
@@ -66,8 +68,9 @@ namespace WheelchairBuilder
 			ModelFolder = Rooted(storage.ModelFolder);
 			UiFolder = Rooted(storage.UiFolder);
 			OrdersFolder = Rooted(storage.OrdersFolder);
+			ConfigurationFilesFolder = Rooted(storage.ConfigurationFilesFolder);
 			PreviousWheelchairBuilderFolder = Rooted(storage.PreviousWheelchairBuilderFolder);
-			PreviousWheelchairBuilderExe = storage.PreviousWheelchairBuilderExe;
+			PreviousWheelchairBuilderExe = Rooted(storage.PreviousWheelchairBuilderExe);
 			AllowSerialNumberChange = storage.AllowSerialNumberChange;
 			VerifyAci = storage.VerifyAci;
 			Ics3UpdateMasterSettingsConfiguration = storage.Ics3UpdateMasterSettingsConfiguration;
@@ -84,20 +87,16 @@ namespace WheelchairBuilder
 			if (_read == null)
 				return this;
 
-			var stored = (PublicSettings)MemberwiseClone();
-			stored.BackupFolder = _read.BackupFolder;
-			stored.ChairsFolder = _read.ChairsFolder;
-			stored.FirmwareFolder = _read.FirmwareFolder;
-			stored.ModelFolder = _read.ModelFolder;
-			stored.UiFolder = _read.UiFolder;
-			stored.OrdersFolder = _read.OrdersFolder;
-			stored.PreviousWheelchairBuilderFolder = _read.PreviousWheelchairBuilderFolder;
-			stored.BackupFinderFolders = _read.BackupFinderFolders;
-			return stored;
+			_read.AllowSerialNumberChange = AllowSerialNumberChange;
+			_read.VerifyAci = VerifyAci;
+			_read.Ics3UpdateMasterSettingsConfiguration = Ics3UpdateMasterSettingsConfiguration;
+			_read.MasterUpdateOption = MasterUpdateOption;
+			_read.NodeUpdateOption = NodeUpdateOption;
+			return _read;
 		}
 
 		/// <summary>
-		/// A folder given relative to the program's folder.
+		/// A folder or file given relative to the program's folder.
 		/// </summary>
 		private static string Rooted(string folder)
 		{
