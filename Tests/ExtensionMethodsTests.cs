@@ -28,13 +28,5 @@ namespace Tests
             Assert.Equal(string.Empty, log.FileUnzip(folder, ".icscfg"));
             Directory.Delete(folder, true);
         }
-
-        [Fact]
-        public void ArgumentsSplitAtSpacesJoinIntoOnePath()
-        {
-            var args = new[] { "Ics3", "COM3", @"C:\Chairs\My", "chair.icsdef" };
-
-            Assert.Equal(@"C:\Chairs\My chair.icsdef", args.GetRange(2, args.Length - 2).ToArrayString());
-        }
     }
 }

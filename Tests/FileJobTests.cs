@@ -230,6 +230,31 @@ namespace Tests
             }
         }
 
+        /// <summary>Job 5: a config file named on the command line, split at its space as a shell hands it on, opens
+        /// after start-up.</summary>
+        [Fact]
+        public void AConfigFileOnTheCommandLineOpensAfterStartUp()
+        {
+            string file = Copy(_sample, Program.PublicSettings.BackupFolder, "Sample chair.icscfg");
+            var thread = new Thread(() =>
+            {
+                // The window is closed as a user does once the file is on show.
+                var close = new System.Windows.Forms.Timer { Interval = 200 };
+                close.Tick += (sender, e) =>
+                {
+                    var form = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
+                    if (form != null && Application.OpenForms.Count == 1 && Field<LorvatixTabButton>(form, "_tabButtonSettings")?.IsEnabled == true)
+                        form.Close();
+                };
+                close.Start();
+                typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { file.Split(' ') });
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(60000));
+            Assert.Equal(file, Program.FileHandler.ConfigurationFileIcs3.FilePath);
+        }
+
         /// <summary>Job 15 (behind the development-PC gate): an open .icscfg saved as .ics4cfg is converted into an
         /// ICS4 configuration.</summary>
         [Fact]
@@ -353,6 +378,32 @@ namespace Tests
             Application.DoEvents();
         }
 
+        /// <summary>
+        /// Answers the dialogs a job opens, in turn, as a user does: a timer on the window's thread
+        /// tries the next step on each open form until it answers one (returns true).
+        /// </summary>
+        internal static void Answer(params Func<Form, bool>[] steps)
+        {
+            var next = new Queue<Func<Form, bool>>(steps);
+            var timer = new System.Windows.Forms.Timer { Interval = 300 };
+            timer.Tick += (sender, e) =>
+            {
+                if (Application.OpenForms.Cast<Form>().ToList().Any(f => f.Visible && next.Peek()(f)))
+                    next.Dequeue();
+                if (next.Count == 0)
+                    timer.Stop();
+            };
+            timer.Start();
+        }
+
+        /// <summary>Presses the form's enabled button of that text; false when it has none.</summary>
+        internal static bool Press(Form form, string text)
+        {
+            var button = Controls(form).OfType<LorvatixButton>().FirstOrDefault(b => b.Text == text && b.IsEnabled);
+            button?.PerformClick();
+            return button != null;
+        }
+
         private string Copy(string file, string folder, string name)
         {
             Directory.CreateDirectory(folder);
@@ -373,12 +424,12 @@ namespace Tests
             typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, arguments);
         }
 
-        private static T Field<T>(MainForm form, string name)
+        internal static T Field<T>(MainForm form, string name)
         {
             return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         }
 
-        private static IEnumerable<Control> Controls(Control parent)
+        internal static IEnumerable<Control> Controls(Control parent)
         {
             foreach (Control control in parent.Controls)
             {
