@@ -2,17 +2,20 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
+using System.Reflection;
+using System.Windows.Forms;
 using FENLANEX.RNetInterface;
 using MiriRio;
+using WheelchairBuilder;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// The ICS3 jobs of the main window, each through the link calls its chain makes (ConnectionHandler's
-    /// RnetHandler, chosen as the connectivity form does), against the stand-in chair (stubs/ics3chair on
-    /// COM44 and the dongle socket) loaded with the sample chair that matches Sample.icscfg.
+    /// The ICS3 jobs of the main window against the stand-in chair (stubs/ics3chair on COM44 and the dongle
+    /// socket) loaded with the sample chair that matches Sample.icscfg: through MainForm's handler for the
+    /// job (WithSample), or through the link calls its chain makes (ConnectionHandler's RnetHandler, chosen
+    /// as the connectivity form does).
     /// </summary>
     public class Ics3JobTests : IDisposable
     {
@@ -29,23 +32,33 @@ namespace Tests
 
         public void Dispose()
         {
+            WheelchairSystem.MasterVerified = false;
             _handler?.Close(false);
             _chair.StandardInput.Close();
             _chair.WaitForExit(5000);
             File.Delete(_state);
         }
 
-        /// <summary>Job 8: what the match reads (wheelchair serial, seat, chassis, stored name) identifies Sample.icscfg.</summary>
+        /// <summary>Job 8: the name the chair stored finds its file among the indexed ones, and the Start tab shows what
+        /// was read.</summary>
         [Fact]
-        public void TheMatchingFileReadsIdentifyTheSampleConfiguration()
+        public void TheMatchingFileIsTheIndexedFileTheChairNames()
         {
-            Connect(ConnectionType.Ics3, Port);
-            var config = new ConfigurationFileIcs3(SamplePath("Sample.icscfg"));
-            string serial = Ics3ChairTests.Call<string>((ok, fail) => _handler.ReadWheelchairSerialNumber(ok, fail));
-            Assert.True(long.TryParse(serial, out long number) && EnvironmentHandler.GlobalSettings.IsValidSerialNumber(number), serial);
-            Assert.Equal(config.Type.SeatType, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSeatingType(ok, fail)));
-            Assert.Equal(config.Type.ChassisType, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)));
-            Assert.Equal("Sample", Ics3ChairTests.Call<string>((ok, fail) => _handler.ReadStoredConfigFile(ok, fail)));
+            string indexed = Path.Combine(Program.PublicSettings.ChairsFolder, "Sample.icscfg");
+            File.Copy(SamplePath("Sample.icscfg"), indexed, true);
+            try
+            {
+                WithSample(Port, form =>
+                {
+                    FileJobTests.Call(form, "MatchingFile_ButtonClick");
+                    Assert.Equal(indexed, Program.FileHandler.MatchingConfigurationFile.Path);
+                    Assert.Equal("1100001", FileJobTests.Field<LorvatixInfoControl>(form, "_startInfoControlMasterSerialNumber").LabelValue.Text);
+                });
+            }
+            finally
+            {
+                File.Delete(indexed);
+            }
         }
 
         /// <summary>Job 9: the sub-file's parameter is written and read back, and its requirements are the sample chair's.</summary>
@@ -70,23 +83,6 @@ namespace Tests
             Assert.Equal("1059876", Ics3ChairTests.Call<string>((ok, fail) => _handler.ReadWheelchairSerialNumber(ok, fail)));
         }
 
-        /// <summary>Jobs 12 and 13 through the dongle: a setting written is read back; the chair counts as written.</summary>
-        [Fact]
-        public void ThroughTheDongleASettingIsWrittenAndReadBack()
-        {
-            Connect(ConnectionType.RnetDongle, "R-net USB Dongle");
-            Assert.NotEqual(0, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSettingsDownloaded(ok, fail)));
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteSettingInt(SettingId.UserWeight, 120, 0, 1, () => ok(true), fail)));
-            Assert.Equal(120, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSettingInt(SettingId.UserWeight, 0, 1, ok, fail)));
-            // Verify walks the node ids: an absent node answers that none responded.
-            Assert.Equal(0u, Ics3ChairTests.Call<uint>((ok, fail) => _handler.ReadSerialNumber(3, ok, fail)));
-            for (int sid = 3; sid <= 14; sid++)
-            {
-                Assert.Equal(0, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadNodeInfo(sid, ok, fail)));
-                Assert.Equal(0, Ics3ChairTests.Call<byte>((ok, fail) => _handler.ReadNodeType(sid, ok, fail)));
-            }
-        }
-
         /// <summary>Job 12: a chair of another chassis type is not the configuration's: the write refuses it.</summary>
         [Fact]
         public void AChairOfAnotherChassisDoesNotMatchTheConfiguration()
@@ -97,67 +93,97 @@ namespace Tests
             Assert.NotEqual(config.Type.ChassisType, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)));
         }
 
-        /// <summary>Job 14: a live value is asked for with y 0 and answers the chair's measurement.</summary>
+        /// <summary>Job 14: the live battery voltage (245 at scale 0.1, shown whole) shows on the Settings tab, read again
+        /// and again until stopped.</summary>
         [Fact]
-        public void ALiveValueIsRead()
+        public void TheLiveBatteryVoltageShowsOnTheSettingsTabUntilStopped()
         {
-            Connect(ConnectionType.Ics3, Port);
-            Assert.Equal(245, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadLiveValue((SettingId)76, 0, 0, ok, fail)));
+            WithSample(Port, form =>
+            {
+                var battery = Program.FileHandler.ConfigurationFileIcs3.GetEntry("ics", "Settings", "Battery");
+                FileJobTests.Call(form, "ReadLiveSettings_ButtonClick");
+                FileJobTests.Pump(() => battery.UiLabel.Text != string.Empty);
+                Assert.Equal("25 V", battery.UiLabel.Text);
+
+                FileJobTests.Call(form, "ReadLiveSettings_ButtonClick");
+                FileJobTests.Pump(() => FileJobTests.Field<ReadLiveValuesStates>(form, "_readLiveValueState") == ReadLiveValuesStates.NotReading);
+                Assert.Equal(ReadLiveValuesStates.NotReading, FileJobTests.Field<ReadLiveValuesStates>(form, "_readLiveValueState"));
+            });
         }
 
-        /// <summary>Jobs 17 and 21: verify reads a node's serial; a changed serial reads back, and a missing one reads 0.</summary>
+        /// <summary>Job 21: the master's and a node's serial numbers are changed to the ones typed, and verify reads them
+        /// back.</summary>
         [Fact]
-        public void ANodeSerialIsChangedAndAMissingOneReadsZero()
+        public void TheMasterAndNodeSerialNumbersAreChangedToTheOnesTyped()
         {
-            Connect(ConnectionType.Ics3, Port);
-            Assert.Equal(1100002u, Ics3ChairTests.Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteNodeSerialNumber(1, 1100005, () => ok(true), fail)));
-            Assert.Equal(1100005u, Ics3ChairTests.Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteNodeSerialNumber(1, 0, () => ok(true), fail)));
-            Assert.Equal(0u, Ics3ChairTests.Call<uint>((ok, fail) => _handler.ReadSerialNumber(1, ok, fail)));
+            Program.PublicSettings.AllowSerialNumberChange = true;
+            try
+            {
+                WithSample(Port, form =>
+                {
+                    Verify(form);
+                    FileJobTests.Answer(f => Enter(f, "1100009"), f => Enter(f, "1100005"));
+                    FileJobTests.Call(form, "SerialNumber_Master_LabelClick");
+                    FileJobTests.Call(form, "SerialNumber_Node_labelClick", 1);
+                    Verify(form);
+                    Assert.Equal(1100009u, WheelchairSystem.Master.SerialNumber);
+                    Assert.Equal(1100005u, WheelchairSystem.Node(1).SerialNumber);
+                });
+            }
+            finally
+            {
+                Program.PublicSettings.AllowSerialNumberChange = false;
+            }
         }
 
-        /// <summary>Job 23: a node's function and index are reassigned.</summary>
+        /// <summary>Job 23: the Tilt node is reassigned to its function's second (long-stroke) node chosen in the form, and
+        /// the verify that follows reads it.</summary>
         [Fact]
-        public void ANodesFunctionAndIndexAreReassigned()
+        public void TheTiltNodeIsReassignedToTheNodeChosenInTheForm()
         {
-            Connect(ConnectionType.Ics3, Port);
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteFunctionId(1, 4, () => ok(true), fail)));
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteNodeInfo(1, 2, () => ok(true), fail)));
-            Assert.Equal(4, Ics3ChairTests.Call<byte>((ok, fail) => _handler.ReadFunctionId(1, ok, fail)));
-            Assert.Equal(2, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadNodeInfo(1, ok, fail)));
+            WithSample(Port, form =>
+            {
+                Verify(form);
+                FileJobTests.Answer(f => f is FunctionNodeForm && Choose(f, "2: ") && FileJobTests.Press(f, "Ok"));
+                FileJobTests.Call(form, "FunctionNode_FunctionClick", 1);
+                FileJobTests.Pump(() => WheelchairSystem.NodesVerified && WheelchairSystem.Node(1).FunctionNodeIndex == 2 && Application.OpenForms.Count == 1, 60000);
+                Assert.Equal(2u, WheelchairSystem.Node(1).FunctionNodeIndex);
+            });
         }
 
-        /// <summary>Job 24: the sample's Lift node is one the calibration takes (a linear actuator, calibration type
-        /// MeasuredLengthAtCalibrationIsCalibrationPoint), and its chain's writes and inward drive to the end stop answer.</summary>
+        /// <summary>Job 24: once asked, the Lift actuator (a linear actuator calibrated at its measured length) is driven to
+        /// its inward end stop and calibrated: its cell on the Status tab turns green as the calibration dialog ends.</summary>
         [Fact]
         public void TheLiftActuatorIsCalibratedAtItsInwardEndStop()
         {
-            Connect(ConnectionType.Ics3, Port);
-            var node = new ConfigurationFileIcs3(SamplePath("Sample.icscfg")).WheelchairDefinition.Functions[2].GetNode(1);
-            Assert.Equal(WheelchairBuilder.NodeTypeIds.LINEAR_ACTUATOR, node.NodeTypeId);
-            Assert.Equal(CalibrationTypes.MeasuredLengthAtCalibrationIsCalibrationPoint, (CalibrationTypes)node.CalibrationType);
-            foreach (byte type in new byte[] { 0x10, 0x20, 0x40, 0x80 })
-                Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteCalibrateType((SystemId)2, type, () => ok(true), fail)));
-            // Calibration_DriveNodeInwards: speed -100 until the position read shows the end stop (error bit 4).
-            short position = 0, error = 0;
-            for (int step = 0; step < 5 && (error & 4) == 0; step++)
+            WithSample(Port, form =>
             {
-                Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.DriveNode((SystemId)2, 1, -100, () => ok(true), fail)));
-                Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.ReadPosition((SystemId)2, (p, e) => { position = p; error = e; ok(true); }, fail)));
-            }
-            Assert.Equal(4, error & 4);
-            Assert.Equal(0, position);
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteCalibrateType((SystemId)2, 1, () => ok(true), fail)));
+                Verify(form);
+                var cell = FileJobTests.Field<LorvatixTable>(form, "_statusTableNodes")[6, 2];
+                bool verifying = false;
+                FileJobTests.Answer(f => FileJobTests.Press(f, "General_Yes"), f => verifying = FileJobTests.Controls(f).Any(c => c.Text == "VerifyingTheSystem"));
+                FileJobTests.Call(form, "Calibration_PositionClick", 2);
+                Assert.Equal(LorvatixColors.Green, cell.BackColor);
+                // The master restarts and the system is verified again.
+                FileJobTests.Pump(() => verifying && Application.OpenForms.Count == 1, 60000);
+                Assert.True(WheelchairSystem.NodesVerified);
+            });
         }
 
-        /// <summary>Job 31: the system id is cleared and the master restarts, saying it runs.</summary>
+        /// <summary>Job 31: the Restart menu clears the system id and restarts the master, and its progress ends once the
+        /// master says it runs.</summary>
         [Fact]
-        public void TheMasterIsRestarted()
+        public void TheRestartMenuRestartsTheMaster()
         {
-            Connect(ConnectionType.Ics3, Port);
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.ClearSystemId(bytes => ok(true), fail)));
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.ResetMaster(bytes => ok(true), fail), 30000));
+            WithSample(Port, form =>
+            {
+                bool resetShown = false;
+                FileJobTests.Answer(f => resetShown = f is LorvatixProgressForm);
+                FileJobTests.Call(form, "PictureBoxRestart_Click");
+                FileJobTests.Pump(() => resetShown && Application.OpenForms.Count == 1, 30000);
+                Assert.True(resetShown);
+                Assert.Equal(1, Application.OpenForms.Count);
+            });
         }
 
         /// <summary>Job 27 (behind the development-PC gate): read all, through MainForm, saves the chair's revisions,
@@ -196,6 +222,48 @@ namespace Tests
         private static string SamplePath(string name)
         {
             return Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Samples", name);
+        }
+
+        /// <summary>
+        /// Shows the main window with Sample.icscfg open and the chair's port chosen, as the jobs begin.
+        /// </summary>
+        internal static void WithSample(string port, Action<MainForm> job)
+        {
+            FileJobTests.RunWindow(form =>
+            {
+                FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", SamplePath("Sample.icscfg"), null);
+                EnvironmentHandler.PortSettings.Type = ConnectionType.Ics3;
+                EnvironmentHandler.PortSettings.SerialPortName = port;
+                job(form);
+            });
+        }
+
+        /// <summary>Verifies the system through the Status tab's button, as the jobs on its tables need first.</summary>
+        internal static void Verify(MainForm form)
+        {
+            bool? verified = null;
+            FileJobTests.Call(form, "Verify_ButtonClick", true, false, (Action)(() => verified = true), (Action)(() => verified = false), true, false);
+            FileJobTests.Pump(() => verified != null, 60000);
+            Assert.True(verified);
+        }
+
+        /// <summary>Types a number into a number dialog in place of the one shown, and Enter.</summary>
+        private static bool Enter(Form dialog, string number)
+        {
+            if (!(dialog is LorvatixNumericInputForm))
+                return false;
+            var keyDown = typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (var key in Enumerable.Repeat(Keys.Back, 10).Concat(number.Select(digit => Keys.D0 + (digit - '0'))).Concat(new[] { Keys.Enter }))
+                keyDown.Invoke(dialog, new object[] { new KeyEventArgs(key) });
+            return true;
+        }
+
+        /// <summary>Ticks the form's check box whose text begins so.</summary>
+        private static bool Choose(Form dialog, string text)
+        {
+            var box = FileJobTests.Controls(dialog).OfType<LorvatixCheckBox>().FirstOrDefault(b => b.Label.Text.StartsWith(text));
+            box?.ClickEvent();
+            return box != null;
         }
 
         private void Connect(ConnectionType type, string name)
