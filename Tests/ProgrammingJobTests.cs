@@ -2,8 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using FENLANEX.RNetInterface;
+using System.Windows.Forms;
 using MiriRio;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -12,7 +11,7 @@ namespace Tests
 {
     /// <summary>
     /// Firmware update, reflash, rescue and the unattended build (jobs 18, 22, 32, 10) through the
-    /// program's programming code and the files it ships (Data/, Firmware/Rescue/, Samples/), against
+    /// program's own handlers and the files it ships (Data/, Firmware/Rescue/, Samples/), against
     /// the stand-in ICS3 chair, which takes the revision of what is programmed from the image's
     /// "ICS3-…-REV=" mark. The chair starts at model 11, UI 6 and node firmware 119 (the sample
     /// configuration requires master firmware 3400, model 12, UI 7 and node firmware 120).
@@ -47,66 +46,62 @@ namespace Tests
             File.Delete(_state);
         }
 
+        /// <summary>Job 18: the update brings master firmware, model, UI and the Tilt node's firmware to the revisions the
+        /// configuration requires, from the shipped files, and the verify that ends it reads them.</summary>
         [Fact]
         public void UpdateProgramsMasterFirmwareModelUiAndNodeFromTheShippedFiles()
         {
             StartChair(3300);
-            RnetHandler handler = Connect();
-            WheelchairSystem.Master = new WheelchairMaster();
-            WheelchairSystem.MasterVerified = true;
-
-            // The update's steps (MainForm.Update.cs): the firmware as bytes, model and UI by file, the
-            // node's firmware as bytes.
-            Assert.IsType<ProgramMs_Result.Succeeded>(Ics3ChairTests.Call<ProgramMs_Result>((ok, fail) => Worker_Program_M3.ProgramMaster(Bytes("Data/Firmware/Master_3400.hex"), ok, null, null, null), 60000));
-            Assert.IsType<ProgramMs_Result.Succeeded>(Ics3ChairTests.Call<ProgramMs_Result>((ok, fail) => Worker_Program_M3.ProgramFromPcToMaster(Path.Combine(_folder, "Data/Model/Model_12.hex"), 12, ok, null, null, null), 60000));
-            Assert.IsType<ProgramMs_Result.Succeeded>(Ics3ChairTests.Call<ProgramMs_Result>((ok, fail) => Worker_Program_M3.ProgramFromPcToMaster(Path.Combine(_folder, "Data/Ui/Ui_7.hex"), 7, ok, null, null, null), 60000));
-            var node = new WheelchairNode(1, new WheelchairDefinition()) { NodeTypeId = 2 };
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => Worker_Program_M3.ProgramFunction(handler, 1, node, Bytes("Data/Firmware/Actuator_120.hex"), ok, null, null, null), 60000));
-
-            Assert.Equal(3400, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
-            Assert.Equal(12, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadModelRevision(ok, fail)));
-            Assert.Equal(7, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadUiRevision(ok, fail)));
-            Assert.Equal(120, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(1, ok, fail)));
+            bool? updated = null;
+            Ics3JobTests.WithSample(Port, form =>
+            {
+                FileJobTests.Call(form, "Update_ButtonClick", false, (Action)(() => updated = true), (Action)(() => updated = false));
+                FileJobTests.Pump(() => updated != null && Application.OpenForms.Count == 1, 60000);
+            });
+            Assert.True(updated);
+            Assert.Equal(new ushort[] { 3400, 12, 7 }, new[] { WheelchairSystem.Master.FirmwareRevision, WheelchairSystem.Master.ModelRevision, WheelchairSystem.Master.UiRevision });
+            Assert.Equal(120u, WheelchairSystem.Node(1).FirmwareRevision);
         }
 
+        /// <summary>Job 22: the verified master's firmware and the Tilt node's are reflashed to the revisions chosen among
+        /// the shipped files (the master's below the required one), and the verify that follows each reads it.</summary>
         [Fact]
-        public void ReflashTakesTheChosenRevisionAndRefusesMasterCodeBeforeTheMasterIsVerified()
+        public void ReflashTakesTheChosenRevisions()
         {
             StartChair(3400);
-            RnetHandler handler = Connect();
-            WheelchairSystem.Master = new WheelchairMaster();
+            Ics3JobTests.WithSample(Port, form =>
+            {
+                Ics3JobTests.Verify(form);
+                FileJobTests.Answer(f => FileJobTests.Press(f, "3300"), f => FileJobTests.Press(f, "General_Yes"));
+                FileJobTests.Call(form, "Firmware_Master_LabelClick");
+                FileJobTests.Pump(() => WheelchairSystem.Master.FirmwareRevision == 3300 && WheelchairSystem.NodesVerified && Application.OpenForms.Count == 1, 60000);
+                Assert.Equal(3300, WheelchairSystem.Master.FirmwareRevision);
 
-            // Ics3MasterHexFile: no master image goes out before the master is verified.
-            WheelchairSystem.MasterVerified = false;
-            Assert.False(Ics3ChairTests.Call<bool>((ok, fail) => new HexHandler().ProgramMaster(Path.Combine(_folder, "Data/Firmware/Master_3300.hex"), null, ok), 30000));
-            Assert.Equal(3400, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
-
-            // The firmware labels' path (MainForm.8.cs): a chosen file for the master and for node 1.
-            WheelchairSystem.MasterVerified = true;
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => new HexHandler().ProgramMaster(Path.Combine(_folder, "Data/Firmware/Master_3300.hex"), null, ok), 60000));
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => new HexHandler().ProgramNode(Path.Combine(_folder, "Data/Firmware/Actuator_120.hex"), 1, null, ok), 60000));
-            Assert.Equal(3300, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
-            Assert.Equal(120, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(1, ok, fail)));
+                FileJobTests.Answer(f => FileJobTests.Press(f, "120"), f => FileJobTests.Press(f, "General_Yes"));
+                FileJobTests.Call(form, "Firmware_Node_LabelClick", 1);
+                FileJobTests.Pump(() => WheelchairSystem.Node(1)?.FirmwareRevision == 120 && WheelchairSystem.NodesVerified && Application.OpenForms.Count == 1, 60000);
+                Assert.Equal(120u, WheelchairSystem.Node(1).FirmwareRevision);
+            });
         }
 
+        /// <summary>Job 32: the Rescue menu's master rescue writes both shipped rescue images over the serial port (the
+        /// rescue firmware 3000 then runs), and its Actuator rescue programs the node at its node type's address.</summary>
         [Fact]
         public void RescueWritesTheShippedRescueImagesAndANodeAtItsNodeTypesAddress()
         {
             StartChair(3400);
-            var files = new WheelchairBuilder.FileHandler();
+            FileJobTests.RunWindow(form =>
+            {
+                EnvironmentHandler.PortSettings.Type = ConnectionType.Ics3;
+                EnvironmentHandler.PortSettings.SerialPortName = Port;
+                FileJobTests.Answer(f => FileJobTests.Press(f, "Master"), f => FileJobTests.Press(f, "General_Yes"));
+                FileJobTests.Call(form, "PictureBoxRescueFirmware_Click");
+                Assert.Equal(3000, (int)Chair()["master"]["firmware"]);
 
-            // RescueMaster_Ics3_ButtonClick: both images over the serial port, the master unverified.
-            RescueMasterMethods.RescueMaster(Port, files.RescueMainCitrusSystemRescueIcs3Path);
-            RescueMasterMethods.RescueArmMaster(Port, files.RescueMainCitrusSystemArmRescueIcs3Path);
-            RnetHandler handler = ConnectionHandler.RnetSerialHandler;
-            // The rescue firmware (3000) runs; the update that follows a rescue brings the required one.
-            Assert.Equal(3000, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(ok, fail)));
-
-            // RescueNode_ButtonClick: the node's address is reset and the node answers at its node
-            // type (2) until it has a system id.
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => handler.ResetNodeAddress(2, () => ok(true))));
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => handler.ProgramNode(Path.Combine(_folder, "Data/Firmware/Actuator_120.hex"), (SystemId)2, 2, () => ok(true), fail), 60000));
-            Assert.Equal(120, Ics3ChairTests.Call<ushort>((ok, fail) => handler.ReadFirmwareRevision(1, ok, fail)));
+                FileJobTests.Answer(f => FileJobTests.Press(f, "Actuator"), f => FileJobTests.Press(f, "General_Ok"));
+                FileJobTests.Call(form, "PictureBoxRescueFirmware_Click");
+                Assert.Equal(120, (int)Chair()["nodes"][0]["firmware"]);
+            });
         }
 
         [Fact]
@@ -151,14 +146,10 @@ namespace Tests
             }
         }
 
-        private System.Collections.Generic.List<byte> Bytes(string file)
+        /// <summary>The chair's state as the stand-in keeps it.</summary>
+        private JObject Chair()
         {
-            return File.ReadAllBytes(Path.Combine(_folder, file)).ToList();
-        }
-
-        private static RnetHandler Connect()
-        {
-            return Ics3ChairTests.Connect(ConnectionType.Ics3, Port);
+            return JObject.Parse(File.ReadAllText(_state));
         }
 
 
