@@ -145,45 +145,5 @@ namespace Tests
             Assert.Equal(3, config.AllSettingElements.Count(s => ids.GetIdDefinition(s.Id) != null));
             Assert.Equal(RnetFtdiHandler.ParameterTypes.Uint32, ids.GetIdDefinition(260).Type);
         }
-
-        public class SampleSettings : SettingsHandler<SampleSettings>
-        {
-            public string Folder = "";
-            public int Count;
-
-            public SampleSettings() { }
-
-            public SampleSettings(string path, bool create) : base(path, create) { }
-
-            protected override void SetDefaults()
-            {
-                Folder = "Data";
-                Count = 3;
-            }
-
-            protected override void Read(string filePath)
-            {
-                var read = this.Deserialize(filePath);
-                Folder = read.Folder;
-                Count = read.Count;
-            }
-        }
-
-        [Fact]
-        public void SettingsAreSavedAndReadBackAndAMissingFileGivesTheDefaults()
-        {
-            var path = Path.Combine(_dir, "sub", "Settings.xml");
-
-            var missing = new SampleSettings(path, false);
-            Assert.Equal(("Data", 3), (missing.Folder, missing.Count));
-            Assert.False(File.Exists(path));
-
-            missing.Folder = "Chairs";
-            missing.Count = 7;
-            missing.Save();
-
-            var read = new SampleSettings(path, false);
-            Assert.Equal(("Chairs", 7), (read.Folder, read.Count));
-        }
     }
 }

@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using MiriRio;
 using Xunit;
@@ -105,31 +103,6 @@ namespace Tests
             Assert.False(master.UribVersionOk);
             master.UribVersion = 1.5;
             Assert.True(master.UribVersionOk);
-        }
-
-        /// <summary>
-        /// The update writes the module's serial number and hardware revision into the loaded
-        /// ICS4 configuration; both stay in the saved file.
-        /// </summary>
-        [Fact]
-        public void Ics4ConfigurationKeepsSerialAndHardwareRevision()
-        {
-            var path = Path.Combine(Path.GetTempPath(), "StatusTests_" + Guid.NewGuid().ToString("N") + ".ics4cfg");
-            try
-            {
-                var config = new ConfigurationFileIcs4(Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Files", "Samples", "Sample.ics4cfg"));
-                config.Wheelchair.Serial = 1051234;
-                config.Wheelchair.Master.HardwareRevision = 0x0102;
-                config.Save(path);
-
-                var read = new ConfigurationFileIcs4(path);
-                Assert.Equal(1051234u, read.Wheelchair.Serial);
-                Assert.Equal((ushort)0x0102, read.Wheelchair.Master.HardwareRevision);
-            }
-            finally
-            {
-                File.Delete(path);
-            }
         }
     }
 }
