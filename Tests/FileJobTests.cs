@@ -239,16 +239,15 @@ namespace Tests
             var thread = new Thread(() =>
             {
                 // The window is closed as a user does once the file is on show.
-                var close = new System.Windows.Forms.Timer { Interval = 200 };
-                close.Tick += (sender, e) =>
+                Answer(form =>
                 {
-                    var form = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
-                    if (form != null && Application.OpenForms.Count == 1 && Field<LorvatixTabButton>(form, "_tabButtonSettings")?.IsEnabled == true)
+                    bool shown = form is MainForm && Application.OpenForms.Count == 1 && Field<LorvatixTabButton>((MainForm)form, "_tabButtonSettings")?.IsEnabled == true;
+                    if (shown)
                         form.Close();
-                };
-                close.Start();
+                    return shown;
+                });
                 typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { file.Split(' ') });
-            });
+            }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Assert.True(thread.Join(60000));
