@@ -239,13 +239,14 @@ namespace Tests
             var thread = new Thread(() =>
             {
                 // The window is closed as a user does once the file is on show.
-                Answer(form =>
+                var close = new System.Windows.Forms.Timer { Interval = 200 };
+                close.Tick += (sender, e) =>
                 {
-                    bool shown = form is MainForm && Application.OpenForms.Count == 1 && Field<LorvatixTabButton>((MainForm)form, "_tabButtonSettings")?.IsEnabled == true;
-                    if (shown)
+                    var form = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
+                    if (form != null && Application.OpenForms.Count == 1 && Field<LorvatixTabButton>(form, "_tabButtonSettings")?.IsEnabled == true)
                         form.Close();
-                    return shown;
-                });
+                };
+                close.Start();
                 typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { file.Split(' ') });
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
@@ -334,7 +335,7 @@ namespace Tests
         /// Shows the main window as Application.Run does, waits until its start-up is done, hands it to
         /// the job and closes it again (Form_Closing closes the connections).
         /// </summary>
-        internal static void RunWindow(Action<MainForm> job)
+        internal static void RunWindow(Action<MainForm> job, int milliseconds = 60000)
         {
             // On a thread of its own, as the window names the thread it is made on.
             Exception failure = null;
@@ -360,7 +361,7 @@ namespace Tests
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            Assert.True(thread.Join(60000));
+            Assert.True(thread.Join(milliseconds));
             if (failure != null)
                 throw new Exception(failure.Message, failure);
         }
@@ -378,29 +379,41 @@ namespace Tests
         }
 
         /// <summary>
-        /// Answers the dialogs a job opens, in turn, as a user does: a timer on the window's thread
-        /// tries the next step on each open form until it answers one (returns true).
+        /// Answers the next dialog of type T once it is shown, as its user would (every such dialog while the
+        /// window runs, where every is set).
         /// </summary>
-        internal static void Answer(params Func<Form, bool>[] steps)
+        internal static void Answer<T>(Action<T> answer, bool every = false) where T : Form
         {
-            var next = new Queue<Func<Form, bool>>(steps);
-            var timer = new System.Windows.Forms.Timer { Interval = 300 };
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
             timer.Tick += (sender, e) =>
             {
-                if (Application.OpenForms.Cast<Form>().ToList().Any(f => f.Visible && next.Peek()(f)))
-                    next.Dequeue();
-                if (next.Count == 0)
-                    timer.Stop();
+                foreach (var dialog in Application.OpenForms.OfType<T>().Where(f => !(f is MainForm)).ToList())
+                {
+                    timer.Enabled = every;
+                    answer(dialog);
+                }
             };
             timer.Start();
         }
 
-        /// <summary>Presses the form's enabled button of that text; false when it has none.</summary>
-        internal static bool Press(Form form, string text)
+        /// <summary>
+        /// Answers the dialogs the job opens as a user does, with the first of the buttons named that a dialog has.
+        /// </summary>
+        internal static void Answer(params string[] buttons)
         {
-            var button = Controls(form).OfType<LorvatixButton>().FirstOrDefault(b => b.Text == text && b.IsEnabled);
-            button?.PerformClick();
-            return button != null;
+            Answer<Form>(dialog => buttons.Select(name => Controls(dialog).OfType<LorvatixButton>().FirstOrDefault(b => b.Text == name)).FirstOrDefault(b => b != null)?.PerformClick(), true);
+        }
+
+        /// <summary>
+        /// Presses the dialog's button whose text holds text; a dialog without one is closed.
+        /// </summary>
+        internal static void Press(Form dialog, string text)
+        {
+            var button = Controls(dialog).OfType<LorvatixButton>().FirstOrDefault(b => b.Text.Contains(text));
+            if (button == null)
+                dialog.Close();
+            else
+                button.PerformClick();
         }
 
         private string Copy(string file, string folder, string name)
@@ -446,7 +459,7 @@ namespace Tests
         /// <summary>
         /// One SMTP session: accepts the mail and returns its data.
         /// </summary>
-        private static string Receive(TcpListener listener)
+        internal static string Receive(TcpListener listener)
         {
             using (var client = listener.AcceptTcpClient())
             using (var stream = client.GetStream())

@@ -29,13 +29,13 @@ namespace Tests
         }
 
         /// <summary>
-        /// Starts the stand-in chair from a state file, which keeps what is written, on a port linked in
-        /// a folder; it stops when its standard input is closed.
+        /// Starts the stand-in chair from a state file on a port linked in a folder, with its further
+        /// options; it stops when its standard input is closed.
         /// </summary>
-        internal static Process StartChair(string state, string port, string folder)
+        internal static Process StartChair(string state, string port, string folder, string options = "")
         {
             var chair = Process.Start(new ProcessStartInfo("python3",
-                string.Format("\"{0}\" \"{1}\" --dir \"{2}\" --port {3} --stdin --save", Path.Combine(ChairFolder, "ics3chair.py"), state, folder, port))
+                string.Format("\"{0}\" \"{1}\" --dir \"{2}\" --port {3} --stdin {4}", Path.Combine(ChairFolder, "ics3chair.py"), state, folder, port, options))
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,

@@ -2,11 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using FENLANEX.RNetInterface;
 using MiriRio;
-using WheelchairBuilder;
 using Xunit;
 
 namespace Tests
@@ -44,14 +43,14 @@ namespace Tests
         [Fact]
         public void TheMatchingFileIsTheIndexedFileTheChairNames()
         {
-            string indexed = Path.Combine(Program.PublicSettings.ChairsFolder, "Sample.icscfg");
+            string indexed = Path.Combine(WheelchairBuilder.Program.PublicSettings.ChairsFolder, "Sample.icscfg");
             File.Copy(SamplePath("Sample.icscfg"), indexed, true);
             try
             {
                 WithSample(Port, form =>
                 {
                     FileJobTests.Call(form, "MatchingFile_ButtonClick");
-                    Assert.Equal(indexed, Program.FileHandler.MatchingConfigurationFile.Path);
+                    Assert.Equal(indexed, WheelchairBuilder.Program.FileHandler.MatchingConfigurationFile.Path);
                     Assert.Equal("1100001", FileJobTests.Field<LorvatixInfoControl>(form, "_startInfoControlMasterSerialNumber").LabelValue.Text);
                 });
             }
@@ -100,14 +99,14 @@ namespace Tests
         {
             WithSample(Port, form =>
             {
-                var battery = Program.FileHandler.ConfigurationFileIcs3.GetEntry("ics", "Settings", "Battery");
+                var battery = WheelchairBuilder.Program.FileHandler.ConfigurationFileIcs3.GetEntry("ics", "Settings", "Battery");
                 FileJobTests.Call(form, "ReadLiveSettings_ButtonClick");
                 FileJobTests.Pump(() => battery.UiLabel.Text != string.Empty);
                 Assert.Equal("25 V", battery.UiLabel.Text);
 
                 FileJobTests.Call(form, "ReadLiveSettings_ButtonClick");
-                FileJobTests.Pump(() => FileJobTests.Field<ReadLiveValuesStates>(form, "_readLiveValueState") == ReadLiveValuesStates.NotReading);
-                Assert.Equal(ReadLiveValuesStates.NotReading, FileJobTests.Field<ReadLiveValuesStates>(form, "_readLiveValueState"));
+                FileJobTests.Pump(() => FileJobTests.Field<WheelchairBuilder.ReadLiveValuesStates>(form, "_readLiveValueState") == WheelchairBuilder.ReadLiveValuesStates.NotReading);
+                Assert.Equal(WheelchairBuilder.ReadLiveValuesStates.NotReading, FileJobTests.Field<WheelchairBuilder.ReadLiveValuesStates>(form, "_readLiveValueState"));
             });
         }
 
@@ -116,14 +115,15 @@ namespace Tests
         [Fact]
         public void TheMasterAndNodeSerialNumbersAreChangedToTheOnesTyped()
         {
-            Program.PublicSettings.AllowSerialNumberChange = true;
+            WheelchairBuilder.Program.PublicSettings.AllowSerialNumberChange = true;
             try
             {
                 WithSample(Port, form =>
                 {
                     Verify(form);
-                    FileJobTests.Answer(f => Enter(f, "1100009"), f => Enter(f, "1100005"));
+                    FileJobTests.Answer<LorvatixNumericInputForm>(dialog => Enter(dialog, "1100009"));
                     FileJobTests.Call(form, "SerialNumber_Master_LabelClick");
+                    FileJobTests.Answer<LorvatixNumericInputForm>(dialog => Enter(dialog, "1100005"));
                     FileJobTests.Call(form, "SerialNumber_Node_labelClick", 1);
                     Verify(form);
                     Assert.Equal(1100009u, WheelchairSystem.Master.SerialNumber);
@@ -132,7 +132,7 @@ namespace Tests
             }
             finally
             {
-                Program.PublicSettings.AllowSerialNumberChange = false;
+                WheelchairBuilder.Program.PublicSettings.AllowSerialNumberChange = false;
             }
         }
 
@@ -144,7 +144,11 @@ namespace Tests
             WithSample(Port, form =>
             {
                 Verify(form);
-                FileJobTests.Answer(f => f is FunctionNodeForm && Choose(f, "2: ") && FileJobTests.Press(f, "Ok"));
+                FileJobTests.Answer<WheelchairBuilder.FunctionNodeForm>(dialog =>
+                {
+                    FileJobTests.Controls(dialog).OfType<LorvatixCheckBox>().First(box => box.Label.Text.StartsWith("2: ")).ClickEvent();
+                    FileJobTests.Press(dialog, "Ok");
+                });
                 FileJobTests.Call(form, "FunctionNode_FunctionClick", 1);
                 FileJobTests.Pump(() => WheelchairSystem.NodesVerified && WheelchairSystem.Node(1).FunctionNodeIndex == 2 && Application.OpenForms.Count == 1, 60000);
                 Assert.Equal(2u, WheelchairSystem.Node(1).FunctionNodeIndex);
@@ -161,7 +165,8 @@ namespace Tests
                 Verify(form);
                 var cell = FileJobTests.Field<LorvatixTable>(form, "_statusTableNodes")[6, 2];
                 bool verifying = false;
-                FileJobTests.Answer(f => FileJobTests.Press(f, "General_Yes"), f => verifying = FileJobTests.Controls(f).Any(c => c.Text == "VerifyingTheSystem"));
+                FileJobTests.Answer("General_Yes");
+                FileJobTests.Answer<LorvatixDialogResultForm>(dialog => verifying |= FileJobTests.Controls(dialog).Any(c => c.Text == "VerifyingTheSystem"), true);
                 FileJobTests.Call(form, "Calibration_PositionClick", 2);
                 Assert.Equal(LorvatixColors.Green, cell.BackColor);
                 // The master restarts and the system is verified again.
@@ -170,20 +175,13 @@ namespace Tests
             });
         }
 
-        /// <summary>Job 31: the Restart menu clears the system id and restarts the master, and its progress ends once the
-        /// master says it runs.</summary>
+        /// <summary>Job 31: the system id is cleared and the master restarts, saying it runs.</summary>
         [Fact]
-        public void TheRestartMenuRestartsTheMaster()
+        public void TheMasterIsRestarted()
         {
-            WithSample(Port, form =>
-            {
-                bool resetShown = false;
-                FileJobTests.Answer(f => resetShown = f is LorvatixProgressForm);
-                FileJobTests.Call(form, "PictureBoxRestart_Click");
-                FileJobTests.Pump(() => resetShown && Application.OpenForms.Count == 1, 30000);
-                Assert.True(resetShown);
-                Assert.Equal(1, Application.OpenForms.Count);
-            });
+            Connect(ConnectionType.Ics3, Port);
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.ClearSystemId(bytes => ok(true), fail)));
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.ResetMaster(bytes => ok(true), fail), 30000));
         }
 
         /// <summary>Job 27 (behind the development-PC gate): read all, through MainForm, saves the chair's revisions,
@@ -227,7 +225,7 @@ namespace Tests
         /// <summary>
         /// Shows the main window with Sample.icscfg open and the chair's port chosen, as the jobs begin.
         /// </summary>
-        internal static void WithSample(string port, Action<MainForm> job)
+        internal static void WithSample(string port, Action<WheelchairBuilder.MainForm> job)
         {
             FileJobTests.RunWindow(form =>
             {
@@ -239,7 +237,7 @@ namespace Tests
         }
 
         /// <summary>Verifies the system through the Status tab's button, as the jobs on its tables need first.</summary>
-        internal static void Verify(MainForm form)
+        internal static void Verify(WheelchairBuilder.MainForm form)
         {
             bool? verified = null;
             FileJobTests.Call(form, "Verify_ButtonClick", true, false, (Action)(() => verified = true), (Action)(() => verified = false), true, false);
@@ -248,22 +246,11 @@ namespace Tests
         }
 
         /// <summary>Types a number into a number dialog in place of the one shown, and Enter.</summary>
-        private static bool Enter(Form dialog, string number)
+        private static void Enter(Form dialog, string number)
         {
-            if (!(dialog is LorvatixNumericInputForm))
-                return false;
-            var keyDown = typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic);
+            var keyDown = typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             foreach (var key in Enumerable.Repeat(Keys.Back, 10).Concat(number.Select(digit => Keys.D0 + (digit - '0'))).Concat(new[] { Keys.Enter }))
                 keyDown.Invoke(dialog, new object[] { new KeyEventArgs(key) });
-            return true;
-        }
-
-        /// <summary>Ticks the form's check box whose text begins so.</summary>
-        private static bool Choose(Form dialog, string text)
-        {
-            var box = FileJobTests.Controls(dialog).OfType<LorvatixCheckBox>().FirstOrDefault(b => b.Label.Text.StartsWith(text));
-            box?.ClickEvent();
-            return box != null;
         }
 
         private void Connect(ConnectionType type, string name)

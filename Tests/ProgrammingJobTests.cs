@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
+using FENLANEX.RNetInterface;
 using MiriRio;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -34,7 +36,7 @@ namespace Tests
             state["texts"]["73"] = "1051234";
             state["parameterLists"][0]["functionType"] = 1;
             File.WriteAllText(_state, state.ToString());
-            _chair = Ics3ChairTests.StartChair(_state, Port, _folder);
+            _chair = Ics3ChairTests.StartChair(_state, Port, _folder, "--save");
         }
 
         public void Dispose()
@@ -72,12 +74,11 @@ namespace Tests
             Ics3JobTests.WithSample(Port, form =>
             {
                 Ics3JobTests.Verify(form);
-                FileJobTests.Answer(f => FileJobTests.Press(f, "3300"), f => FileJobTests.Press(f, "General_Yes"));
+                FileJobTests.Answer("3300", "120", "General_Yes");
                 FileJobTests.Call(form, "Firmware_Master_LabelClick");
                 FileJobTests.Pump(() => WheelchairSystem.Master.FirmwareRevision == 3300 && WheelchairSystem.NodesVerified && Application.OpenForms.Count == 1, 60000);
                 Assert.Equal(3300, WheelchairSystem.Master.FirmwareRevision);
 
-                FileJobTests.Answer(f => FileJobTests.Press(f, "120"), f => FileJobTests.Press(f, "General_Yes"));
                 FileJobTests.Call(form, "Firmware_Node_LabelClick", 1);
                 FileJobTests.Pump(() => WheelchairSystem.Node(1)?.FirmwareRevision == 120 && WheelchairSystem.NodesVerified && Application.OpenForms.Count == 1, 60000);
                 Assert.Equal(120u, WheelchairSystem.Node(1).FirmwareRevision);
@@ -94,11 +95,13 @@ namespace Tests
             {
                 EnvironmentHandler.PortSettings.Type = ConnectionType.Ics3;
                 EnvironmentHandler.PortSettings.SerialPortName = Port;
-                FileJobTests.Answer(f => FileJobTests.Press(f, "Master"), f => FileJobTests.Press(f, "General_Yes"));
+                FileJobTests.Answer<WheelchairBuilder.RescueForm>(dialog => FileJobTests.Press(dialog, "Master"));
+                FileJobTests.Answer<LorvatixDialogResultForm>(dialog => FileJobTests.Press(dialog, "General_Yes"));
                 FileJobTests.Call(form, "PictureBoxRescueFirmware_Click");
                 Assert.Equal(3000, (int)Chair()["master"]["firmware"]);
 
-                FileJobTests.Answer(f => FileJobTests.Press(f, "Actuator"), f => FileJobTests.Press(f, "General_Ok"));
+                FileJobTests.Answer<WheelchairBuilder.RescueForm>(dialog => FileJobTests.Press(dialog, "Actuator"));
+                FileJobTests.Answer<LorvatixDialogResultForm>(dialog => FileJobTests.Press(dialog, "General_Ok"));
                 FileJobTests.Call(form, "PictureBoxRescueFirmware_Click");
                 Assert.Equal(120, (int)Chair()["nodes"][0]["firmware"]);
             });
@@ -144,6 +147,11 @@ namespace Tests
                 if (saved != null)
                     File.WriteAllText(portSettings, saved);
             }
+        }
+
+        private static RnetHandler Connect()
+        {
+            return Ics3ChairTests.Connect(ConnectionType.Ics3, Port);
         }
 
         /// <summary>The chair's state as the stand-in keeps it.</summary>
