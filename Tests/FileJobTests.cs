@@ -256,6 +256,31 @@ namespace Tests
             }
         }
 
+        /// <summary>Job 5: a config file named on the command line, split at its space as a shell hands it on, opens
+        /// after start-up.</summary>
+        [Fact]
+        public void AConfigFileOnTheCommandLineOpensAfterStartUp()
+        {
+            string file = Copy(_sample, Program.PublicSettings.BackupFolder, "Sample chair.icscfg");
+            var thread = new Thread(() =>
+            {
+                // The window is closed as a user does once the file is on show.
+                var close = new System.Windows.Forms.Timer { Interval = 200 };
+                close.Tick += (sender, e) =>
+                {
+                    var form = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
+                    if (form != null && Application.OpenForms.Count == 1 && Field<LorvatixTabButton>(form, "_tabButtonSettings")?.IsEnabled == true)
+                        form.Close();
+                };
+                close.Start();
+                typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { file.Split(' ') });
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(60000));
+            Assert.Equal(file, Program.FileHandler.ConfigurationFileIcs3.FilePath);
+        }
+
         /// <summary>Job 15 (behind the development-PC gate): an open .icscfg saved as .ics4cfg is converted into an
         /// ICS4 configuration.</summary>
         [Fact]
@@ -471,7 +496,7 @@ namespace Tests
             return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         }
 
-        private static IEnumerable<Control> Controls(Control parent)
+        internal static IEnumerable<Control> Controls(Control parent)
         {
             foreach (Control control in parent.Controls)
             {
