@@ -312,14 +312,13 @@ namespace WheelchairBuilder
 			}
 		}
 
+		/// <summary>
+		/// Runs on the thread that calls it, often a link's reply thread: the question and the
+		/// file dialog show on the UI thread by themselves, and the read's dialog
+		/// (ExecuteActionWhenFormIsShown) does not hold that thread, whose replies the read needs.
+		/// </summary>
 		void Settings_BackupAfterWriteSettingsToIcs()
 		{
-			if (InvokeRequired)
-			{
-				Invoke(new Empty(Settings_BackupAfterWriteSettingsToIcs));
-				return;
-			}
-
 			// Declining the question only logs it; nothing is read or saved.
 			if (!ShowQuestion(TranslationKeys.DoYouWantToCreateBackupOfUpdatedSystem.Translate()))
 			{
@@ -336,9 +335,9 @@ namespace WheelchairBuilder
 			// A cancelled dialog ends the backup without reading anything.
 			if (file.IsNullOrEmpty()) { return; }
 
-			// Reading the settings back and then the status refreshes what the backup holds; the
-			// chosen file name is not passed on here.
-			ReadSettings_ButtonClick(() => ReadLiveStatus_ButtonClick(), null, false);
+			// The settings are read back and saved to the chosen file, then the status is verified
+			// again.
+			ReadSettings_ButtonClick(() => SaveAsConfigFile_ButtonClick(file, saved => Verify_ButtonClick(true), null), null, false);
 		}
 
 		#region Show content
