@@ -612,42 +612,45 @@ namespace WheelchairBuilder
                 return;
             }
 
-            // The entries are copied, because the recursion below removes items from this list.
+            // The entries meant for this chair's chassis and seat are gathered here; the recursion
+            // below removes items from this list.
             List<SubFileEntry> subFileEntries = new List<SubFileEntry>();
-            subFileEntries.AddRange(subFile.Entries);
             // Both counters are shared fields. They are reset for each file before the first entry
             // is read.
             _entriesHandled = 0;
             _anyNotMeantForThisSystem = false;
 
-            // The chassis value is not used. Reading it succeeds before entries are handled. If
-            // the read fails, a working dialog is shown and the file counts as done.
-            ConnectionHandler.RnetCommunicationHandler.ReadChassisType(chassisValue => SubFile_Ics3_HandleNextSubFileEntry(form, actionSucceeded, actionFailed, subFileEntries, paths, anythingWritten), () =>
+            SubFile_Ics3_HandleChassisType(form, actionSucceeded, actionFailed, subFile, subFileEntries, paths, anythingWritten);
+        }
+
+        /// <summary>
+        /// 999 in an entry acts as a wildcard for chassis or seating type, as does a type the entry
+        /// does not name (0). An entry is added only when both fields match. Entries keep their
+        /// sub-file order.
+        /// </summary>
+        private void SubFile_Ics3_HandleChassisType(LorvatixDialogResultForm form, Action<bool, bool> actionSucceeded, Action actionFailed, SubFileIcs3 subFile, List<SubFileEntry> subFileEntries, List<string> paths, bool anythingWritten)
+        {
+            ConnectionHandler.RnetCommunicationHandler.ReadChassisType(chassisType => ConnectionHandler.RnetCommunicationHandler.ReadSeatingType(seatingType =>
+            {
+                foreach (var entry in subFile.Entries)
+                {
+                    var ct = entry.ChassisType;
+                    var at = entry.SeatingType;
+                    if (ct == 999 || ct == 0 || ct == chassisType)
                     {
-                        LorvatixMessageForm dialog = new LorvatixMessageForm(this,
-                                                                             false,
-                                                                             new List<string>
-                                                                                 {
-                                                                                     TranslationKeys.COMMON_WORKING.Translate(),
-                                                                                     TranslationKeys.WHEELCHAIRBUILDER_MAINFORM_READING_ENTRY.Translate(1, subFile.Entries.Count)
-                                                                                 },
-                                                                             TranslationKeys.COMMON_ICON_WORK,
-                                                                             TranslationKeys.COMMON_ICON_WORK);
-
-                        InvokeShowDialog(dialog);
-
-                        Status_ClearInfo();
-
-                        // With no success callback, the master is reset instead.
-                        if (actionSucceeded != null)
+                        if (at == 999 || at == 0 || at == seatingType)
                         {
-                            actionSucceeded(anythingWritten, _anyNotMeantForThisSystem);
+                            subFileEntries.Add(entry);
                         }
-                        else
-                        {
-                            ConnectionHandler.RnetCommunicationHandler.ResetMaster();
-                        }
-                    });
+                    }
+                }
+
+                SubFile_Ics3_HandleNextSubFileEntry(form, actionSucceeded, actionFailed, subFileEntries, paths, anythingWritten);
+            }, () => {
+                ShowMessage(form, TranslationKeys.VERIFY_FAILED_TRY_AGAIN, actionFailed);
+            }), () => {
+                ShowMessage(form, TranslationKeys.VERIFY_FAILED_TRY_AGAIN, actionFailed);
+            });
         }
 
         /// <summary>

@@ -357,35 +357,6 @@ namespace WheelchairBuilder
         }
 
         /// <summary>
-        /// 999 in an entry acts as a wildcard for chassis or seating type. An entry is added only
-        /// when both fields match. Entries keep their sub-file order.
-        /// </summary>
-        private void SubFile_Ics3_HandleChassisType(LorvatixDialogResultForm form, Action<bool, bool> actionSucceeded, Action actionFailed, SubFileIcs3 subFile, List<SubFileEntry> subFileEntries, List<string> paths, bool anythingWritten)
-        {
-            RnetCommunicationHandler.ReadChassisType(chassisType => RnetCommunicationHandler.ReadSeatingType(seatingType =>
-            {
-                foreach (var entry in subFile.Entries)
-                {
-                    var ct = entry.ChassisType;
-                    var at = entry.SeatingType;
-                    if (ct == 999 || ct == chassisType)
-                    {
-                        if (at == 999 || at == seatingType)
-                        {
-                            subFileEntries.Add(entry);
-                        }
-                    }
-                }
-
-                SubFile_Ics3_HandleNextSubFileEntry(form, actionSucceeded, actionFailed, subFileEntries, paths, anythingWritten);
-            }, () => {
-                ShowMessage(form, TranslationKeys.VERIFY_FAILED_TRY_AGAIN, actionFailed);
-            }), () => {
-                ShowMessage(form, TranslationKeys.VERIFY_FAILED_TRY_AGAIN, actionFailed);
-            });
-        }
-
-        /// <summary>
         /// Consumes entry.LinParameters destructively, one parameter per read and write round trip,
         /// and then returns to the entry loop. anythingWritten is reported as true from this point
         /// on.
