@@ -392,7 +392,7 @@ namespace WheelchairBuilder
 			}
 
 			Generic<long> input = new Generic<long>(0);
-			DialogResult dlgResult = InvokeShowDialog(new LorvatixWheelchairSerialNumberForm(this, input, true));
+			DialogResult dlgResult = InvokeShowDialog(new LorvatixWheelchairSerialNumberForm(this, input, EnvironmentHandler.RunningOnDevelopmentPc || EnvironmentHandler.RunningOnCoDevelopmentPc));
 
 			if (dlgResult != DialogResult.OK)
 			{
@@ -412,8 +412,8 @@ namespace WheelchairBuilder
 					ConnectionHandler.RnetCommunicationHandler.WriteWheelchairSerialNumber($"{input.Value}", delegate
 					{
 						LogHandler.Log("New serial number: {0}", input.Value);
-						// The label turns red for numbers the global settings reject, but the
-						// number has already been written to the chair.
+						// The label turns red for numbers the global settings reject, which the
+						// form accepts on development PCs only.
 						bool valid = EnvironmentHandler.GlobalSettings.IsValidSerialNumber(input.Value);
 						InvokeSetText(_startInfoControlWheelchairSerialNumber.LabelValue, input.Value.ToString());
 						InvokeSetBackColor(_startInfoControlWheelchairSerialNumber.LabelValue, valid ? LorvatixColors.Green : LorvatixColors.Red);
