@@ -378,7 +378,7 @@ namespace Tests
             return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         }
 
-        private static IEnumerable<Control> Controls(Control parent)
+        internal static IEnumerable<Control> Controls(Control parent)
         {
             foreach (Control control in parent.Controls)
             {

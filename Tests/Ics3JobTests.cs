@@ -1,18 +1,23 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using FENLANEX.RNetInterface;
 using MiriRio;
+using WheelchairBuilder;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// The ICS3 jobs of the main window, each through the link calls its chain makes (ConnectionHandler's
-    /// RnetHandler, chosen as the connectivity form does), against the stand-in chair (stubs/ics3chair on
-    /// COM44 and the dongle socket) loaded with the sample chair that matches Sample.icscfg.
+    /// The ICS3 jobs of the main window, through MainForm's handler for the job or through the link calls its
+    /// chain makes (ConnectionHandler's RnetHandler, chosen as the connectivity form does), against the
+    /// stand-in chair (stubs/ics3chair on COM44 and the dongle socket) loaded with the sample chair that
+    /// matches Sample.icscfg.
     /// </summary>
     public class Ics3JobTests : IDisposable
     {
@@ -48,28 +53,6 @@ namespace Tests
             Assert.Equal("Sample", Ics3ChairTests.Call<string>((ok, fail) => _handler.ReadStoredConfigFile(ok, fail)));
         }
 
-        /// <summary>Job 9: the sub-file's parameter is written and read back, and its requirements are the sample chair's.</summary>
-        [Fact]
-        public void TheSubFileParameterIsWrittenAndItsRequirementsMatchTheChair()
-        {
-            Connect(ConnectionType.Ics3, Port);
-            var entry = new SubFileIcs3(SamplePath("Sample.icssub")).Entries.Single();
-            Assert.Equal(Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)), entry.ChassisType);
-            Assert.Equal(Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSeatingType(ok, fail)), entry.SeatingType);
-            var parameter = new SubFileEntryParameter(entry.Parameters.Single());
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteSettingInt((SettingId)parameter.Id, (ushort)parameter.Value, (byte)parameter.X, (byte)parameter.Y, () => ok(true), fail)));
-            Assert.Equal(100, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSettingInt((SettingId)parameter.Id, (byte)parameter.X, (byte)parameter.Y, ok, fail)));
-        }
-
-        /// <summary>Job 11: the wheelchair serial number written as text reads back.</summary>
-        [Fact]
-        public void TheWheelchairSerialNumberIsWrittenAndReadBack()
-        {
-            Connect(ConnectionType.Ics3, Port);
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteWheelchairSerialNumber("1059876", () => ok(true), notConnected => fail())));
-            Assert.Equal("1059876", Ics3ChairTests.Call<string>((ok, fail) => _handler.ReadWheelchairSerialNumber(ok, fail)));
-        }
-
         /// <summary>Jobs 12 and 13 through the dongle: a setting written is read back; the chair counts as written.</summary>
         [Fact]
         public void ThroughTheDongleASettingIsWrittenAndReadBack()
@@ -87,14 +70,85 @@ namespace Tests
             }
         }
 
-        /// <summary>Job 12: a chair of another chassis type is not the configuration's: the write refuses it.</summary>
+        /// <summary>Job 9: of a sub file's entries only those for the chair's chassis are written; the sample's
+        /// entry follows a copy of it for chassis 1 with another weight.</summary>
         [Fact]
-        public void AChairOfAnotherChassisDoesNotMatchTheConfiguration()
+        public void OnlyTheSubFileEntryForTheChairsChassisIsWritten()
         {
+            string sample = File.ReadAllText(SamplePath("Sample.icssub")), file = Path.Combine(Path.GetTempPath(), "OtherChassis.icssub");
+            string entry = sample.Substring(sample.IndexOf("  <validatevalue>")).Replace("</icssub>", string.Empty);
+            File.WriteAllText(file, sample.Replace("</icssub>", entry.Replace(">2</ChassisType>", ">1</ChassisType>").Replace("\"100\"", "\"120\"") + "</icssub>"));
+            bool? notMeantForTheChair = null;
+            RunWindow(form =>
+            {
+                FileJobTests.Call(form, "SubFile_ButtonClick", new List<string> { file }, (Action<bool, bool>)((written, notMeant) => notMeantForTheChair = notMeant), null);
+                FileJobTests.Pump(() => notMeantForTheChair != null, 60000);
+            });
+            File.Delete(file);
+            Assert.False(notMeantForTheChair);
             Connect(ConnectionType.Ics3, Port);
-            var config = new ConfigurationFileIcs3(SamplePath("Sample.icscfg"));
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteChassisType(1, () => ok(true), fail)));
-            Assert.NotEqual(config.Type.ChassisType, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)));
+            Assert.Equal(100, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSettingInt(SettingId.UserWeight, 0, 1, ok, fail)));
+        }
+
+        /// <summary>Job 11: the Start tab's wheelchair serial form refuses a number of no known product and writes
+        /// a valid one.</summary>
+        [Fact]
+        public void AnInvalidWheelchairSerialNumberIsRefusedAndAValidOneWritten()
+        {
+            bool refused = false;
+            RunWindow(form =>
+            {
+                using (Answer(dialog =>
+                {
+                    if (!(dialog is LorvatixWheelchairSerialNumberForm))
+                        return;
+                    Type(dialog, "1991234\r");
+                    refused = !dialog.IsDisposed && dialog.DialogResult == DialogResult.None;
+                    Type(dialog, "\b\b\b\b\b\b\b1059876\r");
+                }))
+                {
+                    // The label is clickable once a read has opened the port.
+                    Connect(ConnectionType.Ics3, Port);
+                    FileJobTests.Call(form, "WheelchairSerialNumber_LabelClick");
+                }
+            });
+            Assert.True(refused);
+            Connect(ConnectionType.Ics3, Port);
+            Assert.Equal("1059876", Ics3ChairTests.Call<string>((ok, fail) => _handler.ReadWheelchairSerialNumber(ok, fail)));
+        }
+
+        /// <summary>Job 12: the backup offered after the write reads the chair back (its history texts, such as the
+        /// wheelchair serial) into the file chosen.</summary>
+        [Fact]
+        public void TheBackupAfterAWriteSavesTheChairReadBackToTheChosenFile()
+        {
+            string backup = Path.Combine(Path.GetTempPath(), "Backup.icscfg");
+            File.Delete(backup);
+            WheelchairSystem.NodesVerified = false;
+            RunWindow(form =>
+            {
+                FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", SamplePath("Sample.icscfg"), null);
+                using (Answer(dialog =>
+                {
+                    var yes = FileJobTests.Controls(dialog).OfType<LorvatixButton>().FirstOrDefault(b => b.Text == "General_Yes");
+                    // The file dialog's name box is its one editable list.
+                    var name = FileJobTests.Controls(dialog).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                    if (yes != null)
+                        yes.PerformClick();
+                    else if (name != null)
+                    {
+                        name.Text = backup;
+                        FileJobTests.Controls(dialog).OfType<Button>().First(b => b.Text.Contains("Save")).PerformClick();
+                    }
+                }))
+                {
+                    ((LorvatixButton)typeof(MainForm).GetField("_settingsButtonWriteToIcs", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).ClickAction(null);
+                    FileJobTests.Pump(() => File.Exists(backup) && WheelchairSystem.NodesVerified, 120000);
+                }
+            });
+            string saved = File.ReadAllText(backup);
+            File.Delete(backup);
+            Assert.Contains("id=\"73\">1051234<", saved);
         }
 
         /// <summary>Job 14: a live value is asked for with y 0 and answers the chair's measurement.</summary>
@@ -203,5 +257,36 @@ namespace Tests
             _handler = Ics3ChairTests.Connect(type, name);
         }
 
+        /// <summary>The main window (FileJobTests.RunWindow) with the connection to the stand-in chair chosen.</summary>
+        private static void RunWindow(Action<MainForm> job)
+        {
+            FileJobTests.RunWindow(form =>
+            {
+                EnvironmentHandler.PortSettings.Type = ConnectionType.Ics3;
+                EnvironmentHandler.PortSettings.SerialPortName = Port;
+                job(form);
+            });
+        }
+
+        /// <summary>Answers each dialog the window opens as a user would, until disposed.</summary>
+        private static IDisposable Answer(Action<Form> answer)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (sender, e) =>
+            {
+                foreach (var dialog in Application.OpenForms.OfType<Form>().Where(f => !(f is MainForm)).ToList())
+                    answer(dialog);
+            };
+            timer.Start();
+            return timer;
+        }
+
+        /// <summary>Types into a number form: digits, \b for Backspace and \r for Enter.</summary>
+        private static void Type(Form form, string keys)
+        {
+            foreach (char key in keys)
+                typeof(AbstractInputForm).GetMethod("Form_KeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form,
+                    new object[] { new KeyEventArgs(key == '\b' ? Keys.Back : key == '\r' ? Keys.Enter : Keys.D0 + (key - '0')) });
+        }
     }
 }
