@@ -5,10 +5,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using FENLANEX.RNetInterface;
 using MiriRio;
+using WheelchairBuilder;
 using Xunit;
 
 namespace Tests
@@ -66,36 +68,78 @@ namespace Tests
             }
         }
 
-        /// <summary>Job 9: the sub-file's parameter is written and read back, and its requirements are the sample chair's.</summary>
+        /// <summary>Job 9: of a sub file's entries only those for the chair's chassis are written; the sample's
+        /// entry follows a copy of it for chassis 1 with another weight.</summary>
         [Fact]
-        public void TheSubFileParameterIsWrittenAndItsRequirementsMatchTheChair()
+        public void OnlyTheSubFileEntryForTheChairsChassisIsWritten()
         {
+            string sample = File.ReadAllText(SamplePath("Sample.icssub")), file = Path.Combine(Path.GetTempPath(), "OtherChassis.icssub");
+            string entry = sample.Substring(sample.IndexOf("  <validatevalue>")).Replace("</icssub>", string.Empty);
+            File.WriteAllText(file, sample.Replace("</icssub>", entry.Replace(">2</ChassisType>", ">1</ChassisType>").Replace("\"100\"", "\"120\"") + "</icssub>"));
+            bool? notMeantForTheChair = null;
+            WithSample(Port, form =>
+            {
+                FileJobTests.Call(form, "SubFile_ButtonClick", new List<string> { file }, (Action<bool, bool>)((written, notMeant) => notMeantForTheChair = notMeant), null);
+                FileJobTests.Pump(() => notMeantForTheChair != null, 60000);
+            });
+            File.Delete(file);
+            Assert.False(notMeantForTheChair);
             Connect(ConnectionType.Ics3, Port);
-            var entry = new SubFileIcs3(SamplePath("Sample.icssub")).Entries.Single();
-            Assert.Equal(Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)), entry.ChassisType);
-            Assert.Equal(Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSeatingType(ok, fail)), entry.SeatingType);
-            var parameter = new SubFileEntryParameter(entry.Parameters.Single());
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteSettingInt((SettingId)parameter.Id, (ushort)parameter.Value, (byte)parameter.X, (byte)parameter.Y, () => ok(true), fail)));
-            Assert.Equal(100, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSettingInt((SettingId)parameter.Id, (byte)parameter.X, (byte)parameter.Y, ok, fail)));
+            Assert.Equal(100, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSettingInt(SettingId.UserWeight, 0, 1, ok, fail)));
         }
 
-        /// <summary>Job 11: the wheelchair serial number written as text reads back.</summary>
+        /// <summary>Job 11: the Start tab's wheelchair serial form refuses a number of no known product and writes
+        /// a valid one.</summary>
         [Fact]
-        public void TheWheelchairSerialNumberIsWrittenAndReadBack()
+        public void AnInvalidWheelchairSerialNumberIsRefusedAndAValidOneWritten()
         {
+            bool refused = false;
+            WithSample(Port, form =>
+            {
+                FileJobTests.Answer<LorvatixWheelchairSerialNumberForm>(dialog =>
+                {
+                    Type(dialog, "1991234\r");
+                    refused = !dialog.IsDisposed && dialog.DialogResult == DialogResult.None;
+                    Type(dialog, "\b\b\b\b\b\b\b1059876\r");
+                });
+                // The label is clickable once a read has opened the port.
+                Connect(ConnectionType.Ics3, Port);
+                FileJobTests.Call(form, "WheelchairSerialNumber_LabelClick");
+            });
+            Assert.True(refused);
             Connect(ConnectionType.Ics3, Port);
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteWheelchairSerialNumber("1059876", () => ok(true), notConnected => fail())));
             Assert.Equal("1059876", Ics3ChairTests.Call<string>((ok, fail) => _handler.ReadWheelchairSerialNumber(ok, fail)));
         }
 
-        /// <summary>Job 12: a chair of another chassis type is not the configuration's: the write refuses it.</summary>
+        /// <summary>Job 12: the backup offered after the write reads the chair back (its history texts, such as the
+        /// wheelchair serial) into the file chosen.</summary>
         [Fact]
-        public void AChairOfAnotherChassisDoesNotMatchTheConfiguration()
+        public void TheBackupAfterAWriteSavesTheChairReadBackToTheChosenFile()
         {
-            Connect(ConnectionType.Ics3, Port);
-            var config = new ConfigurationFileIcs3(SamplePath("Sample.icscfg"));
-            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteChassisType(1, () => ok(true), fail)));
-            Assert.NotEqual(config.Type.ChassisType, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadChassisType(ok, fail)));
+            string backup = Path.Combine(Path.GetTempPath(), "Backup.icscfg");
+            File.Delete(backup);
+            WheelchairSystem.NodesVerified = false;
+            WithSample(Port, form =>
+            {
+                FileJobTests.Answer<Form>(dialog =>
+                {
+                    var yes = FileJobTests.Controls(dialog).OfType<LorvatixButton>().FirstOrDefault(b => b.Text == "General_Yes");
+                    // The file dialog's name box is its one editable list.
+                    var name = FileJobTests.Controls(dialog).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                    if (yes != null)
+                        yes.PerformClick();
+                    else if (name != null)
+                    {
+                        name.Text = backup;
+                        FileJobTests.Controls(dialog).OfType<Button>().First(b => b.Text.Contains("Save")).PerformClick();
+                    }
+                }, true);
+                FileJobTests.Field<LorvatixButton>(form, "_settingsButtonWriteToIcs").ClickAction(null);
+                FileJobTests.Pump(() => File.Exists(backup) && WheelchairSystem.NodesVerified, 120000);
+            });
+            string saved = File.ReadAllText(backup);
+            File.Delete(backup);
+            Assert.Contains("id=\"73\">1051234<", saved);
         }
 
         /// <summary>Job 14: the live battery voltage (245 at scale 0.1, shown whole) shows on the Settings tab, read again
@@ -162,9 +206,9 @@ namespace Tests
                 WithSample(Port, form =>
                 {
                     Verify(form);
-                    FileJobTests.Answer<LorvatixNumericInputForm>(dialog => Enter(dialog, "1100009"));
+                    FileJobTests.Answer<LorvatixNumericInputForm>(dialog => Type(dialog, new string('\b', 10) + "1100009\r"));
                     FileJobTests.Call(form, "SerialNumber_Master_LabelClick");
-                    FileJobTests.Answer<LorvatixNumericInputForm>(dialog => Enter(dialog, "1100005"));
+                    FileJobTests.Answer<LorvatixNumericInputForm>(dialog => Type(dialog, new string('\b', 10) + "1100005\r"));
                     FileJobTests.Call(form, "SerialNumber_Node_labelClick", 1);
                     Verify(form);
                     Assert.Equal(1100009u, WheelchairSystem.Master.SerialNumber);
@@ -258,11 +302,8 @@ namespace Tests
         public void ReadAllSavesTheChairsRevisionsSettingsAndParameterLists()
         {
             string saved = null;
-            FileJobTests.RunWindow(form =>
+            WithSample(Port, form =>
             {
-                FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", SamplePath("Sample.icscfg"), null);
-                EnvironmentHandler.PortSettings.Type = ConnectionType.Ics3;
-                EnvironmentHandler.PortSettings.SerialPortName = Port;
                 FileJobTests.Call(form, "Test_ReadAllSettings_ButtonClick", (Action<string>)(file => saved = file));
                 FileJobTests.Pump(() => saved != null, 60000);
             });
@@ -344,18 +385,17 @@ namespace Tests
             Assert.True(verified);
         }
 
-        /// <summary>Types a number into a number dialog in place of the one shown, and Enter.</summary>
-        private static void Enter(Form dialog, string number)
-        {
-            var keyDown = typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            foreach (var key in Enumerable.Repeat(Keys.Back, 10).Concat(number.Select(digit => Keys.D0 + (digit - '0'))).Concat(new[] { Keys.Enter }))
-                keyDown.Invoke(dialog, new object[] { new KeyEventArgs(key) });
-        }
-
         private void Connect(ConnectionType type, string name)
         {
             _handler = Ics3ChairTests.Connect(type, name);
         }
 
+        /// <summary>Types into a number form: digits, \b for Backspace and \r for Enter.</summary>
+        internal static void Type(Form form, string keys)
+        {
+            foreach (char key in keys)
+                typeof(AbstractInputForm).GetMethod("Form_KeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form,
+                    new object[] { new KeyEventArgs(key == '\b' ? Keys.Back : key == '\r' ? Keys.Enter : Keys.D0 + (key - '0')) });
+        }
     }
 }
