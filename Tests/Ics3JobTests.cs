@@ -142,6 +142,28 @@ namespace Tests
             Assert.Contains("id=\"73\">1051234<", saved);
         }
 
+        /// <summary>Job 12: the write refuses a chair of another chassis than the configuration's, and names the chair's.</summary>
+        [Fact]
+        public void TheWriteRefusesAChairOfAnotherChassis()
+        {
+            Connect(ConnectionType.Ics3, Port);
+            Assert.True(Ics3ChairTests.Call<bool>((ok, fail) => _handler.WriteChassisType(1, () => ok(true), fail)));
+            bool? written = null;
+            var shown = new List<string>();
+            WithSample(Port, form =>
+            {
+                FileJobTests.Answer<LorvatixDialogResultForm>(dialog =>
+                {
+                    shown.AddRange(FileJobTests.Controls(dialog).Select(control => control.Text));
+                    FileJobTests.Press(dialog, "General_Ok");
+                });
+                FileJobTests.Call(form, "WriteSettings_ButtonClick", false, (Action<bool>)(ok => written = true), (Action)(() => written = false));
+                FileJobTests.Pump(() => written != null, 60000);
+            });
+            Assert.False(written);
+            Assert.Contains(shown, text => text.StartsWith(TranslationKeys.GlobalChassis.Translate() + ": ") && text.EndsWith("(1)"));
+        }
+
         /// <summary>Job 14: the live battery voltage (245 at scale 0.1, shown whole) shows on the Settings tab, read again
         /// and again until stopped.</summary>
         [Fact]
