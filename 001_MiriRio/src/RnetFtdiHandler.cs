@@ -309,10 +309,12 @@ namespace MiriRio
 		/// <summary>
 		/// serialPortName and verifyConnection are not used. The link counts as connected only when
 		/// the module reports a serial number; otherwise the handler is closed again and a
-		/// disconnected event is raised.
+		/// disconnected event is raised. The module is opened first where it is not open yet, as it
+		/// may have been plugged in after start-up.
 		/// </summary>
 		public void OpenPort(string serialPortName, bool verifyConnection)
         {
+            FtdiHandler.Ics4MasterModuleHandler.Open();
             // Open does nothing if already open, so calling OpenPort twice does not resubscribe.
             Open(false);
 
