@@ -472,7 +472,7 @@ class Module:
         blocks += tlv(0xA3, b"".join(t_seq(t_uint(x["Id"]), t_uint(x["Status"]), *[t_int(x[k]) for k in (
             "Position", "Speed", "SpeedMin", "SpeedMinLimiter", "SpeedMax", "SpeedMaxLimiter")]) for x in s["Seat"]))
         blocks += tlv(0xA4, b"".join(t_seq(t_uint(a["Id"]), t_int(a["Position"]), t_uint(a["Status"])) for a in s["Actuators"]))
-        blocks += tlv(0xA5, b"".join(t_seq(t_uint(b["Id"]), t_uint(b["Buttons"])) for b in s["Switchboxes"]))
+        blocks += tlv(0xA5, b"".join(t_seq(t_uint(b["Id"]), t_uint(b["Buttons"]), t_uint(b["Status"])) for b in s["Switchboxes"]))
         return blocks + t_uint(0)
 
     def write_file(self, args):
