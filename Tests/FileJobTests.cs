@@ -373,12 +373,12 @@ namespace Tests
             typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, arguments);
         }
 
-        private static T Field<T>(MainForm form, string name)
+        internal static T Field<T>(MainForm form, string name)
         {
             return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         }
 
-        private static IEnumerable<Control> Controls(Control parent)
+        internal static IEnumerable<Control> Controls(Control parent)
         {
             foreach (Control control in parent.Controls)
             {

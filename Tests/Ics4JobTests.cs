@@ -1,0 +1,311 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using MiriRio;
+using Newtonsoft.Json.Linq;
+using WheelchairBuilder;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The ICS4 jobs of the main window through MainForm's own handlers (shown as FileJobTests shows it, with
+    /// Sample.ics4cfg open), against the stand-in master module (stubs/ics4module) on a pty linked as COM48 in
+    /// the working directory, started from Sample.json as a test edits it. The jobs' dialogs are answered OK or
+    /// Yes, as a user does; a file dialog is given the file a test names. The clean-up ends the module whatever
+    /// the test left. Jobs behind the development-PC gate are reached by calling the handlers the gate guards.
+    /// </summary>
+    public class Ics4JobTests : IDisposable
+    {
+        private const string Port = "COM48";
+        private static readonly string Folder = Path.Combine(TestSetup.Root, "stubs", "ics4module");
+        private readonly string _state = Path.GetTempFileName();
+        private Process _module;
+        private string _file;
+
+        public Ics4JobTests()
+        {
+            EnvironmentHandler.PortSettings.Type = ConnectionType.Ics4;
+            Program.FileHandler.ConfigurationFileIcs3 = null;
+            WheelchairSystem.MasterVerified = WheelchairSystem.NodesVerified = false;
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                ConnectionHandler.RnetFtdiHandler.Close(false, false);
+                // A job that failed may leave the bootloader open and its window's handlers on it.
+                BootloaderHandler.Close();
+                foreach (string handlers in new[] { "AutoBaudrateEvent", "ProgrammingEvent", "ReadFlashEvent" })
+                    typeof(BootloaderHandler).GetField(handlers, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+                FtdiHandler.Ics4MasterModuleHandler.Close();
+            }
+            finally
+            {
+                if (_module != null && !_module.HasExited)
+                    _module.Kill();
+                _module?.WaitForExit();
+                foreach (string file in new[] { Port, Port + ".wmi", _state })
+                    File.Delete(Path.Combine(Environment.CurrentDirectory, file));
+                EnvironmentHandler.PortSettings.Type = ConnectionType.Undefined;
+                Program.UserLevel = 5;
+            }
+        }
+
+        /// <summary>Job 12: the write sends the open configuration's settings, and the module's error for invalid
+        /// stored parameters clears.</summary>
+        [Fact]
+        public void WriteSendsTheSettingsOfTheOpenConfiguration()
+        {
+            Start();
+            bool? written = null;
+            Run(form =>
+            {
+                Program.FileHandler.ConfigurationFileIcs4.GetSettingByName("WheelchairSerialNumber").Values[0].Value = 1052222;
+                FileJobTests.Call(form, "WriteSettings_ButtonClick", false, (Action<bool>)(any => written = true), (Action)(() => written = false));
+                FileJobTests.Pump(() => written != null && Idle);
+            });
+            Assert.True(written);
+            Assert.Equal(1052222, (int)State["Parameters"]["260"]["Value"]);
+            Assert.Empty(State["Status"]["ErrorCodes"]);
+        }
+
+        /// <summary>Job 13: the values read show in the Settings screens, editable at the definition's edit level.</summary>
+        [Fact]
+        public void ReadValuesAppearInTheSettingsScreens()
+        {
+            Start(state =>
+            {
+                state["Parameters"]["260"]["Value"] = 1057777;
+                state["Status"]["ErrorCodes"] = new JArray();
+            });
+            Program.UserLevel = 1;
+            Run(form =>
+            {
+                bool? read = null;
+                FileJobTests.Call(form, "ReadSettings_ButtonClick", (Action)(() => read = true), (Action)(() => read = false), true);
+                FileJobTests.Pump(() => read != null && Idle);
+                Assert.True(read);
+                var value = FileJobTests.Controls(FileJobTests.Field<Control>(form, "_panelOfTabButtonSettings")).OfType<LorvatixLabel>().Single(l => l.Text == "1057777");
+                Assert.NotNull(value.ClickAction);
+            });
+        }
+
+        /// <summary>Job 17: verify fills the status tabs from the module's status and configuration, its switchbox
+        /// included.</summary>
+        [Fact]
+        public void VerifyFillsTheStatusTablesSwitchboxIncluded()
+        {
+            Start();
+            Run(form =>
+            {
+                Assert.True(Verify(form));
+                Func<string, int, int, string> cell = (table, column, row) => FileJobTests.Field<LorvatixTable>(form, table)[column, row].Text;
+                Assert.Equal("4001234", FileJobTests.Field<LorvatixInfoControl>(form, "_statusInfoControlIcs4SerialNumber").LabelValue.Text);
+                Assert.Equal("0x2F07", cell("_statusTableErrorCodes", 0, 1));
+                Assert.Equal("-100", cell("_statusTableSeatStatus", 5, 1));
+                Assert.Equal("120", cell("_statusTableActuators", 1, 1));
+                Assert.Equal(new[] { "2", "0x01" }, new[] { cell("_statusTableSwitchboxes", 0, 1), cell("_statusTableSwitchboxes", 1, 1) });
+                Assert.Equal("8", cell("_statusTableNodeConfiguration", 2, 1));
+            });
+        }
+
+        /// <summary>Job 2: a module plugged in after start-up is found when a job connects.</summary>
+        [Fact]
+        public void TheModuleIsFoundWhenItComesAfterStartUp()
+        {
+            Run(form =>
+            {
+                Start();
+                Assert.True(Verify(form));
+            });
+        }
+
+        /// <summary>Job 19: live status colours the verified tables until it is stopped.</summary>
+        [Fact]
+        public void LiveStatusFillsTheVerifiedTablesUntilStopped()
+        {
+            Start();
+            Run(form =>
+            {
+                Assert.True(Verify(form));
+                var buttons = FileJobTests.Field<LorvatixTable>(form, "_statusTableSwitchboxes")[1, 1];
+                FileJobTests.Call(form, "ReadLiveStatus_ButtonClick");
+                FileJobTests.Pump(() => buttons.BackColor == LorvatixColors.Yellow);
+                Assert.Equal(LorvatixColors.Yellow, buttons.BackColor);
+                FileJobTests.Call(form, "ReadLiveStatus_ButtonClick");
+                FileJobTests.Pump(() => FileJobTests.Field<ReadLiveValuesStates>(form, "_readLiveValueState") == ReadLiveValuesStates.NotReading);
+                Assert.Equal(LorvatixColors.DefaultBackColor, buttons.BackColor);
+            });
+        }
+
+        /// <summary>Job 20: the backup zips the flash read through the bootloader, the plug-and-play file, the
+        /// firmware package and the parameters.</summary>
+        [Fact]
+        public void BackupZipsTheFlashPlugAndPlayFileFirmwarePackageAndParameters()
+        {
+            Start();
+            Func<string[]> zips = () => Directory.GetFiles(Program.PublicSettings.BackupFolder, "4001234 1051234 *.zip");
+            Run(form =>
+            {
+                FileJobTests.Call(form, "BackupSystem_ButtonClick");
+                FileJobTests.Pump(() => zips().Any() && Idle, 50000);
+            });
+            string zip = zips().Single();
+            try
+            {
+                using (ZipArchive archive = ZipFile.OpenRead(zip))
+                {
+                    Assert.Equal(new[] { "FLASH", "FWP", "PAR", "PNP" }, archive.Entries.Select(e => e.Name.Split(' ')[0]).OrderBy(n => n));
+                    Assert.Equal(0x100000, archive.Entries.Single(e => e.Name.StartsWith("FLASH")).Length);
+                }
+            }
+            finally
+            {
+                File.Delete(zip);
+            }
+        }
+
+        /// <summary>Job 31: the Restart menu restarts the module, which then runs in normal mode again.</summary>
+        [Fact]
+        public void RestartBringsTheModuleBackInNormalMode()
+        {
+            Start();
+            Run(form =>
+            {
+                ConnectionHandler.RnetFtdiHandler.OpenPort(null, false);
+                Assert.True(ConfigurationModeEntered());
+                FileJobTests.Call(form, "PictureBoxRestart_Click");
+                FileJobTests.Pump(() => Idle);
+                Assert.True(ConfigurationModeEntered());
+            });
+        }
+
+        /// <summary>Job 25 (behind the development-PC gate): the master firmware cell flashes the shipped master image
+        /// through the bootloader, and the module then runs at its revision.</summary>
+        [Fact]
+        public void TheFirmwareCellFlashesTheShippedMasterImage()
+        {
+            Start(state => state["Master"]["Version"] = 0);
+            Run(form =>
+            {
+                FileJobTests.Call(form, "Ics4_FirmwareVersion_labelClick");
+                FileJobTests.Pump(() => (int)State["Master"]["Version"] == 1 && Idle, 40000);
+                Assert.True(Verify(form));
+            });
+            Assert.Equal(1, (int)State["Master"]["Version"]);
+        }
+
+        /// <summary>Job 25 (dev): the firmware package made of the chosen ICS4 actuator image is uploaded with that
+        /// node type (8), as the sample module holds it.</summary>
+        [Fact]
+        public void TheFirmwarePackageOfTheChosenActuatorImageIsUploadedWithItsNodeType()
+        {
+            Start(state => ((JObject)state["Files"]).Remove("129"));
+            _file = Path.Combine(EnvironmentHandler.FirmwareDirectory, "Ics4Actuator_1.hex");
+            Run(form =>
+            {
+                Assert.True(Verify(form));
+                FileJobTests.Call(form, "Ics4_FirmwareFile_labelClick");
+                FileJobTests.Pump(() => State["Files"]["129"] != null && Idle);
+            });
+            string package = (string)State["Files"]["129"];
+            Assert.Equal("c00108", package.Substring(14, 6));
+            Assert.Equal((string)JObject.Parse(File.ReadAllText(Path.Combine(Folder, "Sample.json")))["Files"]["129"], package);
+        }
+
+        /// <summary>Job 32: the master rescue programs both rescue images through the bootloader, and the module then
+        /// runs at their revisions.</summary>
+        [Fact]
+        public void TheMasterRescueProgramsBothRescueImages()
+        {
+            Start(state => state["Master"]["Version"] = 0);
+            Run(form =>
+            {
+                FileJobTests.Call(form, "RescueMaster_Ics4_ButtonClick", false);
+                FileJobTests.Pump(() => (int)State["Master"]["SeatPluginVersion"] == 1 && Idle, 40000);
+            });
+            Assert.Equal(new[] { 1, 1 }, new[] { (int)State["Master"]["Version"], (int)State["Master"]["SeatPluginVersion"] });
+        }
+
+        #region Helpers
+
+        /// <summary>
+        /// Starts the module from the sample state as <paramref name="edit"/> changes it; returns once its port exists.
+        /// </summary>
+        private void Start(Action<JObject> edit = null)
+        {
+            JObject state = JObject.Parse(File.ReadAllText(Path.Combine(Folder, "Sample.json")));
+            edit?.Invoke(state);
+            File.WriteAllText(_state, state.ToString());
+            _module = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" --com {2} --state \"{3}\"",
+                Path.Combine(Folder, "ics4module.py"), Environment.CurrentDirectory, Port, _state))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            _module.StandardOutput.ReadLine();
+        }
+
+        private JObject State { get { return JObject.Parse(File.ReadAllText(_state)); } }
+
+        /// <summary>No window shown but the main window.</summary>
+        private static bool Idle { get { return Application.OpenForms.Cast<Form>().All(f => f is MainForm || !f.Visible); } }
+
+        /// <summary>
+        /// Runs the job in the main window once Sample.ics4cfg is open, answering the dialogs the while.
+        /// </summary>
+        private void Run(Action<MainForm> job)
+        {
+            FileJobTests.RunWindow(form =>
+            {
+                using (var answer = new Timer { Interval = 100 })
+                {
+                    answer.Tick += (sender, e) => Answer();
+                    answer.Start();
+                    FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Files", "Samples", "Sample.ics4cfg"), null);
+                    FileJobTests.Pump(() => Program.FileHandler.ConfigurationFileIcs4 != null && Idle);
+                    job(form);
+                }
+            });
+        }
+
+        /// <summary>
+        /// Presses OK or Yes on the program's dialogs, and gives a file dialog the test's file.
+        /// </summary>
+        private void Answer()
+        {
+            var answers = new[] { TranslationKeys.General_Ok.Translate(), TranslationKeys.General_Yes.Translate() };
+            foreach (var dialog in Application.OpenForms.OfType<LorvatixDialogResultForm>().Where(d => d.Visible && d.ButtonOk != null && d.ButtonOk.IsEnabled && answers.Contains(d.ButtonOk.Text)).ToList())
+                dialog.ButtonOk.PerformClick();
+            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.AcceptButton != null && f.GetType().Name == "DialogForm").ToList())
+            {
+                FileJobTests.Controls(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = _file;
+                dialog.AcceptButton.PerformClick();
+            }
+        }
+
+        private static bool Verify(MainForm form)
+        {
+            bool? verified = null;
+            FileJobTests.Call(form, "Verify_ButtonClick", false, false, (Action)(() => verified = true), (Action)(() => verified = false), true, false);
+            FileJobTests.Pump(() => verified != null && Idle);
+            return verified == true;
+        }
+
+        /// <summary>
+        /// Asks the module to enter its configuration mode: true when it did, false when it was in it already.
+        /// </summary>
+        private static bool ConfigurationModeEntered()
+        {
+            return Ics3ChairTests.Call<bool>((ok, failed) => ConnectionHandler.RnetFtdiHandler.WriteConfigurationMode(true, ok, failed));
+        }
+
+        #endregion
+    }
+}
