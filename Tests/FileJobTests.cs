@@ -460,6 +460,15 @@ namespace Tests
         }
 
         /// <summary>
+        /// Gives a file dialog (Mono's) the file, in its name box, its one editable list, and accepts it.
+        /// </summary>
+        internal static void ChooseFile(Form dialog, string file)
+        {
+            Controls(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file;
+            dialog.AcceptButton.PerformClick();
+        }
+
+        /// <summary>
         /// Presses the dialog's button whose text holds text; a dialog without one is closed.
         /// </summary>
         internal static void Press(Form dialog, string text)

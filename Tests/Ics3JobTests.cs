@@ -124,15 +124,10 @@ namespace Tests
                 FileJobTests.Answer<Form>(dialog =>
                 {
                     var yes = FileJobTests.Controls(dialog).OfType<LorvatixButton>().FirstOrDefault(b => b.Text == "General_Yes");
-                    // The file dialog's name box is its one editable list.
-                    var name = FileJobTests.Controls(dialog).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
                     if (yes != null)
                         yes.PerformClick();
-                    else if (name != null)
-                    {
-                        name.Text = backup;
-                        FileJobTests.Controls(dialog).OfType<Button>().First(b => b.Text.Contains("Save")).PerformClick();
-                    }
+                    else if (dialog.GetType().Name == "DialogForm")
+                        FileJobTests.ChooseFile(dialog, backup);
                 }, true);
                 FileJobTests.Field<LorvatixButton>(form, "_settingsButtonWriteToIcs").ClickAction(null);
                 FileJobTests.Pump(() => File.Exists(backup) && WheelchairSystem.NodesVerified, 120000);
@@ -188,15 +183,11 @@ namespace Tests
         [Fact]
         public void VerifyAndLiveStatusShowTheMastersStatusTheNodesSerialsAndTheLiftsPosition()
         {
-            bool? verified = null;
-            FileJobTests.RunWindow(form =>
+            WithSample(Port, form =>
             {
-                FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", SamplePath("Sample.icscfg"), null);
                 EnvironmentHandler.PortSettings.Type = ConnectionType.RnetDongle;
                 EnvironmentHandler.PortSettings.RnetDongleName = "R-net USB Dongle";
-                FileJobTests.Call(form, "Verify_ButtonClick", true, false, (Action)(() => verified = true), (Action)(() => verified = false), true, false);
-                FileJobTests.Pump(() => verified != null, 60000);
-                Assert.True(verified);
+                Verify(form);
                 Func<string, LorvatixLabel> value = name => FileJobTests.Field<LorvatixInfoControl>(form, name).LabelValue;
                 Assert.Equal("1.25", value("_statusInfoControlUribFirmware").Text);
                 Assert.Equal(LorvatixColors.Green, value("_statusInfoControlUribFirmware").BackColor);

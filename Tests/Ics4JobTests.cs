@@ -284,10 +284,7 @@ namespace Tests
             foreach (var dialog in Application.OpenForms.OfType<LorvatixDialogResultForm>().Where(d => d.Visible && d.ButtonOk != null && d.ButtonOk.IsEnabled && answers.Contains(d.ButtonOk.Text)).ToList())
                 dialog.ButtonOk.PerformClick();
             foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.AcceptButton != null && f.GetType().Name == "DialogForm").ToList())
-            {
-                FileJobTests.Controls(dialog).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = _file;
-                dialog.AcceptButton.PerformClick();
-            }
+                FileJobTests.ChooseFile(dialog, _file);
         }
 
         private static bool Verify(MainForm form)

@@ -285,14 +285,6 @@ namespace WheelchairBuilder
                         case RnetFtdiHandler.ParameterTypes.Int16_Array15_Structure8x2:
                         case RnetFtdiHandler.ParameterTypes.Int16_Array9_2_Structure_8x2_Array:
                         case RnetFtdiHandler.ParameterTypes.Double_Int16_Array10_Structure_8x2_Array:
-                        // The link's arrays, one row per value.
-                        case RnetFtdiHandler.ParameterTypes.Int8Array:
-                        case RnetFtdiHandler.ParameterTypes.Uint8Array:
-                        case RnetFtdiHandler.ParameterTypes.Int16Array:
-                        case RnetFtdiHandler.ParameterTypes.Uint16Array:
-                        case RnetFtdiHandler.ParameterTypes.Int32Array:
-                        case RnetFtdiHandler.ParameterTypes.Uint32Array:
-                        case RnetFtdiHandler.ParameterTypes.Float32Array:
                             // Array types get a title and then one row per defined value, indexed
                             // 0 to Count-1.
                             Settings_Ics4_ShowTitle(panel, _yOffset, idDefinition.Label);
@@ -308,14 +300,6 @@ namespace WheelchairBuilder
                         case RnetFtdiHandler.ParameterTypes.DrivingProgram:
                         case RnetFtdiHandler.ParameterTypes.Tsb2Settings:
                         case RnetFtdiHandler.ParameterTypes.MaxSpeedInc:
-                        // The link's matrices, in the definition's rows and columns.
-                        case RnetFtdiHandler.ParameterTypes.Int8Matrix:
-                        case RnetFtdiHandler.ParameterTypes.Uint8Matrix:
-                        case RnetFtdiHandler.ParameterTypes.Int16Matrix:
-                        case RnetFtdiHandler.ParameterTypes.Uint16Matrix:
-                        case RnetFtdiHandler.ParameterTypes.Int32Matrix:
-                        case RnetFtdiHandler.ParameterTypes.Uint32Matrix:
-                        case RnetFtdiHandler.ParameterTypes.Float32Matrix:
                             // Structured types are drawn as a table. Types not listed in the
                             // switch are not drawn at all.
                             Settings_Ics4_ShowTable(panel, _yOffset, idDefinition, setting);
