@@ -348,10 +348,11 @@ namespace Tests
                 EnvironmentHandler.PortSettings.SmtpPort = ((IPEndPoint)listener.LocalEndpoint).Port;
                 EnvironmentHandler.PortSettings.Type = ConnectionType.Ics3;
                 EnvironmentHandler.PortSettings.SerialPortName = Port;
-                // Reset all clears the wheelchair serial: the build writes the one the definition names, as from the command line.
-                WheelchairBuilder.Program.ProvidedSerialNumber = 1051234;
                 FileJobTests.RunWindow(form =>
                 {
+                    // Reset all clears the wheelchair serial: the build writes the one the definition names, as from the
+                    // command line (set once the window is up, so the start does not look for its backup).
+                    WheelchairBuilder.Program.ProvidedSerialNumber = 1051234;
                     // The run ends with the message "Done!".
                     FileJobTests.Answer("General_Ok");
                     FileJobTests.Call(form, "Test_StartTest_ButtonClick", new List<string> { definition });
