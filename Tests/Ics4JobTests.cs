@@ -22,7 +22,7 @@ namespace Tests
     public class Ics4JobTests : IDisposable
     {
         private const string Port = "COM48";
-        private static readonly string Folder = Path.Combine(TestSetup.Root, "stubs", "ics4module");
+        private static readonly string Folder = Ics4ModuleTests.Module.Folder;
         private readonly string _state = Path.GetTempFileName();
         private Process _module;
         private string _file;
@@ -243,13 +243,7 @@ namespace Tests
             JObject state = JObject.Parse(File.ReadAllText(Path.Combine(Folder, "Sample.json")));
             edit?.Invoke(state);
             File.WriteAllText(_state, state.ToString());
-            _module = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" --com {2} --state \"{3}\"",
-                Path.Combine(Folder, "ics4module.py"), Environment.CurrentDirectory, Port, _state))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            _module.StandardOutput.ReadLine();
+            _module = Ics4ModuleTests.Module.StartModule(_state, Port);
         }
 
         private JObject State { get { return JObject.Parse(File.ReadAllText(_state)); } }
@@ -264,26 +258,23 @@ namespace Tests
         {
             FileJobTests.RunWindow(form =>
             {
-                using (var answer = new Timer { Interval = 100 })
-                {
-                    answer.Tick += (sender, e) => Answer();
-                    answer.Start();
-                    FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Files", "Samples", "Sample.ics4cfg"), null);
-                    FileJobTests.Pump(() => Program.FileHandler.ConfigurationFileIcs4 != null && Idle);
-                    job(form);
-                }
+                FileJobTests.Answer<Form>(Answer, true);
+                FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Files", "Samples", "Sample.ics4cfg"), null);
+                FileJobTests.Pump(() => Program.FileHandler.ConfigurationFileIcs4 != null && Idle);
+                job(form);
             });
         }
 
         /// <summary>
         /// Presses OK or Yes on the program's dialogs, and gives a file dialog the test's file.
         /// </summary>
-        private void Answer()
+        private void Answer(Form dialog)
         {
             var answers = new[] { TranslationKeys.General_Ok.Translate(), TranslationKeys.General_Yes.Translate() };
-            foreach (var dialog in Application.OpenForms.OfType<LorvatixDialogResultForm>().Where(d => d.Visible && d.ButtonOk != null && d.ButtonOk.IsEnabled && answers.Contains(d.ButtonOk.Text)).ToList())
-                dialog.ButtonOk.PerformClick();
-            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.AcceptButton != null && f.GetType().Name == "DialogForm").ToList())
+            var result = dialog as LorvatixDialogResultForm;
+            if (result != null && result.Visible && result.ButtonOk != null && result.ButtonOk.IsEnabled && answers.Contains(result.ButtonOk.Text))
+                result.ButtonOk.PerformClick();
+            else if (dialog.Visible && dialog.AcceptButton != null && dialog.GetType().Name == "DialogForm")
                 FileJobTests.ChooseFile(dialog, _file);
         }
 

@@ -26,20 +26,31 @@ namespace Tests
 
             public Module()
             {
-                string folder = Path.Combine(TestSetup.Root, "stubs", "ics4module");
-                File.Copy(Path.Combine(folder, "Sample.json"), _state, true);
-                _process = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" --com {2} --state \"{3}\"",
-                    Path.Combine(folder, "ics4module.py"), Environment.CurrentDirectory, Port, _state))
-                {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true
-                });
-                // The module prints one line once its port and descriptor exist.
-                _process.StandardOutput.ReadLine();
+                File.Copy(Path.Combine(Folder, "Sample.json"), _state, true);
+                _process = StartModule(_state, Port);
 
                 EnvironmentHandler.PortSettings.Type = ConnectionType.Ics4;
                 Assert.True(FtdiHandler.Ics4MasterModuleHandler.Open());
                 ConnectionHandler.RnetFtdiHandler.OpenPort(null, false);
+            }
+
+            /// <summary>The stand-in module's folder (its script and the sample state).</summary>
+            internal static readonly string Folder = Path.Combine(TestSetup.Root, "stubs", "ics4module");
+
+            /// <summary>
+            /// Starts the stand-in module from a state file on a port linked in the working directory; returns once
+            /// its port and descriptor exist (it prints one line then).
+            /// </summary>
+            internal static Process StartModule(string state, string port)
+            {
+                var module = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" --com {2} --state \"{3}\"",
+                    Path.Combine(Folder, "ics4module.py"), Environment.CurrentDirectory, port, state))
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true
+                });
+                module.StandardOutput.ReadLine();
+                return module;
             }
 
             public void Dispose()
