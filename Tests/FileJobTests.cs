@@ -268,8 +268,8 @@ namespace Tests
                 var close = new System.Windows.Forms.Timer { Interval = 200 };
                 close.Tick += (sender, e) =>
                 {
-                    var form = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
-                    if (form != null && Application.OpenForms.Count == 1 && Field<LorvatixTabButton>(form, "_tabButtonSettings")?.IsEnabled == true)
+                    var form = Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => !f.InvokeRequired);
+                    if (form != null && Idle && Field<LorvatixTabButton>(form, "_tabButtonSettings")?.IsEnabled == true)
                         form.Close();
                 };
                 close.Start();
@@ -371,7 +371,7 @@ namespace Tests
                     // Every order, and not those meant for the extended master module.
                     Answer("General_No", "General_Ok");
                     Call(form, "Test_PrepareOrderFiles");
-                    Pump(() => File.Exists(written) && Application.OpenForms.Count == 1);
+                    Pump(() => File.Exists(written) && Idle);
                 });
                 Assert.Equal(new[] { Path.Combine(library, "ab_100001 Sample v2.icscfg"), Path.Combine(library, "ab_100002 Sample v1.icssub") }, File.ReadAllLines(written));
             }
@@ -394,13 +394,14 @@ namespace Tests
         {
             // On a thread of its own, as the window names the thread it is made on.
             Exception failure = null;
+            MainForm form = null;
             var thread = new Thread(() =>
             {
-                var form = new MainForm();
+                form = new MainForm();
                 try
                 {
                     form.Show();
-                    Pump(() => Field<LorvatixTabControl>(form, "_tabControlMain") != null && Application.OpenForms.Count == 1, 3000);
+                    Pump(() => Field<LorvatixTabControl>(form, "_tabControlMain") != null && Idle, 3000);
                     job(form);
                 }
                 catch (Exception e)
@@ -416,10 +417,18 @@ namespace Tests
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            Assert.True(thread.Join(milliseconds));
+            bool ended = thread.Join(milliseconds);
+            // A job that hangs has its dialogs closed until it ends, so that its window closes its links and leaves
+            // nothing to the next test.
+            for (int i = 0; i < 100 && !thread.Join(100); i++)
+                form.BeginInvoke((Action)(() => Application.OpenForms.Cast<Form>().Where(f => f != form && !f.InvokeRequired).ToList().ForEach(f => f.Close())));
+            Assert.True(ended);
             if (failure != null)
                 throw new Exception(failure.Message, failure);
         }
+
+        /// <summary>No window shown but the main window.</summary>
+        internal static bool Idle { get { return Application.OpenForms.Cast<Form>().All(f => f is MainForm || !f.Visible); } }
 
         internal static void Pump(Func<bool> done, int milliseconds = 10000)
         {

@@ -39,7 +39,9 @@ namespace Tests
         public void Dispose()
         {
             WheelchairSystem.MasterVerified = false;
-            _handler?.Close(false);
+            // The program's links are closed before the chair goes, so none is left on its port.
+            ConnectionHandler.RnetSerialHandler.Close(false);
+            ConnectionHandler.RnetDongleHandler.Close(false);
             _chair.StandardInput.Close();
             _chair.WaitForExit(5000);
             File.Delete(_state);
@@ -248,7 +250,7 @@ namespace Tests
                     FileJobTests.Press(dialog, "Ok");
                 });
                 FileJobTests.Call(form, "FunctionNode_FunctionClick", 1);
-                FileJobTests.Pump(() => WheelchairSystem.NodesVerified && WheelchairSystem.Node(1).FunctionNodeIndex == 2 && Application.OpenForms.Count == 1, 60000);
+                FileJobTests.Pump(() => WheelchairSystem.NodesVerified && WheelchairSystem.Node(1).FunctionNodeIndex == 2 && FileJobTests.Idle, 60000);
                 Assert.Equal(2u, WheelchairSystem.Node(1).FunctionNodeIndex);
             });
         }
@@ -268,7 +270,7 @@ namespace Tests
                 FileJobTests.Call(form, "Calibration_PositionClick", 2);
                 Assert.Equal(LorvatixColors.Green, cell.BackColor);
                 // The master restarts and the system is verified again.
-                FileJobTests.Pump(() => verifying && Application.OpenForms.Count == 1, 60000);
+                FileJobTests.Pump(() => verifying && FileJobTests.Idle, 60000);
                 Assert.True(WheelchairSystem.NodesVerified);
             });
         }
@@ -304,9 +306,9 @@ namespace Tests
         {
             int before = File.ReadAllLines(_trace).Length;
             FileJobTests.Call(form, "PictureBoxRestart_Click");
-            FileJobTests.Pump(() => File.ReadAllLines(_trace).Skip(before).Contains(reset) && Application.OpenForms.Count == 1, 30000);
+            FileJobTests.Pump(() => File.ReadAllLines(_trace).Skip(before).Contains(reset) && FileJobTests.Idle, 30000);
             Assert.Contains(reset, File.ReadAllLines(_trace).Skip(before));
-            Assert.Single(Application.OpenForms);
+            Assert.True(FileJobTests.Idle);
         }
 
         /// <summary>Job 27 (behind the development-PC gate): read all, through MainForm, saves the chair's revisions,
@@ -335,7 +337,7 @@ namespace Tests
         [Fact]
         public void TheValidationRunMailsTheComparisonOfTheChairsReadsAfterBothBuilders()
         {
-            string definition = Path.Combine(Path.GetTempPath(), "1051234_1001.icsdef");
+            string definition = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName, "1051234_1001.icsdef");
             File.WriteAllLines(definition, new[] { SamplePath("Sample.icscfg"), SamplePath("Sample.icssub") });
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -356,7 +358,7 @@ namespace Tests
                     // The run ends with the message "Done!".
                     FileJobTests.Answer("General_Ok");
                     FileJobTests.Call(form, "Test_StartTest_ButtonClick", new List<string> { definition });
-                    FileJobTests.Pump(() => mail != null && Application.OpenForms.Count == 1, 240000);
+                    FileJobTests.Pump(() => mail != null && FileJobTests.Idle, 240000);
                 }, 240000);
             }
             finally
@@ -364,7 +366,7 @@ namespace Tests
                 EnvironmentHandler.PortSettings.SmtpPort = smtpPort;
                 WheelchairBuilder.Program.ProvidedSerialNumber = 0;
                 listener.Stop();
-                File.Delete(definition);
+                Directory.Delete(Path.GetDirectoryName(definition), true);
             }
             // The second read finds the settings the reset cleared and the stand-in left so.
             Assert.Contains("Subject: Fail", mail);

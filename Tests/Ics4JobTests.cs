@@ -68,7 +68,7 @@ namespace Tests
             {
                 Program.FileHandler.ConfigurationFileIcs4.GetSettingByName("WheelchairSerialNumber").Values[0].Value = 1052222;
                 FileJobTests.Call(form, "WriteSettings_ButtonClick", false, (Action<bool>)(any => written = true), (Action)(() => written = false));
-                FileJobTests.Pump(() => written != null && Idle);
+                FileJobTests.Pump(() => written != null && FileJobTests.Idle);
             });
             Assert.True(written);
             Assert.Equal(1052222, (int)State["Parameters"]["260"]["Value"]);
@@ -89,7 +89,7 @@ namespace Tests
             {
                 bool? read = null;
                 FileJobTests.Call(form, "ReadSettings_ButtonClick", (Action)(() => read = true), (Action)(() => read = false), true);
-                FileJobTests.Pump(() => read != null && Idle);
+                FileJobTests.Pump(() => read != null && FileJobTests.Idle);
                 Assert.True(read);
                 var value = FileJobTests.Controls(FileJobTests.Field<Control>(form, "_panelOfTabButtonSettings")).OfType<LorvatixLabel>().Single(l => l.Text == "1057777");
                 Assert.NotNull(value.ClickAction);
@@ -139,7 +139,8 @@ namespace Tests
                 FileJobTests.Pump(() => buttons.BackColor == LorvatixColors.Yellow);
                 Assert.Equal(LorvatixColors.Yellow, buttons.BackColor);
                 FileJobTests.Call(form, "ReadLiveStatus_ButtonClick");
-                FileJobTests.Pump(() => FileJobTests.Field<ReadLiveValuesStates>(form, "_readLiveValueState") == ReadLiveValuesStates.NotReading);
+                // The stop resets the colours after it sets the state.
+                FileJobTests.Pump(() => FileJobTests.Field<ReadLiveValuesStates>(form, "_readLiveValueState") == ReadLiveValuesStates.NotReading && buttons.BackColor == LorvatixColors.DefaultBackColor);
                 Assert.Equal(LorvatixColors.DefaultBackColor, buttons.BackColor);
             });
         }
@@ -154,7 +155,7 @@ namespace Tests
             Run(form =>
             {
                 FileJobTests.Call(form, "BackupSystem_ButtonClick");
-                FileJobTests.Pump(() => zips().Any() && Idle, 50000);
+                FileJobTests.Pump(() => zips().Any() && FileJobTests.Idle, 50000);
             });
             string zip = zips().Single();
             try
@@ -181,7 +182,7 @@ namespace Tests
                 ConnectionHandler.RnetFtdiHandler.OpenPort(null, false);
                 Assert.True(ConfigurationModeEntered());
                 FileJobTests.Call(form, "PictureBoxRestart_Click");
-                FileJobTests.Pump(() => Idle);
+                FileJobTests.Pump(() => FileJobTests.Idle);
                 Assert.True(ConfigurationModeEntered());
             });
         }
@@ -195,7 +196,7 @@ namespace Tests
             Run(form =>
             {
                 FileJobTests.Call(form, "Ics4_FirmwareVersion_labelClick");
-                FileJobTests.Pump(() => (int)State["Master"]["Version"] == 1 && Idle, 40000);
+                FileJobTests.Pump(() => (int)State["Master"]["Version"] == 1 && FileJobTests.Idle, 40000);
                 Assert.True(Verify(form));
             });
             Assert.Equal(1, (int)State["Master"]["Version"]);
@@ -212,7 +213,7 @@ namespace Tests
             {
                 Assert.True(Verify(form));
                 FileJobTests.Call(form, "Ics4_FirmwareFile_labelClick");
-                FileJobTests.Pump(() => State["Files"]["129"] != null && Idle);
+                FileJobTests.Pump(() => State["Files"]["129"] != null && FileJobTests.Idle);
             });
             string package = (string)State["Files"]["129"];
             Assert.Equal("c00108", package.Substring(14, 6));
@@ -228,7 +229,7 @@ namespace Tests
             Run(form =>
             {
                 FileJobTests.Call(form, "RescueMaster_Ics4_ButtonClick", false);
-                FileJobTests.Pump(() => (int)State["Master"]["SeatPluginVersion"] == 1 && Idle, 40000);
+                FileJobTests.Pump(() => (int)State["Master"]["SeatPluginVersion"] == 1 && FileJobTests.Idle, 40000);
             });
             Assert.Equal(new[] { 1, 1 }, new[] { (int)State["Master"]["Version"], (int)State["Master"]["SeatPluginVersion"] });
         }
@@ -248,9 +249,6 @@ namespace Tests
 
         private JObject State { get { return JObject.Parse(File.ReadAllText(_state)); } }
 
-        /// <summary>No window shown but the main window.</summary>
-        private static bool Idle { get { return Application.OpenForms.Cast<Form>().All(f => f is MainForm || !f.Visible); } }
-
         /// <summary>
         /// Runs the job in the main window once Sample.ics4cfg is open, answering the dialogs the while.
         /// </summary>
@@ -260,7 +258,7 @@ namespace Tests
             {
                 FileJobTests.Answer<Form>(Answer, true);
                 FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Files", "Samples", "Sample.ics4cfg"), null);
-                FileJobTests.Pump(() => Program.FileHandler.ConfigurationFileIcs4 != null && Idle);
+                FileJobTests.Pump(() => Program.FileHandler.ConfigurationFileIcs4 != null && FileJobTests.Idle);
                 job(form);
             });
         }
@@ -282,7 +280,7 @@ namespace Tests
         {
             bool? verified = null;
             FileJobTests.Call(form, "Verify_ButtonClick", false, false, (Action)(() => verified = true), (Action)(() => verified = false), true, false);
-            FileJobTests.Pump(() => verified != null && Idle);
+            FileJobTests.Pump(() => verified != null && FileJobTests.Idle);
             return verified == true;
         }
 

@@ -58,7 +58,7 @@ namespace Tests
             Ics3JobTests.WithSample(Port, form =>
             {
                 FileJobTests.Call(form, "Update_ButtonClick", false, (Action)(() => updated = true), (Action)(() => updated = false));
-                FileJobTests.Pump(() => updated != null && Application.OpenForms.Count == 1, 60000);
+                FileJobTests.Pump(() => updated != null && FileJobTests.Idle, 60000);
             });
             Assert.True(updated);
             Assert.Equal(new ushort[] { 3400, 12, 7 }, new[] { WheelchairSystem.Master.FirmwareRevision, WheelchairSystem.Master.ModelRevision, WheelchairSystem.Master.UiRevision });
@@ -76,11 +76,11 @@ namespace Tests
                 Ics3JobTests.Verify(form);
                 FileJobTests.Answer("3300", "120", "General_Yes");
                 FileJobTests.Call(form, "Firmware_Master_LabelClick");
-                FileJobTests.Pump(() => WheelchairSystem.Master.FirmwareRevision == 3300 && WheelchairSystem.NodesVerified && Application.OpenForms.Count == 1, 60000);
+                FileJobTests.Pump(() => WheelchairSystem.Master.FirmwareRevision == 3300 && WheelchairSystem.NodesVerified && FileJobTests.Idle, 60000);
                 Assert.Equal(3300, WheelchairSystem.Master.FirmwareRevision);
 
                 FileJobTests.Call(form, "Firmware_Node_LabelClick", 1);
-                FileJobTests.Pump(() => WheelchairSystem.Node(1)?.FirmwareRevision == 120 && WheelchairSystem.NodesVerified && Application.OpenForms.Count == 1, 60000);
+                FileJobTests.Pump(() => WheelchairSystem.Node(1)?.FirmwareRevision == 120 && WheelchairSystem.NodesVerified && FileJobTests.Idle, 60000);
                 Assert.Equal(120u, WheelchairSystem.Node(1).FirmwareRevision);
             });
         }

@@ -478,9 +478,11 @@ def main():
     readers = {}
 
     def stop(*_):
-        for path in created:
+        # A link or socket that a later stand-in has put in its place by now stays.
+        for path, ident in created:
             try:
-                os.unlink(path)
+                if os.lstat(path).st_ino == ident:
+                    os.unlink(path)
             except OSError:
                 pass
         sys.exit(0)
@@ -495,7 +497,7 @@ def main():
         if os.path.islink(link_path) or os.path.exists(link_path):
             os.unlink(link_path)
         os.symlink(os.ttyname(slave), link_path)
-        created.append(link_path)
+        created.append((link_path, os.lstat(link_path).st_ino))
         readers[master] = Link(chair, master, lambda d, fd=master: os.write(fd, d))
     listener = None
     socket_path = args.dongle_socket if args.dongle_socket is not None else os.path.join(workdir, "RnetDongle.sock")
@@ -505,7 +507,7 @@ def main():
         listener = socket.socket(socket.AF_UNIX, socket.SOCK_STREAM)
         listener.bind(socket_path)
         listener.listen(4)
-        created.append(socket_path)
+        created.append((socket_path, os.lstat(socket_path).st_ino))
     if args.stdin:
         def watch():
             while sys.stdin.buffer.read(4096):
