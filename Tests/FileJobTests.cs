@@ -264,13 +264,20 @@ namespace Tests
             string file = Copy(_sample, Program.PublicSettings.BackupFolder, "Sample chair.icscfg");
             var thread = new Thread(() =>
             {
-                // The window is closed as a user does once the file is on show.
+                // The window is closed as a user does once the file is on show; a close seen by a dialog's loop
+                // still ending leaves the quit to that loop, so the thread is then asked to end until it does.
                 var close = new System.Windows.Forms.Timer { Interval = 200 };
+                bool closed = false;
                 close.Tick += (sender, e) =>
                 {
                     var form = Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => !f.InvokeRequired);
-                    if (form != null && Idle && Field<LorvatixTabButton>(form, "_tabButtonSettings")?.IsEnabled == true)
+                    if (closed)
+                        Application.ExitThread();
+                    else if (form != null && Idle && Field<LorvatixTabButton>(form, "_tabButtonSettings")?.IsEnabled == true)
+                    {
                         form.Close();
+                        closed = true;
+                    }
                 };
                 close.Start();
                 typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { file.Split(' ') });
