@@ -264,15 +264,16 @@ namespace Tests
             string file = Copy(_sample, Program.PublicSettings.BackupFolder, "Sample chair.icscfg");
             var thread = new Thread(() =>
             {
-                // The window is closed as a user does once the file is on show; a close seen by a dialog's loop
-                // still ending leaves the quit to that loop, so the thread is then asked to end until it does.
+                // The window is closed as a user does once the file is on show. With windows of several threads in
+                // one process, Mono may post the closed window's quit where no loop reads it: a loop that runs on
+                // after the close is ended here.
                 var close = new System.Windows.Forms.Timer { Interval = 200 };
                 bool closed = false;
                 close.Tick += (sender, e) =>
                 {
                     var form = Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => !f.InvokeRequired);
                     if (closed)
-                        Application.ExitThread();
+                        Thread.CurrentThread.Abort();
                     else if (form != null && Idle && Field<LorvatixTabButton>(form, "_tabButtonSettings")?.IsEnabled == true)
                     {
                         form.Close();
