@@ -477,11 +477,15 @@ def main():
     created = []
     readers = {}
 
+    def identity(path):
+        status = os.lstat(path)
+        return status.st_ino, status.st_ctime_ns
+
     def stop(*_):
         # A link or socket that a later stand-in has put in its place by now stays.
         for path, ident in created:
             try:
-                if os.lstat(path).st_ino == ident:
+                if identity(path) == ident:
                     os.unlink(path)
             except OSError:
                 pass
@@ -497,7 +501,7 @@ def main():
         if os.path.islink(link_path) or os.path.exists(link_path):
             os.unlink(link_path)
         os.symlink(os.ttyname(slave), link_path)
-        created.append((link_path, os.lstat(link_path).st_ino))
+        created.append((link_path, identity(link_path)))
         readers[master] = Link(chair, master, lambda d, fd=master: os.write(fd, d))
     listener = None
     socket_path = args.dongle_socket if args.dongle_socket is not None else os.path.join(workdir, "RnetDongle.sock")
@@ -507,7 +511,7 @@ def main():
         listener = socket.socket(socket.AF_UNIX, socket.SOCK_STREAM)
         listener.bind(socket_path)
         listener.listen(4)
-        created.append((socket_path, os.lstat(socket_path).st_ino))
+        created.append((socket_path, identity(socket_path)))
     if args.stdin:
         def watch():
             while sys.stdin.buffer.read(4096):
