@@ -24,7 +24,7 @@ namespace Tests
     public class Ics3JobTests : IDisposable
     {
         private const string Port = "COM44";
-        private readonly Process _chair;
+        private Process _chair;
         private readonly string _state = Path.GetTempFileName();
         /// <summary>The frames the chair received: their link (port or dongle) and command.</summary>
         private readonly string _trace = Path.GetTempFileName();
@@ -180,11 +180,16 @@ namespace Tests
         }
 
         /// <summary>Jobs 17 and 19: verify, through MainForm and the dongle, shows the master's status parameters read at
-        /// their own ids (not at the serial's, node type's, function id's or firmware's), the nodes' serials and the
-        /// Lift's position; live status then reads them again (yellow) until stopped.</summary>
+        /// their own ids (not at the serial's, node type's, function id's or firmware's), the nodes' serials, the Lift's
+        /// position and the stall the Tilt node reports in its error word; live status then reads them again (yellow,
+        /// the Tilt at 55 "Stalled") until stopped.</summary>
         [Fact]
-        public void VerifyAndLiveStatusShowTheMastersStatusTheNodesSerialsAndTheLiftsPosition()
+        public void VerifyAndLiveStatusShowTheMastersStatusTheNodesSerialsAndPositionsAndTheTiltsStall()
         {
+            _chair.StandardInput.Close();
+            _chair.WaitForExit(5000);
+            File.WriteAllText(_state, File.ReadAllText(_state).Replace("\"positions\": {", "\"errors\": {\"1\": 16}, \"positions\": {\"1\": [55, 0], "));
+            _chair = Ics3ChairTests.StartChair(_state, Port, Environment.CurrentDirectory);
             WithSample(Port, form =>
             {
                 EnvironmentHandler.PortSettings.Type = ConnectionType.RnetDongle;
@@ -199,12 +204,15 @@ namespace Tests
                 var nodes = FileJobTests.Field<LorvatixTable>(form, "_statusTableNodes");
                 Assert.Equal(new[] { "1100002", "1100003" }, new[] { nodes[3, 1].Text, nodes[3, 2].Text });
                 Assert.Equal("150", nodes[6, 2].Text);
+                Assert.Equal(TranslationKeys.Stall.Translate(), nodes[7, 1].Text);
+                Assert.Equal(LorvatixColors.Red, nodes[7, 1].BackColor);
 
                 FileJobTests.Call(form, "ReadLiveStatus_ButtonClick");
                 FileJobTests.Pump(() => nodes[6, 2].BackColor == LorvatixColors.Yellow);
                 FileJobTests.Call(form, "ReadLiveStatus_ButtonClick");
                 FileJobTests.Pump(() => FileJobTests.Field<WheelchairBuilder.ReadLiveValuesStates>(form, "_readLiveValueState") == WheelchairBuilder.ReadLiveValuesStates.NotReading);
                 Assert.Equal("150", nodes[6, 2].Text);
+                Assert.Equal(new[] { "55", TranslationKeys.Stalled.Translate() }, new[] { nodes[6, 1].Text, nodes[7, 1].Text });
                 Assert.Equal(LorvatixColors.Yellow, value("_statusInfoControlCurrent").BackColor);
                 Assert.Equal("120mA", value("_statusInfoControlCurrent").Text);
             });

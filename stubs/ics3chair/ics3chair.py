@@ -227,12 +227,13 @@ class Chair:
             return simple(28, b"\x00" + b"".join(int(v).to_bytes(2, "little", signed=True)
                                                  for v in position), frame[2])
         if command == 12:                                   # errors and positions of system ids 1..13
-            # (as verify and live status take them) from byte 14 on; the end stop's error answers
-            # only the drive's position reads, so none here
+            # (as verify and live status take them) from byte 14 on: the error word of "errors"
+            # (the end stop's error answers only the drive's position reads)
             data = bytearray(10)
             for sid in range(1, 14):
                 position = self.extra.get("positions", {}).get(str(sid), [0, 0])[0]
-                data += bytes(2) + int(position).to_bytes(2, "big", signed=True)
+                error = self.extra.get("errors", {}).get(str(sid), 0)
+                data += int(error).to_bytes(2, "big") + int(position).to_bytes(2, "big", signed=True)
             return simple(12, data)
         if command == 26:                                   # write a parameter list page
             return self.write_list_page(frame)
