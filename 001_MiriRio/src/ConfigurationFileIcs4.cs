@@ -31,7 +31,7 @@ namespace MiriRio {
 		public ConfigurationFileIcs4(string filePath, ConfigurationFileIcs3 ics3 = null, string tlvFile = null) : this() {
 			FilePath = filePath;
 			if (!FilePath.FileExists()) Save();
-			// Existence is checked again because Save swallows every exception.
+			// Existence is checked again in case Save left no file behind.
 			if (FilePath.FileExists()) {
 				Read(FilePath);
 				if (ics3!=null)
@@ -181,7 +181,7 @@ namespace MiriRio {
 				Info.LastChanged.Time.Value   = DateTimeMethods.DateTimeShort;
 				this.Serialize<ConfigurationFileIcs4>(file.IsNullOrEmpty() ? FilePath : file);
 			}
-			catch (Exception) { }
+			catch (Exception ex) { throw new FileException(string.Format("Could not save file: {0}", ex.Message), true); }
 		}
 		#endregion
 		#region Convert
@@ -507,8 +507,12 @@ namespace MiriRio {
 									var parameter = new ParameterElement();
 									for (int j=0; j < innerEntriesTlev.Count; j++) {
 										TlvEntry iEntryTlev = innerEntriesTlev[j];
-										switch (j) {
+										switch (j % 3) {
 											case 0:
+												if (j > 0) {
+													wchn.Parameters.Add(parameter);
+													parameter = new ParameterElement();
+												}
 												// The numeric parameter id is mapped back to a name
 												// by node type. This relies on position 3 (NodeType)
 												// having been read before the tag 5 composite, which
