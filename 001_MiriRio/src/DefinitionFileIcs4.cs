@@ -85,11 +85,12 @@ namespace MiriRio
             try
             {
                 // An empty argument saves to the path the file was read from. Any error while
-                // saving is discarded, so the caller cannot tell whether the write succeeded.
+                // saving is passed on to the caller.
                 ExtensionMethods.Serialize(this, file.IsNullOrEmpty() ? FilePath : file);
             }
             catch (Exception)
             {
+                throw;
             }
             
         }
