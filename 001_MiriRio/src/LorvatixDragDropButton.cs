@@ -40,9 +40,15 @@ namespace MiriRio
 
         private void Button_DragEnter(object sender, DragEventArgs e)
         {
-            // GetData returns null when the dragged data holds no file list, so the reads of
-            // Length below assume a file drop.
+            // GetData returns null when the dragged data holds no file list, so such data is
+            // refused before Length is read.
             var files = (string[])e.Data.GetData(DataFormats.FileDrop, false);
+
+            if (files == null)
+            {
+                e.Effect = DragDropEffects.None;
+                return;
+            }
 
             if (!MultipleFilesAllowed && files.Length > 1)
             {
