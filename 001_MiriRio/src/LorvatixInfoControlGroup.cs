@@ -46,7 +46,7 @@ namespace MiriRio
             Location = new Point(x, y);
             // The height is taken from InfoControls[0], so the list must not be empty and all rows
             // are assumed to share that height. The 10 pixels are the gap under the title.
-            Size = new Size(_columns * (widthName + widthValue), (title.IsNullOrEmpty() ? 0 : Fonts.Bold.Height + 10) + _maxRows * InfoControls[0].Height);
+            Size = new Size(_columns * (widthName + widthValue), Fonts.Bold.Height + 10 + _maxRows * InfoControls[0].Height);
 
             // The title label is always created, even for an empty key, so in Redraw Title is
             // never null and the title height is always added.
