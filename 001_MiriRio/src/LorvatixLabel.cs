@@ -248,6 +248,14 @@ namespace MiriRio
             base.Dispose();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                EnvironmentHandler.LanguageChangedEvent -= EnvironmentHandlerOnLanguageChangedEvent;
+
+            base.Dispose(disposing);
+        }
+
         #endregion IDisposable
     }
 }
