@@ -483,12 +483,12 @@ namespace MiriRio
 					{
 						// The serial is the digits that follow the expected PCB or assembly prefix
 						// plus one non-digit. For example, with pcb 123, the input "123-4567"
-						// gives 4567. A digit run that is too long for UInt32 makes Parse throw.
+						// gives 4567. A digit run that is too long for UInt32 is treated as invalid.
 						var match = System.Text.RegularExpressions.Regex.Match(input.Value, pcb + @"[^0-9](?<serial>[0-9]+)");
 
 						if (match.Success)
 						{
-							serial1 = UInt32.Parse(match.Groups["serial"].Value);
+							UInt32.TryParse(match.Groups["serial"].Value, out serial1);
 							serial1_valid = serial1 != 0;
 						}
 
@@ -515,7 +515,7 @@ namespace MiriRio
 
 						if (match.Success)
 						{
-							serial2 = UInt32.Parse(match.Groups["serial"].Value);
+							UInt32.TryParse(match.Groups["serial"].Value, out serial2);
 							serial2_valid = serial2 != 0;
 						}
 
