@@ -197,13 +197,16 @@ namespace MiriRio
 			// Skipped while the form is being disposed or after the panels are released in
 			// Form_Closing, because timer callbacks can still arrive then. Also skipped when Total
 			// is 0 or less, to avoid dividing by zero.
-			if (Disposing || IsDisposed || _panelRed == null || _panelGreen == null || _total <= 0)
+			LorvatixPanel panelRed = _panelRed;
+			LorvatixPanel panelGreen = _panelGreen;
+
+			if (Disposing || IsDisposed || panelRed == null || panelGreen == null || _total <= 0)
 			{
 				return;
 			}
 
 			// Example: red width 400, progress 50, total 200 gives a green width of 100.
-			InvokeSetWidth(_panelGreen, (_panelRed.Width * _progress) / _total);
+			InvokeSetWidth(panelGreen, (panelRed.Width * _progress) / _total);
 		}
 
 		public void StartProgress(int interval)
