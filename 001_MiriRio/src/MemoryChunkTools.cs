@@ -97,12 +97,15 @@ namespace MiriRio
                     var bytesRemaining = chunk.Value.Size;
                     var memAdress = chunk.Value.Address;
                     // The data enumerator is shared across iterations, so each block continues
-                    // where the previous one stopped; if Data is shorter than Size, later blocks
-                    // come back empty until bytesRemaining reaches zero.
+                    // where the previous one stopped; if Data is shorter than Size, splitting
+                    // stops once Data runs out.
                     while (bytesRemaining > 0)
                     {
+                        var block = TakeMax(ref memBlocksEnumerator, blockSize, out var totalTaken);
+                        if (totalTaken == 0)
+                            break;
                         yield return new KeyValuePair<MemorySector, MemoryChunk>(chunk.Key,
-                            new MemoryChunk(memAdress, TakeMax(ref memBlocksEnumerator, blockSize, out var totalTaken)));
+                            new MemoryChunk(memAdress, block));
                         memAdress += totalTaken;
                         bytesRemaining -= totalTaken;
                     }
@@ -166,7 +169,10 @@ namespace MiriRio
                     var memAdress = chunk.Address;
                     while (bytesRemaining > 0)
                     {
-                        yield return new MemoryChunk(memAdress, TakeMax(ref memBlocksEnumerator, blockSize, out var totalTaken));
+                        var block = TakeMax(ref memBlocksEnumerator, blockSize, out var totalTaken);
+                        if (totalTaken == 0)
+                            break;
+                        yield return new MemoryChunk(memAdress, block);
                         memAdress += totalTaken;
                         bytesRemaining -= totalTaken;
                     }
