@@ -362,7 +362,7 @@ namespace MiriRio
 						}
 					}
 				}
-				if (!success || (bytes.Length < 2))
+				if (!success || (bytes.Length < 2) || (bytesRead < 2))
 				{
 					return new byte[0];
 				}
