@@ -101,9 +101,8 @@ namespace MiriRio
 				int end = _data.IndexOf(_crlf);
 
 				string d = _data.Substring(0, end);
-				// Skips exactly 2 characters, so this is correct only for a two-character
-				// delimiter such as CRLF.
-				_data = _data.Substring(end + 2);
+				// Skips the delimiter, whatever its length.
+				_data = _data.Substring(end + _crlf.Length);
 
 				// Trigger events
 				if (DataReceivedEvent != null)
