@@ -477,7 +477,7 @@ namespace MiriRio
 
             for (int i = 0; i < this.Values.Count; i++)
             {
-                this.Values[i] = setting.Values[i];
+                this.Values[i].Value = setting.Values[i].Value;
             }
 
             return true;
