@@ -58,7 +58,7 @@ namespace MiriRio
 
         public bool BootloaderActive
         {
-            get { return IsOpen && !_port.RtsEnable; }
+            get { return IsOpen && _port.RtsEnable == _bootloaderOnRtsHigh; }
         }
 
         public Delegates.Generic<bool> ConnectedEvent;
