@@ -474,7 +474,7 @@ namespace MiriRio.Urib2 {
                 var error = false;
                 var dataList = entries[0].Entries(ref error);
                 if (error || dataList.Count != 2 || TlvEntry.CreateUnsignedIntValue(dataList[0]) != 5 || TlvEntry.CreateUnsignedIntValue(dataList[1]) != 0) {
-                    LogHandler.Log("2 Could not write eeprom register {0}, {1}, {2}, {3}", register, error, TlvEntry.CreateUnsignedIntValue(dataList[0]), TlvEntry.CreateUnsignedIntValue(dataList[1]));
+                    LogHandler.Log("2 Could not write eeprom register {0}, {1}, {2}, {3}", register, error, !error && dataList.Count > 0 ? TlvEntry.CreateUnsignedIntValue(dataList[0]).ToString() : "-", !error && dataList.Count > 1 ? TlvEntry.CreateUnsignedIntValue(dataList[1]).ToString() : "-");
                     failed.Execute();
                     return;
                 }
