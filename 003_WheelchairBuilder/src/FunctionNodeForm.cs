@@ -307,7 +307,7 @@ namespace WheelchairBuilder
 		private void ButtonOkClick()
 		{
 			// Enter goes through this check too, so nothing is written while OK is disabled.
-			if (_updateButton.IsEnabled)
+			if (_updateButton != null && _updateButton.IsEnabled)
 			{
 				_wheelchairFunctionAndNode.Function = _selectedFunction;
 				_wheelchairFunctionAndNode.Node = _selectedFunctionNode;
