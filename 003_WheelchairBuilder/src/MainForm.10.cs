@@ -392,9 +392,9 @@ namespace WheelchairBuilder
                 return;
             }
 
-            // A failed actuator read only closes the dialog. Neither actionFailed nor
-            // VerifyWheelchair_Failed is invoked on this path.
-            ConnectionHandler.RnetCommunicationHandler.ReadPositionAndErrorsFromActuators(positions => { Verify_Ics3_Node_HandleNextNode(form, actionSucceeded, actionFailed, positions, log); }, () => { InvokeCloseAndDispose(form); });
+            // A failed actuator read ends in VerifyWheelchair_Failed, like the other reads in
+            // this chain.
+            ConnectionHandler.RnetCommunicationHandler.ReadPositionAndErrorsFromActuators(positions => { Verify_Ics3_Node_HandleNextNode(form, actionSucceeded, actionFailed, positions, log); }, () => { VerifyWheelchair_Failed(form, actionFailed); });
         }
 
         #endregion
