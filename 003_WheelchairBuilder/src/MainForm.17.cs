@@ -101,29 +101,28 @@ namespace WheelchairBuilder
                                 // values, so it is only used when it falls inside that list.
                                 if (idf != null && idf.Values.Count > setting.Values[index].Value)
                                 {
-                                    // Unlike the other Setting cases, this one can return true
-                                    // straight away: the first EitherOr link whose lookup succeeds
-                                    // decides the result and later links in the list are never
-                                    // checked.
+                                    // When the lookup succeeds, the other setting's value must
+                                    // equal the found link's Value2; otherwise this link fails.
+                                    // Later links in the list are still checked.
                                     SettingLink dataSmallLink = idf.Values[setting.Values[index].Value].Links.FirstOrDefault(l => l.Reference == SettingLinkReferences.Value && l.Operation == SettingLinkOperations.EitherOr);
                                     if (dataSmallLink != null)
                                     {
                                         SettingElement settingF = Program.FileHandler.ConfigurationFileIcs4.GetSettingByName(idf.Name);
-                                        if (settingF != null && settingF.Values.Count > setting.Values[index].Value)
-                                            return settingF.Values[setting.Values[index].Value].Value == dataSmallLink.Value2;
+                                        if (settingF != null && settingF.Values.Count > setting.Values[index].Value && settingF.Values[setting.Values[index].Value].Value != dataSmallLink.Value2)
+                                            return false;
                                     }
                                 }
                                 continue;
                             // Value1 names the other setting's id, Value2 is the index into that
                             // setting's values and Value3 the value that triggers the rule; when
-                            // it matches, this value must equal Value4. The other setting's count
-                            // is not checked before Values[link.Value2] is read.
+                            // it matches, this value must equal Value4. The rule is skipped when
+                            // the other setting has too few values for Values[link.Value2].
                             case SettingLinkOperations.EitherAnd: //a = setting, b = const, c = value... a != c, fail
                                 IdDefinition idg = EnvironmentHandler.IdSettings.GetIdDefinition((uint)link.Value1);
                                 if (idg != null)
                                 {
                                     SettingElement settingG = Program.FileHandler.ConfigurationFileIcs4.GetSettingByName(idg.Name);
-                                    if (settingG != null && settingG.Values[link.Value2].Value == link.Value3 && setting.Values[index].Value != link.Value4)
+                                    if (settingG != null && settingG.Values.Count > link.Value2 && settingG.Values[link.Value2].Value == link.Value3 && setting.Values[index].Value != link.Value4)
                                         return false;
                                 }
                                 continue;
