@@ -419,6 +419,7 @@ namespace WheelchairBuilder
                         {
                             LogHandler.Log("Could not find parameter with ID {0}", par.ParameterId);
                             ShowMessage(form, TranslationKeys.VERIFY_FAILED_TRY_AGAIN, actionFailed);
+                            return;
                         }
                         break;
                 }
