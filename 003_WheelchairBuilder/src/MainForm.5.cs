@@ -129,7 +129,10 @@ namespace WheelchairBuilder {
       for (var index = 0; index < history.Count; index++) {
         // Each history line i goes into the history entry whose Index is i, so the lines must come
         // back in index order starting at zero.
-        historyEntries.FirstOrDefault(entry => entry.Index == index).Value = history[index];
+        var historyEntry = historyEntries.FirstOrDefault(entry => entry.Index == index);
+        if (historyEntry != null) {
+          historyEntry.Value = history[index];
+        }
       }
 
       form.Progress += 1;
