@@ -464,9 +464,9 @@ namespace WheelchairBuilder
                                     ConnectionHandler.RnetCommunicationHandler.WriteNodeRequired(originalNode.SystemId, 0, () =>
                                     {
                                         // Node info is written to the system id that belongs to
-                                        // the new function, not to the original node, and here the
-                                        // raw NodeIndex is cast without the -1 mapping.
-                                        ConnectionHandler.RnetCommunicationHandler.WriteNodeInfo((int)Program.FileHandler.ConfigurationFileIcs3.WheelchairDefinition.GetSystemId(newFunctionId), (ushort)newWheelchairFunctionAndNode.NodeIndex, () => FunctionNode_Update(form2), () => ShowMessage(form2, TranslationKeys.AnErrorHasOccurred));
+                                        // the new function, not to the original node, using the
+                                        // mapped node index.
+                                        ConnectionHandler.RnetCommunicationHandler.WriteNodeInfo((int)Program.FileHandler.ConfigurationFileIcs3.WheelchairDefinition.GetSystemId(newFunctionId), newFunctionNodeIndex, () => FunctionNode_Update(form2), () => ShowMessage(form2, TranslationKeys.AnErrorHasOccurred));
                                     }, () => ShowMessage(form2, TranslationKeys.AnErrorHasOccurred));
                                 }, () => ShowMessage(form2, TranslationKeys.AnErrorHasOccurred));
                             }, () => ShowMessage(form2, TranslationKeys.AnErrorHasOccurred));
