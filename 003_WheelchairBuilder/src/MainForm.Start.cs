@@ -354,7 +354,7 @@ namespace WheelchairBuilder
         private static KeyValuePair<string, bool> ToFirmwareCompatibility(KeyValuePair<string, int> f)
         {
             return new KeyValuePair<string, bool>(
-                f.Value.ToString(),
+                f.Key,
                 f.Value >= Program.FileHandler.ConfigurationFileIcs3.Type.FirmwareRevision);
         }
 
