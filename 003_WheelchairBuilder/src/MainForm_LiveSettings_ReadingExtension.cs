@@ -66,9 +66,18 @@ namespace WheelchairBuilder
             else
             {
                 // At the end of the list the enumerator is rewound and reading starts again from
-                // the first setting, so values keep refreshing. If every entry is hidden, this
-                // path recurses without end.
+                // the first setting, so values keep refreshing. If the list is empty or every
+                // entry is hidden, reading stops.
                 Program.FileHandler.ConfigurationFileIcs3.LiveSettings.Reset();
+                var anyVisible = false;
+                while (!anyVisible && Program.FileHandler.ConfigurationFileIcs3.LiveSettings.MoveNext())
+                    anyVisible = !(Program.UserLevel > Program.FileHandler.ConfigurationFileIcs3.LiveSettings.Current.ViewLevel);
+                Program.FileHandler.ConfigurationFileIcs3.LiveSettings.Reset();
+                if (!anyVisible)
+                {
+                    ReadLiveSettings_Stop();
+                    return;
+                }
                 ReadLiveSettings_HandleSetting();
             }
         }
