@@ -413,7 +413,8 @@ namespace WheelchairBuilder
                         if (idDefinition != null && !idDefinition.ReadOnly
                                                  && !WriteSettings_Ics4_GetSetting(idDefinition, setting, parameters))
                         {
-                            ShowMessage(form, TranslationKeys.MessageConnectionFailed, actionFailed);
+                            RnetCommunicationHandler.WriteConfigurationMode(active: false, () =>
+                                ShowMessage(form, TranslationKeys.MessageConnectionFailed, actionFailed));
                             return;
                         }
                     }
