@@ -162,7 +162,7 @@ namespace Tests
         }
 
         /// <summary>Job 14: the live battery voltage (245 at scale 0.1, shown whole) shows on the Settings tab, read again
-        /// and again until stopped.</summary>
+        /// and again until stopped; a file whose only live setting is hidden at the user's level stops reading.</summary>
         [Fact]
         public void TheLiveBatteryVoltageShowsOnTheSettingsTabUntilStopped()
         {
@@ -176,6 +176,17 @@ namespace Tests
                 FileJobTests.Call(form, "ReadLiveSettings_ButtonClick");
                 FileJobTests.Pump(() => FileJobTests.Field<WheelchairBuilder.ReadLiveValuesStates>(form, "_readLiveValueState") == WheelchairBuilder.ReadLiveValuesStates.NotReading);
                 Assert.Equal(WheelchairBuilder.ReadLiveValuesStates.NotReading, FileJobTests.Field<WheelchairBuilder.ReadLiveValuesStates>(form, "_readLiveValueState"));
+
+                WheelchairBuilder.Program.UserLevel = 5;
+                string hidden = Path.Combine(Path.GetTempPath(), "HiddenLive.icscfg");
+                File.WriteAllText(hidden, File.ReadAllText(SamplePath("Sample.icscfg")).Replace("live=\"1\"", "live=\"1\" viewlevel=\"4\""));
+                FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", hidden, null);
+                File.Delete(hidden);
+                battery = WheelchairBuilder.Program.FileHandler.ConfigurationFileIcs3.GetEntry("ics", "Settings", "Battery");
+                FileJobTests.Call(form, "ReadLiveSettings_ButtonClick");
+                FileJobTests.Pump(() => FileJobTests.Field<WheelchairBuilder.ReadLiveValuesStates>(form, "_readLiveValueState") == WheelchairBuilder.ReadLiveValuesStates.NotReading);
+                Assert.Equal(WheelchairBuilder.ReadLiveValuesStates.NotReading, FileJobTests.Field<WheelchairBuilder.ReadLiveValuesStates>(form, "_readLiveValueState"));
+                Assert.False(battery.LiveValueRead);
             });
         }
 
