@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using FENLANEX.RNetInterface;
@@ -159,6 +160,24 @@ namespace Tests
             });
             Assert.False(written);
             Assert.Contains(shown, text => text.StartsWith(TranslationKeys.GlobalChassis.Translate() + ": ") && text.EndsWith("(1)"));
+        }
+
+        /// <summary>Job 13: the read fills a file that holds fewer history entries than the eight lines the chair
+        /// keeps; the lines with no entry are passed over.</summary>
+        [Fact]
+        public void TheReadFillsAFileWithFewerHistoryEntriesThanTheChairsLines()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "ShortHistory.icscfg");
+            File.WriteAllText(file, Regex.Replace(File.ReadAllText(SamplePath("Sample.icscfg")), "\\s*<entry label=\"[5-8]\" id=\"\\d+\" />", string.Empty));
+            bool? read = null;
+            WithSample(Port, form =>
+            {
+                FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", file, null);
+                FileJobTests.Call(form, "ReadSettings_ButtonClick", (Action)(() => read = true), (Action)(() => read = false), true);
+                FileJobTests.Pump(() => read != null, 60000);
+            });
+            File.Delete(file);
+            Assert.True(read);
         }
 
         /// <summary>Job 14: the live battery voltage (245 at scale 0.1, shown whole) shows on the Settings tab, read again
