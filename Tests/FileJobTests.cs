@@ -16,7 +16,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The file jobs of the main window (issue 6) through MainForm's own code: the window is shown as
+    /// The file jobs of the main window through MainForm's own code: the window is shown as
     /// Program.Main shows it (Form_Load, Form_Shown, Initialize with the start-up index), and the
     /// buttons' handlers are called as their clicks call them. The program's folders are those of
     /// Files/Settings.xml beside the tests (Data/...).
@@ -132,7 +132,7 @@ namespace Tests
             });
         }
 
-        /// <summary>Job 29: the Connectivity menu offers the ICS4 master module connected, though the program started
+        /// <summary>The Connectivity menu offers the ICS4 master module connected, though the program started
         /// with another connection, and the module chosen is saved in the port settings.</summary>
         [Fact]
         public void TheConnectivityMenuOffersTheConnectedIcs4ModuleAndSavesItsChoice()
@@ -152,7 +152,7 @@ namespace Tests
             }
         }
 
-        /// <summary>Job 30: a choice in the Settings menu is saved in the program's settings file, whose folders stay
+        /// <summary>A choice in the Settings menu is saved in the program's settings file, whose folders stay
         /// relative to the program's folder.</summary>
         [Fact]
         public void TheSettingsMenuSavesItsChoiceAndKeepsTheFoldersRelative()
@@ -256,7 +256,7 @@ namespace Tests
             }
         }
 
-        /// <summary>Job 5: a config file named on the command line, split at its space as a shell hands it on, opens
+        /// <summary>A config file named on the command line, split at its space as a shell hands it on, opens
         /// after start-up.</summary>
         [Fact]
         public void AConfigFileOnTheCommandLineOpensAfterStartUp()
@@ -289,7 +289,7 @@ namespace Tests
             Assert.Equal(file, Program.FileHandler.ConfigurationFileIcs3.FilePath);
         }
 
-        /// <summary>Job 15 (behind the development-PC gate): an open .icscfg saved as .ics4cfg is converted into an
+        /// <summary>Behind the development-PC gate: an open .icscfg saved as .ics4cfg is converted into an
         /// ICS4 configuration.</summary>
         [Fact]
         public void AConfigFileSavedAsIcs4cfgIsConvertedIntoAnIcs4Configuration()
@@ -306,7 +306,7 @@ namespace Tests
             Assert.Equal(Program.FileHandler.ConfigurationFileIcs3.GetEntry("ics").Label, new ConfigurationFileIcs4(saved).Label);
         }
 
-        /// <summary>Job 26 (behind the development-PC gate): the default switchbox layout is copied to a custom one
+        /// <summary>Behind the development-PC gate: the default switchbox layout is copied to a custom one
         /// under the name typed, kept in the user's settings, and deleting it removes it again.</summary>
         [Fact]
         public void ADefaultSwitchboxLayoutIsCopiedToACustomOneAndDeleted()
@@ -334,7 +334,7 @@ namespace Tests
             });
         }
 
-        /// <summary>Job 27 (behind the development-PC gate): two read-all files compare equal to themselves, and
+        /// <summary>Behind the development-PC gate: two read-all files compare equal to themselves, and
         /// the comparison names the first setting where they differ.</summary>
         [Fact]
         public void TheParameterFileComparisonNamesTheFirstSettingThatDiffers()
@@ -357,7 +357,7 @@ namespace Tests
             Assert.StartsWith(string.Format("Setting {0} (0,1) = 0 against", settings.ParameterIds[1].Id), results[1].Item2);
         }
 
-        /// <summary>Job 27 (behind the development-PC gate): prepare order files writes each order of the orders folder
+        /// <summary>Behind the development-PC gate: prepare order files writes each order of the orders folder
         /// into its Temp folder with the newest files of the configuration library that its lines name by item number.</summary>
         [Fact]
         public void PreparedOrderFilesNameTheLibrarysNewestFiles()

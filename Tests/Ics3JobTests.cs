@@ -49,7 +49,7 @@ namespace Tests
             File.Delete(_trace);
         }
 
-        /// <summary>Job 8: the name the chair stored finds its file among the indexed ones, and the Start tab shows what
+        /// <summary>The name the chair stored finds its file among the indexed ones, and the Start tab shows what
         /// was read.</summary>
         [Fact]
         public void TheMatchingFileIsTheIndexedFileTheChairNames()
@@ -71,7 +71,7 @@ namespace Tests
             }
         }
 
-        /// <summary>Job 9: of a sub file's entries only those for the chair's chassis are written; the sample's
+        /// <summary>Of a sub file's entries only those for the chair's chassis are written; the sample's
         /// entry follows a copy of it for chassis 1 with another weight.</summary>
         [Fact]
         public void OnlyTheSubFileEntryForTheChairsChassisIsWritten()
@@ -91,7 +91,7 @@ namespace Tests
             Assert.Equal(100, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSettingInt(SettingId.UserWeight, 0, 1, ok, fail)));
         }
 
-        /// <summary>Job 11: the Start tab's wheelchair serial form refuses a number of no known product and writes
+        /// <summary>The Start tab's wheelchair serial form refuses a number of no known product and writes
         /// a valid one.</summary>
         [Fact]
         public void AnInvalidWheelchairSerialNumberIsRefusedAndAValidOneWritten()
@@ -114,7 +114,7 @@ namespace Tests
             Assert.Equal("1059876", Ics3ChairTests.Call<string>((ok, fail) => _handler.ReadWheelchairSerialNumber(ok, fail)));
         }
 
-        /// <summary>Job 12: the backup offered after the write reads the chair back (its history texts, such as the
+        /// <summary>The backup offered after the write reads the chair back (its history texts, such as the
         /// wheelchair serial) into the file chosen.</summary>
         [Fact]
         public void TheBackupAfterAWriteSavesTheChairReadBackToTheChosenFile()
@@ -140,7 +140,7 @@ namespace Tests
             Assert.Contains("id=\"73\">1051234<", saved);
         }
 
-        /// <summary>Job 12: the write refuses a chair of another chassis than the configuration's, and names the chair's.</summary>
+        /// <summary>The write refuses a chair of another chassis than the configuration's, and names the chair's.</summary>
         [Fact]
         public void TheWriteRefusesAChairOfAnotherChassis()
         {
@@ -162,7 +162,7 @@ namespace Tests
             Assert.Contains(shown, text => text.StartsWith(TranslationKeys.GlobalChassis.Translate() + ": ") && text.EndsWith("(1)"));
         }
 
-        /// <summary>Job 13: the read fills a file that holds fewer history entries than the eight lines the chair
+        /// <summary>The read fills a file that holds fewer history entries than the eight lines the chair
         /// keeps; the lines with no entry are passed over.</summary>
         [Fact]
         public void TheReadFillsAFileWithFewerHistoryEntriesThanTheChairsLines()
@@ -180,7 +180,7 @@ namespace Tests
             Assert.True(read);
         }
 
-        /// <summary>Job 14: the live battery voltage (245 at scale 0.1, shown whole) shows on the Settings tab, read again
+        /// <summary>The live battery voltage (245 at scale 0.1, shown whole) shows on the Settings tab, read again
         /// and again until stopped; a file whose only live setting is hidden at the user's level stops reading.</summary>
         [Fact]
         public void TheLiveBatteryVoltageShowsOnTheSettingsTabUntilStopped()
@@ -209,7 +209,7 @@ namespace Tests
             });
         }
 
-        /// <summary>Jobs 17 and 19: verify, through MainForm and the dongle, shows the master's status parameters read at
+        /// <summary>Verify, through MainForm and the dongle, shows the master's status parameters read at
         /// their own ids (not at the serial's, node type's, function id's or firmware's), the nodes' serials, the Lift's
         /// position and the stall the Tilt node reports in its error word; live status then reads them again (yellow,
         /// the Tilt at 55 "Stalled") until stopped.</summary>
@@ -248,7 +248,7 @@ namespace Tests
             });
         }
 
-        /// <summary>Job 21: the master's and a node's serial numbers are changed to the ones typed, and verify reads them
+        /// <summary>The master's and a node's serial numbers are changed to the ones typed, and verify reads them
         /// back.</summary>
         [Fact]
         public void TheMasterAndNodeSerialNumbersAreChangedToTheOnesTyped()
@@ -274,7 +274,7 @@ namespace Tests
             }
         }
 
-        /// <summary>Job 23: the Tilt node is reassigned to its function's second (long-stroke) node chosen in the form, and
+        /// <summary>The Tilt node is reassigned to its function's second (long-stroke) node chosen in the form, and
         /// the verify that follows reads it.</summary>
         [Fact]
         public void TheTiltNodeIsReassignedToTheNodeChosenInTheForm()
@@ -293,7 +293,7 @@ namespace Tests
             });
         }
 
-        /// <summary>Job 24: once asked, the Lift actuator (a linear actuator calibrated at its measured length) is driven to
+        /// <summary>Once asked, the Lift actuator (a linear actuator calibrated at its measured length) is driven to
         /// its inward end stop and calibrated: its cell on the Status tab turns green as the calibration dialog ends.</summary>
         [Fact]
         public void TheLiftActuatorIsCalibratedAtItsInwardEndStop()
@@ -313,7 +313,7 @@ namespace Tests
             });
         }
 
-        /// <summary>Jobs 31 and 29: the Restart menu restarts the master over the COM port, and again through the dongle,
+        /// <summary>The Restart menu restarts the master over the COM port, and again through the dongle,
         /// plugged in since the start and chosen in the Connectivity menu: the frames of that restart reach the dongle
         /// only.</summary>
         [Fact]
@@ -349,7 +349,7 @@ namespace Tests
             Assert.True(FileJobTests.Idle);
         }
 
-        /// <summary>Job 27 (behind the development-PC gate): read all, through MainForm, saves the chair's revisions,
+        /// <summary>Behind the development-PC gate: read all, through MainForm, saves the chair's revisions,
         /// its settings and the parameter list of each node of the open configuration's definition.</summary>
         [Fact]
         public void ReadAllSavesTheChairsRevisionsSettingsAndParameterLists()
@@ -369,7 +369,7 @@ namespace Tests
             Assert.Equal(new[] { 450, 600, 300 }, read.Nodes.Select(node => node.Settings.ActMax).ToArray());
         }
 
-        /// <summary>Job 27 (dev): the validation run, through MainForm, resets all and builds the chair from a definition
+        /// <summary>Behind the development-PC gate: the validation run, through MainForm, resets all and builds the chair from a definition
         /// file, reads it, resets all again, starts the previous builder (its stand-in programs nothing), reads again and
         /// mails the comparison of the two reads.</summary>
         [Fact]

@@ -57,7 +57,7 @@ namespace Tests
             }
         }
 
-        /// <summary>Job 12: the write sends the open configuration's settings, and the module's error for invalid
+        /// <summary>The write sends the open configuration's settings, and the module's error for invalid
         /// stored parameters clears.</summary>
         [Fact]
         public void WriteSendsTheSettingsOfTheOpenConfiguration()
@@ -75,7 +75,7 @@ namespace Tests
             Assert.Empty(State["Status"]["ErrorCodes"]);
         }
 
-        /// <summary>Job 13: the values read show in the Settings screens, editable at the definition's edit level.</summary>
+        /// <summary>The values read show in the Settings screens, editable at the definition's edit level.</summary>
         [Fact]
         public void ReadValuesAppearInTheSettingsScreens()
         {
@@ -96,7 +96,7 @@ namespace Tests
             });
         }
 
-        /// <summary>Job 17: verify fills the status tabs from the module's status and configuration, its switchbox
+        /// <summary>Verify fills the status tabs from the module's status and configuration, its switchbox
         /// included.</summary>
         [Fact]
         public void VerifyFillsTheStatusTablesSwitchboxIncluded()
@@ -115,7 +115,7 @@ namespace Tests
             });
         }
 
-        /// <summary>Job 2: a module plugged in after start-up is found when a job connects.</summary>
+        /// <summary>A module plugged in after start-up is found when a job connects.</summary>
         [Fact]
         public void TheModuleIsFoundWhenItComesAfterStartUp()
         {
@@ -126,7 +126,7 @@ namespace Tests
             });
         }
 
-        /// <summary>Job 19: live status colours the verified tables until it is stopped.</summary>
+        /// <summary>Live status colours the verified tables until it is stopped.</summary>
         [Fact]
         public void LiveStatusFillsTheVerifiedTablesUntilStopped()
         {
@@ -145,7 +145,7 @@ namespace Tests
             });
         }
 
-        /// <summary>Job 20: the backup zips the flash read through the bootloader, the plug-and-play file, the
+        /// <summary>The backup zips the flash read through the bootloader, the plug-and-play file, the
         /// firmware package and the parameters.</summary>
         [Fact]
         public void BackupZipsTheFlashPlugAndPlayFileFirmwarePackageAndParameters()
@@ -172,7 +172,7 @@ namespace Tests
             }
         }
 
-        /// <summary>Job 31: the Restart menu restarts the module, which then runs in normal mode again.</summary>
+        /// <summary>The Restart menu restarts the module, which then runs in normal mode again.</summary>
         [Fact]
         public void RestartBringsTheModuleBackInNormalMode()
         {
@@ -187,7 +187,7 @@ namespace Tests
             });
         }
 
-        /// <summary>Job 25 (behind the development-PC gate): the master firmware cell flashes the shipped master image
+        /// <summary>Behind the development-PC gate: the master firmware cell flashes the shipped master image
         /// through the bootloader, and the module then runs at its revision.</summary>
         [Fact]
         public void TheFirmwareCellFlashesTheShippedMasterImage()
@@ -202,7 +202,7 @@ namespace Tests
             Assert.Equal(1, (int)State["Master"]["Version"]);
         }
 
-        /// <summary>Job 25 (dev): the firmware package made of the chosen ICS4 actuator image is uploaded with that
+        /// <summary>Behind the development-PC gate: the firmware package made of the chosen ICS4 actuator image is uploaded with that
         /// node type (8), as the sample module holds it.</summary>
         [Fact]
         public void TheFirmwarePackageOfTheChosenActuatorImageIsUploadedWithItsNodeType()
@@ -220,7 +220,7 @@ namespace Tests
             Assert.Equal((string)JObject.Parse(File.ReadAllText(Path.Combine(Folder, "Sample.json")))["Files"]["129"], package);
         }
 
-        /// <summary>Job 32: the master rescue programs both rescue images through the bootloader, and the module then
+        /// <summary>The master rescue programs both rescue images through the bootloader, and the module then
         /// runs at their revisions.</summary>
         [Fact]
         public void TheMasterRescueProgramsBothRescueImages()

@@ -108,7 +108,7 @@ namespace Tests
             Assert.Equal("One of the parameters could not be written", refusal);
         }
 
-        /// <summary>Job 9 (ICS4): of the sample .ics4sub, the subset whose condition the module meets (chassis 1)
+        /// <summary>ICS4: of the sample .ics4sub, the subset whose condition the module meets (chassis 1)
         /// is written, as the sub-file chain checks and writes it: seating type 2.</summary>
         [Fact]
         public void TheSubFileSubsetWhoseConditionTheModuleMeetsIsWritten()

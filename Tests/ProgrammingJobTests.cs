@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Firmware update, reflash, rescue and the unattended build (jobs 18, 22, 32, 10) through the
+    /// Firmware update, reflash, rescue and the unattended build through the
     /// program's own handlers and the files it ships (Data/, Firmware/Rescue/, Samples/), against
     /// the stand-in ICS3 chair, which takes the revision of what is programmed from the image's
     /// "ICS3-…-REV=" mark. The chair starts at model 11, UI 6 and node firmware 119 (the sample
@@ -48,7 +48,7 @@ namespace Tests
             File.Delete(_state);
         }
 
-        /// <summary>Job 18: the update brings master firmware, model, UI and the Tilt node's firmware to the revisions the
+        /// <summary>The update brings master firmware, model, UI and the Tilt node's firmware to the revisions the
         /// configuration requires, from the shipped files, and the verify that ends it reads them.</summary>
         [Fact]
         public void UpdateProgramsMasterFirmwareModelUiAndNodeFromTheShippedFiles()
@@ -65,7 +65,7 @@ namespace Tests
             Assert.Equal(120u, WheelchairSystem.Node(1).FirmwareRevision);
         }
 
-        /// <summary>Job 22: the verified master's firmware and the Tilt node's are reflashed to the revisions chosen among
+        /// <summary>The verified master's firmware and the Tilt node's are reflashed to the revisions chosen among
         /// the shipped files (the master's below the required one), and the verify that follows each reads it.</summary>
         [Fact]
         public void ReflashTakesTheChosenRevisions()
@@ -85,7 +85,7 @@ namespace Tests
             });
         }
 
-        /// <summary>Job 32: the Rescue menu's master rescue writes both shipped rescue images over the serial port (the
+        /// <summary>The Rescue menu's master rescue writes both shipped rescue images over the serial port (the
         /// rescue firmware 3000 then runs), and its Actuator rescue programs the node at its node type's address.</summary>
         [Fact]
         public void RescueWritesTheShippedRescueImagesAndANodeAtItsNodeTypesAddress()
