@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build WheelchairBuilder.slnx -v q -nologo
 root="$PWD"
-out="$root/003_WheelchairBuilder/bin/Debug/net48"
+out="$root/WheelchairBuilder/bin/Debug/net48"
 eval "$(stubs/start-standins.sh "$out")"
 trap '"$root/stubs/stop-standins.sh" "$out"' EXIT
 cd "$out"

@@ -35,12 +35,12 @@ namespace Tests
         }
 
         /// <summary>
-        /// The shipped data files lie in 003_WheelchairBuilder/Files, found upwards from the test
+        /// The shipped data files lie in WheelchairBuilder/Files, found upwards from the test
         /// assembly.
         /// </summary>
         private static string FilesDirectory()
         {
-            return Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Files");
+            return Path.Combine(TestSetup.Root, "WheelchairBuilder", "Files");
         }
 
         [Fact]

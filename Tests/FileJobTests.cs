@@ -29,7 +29,7 @@ namespace Tests
 
         public FileJobTests()
         {
-            _sample = Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Samples", "Sample.icscfg");
+            _sample = Path.Combine(TestSetup.Root, "WheelchairBuilder", "Samples", "Sample.icscfg");
             Program.ProvidedFile = null;
             Program.ProvidedSerialNumber = 0;
             Program.UserLevel = 5;

@@ -413,7 +413,7 @@ namespace Tests
 
         private static string SamplePath(string name)
         {
-            return Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Samples", name);
+            return Path.Combine(TestSetup.Root, "WheelchairBuilder", "Samples", name);
         }
 
         /// <summary>

@@ -257,7 +257,7 @@ namespace Tests
             FileJobTests.RunWindow(form =>
             {
                 FileJobTests.Answer<Form>(Answer, true);
-                FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", Path.Combine(TestSetup.Root, "003_WheelchairBuilder", "Files", "Samples", "Sample.ics4cfg"), null);
+                FileJobTests.Call(form, "OpenOtherConfigFile_ButtonClick", Path.Combine(TestSetup.Root, "WheelchairBuilder", "Files", "Samples", "Sample.ics4cfg"), null);
                 FileJobTests.Pump(() => Program.FileHandler.ConfigurationFileIcs4 != null && FileJobTests.Idle);
                 job(form);
             });

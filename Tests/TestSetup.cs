@@ -15,14 +15,14 @@ namespace Tests
     internal static class TestSetup
     {
         /// <summary>
-        /// The project's folder (holding 003_WheelchairBuilder and stubs), found upwards from the tests.
+        /// The project's folder (holding WheelchairBuilder and stubs), found upwards from the tests.
         /// </summary>
         internal static readonly string Root = FindRoot();
 
         private static string FindRoot()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "003_WheelchairBuilder", "Samples")))
+            while (!Directory.Exists(Path.Combine(dir.FullName, "WheelchairBuilder", "Samples")))
                 dir = dir.Parent;
             return dir.FullName;
         }

@@ -25,7 +25,7 @@ sets the master's firmware, model or UI revision (parameters 7, 10, 11), "ICS3-N
 programmed node's firmware revision (the node at the system id programmed, else the node of that
 node type, as a rescue addresses it). An image without a mark leaves the revisions as they are.
 
-Frames, as 001_MiriRio's RnetHandler builds and parses them: 02 LEN ... SUM, LEN+2 bytes in
+Frames, as MiriRio's RnetHandler builds and parses them: 02 LEN ... SUM, LEN+2 bytes in
 all, SUM = 255 - (sum of the other bytes, carry folded twice); command at [3]. Command 0x12
 carries the request type at [7] and an inner checksum before SUM.
 """

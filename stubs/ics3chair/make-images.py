@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Makes the small firmware, model, UI and rescue images the program ships for the stand-in chairs
-(run in 003_WheelchairBuilder): Data/Firmware/Master_<rev>.hex and Actuator_<rev>.hex (named as
+(run in WheelchairBuilder): Data/Firmware/Master_<rev>.hex and Actuator_<rev>.hex (named as
 GetFirmwarePath looks them up), Data/Model/Model_12.hex, Data/Ui/Ui_7.hex (named in Sample.icscfg),
 and Firmware/Rescue/*. Each image holds the revision mark its stand-in takes ("ICS3-MASTER-REV=",
 "ICS3-MODEL-REV=", "ICS3-UI-REV=", "ICS3-NODE-REV=", "ICS4-MAIN-REV=", "ICS4-SEAT-REV=").
