@@ -2,8 +2,8 @@ using MiriRio;
 
 namespace WheelchairBuilder
 {
-    // Moved from MainForm.18.cs (which stays out of the build): the step the calibration chain of
-    // MainForm.6.cs starts after its four calibrate-type writes.
+    // Moved from MainForm.StepContexts.cs (which stays out of the build): the step the calibration chain of
+    // MainForm.DefFileAndCalibration.cs starts after its four calibrate-type writes.
     public partial class MainForm : LorvatixMainForm
     {
         private sealed class CalibrationContext

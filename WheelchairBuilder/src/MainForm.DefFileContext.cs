@@ -3,8 +3,8 @@ using MiriRio;
 
 namespace WheelchairBuilder
 {
-    // Moved from MainForm.18.cs (which stays out of the build): the step DefFile_ButtonClick of
-    // MainForm.6.cs starts once the definition's configuration file is open.
+    // Moved from MainForm.StepContexts.cs (which stays out of the build): the step DefFile_ButtonClick of
+    // MainForm.DefFileAndCalibration.cs starts once the definition's configuration file is open.
     public partial class MainForm : LorvatixMainForm
     {
         private sealed class DefFileContext
