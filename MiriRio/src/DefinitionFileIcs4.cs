@@ -82,16 +82,9 @@ namespace MiriRio
         /// <param name="file">(Optional) file path.</param>
         public void Save(string file = "")
         {
-            try
-            {
-                // An empty argument saves to the path the file was read from. Any error while
-                // saving is passed on to the caller.
-                ExtensionMethods.Serialize(this, file.IsNullOrEmpty() ? FilePath : file);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            // An empty argument saves to the path the file was read from. Any error while
+            // saving is passed on to the caller.
+            ExtensionMethods.Serialize(this, file.IsNullOrEmpty() ? FilePath : file);
             
         }
         #endregion
