@@ -230,7 +230,6 @@ namespace MiriRio
         public new void Dispose()
         {
             MouseEnter -= LorvatixLabel_MouseEnter;
-            EnvironmentHandler.LanguageChangedEvent -= EnvironmentHandlerOnLanguageChangedEvent;
 
             _translation = null;
 
