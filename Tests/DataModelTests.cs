@@ -106,18 +106,21 @@ namespace Tests
         }
 
         /// <summary>
-        /// Zero bytes included (firmware headers are full of them); short enough for the decoder's
-        /// 9-bit table, which holds 254 composite codes.
+        /// Zero bytes included (firmware headers are full of them); the longer input needs more
+        /// composite codes than the 9-bit table's 254, so both sides start their tables again.
         /// </summary>
         [Fact]
         public void Lzw9BitEncodingRoundTrips()
         {
-            var input = Enumerable.Range(0, 200).Select(i => (byte)(i % 4 == 0 ? 0 : i % 3 + i / 50)).ToList();
+            foreach (int length in new[] { 200, 5000 })
+            {
+                var input = Enumerable.Range(0, length).Select(i => (byte)(i % 4 == 0 ? 0 : i % 3 + i / 50)).ToList();
 
-            var encoded = new Lzw9BitEncode().Encode(input).ToList();
-            var decoded = new Lzw9BitDecode().Decode(encoded).ToList();
+                var encoded = new Lzw9BitEncode().Encode(input).ToList();
+                var decoded = new Lzw9BitDecode().Decode(encoded).ToList();
 
-            Assert.Equal(input, decoded);
+                Assert.Equal(input, decoded);
+            }
         }
 
         /// <summary>

@@ -112,13 +112,15 @@ namespace MiriRio
 							Clear();                                // attempt to allow reuse of codes, the decoder must also
 							newIndex = CodeFirstComposit;                 // prune references at the same time - or else they get out of sync!
 						}
-						// The decoder makes no matching clear here: it stops at 0x200 and rejects
-						// later codes, so inputs needing more than 256 composite codes will not
-						// decode.
+						// The clear code tells the decoder to start its table again at the same point.
 						if (newIndex >= CodeFirst10bit)
 						{
 							Clear();                                // as encoder, skip only use 9 bit codes - forfeiting some use of 10,11,12 bit codes
-							newIndex = CodeFirstComposit;                 // decoder does this automatically as a state change
+							newIndex = CodeFirstComposit;
+							foreach (byte bits in WriteBits(CodeClear))
+							{
+								yield return bits;
+							}
 						}
 
 						root = item;                            // reset to match the read item as output later
