@@ -91,6 +91,27 @@ namespace Tests
             Assert.Equal(100, Ics3ChairTests.Call<ushort>((ok, fail) => _handler.ReadSettingInt(SettingId.UserWeight, 0, 1, ok, fail)));
         }
 
+        /// <summary>A sub file's LIN parameter with a bitmask writes only the bits of its mask: the tilt node's
+        /// maximum current 6000 (0x1770) keeps its high byte when the sub file sets the low byte to 0.</summary>
+        [Fact]
+        public void ASubFileLinParameterWritesOnlyTheBitsOfItsMask()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "Bitmask.icssub");
+            File.WriteAllText(file, File.ReadAllText(SamplePath("Sample.icssub")).Replace("</subvalue>",
+                "  <LINParameter Function=\"Tilt\" FunctionTypeID=\"1\" NodeType=\"Actuator\" ItemNr=\"234567\" Name=\"MaxCurrent\" bitmask=\"255\" Value=\"0\" />\n    </subvalue>"));
+            bool? written = null;
+            WithSample(Port, form =>
+            {
+                FileJobTests.Call(form, "SubFile_ButtonClick", new List<string> { file }, (Action<bool, bool>)((anything, notMeant) => written = anything), null);
+                FileJobTests.Pump(() => written != null, 60000);
+            });
+            File.Delete(file);
+            Assert.True(written);
+            Connect(ConnectionType.Ics3, Port);
+            var node = Ics3ChairTests.Call<Node>((ok, fail) => _handler.ReadParameterListEntry(3, 1, 0, ok, fail));
+            Assert.Equal(0x1700, node.Parameters.Single(p => p.Index == 1).Data);
+        }
+
         /// <summary>The Start tab's wheelchair serial form refuses a number of no known product and writes
         /// a valid one.</summary>
         [Fact]

@@ -187,11 +187,12 @@ namespace WheelchairBuilder
 
                 if (par.BitmaskDefined)
                 {
-                    // The node that is read is not used. The value written is always par.Value,
-                    // whether or not a bitmask is defined.
+                    // Bits outside the bitmask keep the value the node holds for the parameter.
                     ConnectionHandler.RnetCommunicationHandler.ReadParameterListEntry((byte)par.FunctionId, (byte)par.FunctionTypeId, (byte)par.ActuatorTypeId, delegate(Node readNode)
                     {
-                        ConnectionHandler.RnetCommunicationHandler.WriteParameterListEntry((byte)par.FunctionId, (byte)par.FunctionTypeId, (byte)par.ActuatorTypeId, (byte)par.ParameterId, (byte)par.ParameterLength, newValue,
+                        var nodeParameter = Array.Find(readNode.Parameters, p => p.Index == par.ParameterId);
+                        var maskedValue = nodeParameter == null ? newValue : (UInt16)((newValue & par.Bitmask) | (nodeParameter.Data & ~par.Bitmask));
+                        ConnectionHandler.RnetCommunicationHandler.WriteParameterListEntry((byte)par.FunctionId, (byte)par.FunctionTypeId, (byte)par.ActuatorTypeId, (byte)par.ParameterId, (byte)par.ParameterLength, maskedValue,
                         () => SubFile_Ics3_HandleNextLinParameter(form, actionSucceeded, actionFailed, entries, entry, linParameters, paths, true),
                         () => ShowMessage(form, TranslationKeys.SendRnetStringFailedMessageText, actionFailed));
                     }, 
