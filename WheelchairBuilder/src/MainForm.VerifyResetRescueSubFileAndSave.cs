@@ -379,7 +379,7 @@ namespace WheelchairBuilder
             // Read node
             RnetCommunicationHandler.ReadNode((byte)par.FunctionId, (byte)par.FunctionTypeId, (byte)par.ActuatorTypeId, node =>
             {
-                ushort newValue = 0;
+                ushort newValue = (ushort)par.Value;
 
                 // Extract new value from subfile
                 newValue &= par.Bitmask;
