@@ -392,6 +392,24 @@ namespace Tests
             }
         }
 
+        /// <summary>A definition file that cannot be read fails with a log of its own run, even when it
+        /// is not the session's first.</summary>
+        [Fact]
+        public void ADefinitionFileThatCannotBeReadLeavesTheLogOfItsOwnRun()
+        {
+            string log = Path.Combine(Program.PublicSettings.BackupFolder, "Unread.log");
+            _files.Add(log);
+            RunWindow(form =>
+            {
+                Answer("General_Ok");
+                Call(form, "DefFile_ButtonClick", Path.Combine(Path.GetTempPath(), "Unread.icsdef"), null);
+                Call(form, "DefFile_ButtonClick", Path.Combine(Path.GetTempPath(), "Unread.icsdef"), null);
+            });
+            string text = File.ReadAllText(log);
+            Assert.StartsWith("Wheelchair Builder", text);
+            Assert.Equal(text.IndexOf("Def file not found"), text.LastIndexOf("Def file not found"));
+        }
+
         #region Helpers
 
         /// <summary>

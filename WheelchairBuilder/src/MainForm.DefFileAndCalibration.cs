@@ -44,6 +44,12 @@ namespace WheelchairBuilder
       _logFilePath = Program.PublicSettings.BackupFolder.DirCombine("{0}{1}".FormatSpecial(defFile, ".log"));
       _configFilePath = Program.PublicSettings.BackupFolder.DirCombine("{0}{1}".FormatSpecial(defFile, ".icscfg"));
 
+      // Initiate log
+      var machineName = Environment.MachineName;
+      var userName = Environment.UserName;
+      // Placeholders are used so the log header never has empty user or machine fields.
+      _log = new StringBuilder("Wheelchair Builder {0}\r\nICS Programming log {1} by {2}@{3}\r\n".FormatSpecial(EnvironmentHandler.ApplicationVersion, DateTimeMethods.DateTimeFileName, userName.IsNullOrEmpty() ? "username" : userName, machineName.IsNullOrEmpty() ? "computerName" : machineName));
+
       if (!_defFile.Valid)
       {
         DefFile_Log(_defFile.Log.ToString());
@@ -52,12 +58,6 @@ namespace WheelchairBuilder
         ShowMessage(form, TranslationKeys.IDS_SERIOUS_ERROR);
         return;
       }
-
-      // Initiate log
-      var machineName = Environment.MachineName;
-      var userName = Environment.UserName;
-      // Placeholders are used so the log header never has empty user or machine fields.
-      _log = new StringBuilder("Wheelchair Builder {0}\r\nICS Programming log {1} by {2}@{3}\r\n".FormatSpecial(EnvironmentHandler.ApplicationVersion, DateTimeMethods.DateTimeFileName, userName.IsNullOrEmpty() ? "username" : userName, machineName.IsNullOrEmpty() ? "computerName" : machineName));
 
       // The enumerator is rewound so the first entry is always the main config file. The rest are
       // taken one at a time by DefFile_HandleSubFile.
