@@ -55,8 +55,7 @@ namespace MiriRio
         }
 
         /// <summary>
-        /// An empty argument saves back to FilePath. Any exception during writing is swallowed, so
-        /// the caller gets no sign of failure.
+        /// An empty argument saves back to FilePath. A failed write raises a FileException.
         /// </summary>
         public void Save(string file = "")
         {
@@ -64,8 +63,9 @@ namespace MiriRio
             {
                 this.Serialize(file.IsNullOrEmpty() ? FilePath : file);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new FileException(string.Format("Could not save file: {0}", ex.Message), true);
             }
         }
         #endregion
