@@ -188,8 +188,6 @@ namespace MiriRio
             DrawAxis(canvas, Arm);
             DrawAxis(canvas, Leg);
             DrawAxis(canvas, Foot);
-            // Dispose Canvas
-            canvas.Dispose();
         }
         #endregion
 
